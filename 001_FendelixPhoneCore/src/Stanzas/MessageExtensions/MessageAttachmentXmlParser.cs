@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+using System.Xml;
+using Fendelix.Phone.Core.Datatypes.MessageExtensions;
+
+namespace Fendelix.Phone.Core.Stanzas.MessageExtensions
+{
+    public interface MessageAttachmentXmlParser
+    {
+        /// <summary>
+        /// One parse may return several attachment rows, all tagged with the given messageId.
+        /// </summary>
+        List<MessageAttachment> Parse(XmlReader parser, string messageId);
+    }
+}

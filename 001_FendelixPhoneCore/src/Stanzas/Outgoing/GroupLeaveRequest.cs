@@ -1,0 +1,83 @@
+using System;
+using System.Xml;
+
+namespace Fendelix.Phone.Core.Stanzas.Outgoing
+{
+    public class GroupLeaveRequest : OutgoingXmppIq
+    {
+        private const string NS = "fendelix:groups:admin";
+
+        public const int ERROR_CODE_NOT_MEMBER = 201;
+        public const int ERROR_CODE_GROUP_DELETED = 202;
+
+        private string m_GroupJid;
+        public string GroupJid
+        {
+            get
+            {
+                return m_GroupJid;
+            }
+        }
+      
+        public GroupLeaveRequest(string groupJid) : base("set")
+        {
+            m_GroupJid = groupJid;
+            m_Timeout = TimeSpan.FromSeconds(10.0);
+        }
+       
+
+        public override void WriteInnerIq(XmlWriter writer)
+        {
+            writer.WriteStartElement("query", NS);
+            writer.WriteStartElement("g");
+            writer.WriteAttributeString("jid",m_GroupJid);
+            writer.WriteStartElement("l");
+            writer.WriteEndElement();
+            writer.WriteEndElement();
+            writer.WriteEndElement();
+        }
+
+        public override void ParseInnerIq(XmlReader reader)
+        {
+		}
+
+        public override void ParseErrorIq(XmlReader reader)
+        {
+            reader.ReadStartElement("query");
+            if (!NS.Equals(reader.NamespaceURI))
+            {
+                throw new XmlException(String.Format("XMLNS does not match {0}", NS));
+            }
+            while (!reader.EOF)
+            {
+                if ("deleted".Equals(reader.Name))
+                {
+                    m_ErrorCode = ERROR_CODE_GROUP_DELETED;
+                    return;
+                } 
+                if ("not-member".Equals(reader.Name))
+                {
+                    m_ErrorCode = ERROR_CODE_NOT_MEMBER;
+                    return;
+                }
+                if ("invalid".Equals(reader.Name))
+                {
+                    m_ErrorCode = 103;
+                    m_ErrorContext = reader.ReadInnerXml();
+                    return;
+                }
+                reader.Read();
+            }
+        }
+
+        public override bool IsDuplicate(OutgoingXmppStanza stanza)
+        {
+            GroupLeaveRequest r = stanza as GroupLeaveRequest;
+            if (r == null)
+            {
+                return false;
+            }
+            return GroupJid.Equals(r.GroupJid);
+        }
+    }
+}

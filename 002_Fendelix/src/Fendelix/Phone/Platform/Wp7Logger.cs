@@ -1,0 +1,178 @@
+using System;
+using System.IO;
+using System.IO.IsolatedStorage;
+using System.Windows;
+using Fendelix.Phone.Core;
+using Microsoft.Phone.Tasks;
+
+namespace Fendelix.Phone.Platform
+{
+    /// <summary>
+    /// Logger with one shared root instance, Base, from which prefixed loggers are made through
+    /// Get.
+    /// </summary>
+    public class Wp7Logger : ILogger
+    {
+        /// <summary>
+        /// Reads through to the parent when one is set, so the parent's level is the one that
+        /// counts; otherwise the local value applies.
+        /// </summary>
+        public DebugLevel Level { get { return m_Parent == null ? m_Level : m_Parent.Level; }
+            set {
+                // Writes go to the parent as well as the local copy, so every logger sharing that
+                // parent sees the change.
+                if (m_Parent != null)
+                    m_Parent.Level = value;
+                m_Level = value;
+            } }
+
+        public String Prefix { get; private set; }
+        private String[] LEVEL_STRINGS = new[] {"Off", "Error", "Warn", "Info", "Debug", "Verbose"};
+
+        private const String Logger_FORMAT = "{0:HH:mm:ss.fff} {1}/{2}\t: {3}";
+        private const int MAX_SIZE = 1024 * 100;
+        private String m_LoggerFile;
+        private Wp7Logger m_Parent;
+        public DateTime m_Started;
+        private bool m_Stopped;
+        private readonly object m_LoggerLockObject = new object();
+        private DebugLevel m_Level;
+        protected static IsolatedStorageFile store;
+        protected static FileStream stream;
+        protected static string lastFilename = null;
+        
+        public static Wp7Logger Base { get; private set; }
+
+        protected Wp7Logger(String prefix, Wp7Logger clone)
+        {
+            // Clones reuse the lock object of the logger they were made from, so all loggers
+            // cloned from one source lock on the same object.
+            m_LoggerLockObject = clone.m_LoggerLockObject;
+            Prefix = prefix;
+        }
+
+        public static ILogger Open()
+        {
+            return Base;
+        }
+
+        protected Wp7Logger(String filename)
+        {
+            Prefix = "All";
+            // The root logger starts at the most detailed level.
+            Level = DebugLevel.Verbose;
+        }
+
+        public void Close()
+        {
+        }
+
+        public static string[] AllLogFiles()
+        {
+            var fs = new Wp7FileSystem();
+            return fs.ListDirectoryContents("logging\\");
+        }
+
+        private static string MakeLogFilename()
+        {
+            // Whole hours since DateTime.MinValue, so every call within the same local clock hour
+            // gives the same file name and the next hour gives a new one.
+            var name = string.Format("logging\\wp7logger-{0}.txt", (long)(DateTime.Now - DateTime.MinValue).TotalHours);
+            return name;
+        }
+
+        public void PrintLog(String name)
+        {
+            var fs = new Wp7FileSystem();
+            var fileName = string.Format("logging\\{0}", name);
+            if (!fs.FileExists(fileName))
+                return;
+
+            fs.ReadFromFile(fileName, stream =>
+                                          {
+                                              var reader = new StreamReader(stream);
+                                              var line = "";
+                                              do
+                                              {
+                                                  line = reader.ReadLine();
+                                              } while (line != null);
+                                          });
+        }
+
+        public void SendLog(String name)
+        {
+            var emailer = new EmailComposeTask();
+            var fs = new Wp7FileSystem();
+            var fileName = string.Format("logging\\{0}", name);
+            if (!fs.FileExists(fileName))
+                return;
+
+            fs.ReadFromFile(fileName, stream => { 
+                                               // Only the last 10240 bytes go into the mail body;
+                                               // Math.Max clamps to 0, so a shorter file is sent
+                                               // whole. The cut can land mid-line.
+                                               stream.Seek(Math.Max(0, stream.Length - 10240), SeekOrigin.Begin);
+                                               var reader = new StreamReader(stream);
+                                               emailer.Body = reader.ReadToEnd(); 
+                                           });
+            emailer.Subject = string.Format("WP7 Log: {0}", name);
+            // A failure to show the compose task is swallowed: the log is then not sent and the
+            // caller is not told.
+            try
+            {
+                emailer.Show();
+            }
+            catch
+            {
+            }
+        }
+
+        /// <summary>
+        /// Runs before any static member is used, so Open always returns the Base created here.
+        /// </summary>
+        static Wp7Logger()
+        {
+            store = IsolatedStorageFile.GetUserStoreForApplication();
+            var logName = "";
+            Base = new Wp7Logger(logName);
+        }
+
+        public ILogger Get(string prefix)
+        {
+            // Children are always cloned from the root: if this logger has a parent, the parent is
+            // used as the source.
+            Wp7Logger n = new Wp7Logger(prefix, m_Parent == null ? this : m_Parent);
+            return n; 
+        }
+
+        public void Error(string format, params object[] args) {}
+        public void Warn(string format, params object[] args){}
+        public void Info(string format, params object[] args) {}
+        public void Debug(string format, params object[] args){}
+        public void Verbose(string format, params object[] args) {}
+        public void Exception(string message, Exception ex) {}
+        public void Error(string message)
+        {
+        }
+
+        public void Warn(string message)
+        {
+        }
+
+        public void Info(string message)
+        {
+        }
+
+        public void Debug(string message)
+        {
+        }
+
+        public void Verbose(string message)
+        {
+        }
+
+        protected virtual void WriteToLogger(DebugLevel level, string message)
+        {
+        }
+    }
+}

@@ -1,0 +1,28 @@
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Media;
+
+namespace Fendelix.Phone
+{
+    internal static class TreeHelpers
+    {
+        /// <summary>
+        /// Lazily yields ancestors nearest-first, excluding the node itself; stops at the root or
+        /// the first parent that isn't a FrameworkElement.
+        /// </summary>
+        public static IEnumerable<FrameworkElement> GetVisualAncestors(this FrameworkElement node)
+        {
+            FrameworkElement parent = node.GetVisualParent();
+            while (parent != null)
+            {
+                yield return parent;
+                parent = parent.GetVisualParent();
+            }
+        }
+
+        public static FrameworkElement GetVisualParent(this FrameworkElement node)
+        {
+            return VisualTreeHelper.GetParent(node) as FrameworkElement;
+        }
+    }
+}

@@ -1,0 +1,68 @@
+using System.Windows.Media;
+using System.Collections.Generic;
+
+namespace Fendelix.Phone.ViewModel
+{
+    public class BubbleColor
+    {
+        /// <summary>
+        /// Each colour is 0xRRGGBB for the bubble fill, then the darker shadow tone in the same
+        /// format.
+        /// </summary>
+        public static readonly BubbleColor Blue = new BubbleColor("Blue", 0x85D6F5, 0x69ABF9);
+        public static readonly BubbleColor Green = new BubbleColor("Green", 0xC2E26D, 0x8EC24B);
+        public static readonly BubbleColor Yellow = new BubbleColor("Yellow", 0xFFF070, 0xFFCA58);
+        public static readonly BubbleColor Pink = new BubbleColor("Pink", 0xFFABC3, 0xFF62B3);
+        public static readonly BubbleColor Purple = new BubbleColor("Purple", 0xE5BCFF, 0xDE6BFF);
+        public static readonly BubbleColor Silver = new BubbleColor("Silver", 0xCDD7DC, 0xAAB8BF);
+
+        /// <summary>
+        /// Silver is defined but not offered as a choice; the order here is the order shown to the
+        /// user.
+        /// </summary>
+        static BubbleColor[] m_AvailableColors = new BubbleColor[] { Green, Blue, Yellow, Pink, Purple };
+        public static BubbleColor CurrentColor { get; set; }
+
+        static BubbleColor()
+        {
+            // Runs after the field initialisers, so Green is already set when it becomes the
+            // default.
+            CurrentColor = Green;
+        }
+
+        public static ICollection<BubbleColor> AvailableColors
+        {
+            get { return m_AvailableColors; }
+        }
+
+        public BubbleColor() { }
+        public BubbleColor(string title, int color, int shadow)
+        {
+            // The localized title is looked up by key, e.g. "Color_Blue".
+            DisplayTitle = StaticResources.GetString("Color_" + title);
+            Title = title;
+
+            // Splits 0xRRGGBB into bytes with full opacity, e.g. 0x85D6F5 gives R=0x85, G=0xD6,
+            // B=0xF5.
+            Background = Color.FromArgb(0xFF, (byte)((color & 0xFF0000) >> 16), (byte)((color & 0x00FF00) >> 8), (byte)((color & 0x0000FF)));
+            Shadow = Color.FromArgb(0xFF, (byte)((shadow & 0xFF0000) >> 16), (byte)((shadow & 0x00FF00) >> 8), (byte)((shadow & 0x0000FF)));
+        }
+
+        public string DisplayTitle { get; private set; }
+        public string Title { get; private set; }
+
+        public Brush ShadowBrush
+        {
+            // A new brush is made on every read, so callers do not share one instance.
+            get { return new SolidColorBrush(Shadow); }
+        }
+
+        public Brush BackgroundBrush
+        {
+            get { return new SolidColorBrush(Background); }
+        }
+
+        public Color Background { get; private set; }
+        public Color Shadow { get; private set; }
+    }
+}
