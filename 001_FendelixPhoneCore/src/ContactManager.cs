@@ -81,7 +81,7 @@ namespace Fendelix.Phone.Core {
             UpdateContactStubs();
         }
         
-        public void Authorize(Net.Credentials credentials)
+        public void Authorize(Credentials credentials)
         {
             m_Convo.OnStreamInitQosReturned += RequestContactUpdates;
         }

@@ -10,6 +10,7 @@ using Fendelix.Phone.Core.Stanzas;
 using Fendelix.Phone.Core.Stanzas.Incoming;
 using Fendelix.Phone.Core.Stanzas.Outgoing;
 using Fendelix.Phone.Core.Storage;
+using MessageExtensions = Fendelix.Phone.Core.Datatypes.MessageExtensions;
 
 namespace Fendelix.Phone.Core
 {
@@ -232,8 +233,8 @@ namespace Fendelix.Phone.Core
                     foreach (var msg in cleanList)
                     {
                         // Messages already past Sent are dropped from the unsent list rather than
-                        // resent. Only None and Sent are sent again.
-                        if (msg.ReadState != Message.MessageState.None && msg.ReadState != Message.MessageState.Sent)
+                        // resent. Only Connecting and Sent are sent again.
+                        if (msg.ReadState != Message.MessageState.Connecting && msg.ReadState != Message.MessageState.Sent)
                         {
                             m_ConversationStorageContext.RemoveMessageFromUnsentList(msg);
                         }

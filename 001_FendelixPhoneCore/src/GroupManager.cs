@@ -118,7 +118,7 @@ namespace Fendelix.Phone.Core
             {
                 switch (args.NewState)
                 {
-                    case OutgoingXmppStanza.State.Responded:
+                    case OutgoingXmppStanza.STATE_RESPONDED:
                         // The stored contact is never edited in place; a copy with the change goes
                         // to AddUpdateContact. RequireAck is checked again so a contact that was
                         // already cleared is not written twice.
@@ -132,7 +132,7 @@ namespace Fendelix.Phone.Core
                         break;
                     // On failure RequireAck stays set, so the next add or update of the group
                     // retries the ack.
-                    case OutgoingXmppStanza.State.Exception:
+                    case OutgoingXmppStanza.STATE_EXCEPTION:
                         break;
                 }
             };
@@ -154,7 +154,7 @@ namespace Fendelix.Phone.Core
                 RequestAsyncResult iar = null;
                 switch (args.NewState)
                 {
-                    case OutgoingXmppStanza.State.Responded:
+                    case OutgoingXmppStanza.STATE_RESPONDED:
                         var existing = m_ContactManager.GetGroup(request.GroupJid, false);
                         if (existing != null)
                         {
@@ -165,7 +165,7 @@ namespace Fendelix.Phone.Core
 
                         iar = new RequestAsyncResult(request.GroupJid);
                         break;
-                    case OutgoingXmppStanza.State.Exception:
+                    case OutgoingXmppStanza.STATE_EXCEPTION:
                         iar = new RequestAsyncResult(request.GroupJid, request.ErrorText, request.ErrorCode);
                         break;
                     // Other states return early, so the callback only sees responses and errors.
@@ -187,7 +187,7 @@ namespace Fendelix.Phone.Core
                 RequestAsyncResult iar = null;
                 switch (args.NewState)
                 {
-                    case OutgoingXmppStanza.State.Responded:
+                    case OutgoingXmppStanza.STATE_RESPONDED:
                         // A response without a group stores nothing, but the callback is still
                         // given a success result.
                         if (request.Group != null)
@@ -199,7 +199,7 @@ namespace Fendelix.Phone.Core
                         }
                         iar = new RequestAsyncResult(request.GroupJid);
                         break;
-                    case OutgoingXmppStanza.State.Exception:
+                    case OutgoingXmppStanza.STATE_EXCEPTION:
                         // Unlike the other requests, the error result carries ErrorContext rather
                         // than GroupJid.
                         iar = new RequestAsyncResult(request.ErrorContext, request.ErrorText, request.ErrorCode);
@@ -222,7 +222,7 @@ namespace Fendelix.Phone.Core
                 RequestAsyncResult iar = null;
                 switch (args.NewState)
                 {
-                    case OutgoingXmppStanza.State.Responded:
+                    case OutgoingXmppStanza.STATE_RESPONDED:
                         existing = m_ContactManager.GetGroup(request.GroupJid, false);
                         if (existing != null)
                         {
@@ -235,7 +235,7 @@ namespace Fendelix.Phone.Core
 
                         iar = new RequestAsyncResult(request.GroupJid);
                         break;
-                    case OutgoingXmppStanza.State.Exception:
+                    case OutgoingXmppStanza.STATE_EXCEPTION:
                         iar = new RequestAsyncResult(request.GroupJid, request.ErrorText, request.ErrorCode);
                         // Error codes 201 and 202 get the same local effect as a successful leave:
                         // the group drops out of the roster. The callback still receives the error

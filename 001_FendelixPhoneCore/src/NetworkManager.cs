@@ -3,7 +3,6 @@ using System.Net;
 using System.Threading;
 using Fendelix.Phone.Core;
 using Fendelix.Phone.Core.Helpers;
-using Fendelix.Phone.Core.Messages;
 using Fendelix.Phone.Core.Stanzas;
 using Fendelix.Phone.Core.Net;
 

@@ -40,7 +40,7 @@ namespace Fendelix.Phone.Core.Helpers
             get
             {
                 // Raw stopwatch ticks scaled down; 250000 raw ticks read as 2.5.
-                return m_Stopwatch.GetRawElapsedTicks() / 100000d;
+                return m_Stopwatch.ElapsedTicks / 100000d;
             }
         }
 

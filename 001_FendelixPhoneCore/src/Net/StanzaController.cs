@@ -5,7 +5,6 @@ using System.Threading;
 using Fendelix.Phone.Core.Helpers;
 using Fendelix.Phone.Core.Net.Streaming;
 using Fendelix.Phone.Core.Stanzas;
-using Fendelix.Phone.Core.Stanzas.Stream;
 using System.Xml;
 
 namespace Fendelix.Phone.Core.Net

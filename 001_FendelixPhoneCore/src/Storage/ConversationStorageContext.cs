@@ -158,7 +158,7 @@ namespace Fendelix.Phone.Core.Storage
 				AddMessage(message);
 				// User-generated outgoing unsent messages are kept both in their own dialogue and
 				// in the unsent list.
-				if(message.IsUserGenerated && message.Outgoing && message.ReadState == Message.MessageState.Unsent)
+				if(message.IsUserGenerated && message.Outgoing && message.ReadState == Message.MessageState.Connecting)
 					AddMessageToUnsentList(message);
 			};
 		}

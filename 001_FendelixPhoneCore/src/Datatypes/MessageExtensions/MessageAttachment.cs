@@ -23,6 +23,7 @@ namespace Fendelix.Phone.Core.Datatypes.MessageExtensions
         [Flags]
         public enum Flags
         {
+            None = 0,
             RequestDeliveryReceipt = 1 << 0,
             RequestReadReceipt = 1 << 1,
             RequestQos = 1 << 2,

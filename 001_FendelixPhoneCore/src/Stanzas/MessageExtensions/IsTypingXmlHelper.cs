@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Xml;
 using Fendelix.Phone.Core.Datatypes.MessageExtensions;
-using Message = Fendelix.Phone.Core.Datatypes.MessageExtensions.Message;
+using Message = Fendelix.Phone.Core.Datatypes.Message;
 
 namespace Fendelix.Phone.Core.Stanzas.MessageExtensions
 {
