@@ -13,12 +13,14 @@ namespace System.Data.Linq
     public sealed class Table<TEntity> : IQueryable<TEntity> where TEntity : class
     {
         private readonly TableData m_Data;
-        private readonly IQueryProvider m_Provider;
+        private readonly IQueryable<TEntity> m_Query;
 
         internal Table(TableData data)
         {
             m_Data = data;
-            m_Provider = new EnumerableQuery<TEntity>(Expression.Constant(this));
+            // LINQ to Objects runs a query from an EnumerableQuery over a plain enumerable (one that
+            // is not itself IQueryable): here the table's rows.
+            m_Query = new EnumerableQuery<TEntity>(Rows());
         }
 
         public void InsertOnSubmit(TEntity entity)
@@ -84,14 +86,23 @@ namespace System.Data.Linq
             }
         }
 
-        public IEnumerator<TEntity> GetEnumerator()
+        /// <summary>The rows as they are when an enumeration starts.</summary>
+        private IEnumerable<TEntity> Rows()
         {
             List<object> rows;
             lock (m_Data.Context.Lock)
             {
                 rows = m_Data.Rows.ToList();
             }
-            return rows.Cast<TEntity>().GetEnumerator();
+            foreach (object row in rows)
+            {
+                yield return (TEntity)row;
+            }
+        }
+
+        public IEnumerator<TEntity> GetEnumerator()
+        {
+            return Rows().GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()
@@ -106,12 +117,12 @@ namespace System.Data.Linq
 
         public Expression Expression
         {
-            get { return Expression.Constant(this); }
+            get { return m_Query.Expression; }
         }
 
         public IQueryProvider Provider
         {
-            get { return m_Provider; }
+            get { return m_Query.Provider; }
         }
     }
 }
