@@ -5,7 +5,9 @@
 //
 // Knob: IsolatedStorageFile.RootFolder is that folder. It defaults to the environment variable
 // FENDELIX_STORE, or else <LocalApplicationData>/Fendelix.Phone/isostore. Tests and runs set it
-// to a folder of their own; IsolatedStorageSettings.ApplicationSettings follows a change of it.
+// to a folder of their own. A set value holds for the setting code's execution flow (an
+// AsyncLocal: it follows into the threads and timers started from there), so one process can
+// host several simulated phones, each with its own store; IsolatedStorageSettings follows it.
 // The folder is created when first used.
 using System;
 using System.IO;
@@ -17,12 +19,17 @@ namespace System.IO.IsolatedStorage
     {
         private static readonly object s_Lock = new object();
         private static string s_RootFolder;
+        private static readonly System.Threading.AsyncLocal<string> s_FlowRootFolder = new System.Threading.AsyncLocal<string>();
 
         /// <summary>The folder on this machine that holds the app's store (a test/run setting).</summary>
         public static string RootFolder
         {
             get
             {
+                if (s_FlowRootFolder.Value != null)
+                {
+                    return s_FlowRootFolder.Value;
+                }
                 lock (s_Lock)
                 {
                     if (s_RootFolder == null)
@@ -44,11 +51,7 @@ namespace System.IO.IsolatedStorage
             }
             set
             {
-                lock (s_Lock)
-                {
-                    s_RootFolder = Path.GetFullPath(value);
-                }
-                IsolatedStorageSettings.OnRootFolderChanged();
+                s_FlowRootFolder.Value = Path.GetFullPath(value);
             }
         }
 

@@ -7,8 +7,8 @@
 // so every change is written at once; Save() writes too.
 // Knob for tests: IsolatedStorageSettings.Restart() does to ApplicationSettings what closing and
 // restarting the app does: save, then read the settings back from the store's file. The instance
-// stays the same one (callers keep it in static fields). Setting IsolatedStorageFile.RootFolder
-// reloads ApplicationSettings from the new folder's file (a different phone), without saving.
+// stays the same one (callers keep it in static fields); it reads and writes the values of the
+// current store (IsolatedStorageFile.RootFolder), each store's read from its file on first use.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -23,8 +23,25 @@ namespace System.IO.IsolatedStorage
         private static readonly object s_Lock = new object();
         private static IsolatedStorageSettings s_ApplicationSettings;
 
-        private Dictionary<string, object> m_Values = new Dictionary<string, object>();
-        private string m_Root;
+        private readonly Dictionary<string, Dictionary<string, object>> m_ValuesByRoot = new Dictionary<string, Dictionary<string, object>>();
+
+        private string m_Root
+        {
+            get { return IsolatedStorageFile.RootFolder; }
+        }
+
+        private Dictionary<string, object> m_Values
+        {
+            get
+            {
+                Dictionary<string, object> values;
+                if (!m_ValuesByRoot.TryGetValue(m_Root, out values))
+                {
+                    values = Load();
+                }
+                return values;
+            }
+        }
 
         private IsolatedStorageSettings()
         {
@@ -39,7 +56,6 @@ namespace System.IO.IsolatedStorage
                     if (s_ApplicationSettings == null)
                     {
                         s_ApplicationSettings = new IsolatedStorageSettings();
-                        s_ApplicationSettings.Load();
                     }
                     return s_ApplicationSettings;
                 }
@@ -53,17 +69,6 @@ namespace System.IO.IsolatedStorage
             {
                 ApplicationSettings.Save();
                 s_ApplicationSettings.Load();
-            }
-        }
-
-        internal static void OnRootFolderChanged()
-        {
-            lock (s_Lock)
-            {
-                if (s_ApplicationSettings != null)
-                {
-                    s_ApplicationSettings.Load();
-                }
             }
         }
 
@@ -131,14 +136,13 @@ namespace System.IO.IsolatedStorage
             }
         }
 
-        private void Load()
+        private Dictionary<string, object> Load()
         {
-            m_Root = IsolatedStorageFile.RootFolder;
-            m_Values = new Dictionary<string, object>();
+            var values = m_ValuesByRoot[m_Root] = new Dictionary<string, object>();
             string path = Path.Combine(m_Root, FILE_NAME);
             if (!File.Exists(path))
             {
-                return;
+                return values;
             }
             var file = JsonNode.Parse(File.ReadAllText(path)).AsObject();
             foreach (var pair in file)
@@ -150,8 +154,9 @@ namespace System.IO.IsolatedStorage
                     Type type = Type.GetType((string)entry["Type"], true);
                     value = entry["Value"].Deserialize(type);
                 }
-                m_Values[pair.Key] = value;
+                values[pair.Key] = value;
             }
+            return values;
         }
     }
 }
