@@ -8,7 +8,6 @@ using System.Windows.Ink;
 using System.Windows.Media.Animation;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
-using Fendelix.Phone.Resources;
 using Fendelix.Phone.ViewModel;
 using Fendelix.Phone.Core.Storage;
 using System.Threading;
@@ -130,10 +129,6 @@ namespace Fendelix.Phone
                 }
                 Timing.Mark("Core Loaded");
             }).Start();
-
-            // Clears the stored group search results on a fresh launch only; activation keeps
-            // them.
-            FileSystemStorage.SaveSetting(FileSystemStorage.Setting.GroupSearchResultsPacket, null);
         }
 
         public void DirectoryListing()
@@ -170,7 +165,7 @@ namespace Fendelix.Phone
             }
 
             // vibrate the phone
-            string vibrateSettingStr = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.SettingVibrateOff) as string;
+            string vibrateSettingStr = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.Application_VibrateDisabled) as string;
             if (!"true".Equals(vibrateSettingStr))
             {
                 DispatcherHelper.CheckBeginInvokeOnUI(delegate()
@@ -180,7 +175,7 @@ namespace Fendelix.Phone
                 });
             }
 
-            vibrateSettingStr = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.SettingSoundOff) as string;
+            vibrateSettingStr = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.Application_SoundDisabled) as string;
             if (!"true".Equals(vibrateSettingStr))
             {
                 Action playSoundEffect = delegate()
@@ -287,6 +282,69 @@ namespace Fendelix.Phone
 
         private void RootFrame_Unobscured(object sender, EventArgs e)
         {
+        }
+
+        /// <summary>
+        /// Builds the root frame once. It becomes the root visual only after its first navigation
+        /// (CompleteInitializePhoneApplication), so the splash screen stays up until then. The
+        /// code navigates by short routes; the mapper turns each into its page and query string.
+        /// </summary>
+        private void InitializePhoneApplication()
+        {
+            if (phoneApplicationInitialized)
+                return;
+
+            RootFrame = new PhoneApplicationFrame();
+            RootFrame.Navigated += CompleteInitializePhoneApplication;
+            RootFrame.NavigationFailed += RootFrame_NavigationFailed;
+            RootFrame.Obscured += RootFrame_Obscured;
+            RootFrame.Unobscured += RootFrame_Unobscured;
+
+            UriMapper mapper = new UriMapper();
+            AddRoute(mapper, "/Intro", "/Pages/IntroPage.xaml");
+            AddRoute(mapper, "/Register", "/Pages/NewAccountPage.xaml");
+            AddRoute(mapper, "/Login", "/Pages/LoginPage.xaml");
+            AddRoute(mapper, "/Compose", "/Pages/ComposePage.xaml");
+            // A shared picture with nothing forwarded leaves both ids empty; the pages expect the
+            // keys with empty values then.
+            AddRoute(mapper, "/ComposeWithForward//", "/Pages/ComposePage.xaml?BinId=&MessageId=");
+            AddRoute(mapper, "/ComposeWithForward/{BinId}/{MessageId}", "/Pages/ComposePage.xaml?BinId={BinId}&MessageId={MessageId}");
+            AddRoute(mapper, "/Conversation/{Jid}", "/Pages/ConversationPage.xaml?Jid={Jid}");
+            AddRoute(mapper, "/ConversationWithForward/{Jid}//", "/Pages/ConversationPage.xaml?Jid={Jid}&BinId=&MessageId=");
+            AddRoute(mapper, "/ConversationWithForward/{Jid}/{BinId}/{MessageId}", "/Pages/ConversationPage.xaml?Jid={Jid}&BinId={BinId}&MessageId={MessageId}");
+            AddRoute(mapper, "/Profile/{Jid}", "/Pages/ProfilePage.xaml?Jid={Jid}");
+            AddRoute(mapper, "/ProfileBacktrack/{Jid}/{BacktrackOnNewConvo}", "/Pages/ProfilePage.xaml?Jid={Jid}&BacktrackOnNewConvo={BacktrackOnNewConvo}");
+            AddRoute(mapper, "/ProfilePic/{mode}/{JidUrl}", "/Pages/LargePictureViewer.xaml?mode={mode}&JidUrl={JidUrl}");
+            // A picture with no download address is shown from the cache only (web empty).
+            AddRoute(mapper, "/ImageView/{local}/", "/Pages/LargePictureViewer.xaml?local={local}&web=");
+            AddRoute(mapper, "/ImageView/{local}/{web}", "/Pages/LargePictureViewer.xaml?local={local}&web={web}");
+            AddRoute(mapper, "/Group/{IsGroup}/{Jid}", "/Pages/GroupPage.xaml?IsGroup={IsGroup}&Jid={Jid}");
+            AddRoute(mapper, "/SearchContacts", "/Pages/SearchContacts.xaml");
+            AddRoute(mapper, "/Search", "/Views/SearchPage.xaml");
+            AddRoute(mapper, "/Settings", "/Views/SettingsPage.xaml");
+            AddRoute(mapper, "/Appearance", "/Views/AppearancePage.xaml");
+            AddRoute(mapper, "/Account", "/Views/AccountPage.xaml");
+            AddRoute(mapper, "/TellAFriend", "/Views/TellAFriendPage.xaml");
+            AddRoute(mapper, "/AboutUs", "/Views/AboutUsPage.xaml");
+            AddRoute(mapper, "/Debug", "/Views/DebugView.xaml");
+            AddRoute(mapper, "/Notifications", "/Views/NotificationsPage.xaml");
+            AddRoute(mapper, "/Privacy", "/Views/PrivacyPage.xaml");
+            AddRoute(mapper, "/YourName", "/Views/YourNamePage.xaml");
+            AddRoute(mapper, "/YourEmail", "/Views/YourEmailPage.xaml");
+            AddRoute(mapper, "/ConfirmEmail", "/Views/ConfirmEmailPage.xaml");
+            AddRoute(mapper, "/License", "/Views/LicensePage.xaml");
+            AddRoute(mapper, "/Logging", "/Views/TestSuite.xaml");
+            AddRoute(mapper, "/BlockChooser", "/Pages/BlockChooserPage.xaml");
+            AddRoute(mapper, "/Block", "/Pages/BlockPage.xaml");
+            AddRoute(mapper, "/ImageManipulation/{Task}/{Imgname}", "/Views/ImageManipulationPage.xaml?Task={Task}&Imgname={Imgname}");
+            RootFrame.UriMapper = mapper;
+
+            phoneApplicationInitialized = true;
+        }
+
+        private static void AddRoute(UriMapper mapper, string route, string page)
+        {
+            mapper.UriMappings.Add(new UriMapping { Uri = new Uri(route, UriKind.Relative), MappedUri = new Uri(page, UriKind.Relative) });
         }
 
         // Do not add any additional code to this method

@@ -292,7 +292,7 @@ namespace Fendelix.Phone.Pages
                 (convoBubble as SystemConvoBubble).OnClicked += bubble_OnClicked;
                 convoBubble.Width = GetWidthForOrientation();
             }
-            else if (msg.DisplayType == MessageType.Text)
+            else if (msg.DisplayType == MessageType.Normal)
             {
                 if (msg.IsOutgoing)
                 {
@@ -403,7 +403,7 @@ namespace Fendelix.Phone.Pages
                     {
                         // The image URL is URL-encoded because it is embedded as a single path
                         // segment of the page URI.
-                        this.NavigationService.Navigate(new Uri("/ImageView/" + msg.ContentId + "/" + HttpUtility.UrlEncode(msg.ImageUrl), UriKind.Relative));
+                        this.NavigationService.Navigate(new Uri("/ImageView/" + msg.ContentId + "/" + System.Net.HttpUtility.UrlEncode(msg.ImageUrl), UriKind.Relative));
                     }
                     else
                     {
@@ -1056,7 +1056,7 @@ namespace Fendelix.Phone.Pages
             {
                 // Enter sends only when the stored setting is exactly the string "true". Other
                 // keys mark the text as changed for the typing report.
-                var setting = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.EnterSendsShortcut) as string;
+                var setting = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.ChatScreen_EnterKeySend) as string;
                 if ("true".Equals(setting))
                 {
                     Send_Click(sender, e);

@@ -170,9 +170,9 @@ namespace Fendelix.Phone.Pages
             // The pivot position is remembered only when leaving by back or forward. A new forward
             // navigation clears it, so the next visit starts on the first pivot.
             if (e.NavigationMode != NavigationMode.New)
-                FileSystemStorage.SaveSetting(FileSystemStorage.Setting.LastMode, pivot.SelectedIndex);
+                FileSystemStorage.SaveSetting(FileSystemStorage.Setting.ConvoScreen_Position, pivot.SelectedIndex);
             else
-                FileSystemStorage.SaveSetting(FileSystemStorage.Setting.LastMode, null);
+                FileSystemStorage.SaveSetting(FileSystemStorage.Setting.ConvoScreen_Position, null);
         }
 
         /// <summary>
@@ -196,7 +196,7 @@ namespace Fendelix.Phone.Pages
 
             base.OnNavigatedTo(e);
 
-            var oldMode = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.LastMode) as int?;
+            var oldMode = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.ConvoScreen_Position) as int?;
             m_LastPos = oldMode != null ? oldMode.Value : 0;
 
             // The one-time setup below runs only on the first navigation to this instance. Later
@@ -210,10 +210,10 @@ namespace Fendelix.Phone.Pages
                 if (IsolatedStorageSettings.ApplicationSettings.Contains("eulaagreed"))
                 {
                     IsolatedStorageSettings.ApplicationSettings.Remove("eulaagreed");
-                    FileSystemStorage.SaveSetting(FileSystemStorage.Setting.EulaAgreed, "ok");
+                    FileSystemStorage.SaveSetting(FileSystemStorage.Setting.Application_EulaAccepted, "ok");
                 }
 
-                if (FileSystemStorage.LoadSetting(FileSystemStorage.Setting.EulaAgreed) == null)
+                if (FileSystemStorage.LoadSetting(FileSystemStorage.Setting.Application_EulaAccepted) == null)
                 {
                     // We don't show the button for the EULA dialog
                     ApplicationBar.IsVisible = false;
@@ -224,7 +224,7 @@ namespace Fendelix.Phone.Pages
 
                     eula.OnAgreed += delegate
                     {
-                        FileSystemStorage.SaveSetting(FileSystemStorage.Setting.EulaAgreed, "ok");
+                        FileSystemStorage.SaveSetting(FileSystemStorage.Setting.Application_EulaAccepted, "ok");
                         p.IsOpen = false;
                     };
 
@@ -239,12 +239,11 @@ namespace Fendelix.Phone.Pages
                 }
                 else
                 {
-                    FileSystemStorage.SaveSetting(Core.Storage.FileSystemStorage.Setting.EulaAgreed, "ok");
+                    FileSystemStorage.SaveSetting(Core.Storage.FileSystemStorage.Setting.Application_EulaAccepted, "ok");
                 }
 
                 if (ViewModelLocator.GetCredentials() == null)
                 {
-                    FileSystemStorage.SaveSetting(Core.Storage.FileSystemStorage.Setting.LoggedIn, false);
                     // Changing page from here doesn't work for some reason
                     Dispatcher.BeginInvoke(() => NavigationService.Navigate(new Uri("/Intro", UriKind.Relative)));
                 }

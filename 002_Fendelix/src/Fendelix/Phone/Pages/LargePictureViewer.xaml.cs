@@ -8,7 +8,7 @@ using Microsoft.Phone.Shell;
 using System.IO.IsolatedStorage;
 using System.IO;
 using Microsoft.Xna.Framework.Media;
-using Fendelix.Phone.Platform.Wp7Logger;
+using Fendelix.Phone.Platform;
 using Fendelix.Phone.Core.Net;
 
 namespace Fendelix.Phone.Pages
@@ -129,7 +129,7 @@ namespace Fendelix.Phone.Pages
                         // m_ActiveTask, so a completion that arrives after leaving is ignored.
                         if (m_ActiveTask != null && m_ActiveTask == task)
                         {
-                            if (state == WebTask.State.CompletedSuccessfully)
+                            if (state == WebTask.State.STATE_COMPLETE)
                             {
                                 // only save/cache full size images
                                 vm.Cache.SaveLargePicture(contentid, task.ResponseData);
@@ -146,7 +146,7 @@ namespace Fendelix.Phone.Pages
                                     Loading.Visibility = System.Windows.Visibility.Collapsed;
                                 });
                             }
-                            else if (state == WebTask.State.Failed)
+                            else if (state == WebTask.State.STATE_FAILED)
                             {
                                 // update UI immedietly                            
                                 Dispatcher.BeginInvoke(() =>
@@ -380,7 +380,7 @@ namespace Fendelix.Phone.Pages
             catch (Exception exception)
             {
                 ShowOkPopup("Error", "An error occurred while trying to save your picture, please try again.");
-                Base.Exception("ApplicationBarMenuItem_Click", exception);
+                Wp7Logger.Base.Exception("ApplicationBarMenuItem_Click", exception);
             }
         }
 

@@ -14,7 +14,6 @@ using Microsoft.Phone.Tasks;
 using Fendelix.Phone.Core;
 using Fendelix.Phone.Core.Helpers;
 using Fendelix.Phone.Core.Storage;
-using Fendelix.Phone.Resources;
 using Fendelix.Phone.Views;
 using Fendelix.Phone.ViewModel;
 using Fendelix.Phone.ViewComponents;
@@ -120,7 +119,7 @@ namespace Fendelix.Phone.Pages
             // scheduling time.
             m_Username = txtUsername.Text;
 
-            if (FormatHelper.CheckUsername(m_Username) == FormatHelper.UsernameError.None)
+            if (FormatHelper.CheckUsername(m_Username) == FormatHelper.UsernameError.Ok)
             {
                 if (m_DelayedUsernameUniquenessCheck != null)
                 {
@@ -134,7 +133,7 @@ namespace Fendelix.Phone.Pages
                 m_DelayedUsernameUniquenessCheck = new Timer((state) =>
                 {
                     // Check this callback is executed for current username and not a previous username string
-                    if (FormatHelper.CheckUsername(m_Username) == FormatHelper.UsernameError.None)
+                    if (FormatHelper.CheckUsername(m_Username) == FormatHelper.UsernameError.Ok)
                     {
                         // CheckUsernameUniqueness runs on the timer thread; the UI updates it
                         // triggers go through the Dispatcher.
@@ -159,7 +158,7 @@ namespace Fendelix.Phone.Pages
 
             var vm = DataContext as LoginViewModel;
             // Check username and if no, then update status appropriately
-            if (FormatHelper.CheckUsername(m_Username) == FormatHelper.UsernameError.None)
+            if (FormatHelper.CheckUsername(m_Username) == FormatHelper.UsernameError.Ok)
             {
                 if (m_DelayedUsernameUniquenessCheck != null)
                 {
@@ -173,7 +172,7 @@ namespace Fendelix.Phone.Pages
                 m_DelayedUsernameUniquenessCheck = new Timer((state) =>
                 {
                     // Check this callback is executed for current username and not a previous username string
-                    if (FormatHelper.CheckUsername(m_Username) == FormatHelper.UsernameError.None)
+                    if (FormatHelper.CheckUsername(m_Username) == FormatHelper.UsernameError.Ok)
                     {
                         vm.CheckUsernameUniqueness(m_Username);
                         UpdateCheckAvailability("Checking");

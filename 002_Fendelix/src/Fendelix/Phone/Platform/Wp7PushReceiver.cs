@@ -16,7 +16,6 @@ using Fendelix.Phone.Core.Storage;
 using Fendelix.Phone.Core.Stanzas.Outgoing;
 using System.Xml.Schema;
 using System.Collections.ObjectModel;
-using Fendelix.Phone.Core.Logging;
 
 namespace Fendelix.Phone.Platform
 {
@@ -48,7 +47,7 @@ namespace Fendelix.Phone.Platform
         {
             // A URI saved from an earlier run marks the channel as already sent, so ChannelOpen is
             // true before any new send.
-            string pushToken = FileSystemStorage.LoadSetting( FileSystemStorage.Setting.PushUri ) as string;
+            string pushToken = FileSystemStorage.LoadSetting( FileSystemStorage.Setting.Network_PushToken ) as string;
             if ( pushToken != null )
             {
                 m_PushToken = pushToken;
@@ -282,7 +281,7 @@ namespace Fendelix.Phone.Platform
                             // unacknowledged URI is sent again on the next start.
                             m_PushToken = uri;
                             m_ChannelWasSent = true;
-                            FileSystemStorage.SaveSetting( FileSystemStorage.Setting.PushUri, uri );
+                            FileSystemStorage.SaveSetting( FileSystemStorage.Setting.Network_PushToken, uri );
                         }
                         else if ( args.NewState == "Exception" )
                         {
@@ -421,7 +420,7 @@ namespace Fendelix.Phone.Platform
             IsEnabled = false;
             Logger.Debug( "Clearing push channel URI" );
             Stop();
-            FileSystemStorage.SaveSetting( FileSystemStorage.Setting.PushUri, string.Empty );
+            FileSystemStorage.SaveSetting( FileSystemStorage.Setting.Network_PushToken, string.Empty );
         }
 
         public void Enable()

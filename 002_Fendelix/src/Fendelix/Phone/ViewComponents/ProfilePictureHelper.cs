@@ -102,7 +102,7 @@ namespace Fendelix.Phone.ViewComponents
                 // back before it touches the popup or the store.
                 task.OnStateChanged += (t, state, desc) =>
                 {
-                    if (state == WebTask.State.Failed)
+                    if (state == WebTask.State.STATE_FAILED)
                     {
                         // Both cached files are deleted even on failure, so a later RetryUpload
                         // finds nothing to resend.
@@ -128,7 +128,7 @@ namespace Fendelix.Phone.ViewComponents
                         DispatcherHelper.CheckBeginInvokeOnUI(a);
 
                     }
-                    else if (state == WebTask.State.Completed)
+                    else if (state == WebTask.State.STATE_COMPLETE)
                     {
                         Action a = () =>
                         {

@@ -10,7 +10,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Markup;
 using Fendelix.Phone.Core;
 using Fendelix.Phone.Core.Net;
-using ClipboardManager;
 
 namespace Fendelix.Phone.ViewComponents
 {

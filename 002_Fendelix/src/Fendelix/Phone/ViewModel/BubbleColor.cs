@@ -1,8 +1,13 @@
+using System;
 using System.Windows.Media;
 using System.Collections.Generic;
+using Fendelix.Phone.Core.Storage;
 
 namespace Fendelix.Phone.ViewModel
 {
+    /// <summary>
+    /// Data model representing a look for our message bubbles
+    /// </summary>
     public class BubbleColor
     {
         /// <summary>
@@ -21,18 +26,36 @@ namespace Fendelix.Phone.ViewModel
         /// user.
         /// </summary>
         static BubbleColor[] m_AvailableColors = new BubbleColor[] { Green, Blue, Yellow, Pink, Purple };
-        public static BubbleColor CurrentColor { get; set; }
-
-        static BubbleColor()
-        {
-            // Runs after the field initialisers, so Green is already set when it becomes the
-            // default.
-            CurrentColor = Green;
-        }
+        private static BubbleColor m_CurrentColor;
 
         public static ICollection<BubbleColor> AvailableColors
         {
             get { return m_AvailableColors; }
+        }
+
+        public static BubbleColor CurrentColor
+        {
+            get
+            {
+                if (m_CurrentColor == null)
+                {
+                    string name = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.Application_BubbleColor) as string;
+                    // An unknown or missing saved title finds no match, and the next lines then
+                    // fall back to the first option, Green.
+                    m_CurrentColor = Array.Find(m_AvailableColors, (x) => x.Title.Equals(name, StringComparison.OrdinalIgnoreCase));
+                    if (m_CurrentColor == null)
+                        m_CurrentColor = m_AvailableColors[0];
+
+                }
+                return m_CurrentColor;
+            }
+            set
+            {
+                m_CurrentColor = value;
+                // Cached bitmaps were drawn with the old colour, so they are dropped whenever the
+                // colour is set.
+                MainViewModel.InMemoryBitmapCache.Clear();
+            }
         }
 
         public BubbleColor() { }
@@ -60,6 +83,29 @@ namespace Fendelix.Phone.ViewModel
         public Brush BackgroundBrush
         {
             get { return new SolidColorBrush(Background); }
+        }
+
+        /// <summary>
+        /// A swatch of the bubble fill, for the colour picker.
+        /// </summary>
+        public SolidColorBrush ColorPreview
+        {
+            get
+            {
+                return new SolidColorBrush(ToArgb());
+            }
+        }
+
+        /// <summary>
+        /// The bubble fill, fully opaque.
+        /// </summary>
+        public Color ToArgb()
+        {
+            byte a = 255; 
+            byte r = Background.R;
+            byte g = Background.G;
+            byte b = Background.B;
+            return Color.FromArgb(a,r, g, b);
         }
 
         public Color Background { get; private set; }

@@ -8,6 +8,7 @@ using System.Windows.Media.Imaging;
 using System.Xml;
 using Fendelix.Phone.Core;
 using Fendelix.Phone.Core.Datatypes;
+using MessageExtensions = Fendelix.Phone.Core.Datatypes.MessageExtensions;
 using Fendelix.Phone.Platform;
 
 
@@ -101,7 +102,7 @@ namespace Fendelix.Phone.ViewModel
         void OnMessagesRemoved(List<Message> msgs) {
             foreach (var msg in msgs) {
                 var content = MessageExtensions.ContentMessage.Extract(msg);
-                if (content.Uid != null) {
+                if (content != null && content.Uid != null) {
                     DeleteBitmapFromStorage(content.Uid);
                 }
             }

@@ -80,6 +80,7 @@ namespace Fendelix.Phone.ViewModel {
                     SafelyRaisePropertyChanged("NotInRoster");
                     break;
                 case "DisplayPicUri":
+                case "DisplayPicThumbUri":
                     // Clearing the cached images makes the next getter read reload them.
                     // DisplayPicOrig is not cached and only needs the notification.
                     m_DisplayPicThumb = null;
@@ -130,6 +131,7 @@ namespace Fendelix.Phone.ViewModel {
                     }
                     break;
                 case "DisplayPicUri":
+                case "DisplayPicThumbUri":
                     if(m_Contact.IsGroup == true) {
                         RequestGroupProfilePicUpdate();
                     }

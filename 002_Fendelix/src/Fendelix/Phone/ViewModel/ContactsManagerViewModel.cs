@@ -120,6 +120,11 @@ namespace Fendelix.Phone.ViewModel
                         {
                             GetUpdateContactViewModel(c.Identifier);
                         }
+                        // Blocked contacts outside the roster fill the blocked list.
+                        foreach (Contact c in m_ContactManager.Blocked)
+                        {
+                            GetUpdateContactViewModel(c.Identifier);
+                        }
                         SafelyRaisePropertyChanged("RosterGroups");
                         SafelyRaisePropertyChanged("RosterIsShort");
                         SafelyRaisePropertyChanged("RosterGroupsEmpty");

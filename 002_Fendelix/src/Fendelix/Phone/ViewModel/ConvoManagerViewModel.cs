@@ -10,7 +10,6 @@ using Fendelix.Phone.Core;
 using Fendelix.Phone.Core.Datatypes;
 using Fendelix.Phone.Core.Storage;
 using Fendelix.Phone.Core.Helpers;
-using Fendelix.Phone.Core.Outgoing;
 using GalaSoft.MvvmLight.Threading;
 namespace Fendelix.Phone.ViewModel
 {
@@ -55,7 +54,7 @@ namespace Fendelix.Phone.ViewModel
 
             // The stored flag lets the empty state show correctly before conversations finish
             // loading; with no stored value it falls back to the current count.
-            bool? isEmptyStored = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.IsConvoListEmpty) as bool?;
+            bool? isEmptyStored = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.ConvoScreen_IsEmpty) as bool?;
             if (isEmptyStored.HasValue)
             {
                 m_IsEmpty = isEmptyStored.Value;
@@ -379,12 +378,12 @@ namespace Fendelix.Phone.ViewModel
             if (m_ConvoList.Count == 0)
             {
                 m_IsEmpty = true;
-                FileSystemStorage.SaveSetting(FileSystemStorage.Setting.IsConvoListEmpty, true);
+                FileSystemStorage.SaveSetting(FileSystemStorage.Setting.ConvoScreen_IsEmpty, true);
             }
             else
             {
                 m_IsEmpty = false;
-                FileSystemStorage.SaveSetting(FileSystemStorage.Setting.IsConvoListEmpty, false);
+                FileSystemStorage.SaveSetting(FileSystemStorage.Setting.ConvoScreen_IsEmpty, false);
             }
             SafelyRaisePropertyChanged("ConvoListEmpty");
             SafelyRaisePropertyChanged("NotConvoListEmpty");

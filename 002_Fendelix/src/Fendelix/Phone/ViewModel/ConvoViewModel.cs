@@ -270,7 +270,7 @@ namespace Fendelix.Phone.ViewModel
         public Message.MessageState GetLastReceipt()
         {
             if (!m_Convo.HasLastMessage)
-                return Message.MessageState.Unconfirmed;
+                return Message.MessageState.Connecting;
             return m_Convo.LastMessageReadState;
         }
 
@@ -371,27 +371,28 @@ namespace Fendelix.Phone.ViewModel
                         // below repeats the same mapping with unread-styled images.
                         switch (GetLastReceipt())
                         {
-                            case Message.MessageState.Unconfirmed:
+                            case Message.MessageState.Connecting:
                                 {
                                     return Theming.CheckConnectingBrush;
                                 }
-                            case Message.MessageState.SentConfirmed:
+                            case Message.MessageState.HitServer:
+                            case Message.MessageState.Sent:
                                 {
                                     return Theming.CheckSBrush;
                                 }
-                            case Message.MessageState.ReceivedConfirmed:
+                            case Message.MessageState.Pushed:
                                 {
                                     return Theming.CheckLilDBrush;
                                 }
-                            case Message.MessageState.ReceivedByAllConfirmed:
+                            case Message.MessageState.Delivered:
                                 {
                                     return Theming.CheckDBrush;
                                 }
-                            case Message.MessageState.ReadByAllConfirmed:
+                            case Message.MessageState.Received:
                                 {
                                     return Theming.CheckRBrush;
                                 }
-                            case Message.MessageState.FailedUnknown:
+                            case Message.MessageState.Failed:
                                 {
                                     return Theming.CheckErrorBrush;
                                 }
@@ -401,27 +402,28 @@ namespace Fendelix.Phone.ViewModel
                     {
                         switch (GetLastReceipt())
                         {
-                            case Message.MessageState.Unconfirmed:
+                            case Message.MessageState.Connecting:
                                 {
                                     return Theming.UnreadCheckConnectingBrush;
                                 }
-                            case Message.MessageState.SentConfirmed:
+                            case Message.MessageState.HitServer:
+                            case Message.MessageState.Sent:
                                 {
                                     return Theming.UnreadCheckSBrush;
                                 }
-                            case Message.MessageState.ReceivedConfirmed:
+                            case Message.MessageState.Pushed:
                                 {
                                     return Theming.UnreadCheckLilDBrush;
                                 }
-                            case Message.MessageState.ReceivedByAllConfirmed:
+                            case Message.MessageState.Delivered:
                                 {
                                     return Theming.UnreadCheckDBrush;
                                 }
-                            case Message.MessageState.ReadByAllConfirmed:
+                            case Message.MessageState.Received:
                                 {
                                     return Theming.UnreadCheckRBrush;
                                 }
-                            case Message.MessageState.FailedUnknown:
+                            case Message.MessageState.Failed:
                                 {
                                     return Theming.UnreadCheckErrorBrush;
                                 }

@@ -93,7 +93,7 @@ namespace Fendelix.Phone.ViewModel
             // Any value that passes the username check or the e-mail check is accepted, so one
             // field serves both kinds of login. An empty password is rejected here before any
             // request is sent.
-            if ((FormatHelper.CheckUsername(m_UsernameOrEmail) == FormatHelper.UsernameError.NoError || FormatHelper.isValidEmail(m_UsernameOrEmail)) && m_LoginPassword.Length > 0)
+            if ((FormatHelper.CheckUsername(m_UsernameOrEmail) == FormatHelper.UsernameError.Ok || FormatHelper.isValidEmail(m_UsernameOrEmail)) && m_LoginPassword.Length > 0)
             {
                 m_Core.Account.Login(m_UsernameOrEmail, m_LoginPassword, new AsyncCallback((IAsyncResult x) =>
                 {
@@ -166,15 +166,15 @@ namespace Fendelix.Phone.ViewModel
             {
                 OnRegisterFailed("Passwords do not match.", RegistrationError.Password, false);
             }
-            else if (FormatHelper.CheckFirstName(m_FirstName) != FormatHelper.FirstLastNameError.NoError)
+            else if (FormatHelper.CheckFirstName(m_FirstName) != FormatHelper.FirstLastNameError.Ok)
             {
                 OnRegisterFailed("First Name is invalid.", RegistrationError.FirstName, false);
             }
-            else if (FormatHelper.CheckLastName(m_LastName) != FormatHelper.FirstLastNameError.NoError)
+            else if (FormatHelper.CheckLastName(m_LastName) != FormatHelper.FirstLastNameError.Ok)
             {
                 OnRegisterFailed("Last Name is invalid.", RegistrationError.LastName, false);
             }
-            else if (FormatHelper.CheckUsername(m_Username) != FormatHelper.UsernameError.NoError)
+            else if (FormatHelper.CheckUsername(m_Username) != FormatHelper.UsernameError.Ok)
             {
                 // CheckUsername is called a second time to index the message table, so the enum
                 // value must stay a valid index into UsernameErrorStrings.
@@ -204,8 +204,8 @@ namespace Fendelix.Phone.ViewModel
                                 // E-mail and phone number are stored only after the server
                                 // confirms the account, so a failed registration leaves the saved
                                 // settings as they were.
-                                FileSystemStorage.SaveSetting(FileSystemStorage.Setting.Email, m_Email);
-                                FileSystemStorage.SaveSetting(FileSystemStorage.Setting.PhoneNumber, m_PhoneNumber);                                
+                                FileSystemStorage.SaveSetting(FileSystemStorage.Setting.Profile_Email, m_Email);
+                                FileSystemStorage.SaveSetting(FileSystemStorage.Setting.AddressBook_UserPhoneNumber, m_PhoneNumber);                                
                                 AuthorizeCore(request.Password, request.Node);
                                 OnRegistered();
                             }
@@ -262,7 +262,7 @@ namespace Fendelix.Phone.ViewModel
             // at all for empty input.
             if (username.Length > 0)
             { 
-                UniquenessCheckRequest request = new UniquenessCheckRequest(username, (int)(UniquenessCheckRequest.CheckType.User));
+                UniquenessCheckRequest request = new UniquenessCheckRequest(username, UniquenessCheckRequest.CHECK_USERNAME);
                 // The handler is attached before SendStanza, so a reply cannot arrive before
                 // anyone is listening for it.
                 request.OnStateChanged += new OutgoingXmppStanza.StateChanged((OutgoingXmppStanza stanza, StateChangedEventArgs args) =>

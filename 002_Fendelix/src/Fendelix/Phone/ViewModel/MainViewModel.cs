@@ -169,7 +169,7 @@ namespace Fendelix.Phone.ViewModel
             if (!IsInDesignMode)
             {
                 // load bubble color setting
-                string hex = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.BUBBLE_COLOR) as string;
+                string hex = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.Application_BubbleColor) as string;
                 BubbleColor bubbleColor = null;
                 // The stored setting is compared with each color's Title; if nothing matches, the
                 // current color is left unchanged.
@@ -214,7 +214,7 @@ namespace Fendelix.Phone.ViewModel
         }
         private void LoadServerTime()
         {
-            object obj = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.SERVER_TIME_OFFSET);
+            object obj = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.Network_ServerTime);
             // The saved value must be a boxed long; anything else is ignored.
             if (obj != null && obj is long)
                 ServerTime.SetOffset((long)obj);
@@ -224,7 +224,7 @@ namespace Fendelix.Phone.ViewModel
         {
 
             if (ServerTime.IsSynchronized)
-                FileSystemStorage.SaveSetting(FileSystemStorage.Setting.SERVER_TIME_OFFSET, ServerTime.Offset);
+                FileSystemStorage.SaveSetting(FileSystemStorage.Setting.Network_ServerTime, ServerTime.Offset);
         }
 
 
@@ -291,6 +291,12 @@ namespace Fendelix.Phone.ViewModel
         #region Default Image
         private static  BitmapImage DefaultDisplayPic = new BitmapImage(new Uri("/ContactDefault/orig.jpg", UriKind.Relative));
         #endregion
+
+        /// <summary>
+        /// Bitmaps drawn in the current bubble colour, by name. BubbleColor empties it whenever
+        /// the colour changes.
+        /// </summary>
+        public static readonly Dictionary<string, WriteableBitmap> InMemoryBitmapCache = new Dictionary<string, WriteableBitmap>();
 
         public void MyProfilePicUpdated()
         {

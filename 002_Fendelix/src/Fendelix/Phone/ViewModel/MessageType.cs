@@ -5,7 +5,6 @@ using System.Windows.Media.Animation;
 using Fendelix.Phone.Core;
 using Fendelix.Phone.Core.Datatypes;
 using GalaSoft.MvvmLight.Threading;
-using Fendelix.Pone.Core;
 
 namespace Fendelix.Phone.ViewModel 
 {

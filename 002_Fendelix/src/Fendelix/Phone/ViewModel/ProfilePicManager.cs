@@ -261,14 +261,14 @@ namespace Fendelix.Phone.ViewModel
             m_ProfilePicDownloader.Enqueue(miniPictureTask);
             miniPictureTask.OnStateChanged += (WebTask sender, WebTask.State state, string description) =>
             {
-                if(state == WebTask.State.Failed)
+                if(state == WebTask.State.STATE_FAILED)
                 {
                     lock(m_CurrentlyDownloadingProfiles)
                     {
                         m_CurrentlyDownloadingProfiles.Remove(contact.Identifier);
                     }
                 }
-                else if (state == WebTask.State.Complete)
+                else if (state == WebTask.State.STATE_COMPLETE)
                 {
                     try
                     {
@@ -472,7 +472,7 @@ namespace Fendelix.Phone.ViewModel
 
         // A missing tiny picture starts a load through the cache miss handler, and false is
         // returned until it is present. Contacts without a picture count as ready.
-        if (!m_TinyImageCache.ItemExists(identifier, postRequestFileCheck: true))
+        if (!m_TinyImageCache.ItemExists(identifier))
         {
             m_TinyImageCache.GetCacheItem(identifier);
             return false;

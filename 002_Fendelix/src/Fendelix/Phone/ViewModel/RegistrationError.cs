@@ -3,13 +3,9 @@ using System.Security.Cryptography;
 
 using Fendelix.Phone.Core;
 using Fendelix.Phone.Core.Datatypes;
-using Fendelix.Phone.Core.Logging;
 using Fendelix.Phone.Core.Net;
-using Fendelix.Phone.Core.Net.Datatypes;
-using Fendelix.Phone.Core.Net.Tcp;
 using Fendelix.Phone.Core.Stanzas;
 using Fendelix.Phone.Core.Storage;
-using Fendelix.Phone.Core.Stanzas.Bootstrap;
 using Fendelix.Phone.ViewModel;
 using Microsoft.Phone.Shell;
 

@@ -67,7 +67,7 @@ namespace Fendelix.Phone.ViewModel
             Logger = Wp7Logger.Open();
             // The stored configuration name picks the server config. A missing or unknown name
             // leaves the production server in place.
-            string fendelixConfig = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.FendelixConfiguration) as string;
+            string fendelixConfig = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.Network_ServerTitle) as string;
             if (fendelixConfig != null && ServerConfig.GlobalConfigList.ContainsKey(fendelixConfig))
             {
                 config = ServerConfig.GlobalConfigList[fendelixConfig];
@@ -86,8 +86,8 @@ namespace Fendelix.Phone.ViewModel
             ISessionStrategy strategy = new StreamingSessionStrategy(Logger);
             var coreSharp = new CoreSharp(Logger);
             Credentials credentials = null;
-            string alias = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.AliasString) as string;
-            string password = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.Password) as string;
+            string alias = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.Credentials_Jid) as string;
+            string password = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.Credentials_Password) as string;
             // Credentials are built only when both alias and password are stored; otherwise the
             // core is set up with null credentials.
             if (alias != null && password != null)

@@ -7,7 +7,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Navigation;
 using Fendelix.Phone.Core.Helpers;
 using Microsoft.Phone.Controls;
-using Fendelix.Phone.Services;
 
 namespace Fendelix.Phone.Views
 {

@@ -17,10 +17,11 @@ namespace Fendelix.Phone.Views
 
             // The picker is set before the handler is attached, so restoring the saved colour
             // doesn't save it again or clear the bitmap cache.
+            this.ColorPicker.ItemsSource = BubbleColor.AvailableColors;
             this.ColorPicker.SelectedItem = BubbleColor.CurrentColor;
             this.ColorPicker.SelectionChanged += ColorSelected;
 
-            var setting = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.Setting_EnterKey) as string;
+            var setting = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.ChatScreen_EnterKeySend) as string;
             // Only the exact string "true" turns the option on; a missing or unset value leaves it
             // off.
             this.EnableEnterKey.IsChecked = "true".Equals(setting);
@@ -35,18 +36,18 @@ namespace Fendelix.Phone.Views
                 BubbleColor.CurrentColor = e.AddedItems[0] as BubbleColor;
                 // The title is stored rather than the object, and CurrentColor later matches it
                 // case-insensitively against ColorOptions.
-                FileSystemStorage.SaveSetting(FileSystemStorage.Setting.Message_Color, BubbleColor.CurrentColor.Title);
+                FileSystemStorage.SaveSetting(FileSystemStorage.Setting.Application_BubbleColor, BubbleColor.CurrentColor.Title);
             }
         }
 
         private void EnableEnterKey_Unchecked(object sender, RoutedEventArgs e)
         {
-            FileSystemStorage.SaveSetting(FileSystemStorage.Setting.Setting_EnterKey, "false");
+            FileSystemStorage.SaveSetting(FileSystemStorage.Setting.ChatScreen_EnterKeySend, "false");
         }
 
         private void EnableEnterKey_Checked(object sender, RoutedEventArgs e)
         {
-            FileSystemStorage.SaveSetting(FileSystemStorage.Setting.Setting_EnterKey, "true");
+            FileSystemStorage.SaveSetting(FileSystemStorage.Setting.ChatScreen_EnterKeySend, "true");
         }
 
         private void StackPanel_Tap(object sender, System.Windows.Input.GestureEventArgs e)

@@ -40,7 +40,7 @@ namespace Fendelix.Phone.Views
 			}
 			// Only the server title is stored; the view models are rebuilt afterward so they pick
 			// up the new server.
-			FileSystemStorage.SaveSetting( FileSystemStorage.Setting.Servers, cfg.Title ); 
+			FileSystemStorage.SaveSetting( FileSystemStorage.Setting.Network_ServerTitle, cfg.Title ); 
 
 			ViewModelLocator.Reset();
 		}

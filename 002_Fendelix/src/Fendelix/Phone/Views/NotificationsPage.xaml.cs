@@ -23,10 +23,10 @@ namespace Fendelix.Phone.Views
 
             // Stored values are inverted: "true" leaves the box unchecked, and any other value,
             // including a missing one, checks it.
-            String setting = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.EnableVibrate) as String;
+            String setting = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.Application_VibrateDisabled) as String;
             EnableVibrate.IsChecked = !("true".Equals(setting));
 
-            setting = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.EnableAlert) as String;
+            setting = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.Application_SoundDisabled) as String;
             EnableAlert.IsChecked = !("true".Equals(setting));
             
             // m_Vm is used without a null check, so the page requires an AccountViewModel
@@ -37,22 +37,22 @@ namespace Fendelix.Phone.Views
         private void EnableVibrate_Checked(object sender, RoutedEventArgs e)
         {
             // Checking stores "false", matching the inverted reading in the constructor.
-            FileSystemStorage.SaveSetting(FileSystemStorage.Setting.EnableVibrate, "false");
+            FileSystemStorage.SaveSetting(FileSystemStorage.Setting.Application_VibrateDisabled, "false");
         }
 
         private void EnableVibrate_Unchecked(object sender, RoutedEventArgs e)
         {
-            FileSystemStorage.SaveSetting(FileSystemStorage.Setting.EnableVibrate, "true");
+            FileSystemStorage.SaveSetting(FileSystemStorage.Setting.Application_VibrateDisabled, "true");
         }
 
         private void EnableAlert_Checked(object sender, RoutedEventArgs e)
         {
-            FileSystemStorage.SaveSetting(FileSystemStorage.Setting.EnableAlert, "false");
+            FileSystemStorage.SaveSetting(FileSystemStorage.Setting.Application_SoundDisabled, "false");
         }
 
         private void EnableAlert_Unchecked(object sender, RoutedEventArgs e)
         {
-            FileSystemStorage.SaveSetting(FileSystemStorage.Setting.EnableAlert, "true");
+            FileSystemStorage.SaveSetting(FileSystemStorage.Setting.Application_SoundDisabled, "true");
         }
 
         /// <summary>

@@ -43,11 +43,11 @@ namespace Fendelix.Phone.Views
             var username = txtUsername.Text;
             var usernameError = FormatHelper.CheckUsername(username);
 
-            if (usernameError != FormatHelper.UsernameError.None)
+            if (usernameError != FormatHelper.UsernameError.Ok)
             {
                 var message = "";
 
-                if (usernameError == FormatHelper.UsernameError.Invalid)
+                if (usernameError == FormatHelper.UsernameError.InvalidCharacters)
                 {
                     message = "The username you've entered contains invalid characters";
                 }
