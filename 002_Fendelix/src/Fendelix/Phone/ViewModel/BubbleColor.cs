@@ -69,6 +69,7 @@ namespace Fendelix.Phone.ViewModel
             // B=0xF5.
             Background = Color.FromArgb(0xFF, (byte)((color & 0xFF0000) >> 16), (byte)((color & 0x00FF00) >> 8), (byte)((color & 0x0000FF)));
             Shadow = Color.FromArgb(0xFF, (byte)((shadow & 0xFF0000) >> 16), (byte)((shadow & 0x00FF00) >> 8), (byte)((shadow & 0x0000FF)));
+            BorderColor = Shadow;
         }
 
         public string DisplayTitle { get; private set; }
@@ -86,7 +87,7 @@ namespace Fendelix.Phone.ViewModel
         }
 
         /// <summary>
-        /// A swatch of the bubble fill, for the colour picker.
+        /// A swatch of the colour's darker tone, for the colour picker.
         /// </summary>
         public SolidColorBrush ColorPreview
         {
@@ -96,16 +97,67 @@ namespace Fendelix.Phone.ViewModel
             }
         }
 
+        public Color Color1;
+
+        public Color Color2;
+
+        public Color BorderColor;
+
         /// <summary>
-        /// The bubble fill, fully opaque.
+        /// Builds a fully opaque colour from BorderColor alone; Color1 and Color2 are not used
+        /// here.
         /// </summary>
         public Color ToArgb()
         {
             byte a = 255; 
-            byte r = Background.R;
-            byte g = Background.G;
-            byte b = Background.B;
+            byte r = BorderColor.R;
+            byte g = BorderColor.G;
+            byte b = BorderColor.B;
             return Color.FromArgb(a,r, g, b);
+        }
+
+        private static List<BubbleColor> m_ColorOptions;
+
+        /// <summary>
+        /// The earlier three-colour palette. The colour picker and CurrentColor use AvailableColors,
+        /// whose entries also carry the fill and shadow the bubbles draw with.
+        /// </summary>
+        public static List<BubbleColor> ColorOptions
+        {
+            get
+            {
+                if (m_ColorOptions == null)
+                {
+                    m_ColorOptions = new List<BubbleColor>();
+
+                    m_ColorOptions.Add( new BubbleColor() { 
+                        Color1 = Color.FromArgb(255, 123, 179, 93), 
+                        Color2 = Color.FromArgb(255, 117, 160, 88),
+                        BorderColor = Color.FromArgb(255,88,122,65),
+                        
+                        Title = "GREEN" 
+                    } );
+
+                    m_ColorOptions.Add(new BubbleColor()
+                    {
+                        Color1 = Color.FromArgb(255, 62, 184, 225),
+                        Color2 = Color.FromArgb(255, 42, 162, 203),
+                        BorderColor = Color.FromArgb(255, 51, 136, 176),
+
+                        Title = "BLUE"
+                    });
+
+                    m_ColorOptions.Add(new BubbleColor()
+                    {
+                        Color1 = Color.FromArgb(255, 159, 110, 181),
+                        Color2 = Color.FromArgb(255, 135, 78, 154),
+                        BorderColor = Color.FromArgb(255, 119, 67, 136),
+
+                        Title = "PURPLE"
+                    });
+                }
+                return m_ColorOptions;
+            }
         }
 
         public Color Background { get; private set; }

@@ -35,7 +35,7 @@ namespace Fendelix.Phone.Views
             {
                 BubbleColor.CurrentColor = e.AddedItems[0] as BubbleColor;
                 // The title is stored rather than the object, and CurrentColor later matches it
-                // case-insensitively against ColorOptions.
+                // case-insensitively against AvailableColors.
                 FileSystemStorage.SaveSetting(FileSystemStorage.Setting.Application_BubbleColor, BubbleColor.CurrentColor.Title);
             }
         }
