@@ -125,9 +125,13 @@ namespace Fendelix.Phone.Core
 				m_Credentials = credentials;
 
 				m_SessionStrategy.Authorize (credentials);
+				// Without credentials no manager waits to be authorized: pre-auth replies are handled at once.
+				if (credentials == null)
+					m_StanzaQueue.SetCoreReady(true);
 
-				// Connects off the caller's thread.
+				// Connects off the caller's thread, once the core is ready.
 				new Thread(() => {
+					m_StanzaQueue.WaitCoreReady();
 					m_SessionStrategy.RestartSession(Domain, Address, UseTls);
 				}).Start();
 			}
@@ -225,8 +229,8 @@ namespace Fendelix.Phone.Core
 			lock(m_RetryLock)
 			{
 				// Only one retry timer may be pending. Later calls return here until it fires,
-				// whatever delay they ask for.
-				if (m_RetryRunning)
+				// except a server-required delay, which replaces a pending normal retry below.
+				if (m_RetryRunning && manualDelay == 0)
 				{
 					return;
 				}
@@ -261,6 +265,10 @@ namespace Fendelix.Phone.Core
 					// that ends again can schedule a fresh retry.
 					lock(m_RetryLock)
 					{
+						// A normal retry firing while retries are blocked (a server-required delay
+						// has replaced it, or a bad version) leaves things as they are.
+						if (!resetNoRetry && m_NoRetryState)
+							return;
 						if (m_RetryTimer != null)
 						{
 							m_RetryTimer.Change(Timeout.Infinite, Timeout.Infinite);

@@ -131,12 +131,24 @@ sealed class ChatSession
         }
     }
 
+    /// <summary>
+    /// The client's reader holds back what it received until more bytes arrive (§1.7.1), so a
+    /// space follows the refusal every 250 ms until the client has read it and closed.
+    /// </summary>
     void AwaitClientClose(NetworkStream net, int milliseconds)
     {
-        _socket.ReceiveTimeout = milliseconds;
+        _socket.ReceiveTimeout = 250;
         var buffer = new byte[4096];
         var until = DateTime.UtcNow.AddMilliseconds(milliseconds);
-        while (DateTime.UtcNow < until && net.Read(buffer, 0, buffer.Length) > 0) { }
+        while (DateTime.UtcNow < until)
+        {
+            Write(" ");
+            try
+            {
+                if (net.Read(buffer, 0, buffer.Length) == 0) return;
+            }
+            catch (IOException e) when (e.InnerException is SocketException { SocketErrorCode: SocketError.TimedOut }) { }
+        }
     }
 
     void Dispatch(XElement stanza)

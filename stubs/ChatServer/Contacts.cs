@@ -18,12 +18,16 @@ public sealed partial class ChatServer
         return item;
     }
 
-    /// <summary>A group as XmppCommon.ParseGroup reads it, with every member.</summary>
-    static El GroupItem(Group g, bool ackNeeded)
+    /// <summary>
+    /// A group as XmppCommon.ParseGroup reads it, for the member <paramref name="forJid"/>: its
+    /// &lt;m&gt; are the other members (the client shows a group left with no others as "Just You"
+    /// and leaves it after a full roster).
+    /// </summary>
+    static El GroupItem(Group g, bool ackNeeded, string forJid)
     {
         var el = new El("g").A("jid", g.Jid).A("ack-needed", ackNeeded ? "1" : null).Open();
         if (g.Name != null) el.Add(new El("n").Text(g.Name));
-        foreach (var m in g.Members) el.Add(new El("m").Text(m));
+        foreach (var m in g.Members.Where(m => m != forJid)) el.Add(new El("m").Text(m));
         return el;
     }
 
@@ -67,7 +71,7 @@ public sealed partial class ChatServer
             if (membership.Member)
             {
                 if (full || membership.Ts > since || g.Ts > since)
-                    items.Add(GroupItem(g, membership.AckNeeded));
+                    items.Add(GroupItem(g, membership.AckNeeded, me.Jid));
             }
             else if (!full && membership.Ts > since)
             {

@@ -95,7 +95,7 @@ public sealed partial class ChatServer
             a.Groups[group.Jid] = new Membership { Member = true, AckNeeded = a != me, Ts = now };
         Log($"{me.Username} created group {group.Jid} with {string.Join(", ", members.Skip(1).Select(a => a.Username))}");
 
-        Result(s, id, new El("query", NsGroups).Add(GroupItem(group, false)));
+        Result(s, id, new El("query", NsGroups).Add(GroupItem(group, false, me.Jid)));
 
         string others = string.Join(" and ", members.Skip(1).Select(a => a.DisplayName));
         string chatPartner = invited.FirstOrDefault();
@@ -105,7 +105,7 @@ public sealed partial class ChatServer
             if (group.Name != null) info.Add(new El("n").Text(group.Name));
             if (a.Jid == chatPartner) info.Add(new El("c").Text(me.Jid));
             foreach (var m in group.Members)
-                if (!(a.Jid == chatPartner && m == me.Jid)) info.Add(new El("m").Text(m));
+                if (m != a.Jid && !(a.Jid == chatPartner && m == me.Jid)) info.Add(new El("m").Text(m));
             SendAdminMessage(a, me.Jid, info, $"{me.DisplayName} started a group with {others}");
         }
     }
@@ -149,7 +149,7 @@ public sealed partial class ChatServer
             info.Add(new El("m").Text(added.Jid));
             SendAdminMessage(_accounts[jid], me.Jid, info, $"{me.DisplayName} added {added.DisplayName}");
         }
-        var full = GroupItem(group, true);
+        var full = GroupItem(group, true, added.Jid);
         SendAdminMessage(added, me.Jid, full, $"{me.DisplayName} added you to the group");
     }
 

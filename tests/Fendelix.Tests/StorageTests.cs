@@ -1,7 +1,11 @@
+using System.IO.IsolatedStorage;
 using Fendelix.Phone.Core;
 using Fendelix.Phone.Core.Datatypes;
 using Fendelix.Phone.Core.Datatypes.MessageExtensions;
+using Fendelix.Phone.Core.Helpers;
 using Fendelix.Phone.Core.Storage;
+using Fendelix.Phone.Platform;
+using Fendelix.Server;
 using Xunit;
 
 namespace Fendelix.Tests;
@@ -41,6 +45,277 @@ public class StorageTests
             Assert.True(again.Core.Conversations.Conversations.ContainsKey(alice));
             Assert.Equal(new[] { "first", "second" }, again.Core.Conversations.GetDialogue(alice).Select(m => MessageBody.Extract(m).Body).ToArray());
         });
+        again.Exit();
+    }
+
+    static ChatServer StartServer()
+    {
+        var server = new ChatServer { Logger = null };
+        server.Start(0, 0);
+        return server;
+    }
+
+    static string Unique(string name) => name + Guid.NewGuid().ToString("N").Substring(0, 8);
+
+    static string[] Bodies(TestPhone phone, string bin) =>
+        phone.Do(() => phone.Core.Conversations.GetDialogue(bin).Select(MessageBody.Extract).Where(x => x != null).Select(x => x.Body).ToArray());
+
+    static Message.MessageState StateOf(TestPhone phone, string bin, string body) =>
+        phone.Do(() => phone.Core.Conversations.GetDialogue(bin).First(m => MessageBody.Extract(m)?.Body == body).ReadState);
+
+    /// <summary>Contacts (roster, group members), conversations (unread) and their dialogues (order, states), as text.</summary>
+    static string Snapshot(TestPhone phone) => phone.Do(() =>
+    {
+        var core = phone.Core;
+        var lines = core.Contacts.AllContacts.Where(c => !c.IsStub).OrderBy(c => c.Identifier).Select(c =>
+            $"contact {c.Identifier} {c.DisplayName} roster={c.IsInRoster} group={c.IsGroup} [{string.Join(",", (c.GroupMembers ?? new List<string>()).OrderBy(m => m))}]").ToList();
+        foreach (var convo in core.Conversations.Conversations.Values.OrderBy(c => c.Identifier))
+        {
+            lines.Add($"convo {convo.Identifier} unread={convo.IsUnread} last={convo.LastMessageString}/{convo.LastMessageReadState}");
+            lines.AddRange(core.Conversations.GetDialogue(convo.Identifier).Select(m =>
+                $"  {(m.Outgoing ? ">" : "<")} {MessageBody.Extract(m)?.Body} {m.ReadState}"));
+        }
+        return string.Join("\n", lines);
+    });
+
+    [Fact]
+    public void SessionThroughTheServerComesBackAfterARestart()
+    {
+        using var server = StartServer();
+        var a = new TestPhone(server);
+        var b = new TestPhone(server);
+        var c = new TestPhone(server);
+        string ua = Unique("ra"), ub = Unique("rb"), uc = Unique("rc");
+        string ja = a.Register(ua, "pw").Node + "@" + server.Domain;
+        string jb = b.Register(ub, "pw").Node + "@" + server.Domain;
+        string jc = c.Register(uc, "pw").Node + "@" + server.Domain;
+        c.Exit();
+        TestPhone.WaitFor(() => server.IsConnected(ua) && server.IsConnected(ub), "both online");
+
+        a.Call(cb => a.Core.Contacts.AddFriend(jb, cb));
+        a.Do(() => a.Core.Conversations.SendMessage(Message.OutgoingTextMessage("hello b", jb, a.Core.Network.CurrentServerTime)));
+        TestPhone.WaitFor(() => b.Do(() => b.Core.Conversations.GetConversation(ja) != null && b.Core.Conversations.GetDialogue(ja).Count == 1), "b receives");
+        b.Do(() => b.Core.Conversations.SendMessage(Message.OutgoingTextMessage("hello a", ja, b.Core.Network.CurrentServerTime)));
+        b.Do(() => b.Core.Conversations.ReadConversation(ja));
+        string jg = a.Call(cb => a.Core.Groups.CreateGroup(cb, "Team", jb, jc)) as string;
+        Assert.NotNull(jg);
+        a.Do(() => a.Core.Conversations.SendMessage(Message.OutgoingTextMessage("hello team", jg, a.Core.Network.CurrentServerTime)));
+        TestPhone.WaitFor(() => StateOf(a, jb, "hello b") == Message.MessageState.Received, "read receipt at a");
+        TestPhone.WaitFor(() => Bodies(a, jb).Length == 2 && StateOf(b, ja, "hello a") == Message.MessageState.Delivered, "b's reply delivered");
+        TestPhone.WaitFor(() => b.Do(() => b.Core.Conversations.GetConversation(jg) != null) && Bodies(b, jg).Contains("hello team"), "group message at b");
+        a.Do(() =>
+        {
+            FileSystemStorage.SaveSetting(FileSystemStorage.Setting.Application_BubbleColor, "Lime");
+            FileSystemStorage.SaveSetting(FileSystemStorage.Setting.ChatScreen_EnterKeySend, true);
+        });
+        // The snapshots hold both unread flags: b has read a's chat, not the group's.
+        Assert.False(b.Do(() => b.Core.Conversations.Conversations[ja].IsUnread));
+        Assert.True(b.Do(() => b.Core.Conversations.Conversations[jg].IsUnread));
+        string beforeA = Snapshot(a), beforeB = Snapshot(b);
+        a.Exit();
+        b.Exit();
+        a.Do(IsolatedStorageSettings.Restart);
+
+        var a2 = new TestPhone(server, a.Folder);
+        var b2 = new TestPhone(server, b.Folder);
+        Assert.Equal(beforeA, Snapshot(a2));
+        Assert.Equal(beforeB, Snapshot(b2));
+        a2.Do(() =>
+        {
+            Assert.Equal("Lime", FileSystemStorage.LoadSetting(FileSystemStorage.Setting.Application_BubbleColor));
+            Assert.Equal(true, FileSystemStorage.LoadSetting(FileSystemStorage.Setting.ChatScreen_EnterKeySend));
+        });
+        a2.Exit();
+        b2.Exit();
+    }
+
+    /// <summary>Writes a file of the old format into the phone's store folder with the core's BinarySerializer.</summary>
+    static void WriteLegacy(string folder, string path, Action<BinarySerializer> write)
+    {
+        string file = Path.Combine(folder, Path.Combine(path.Split('\\')));
+        Directory.CreateDirectory(Path.GetDirectoryName(file));
+        using var stream = File.Create(file);
+        write(new BinarySerializer(stream));
+    }
+
+    static void Section(BinarySerializer w, Action body)
+    {
+        w.WriteStartSection();
+        body();
+        w.WriteEndSection();
+    }
+
+    [Fact]
+    public void LegacyStoreIsConvertedOnLoad()
+    {
+        string me = "me@" + Domain, alice = "alice@" + Domain, bob = "bob@" + Domain, group = "g1@groups.fendelix.com";
+        string folder = TestPhone.NewFolder();
+        DateTime t0 = DateTime.Now.AddHours(-1);
+        WriteLegacy(folder, "core\\credentials.bin", w => Section(w, () => { w.WriteString(me + "/CWP"); w.WriteString("secret"); }));
+        WriteLegacy(folder, "core\\convos.bin", w => { w.WriteInt(1); w.WriteString(alice); });
+        WriteLegacy(folder, "core\\convos\\" + alice, w =>
+        {
+            Section(w, () => { w.WriteString(alice); w.WriteLong(t0.ToFileTime()); w.WriteBool(true); w.WriteInt(2); });
+            foreach (var (uid, sent, state, body, at) in new[] { ("m1", true, "Received", "hi alice", t0), ("m2", false, "Delivered", "hi me", t0.AddMinutes(1)) })
+                Section(w, () =>
+                {
+                    w.WriteString(uid); w.WriteLong(at.ToFileTime()); w.WriteString(state); w.WriteString(alice);
+                    w.WriteBool(sent); w.WriteBool(!sent); w.WriteInt(1);
+                    Section(w, () => { w.WriteString("MessageBody"); w.WriteInt(0); w.WriteString(body); });
+                });
+        });
+        WriteLegacy(folder, "core\\contacts.bin", w =>
+        {
+            w.WriteLong(1234); w.WriteInt(2);
+            Section(w, () =>
+            {
+                w.WriteString(alice); w.WriteString("Alice"); w.WriteString("alice"); w.WriteString("Alice"); w.WriteString("A");
+                w.WriteBool(true); w.WriteBool(false); w.WriteBool(true); w.WriteBool(false);
+            });
+            Section(w, () =>
+            {
+                w.WriteString(group); w.WriteString("Friends"); w.WriteString(null); w.WriteString(null); w.WriteString(null);
+                w.WriteBool(true); w.WriteBool(true); w.WriteBool(false); w.WriteInt(2); w.WriteString(alice); w.WriteString(bob);
+                w.WriteBool(false); w.WriteBool(false);
+            });
+        });
+        WriteLegacy(folder, "core\\accountinfo.bin", w => Section(w, () =>
+        {
+            w.WriteString("me"); w.WriteString("me@mail.test"); w.WriteString("Me"); w.WriteString("Myself"); w.WriteBool(true); w.WriteString("");
+        }));
+        WriteLegacy(folder, "GroupPicHash", w => { w.WriteInt(2); w.WriteString(group); w.WriteString("42"); w.WriteString("g2"); w.WriteString(null); });
+
+        var phone = new TestPhone(Offline, folder);
+        phone.Do(() =>
+        {
+            Assert.Equal(me + "/CWP", FileSystemStorage.LoadSetting(FileSystemStorage.Setting.Credentials_Jid));
+            Assert.Equal(FormatHelper.Sha1Hash("secret"), FileSystemStorage.LoadSetting(FileSystemStorage.Setting.Credentials_Password));
+            Assert.Equal("me", FileSystemStorage.LoadSetting(FileSystemStorage.Setting.Profile_Username));
+            Assert.Equal(true, FileSystemStorage.LoadSetting(FileSystemStorage.Setting.Profile_EmailConfirmed));
+            Assert.Null(FileSystemStorage.LoadSetting(FileSystemStorage.Setting.Profile_PhotoUrl));
+            Assert.False(new Wp7FileSystem().FileExists("core\\credentials.bin"));
+            var pics = FileSystemStorage.GetProfilePicGroupHashDataContext().AsDictionary();
+            Assert.Equal(42L, pics[group]);
+            Assert.False(pics.ContainsKey("g2"));
+        });
+        string converted = Snapshot(phone);
+        phone.Do(() =>
+        {
+            Assert.Equal("Alice", phone.Core.Contacts.GetExistingContact(alice).DisplayName);
+            Assert.True(phone.Core.Contacts.GetExistingContact(alice).IsBlocked);
+            Assert.Equal(new[] { alice, bob }, phone.Core.Contacts.GetExistingContact(group).GroupMembers.OrderBy(m => m));
+            Assert.True(phone.Core.Conversations.Conversations[alice].IsUnread);
+        });
+        Assert.Equal(new[] { "hi alice", "hi me" }, Bodies(phone, alice));
+        Assert.Equal(Message.MessageState.Received, StateOf(phone, alice, "hi alice"));
+        phone.Exit();
+
+        // Converted once: a restart loads the new store, with nothing converted twice.
+        var again = new TestPhone(Offline, folder);
+        Assert.Equal(converted, Snapshot(again));
+        again.Exit();
+    }
+
+    /// <summary>Runs the action on the store folder before any phone starts there (a store of an older app version).</summary>
+    static void OnStore(string folder, Action action)
+    {
+        Exception failure = null;
+        var thread = new Thread(() =>
+        {
+            IsolatedStorageFile.RootFolder = folder;
+            try { action(); } catch (Exception e) { failure = e; }
+        });
+        thread.Start();
+        thread.Join();
+        if (failure != null) throw new Exception("writing the old store failed", failure);
+    }
+
+    /// <summary>Stored credentials, as after a login: without them LoadFromStorage starts from a clean store.</summary>
+    static void StoreCredentials()
+    {
+        FileSystemStorage.SaveSetting(FileSystemStorage.Setting.Credentials_Jid, "me@" + Domain + "/CWP");
+        FileSystemStorage.SaveSetting(FileSystemStorage.Setting.Credentials_Password, "hash");
+    }
+
+    [Fact]
+    public void OldDatabasesMoveIntoTheStore()
+    {
+        string alice = "alice@" + Domain, group = "g1@groups.fendelix.com";
+        string folder = TestPhone.NewFolder();
+        OnStore(folder, () =>
+        {
+            StoreCredentials();
+            var contactDb = FileSystemStorage.OpenDatabase<ContactDataContext>(FileSystemStorage.CONTACT_SQL);
+            contactDb.StartStorageThread();
+            contactDb.AddContact(Contact.CreateContact(alice, "alice", "Alice A", null, null, true, false));
+            contactDb.AddContact(Contact.CreateGroup(group, "Friends", null, false, null, true));
+            contactDb.ForceSave(true);
+            var messageDb = FileSystemStorage.OpenDatabase<MessageDataContext>(FileSystemStorage.MESSAGE_SQL);
+            messageDb.StartStorageThread();
+            var convo = new Conversation(alice, true);
+            var second = Message.OutgoingTextMessage("second", alice, DateTime.Now);
+            var first = Message.IncomingMessage(alice, alice, "m1", DateTime.Now.AddMinutes(-1));
+            first.Attachments.Assign(MessageBody.Create("m1", new MessageBody { Body = "first" }));
+            convo.AddMessage(second, false);
+            messageDb.AddConversations(new[] { convo });
+            messageDb.AddMessage(second);
+            messageDb.AddMessage(first);
+            messageDb.ForceSave(true);
+        });
+
+        var phone = new TestPhone(Offline, folder);
+        phone.Do(() =>
+        {
+            Assert.Equal("Alice A", phone.Core.Contacts.GetExistingContact(alice).DisplayName);
+            Assert.True(phone.Core.Contacts.GetExistingContact(group).IsGroup);
+            Assert.True(phone.Core.Conversations.Conversations.ContainsKey(alice));
+            Assert.False(File.Exists(Path.Combine(folder, "Contacts.sdf")));
+            Assert.False(File.Exists(Path.Combine(folder, "Messages.sdf")));
+        });
+        Assert.Equal(new[] { "first", "second" }, Bodies(phone, alice));
+        phone.Exit();
+    }
+
+    [Fact]
+    public void ClearAllEmptiesTheStoreButTheEula()
+    {
+        string alice = "alice@" + Domain;
+        var phone = new TestPhone(Offline);
+        phone.Do(() =>
+        {
+            StoreCredentials();
+            FileSystemStorage.SaveSetting(FileSystemStorage.Setting.Application_EulaAccepted, true);
+            FileSystemStorage.SaveSetting(FileSystemStorage.Setting.Profile_Username, "me");
+            phone.Core.Contacts.AddUpdateContact(Contact.CreateContact(alice, "alice", "Alice A", null, null, true, false));
+            phone.Core.Conversations.SendMessage(Message.OutgoingTextMessage("hello", alice, DateTime.Now));
+            phone.Core.Conversations.PrepareForBackground();
+            phone.Core.Contacts.PrepareForBackground();
+            FileSystemStorage.OpenDatabase<MessageDataContext>(FileSystemStorage.MESSAGE_SQL);
+        });
+        Assert.Contains(Path.Combine(phone.Folder, "dialogues"), Directory.GetDirectories(phone.Folder));
+        Assert.NotEmpty(Directory.GetFiles(Path.Combine(phone.Folder, "dialogues")));
+        Assert.True(File.Exists(Path.Combine(phone.Folder, "Messages.sdf")));
+
+        // The app's log out (ViewModelLocator.Reset); the store is looked at when the clear is done,
+        // before the managers' teardown saves what they still hold in memory.
+        string[] left = null;
+        phone.Do(() =>
+        {
+            phone.Core.OnClearAll += () => left = Directory.GetFiles(phone.Folder, "*", SearchOption.AllDirectories)
+                .Select(f => Path.GetRelativePath(phone.Folder, f)).Where(f => f != "__ApplicationSettings").ToArray();
+            phone.Core.ClearAllAndTeardown();
+        });
+        Assert.Equal(new string[0], left);
+        phone.Do(() =>
+        {
+            IsolatedStorageSettings.Restart();
+            Assert.Equal(true, FileSystemStorage.LoadSetting(FileSystemStorage.Setting.Application_EulaAccepted));
+            Assert.Null(FileSystemStorage.LoadSetting(FileSystemStorage.Setting.Profile_Username));
+            Assert.Null(phone.Storage.LoadCredentials());
+        });
+        // Nothing of the cleared session comes back at the next start.
+        var again = new TestPhone(Offline, phone.Folder);
+        Assert.Equal("", Snapshot(again));
         again.Exit();
     }
 }

@@ -19,7 +19,7 @@ namespace Fendelix.Phone.Core.Datatypes
         private ManualResetEvent m_StorageWorkerWait;
         private AutoResetEvent m_StorageWorkerDelay;
         private ManualResetEvent m_ForceSaveWait = new ManualResetEvent(false);
-        private static object _contactLock;
+        private static object _contactLock = new object();
         public Table<Contact> Contacts;
         public Table<GroupMember> StorageMembers;
         private static Func<ContactDataContext, string, IQueryable<GroupMember>> MembersFromGroup;

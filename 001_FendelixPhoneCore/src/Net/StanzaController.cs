@@ -209,6 +209,15 @@ namespace Fendelix.Phone.Core.Net
             }
         }
 
+        /// <summary>
+        /// Blocks until SetCoreReady(true): NetworkManager.Authorize with credentials from Setup
+        /// connects only then, so the stream-init QoS reply reaches every authorized manager.
+        /// </summary>
+        public void WaitCoreReady()
+        {
+            m_CoreReadyEvent.WaitOne();
+        }
+
         public void ReceivedStanza(XmlReader reader)
         {
             OutgoingXmppIq resIq = null;

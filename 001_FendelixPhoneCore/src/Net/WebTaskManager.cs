@@ -172,6 +172,17 @@ namespace Fendelix.Phone.Core.Net
                 {
                     if (m_WorkQueue.Count == 0)
                     {
+                        // Woken with nothing queued (Check): parked tasks go back into the queue;
+                        // with none parked the event is reset, so the worker waits, not spins.
+                        foreach (var item in waiting)
+                        {
+                            m_WorkQueue.Enqueue(item);
+                        }
+                        if (waiting.Count == 0)
+                        {
+                            m_QueueEmpty.Reset();
+                        }
+                        waiting.Clear();
                         continue;
                     }
                     else

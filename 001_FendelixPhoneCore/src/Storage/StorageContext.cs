@@ -29,13 +29,13 @@ namespace Fendelix.Phone.Core.Storage
 
 		/// <summary>
 		/// Must run before NotifyDirty or ForceSave, which use the events created here. Calling it
-		/// again aborts the running worker, and that worker's finally block saves once more.
+		/// again while the worker runs keeps that worker and its events (Thread.Abort is gone on .NET).
 		/// </summary>
 		public void StartStorageThread()
 		{
 			if ( m_StorageWorker != null && m_StorageWorker.IsAlive )
 			{
-				m_StorageWorker.Abort();
+				return;
 			}
 			m_StorageWorkerWait = new ManualResetEvent( false );
 			m_StorageWorkerDelay = new AutoResetEvent( false );
