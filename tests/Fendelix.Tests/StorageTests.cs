@@ -103,6 +103,7 @@ public class StorageTests
         TestPhone.WaitFor(() => StateOf(a, jb, "hello b") == Message.MessageState.Received, "read receipt at a");
         TestPhone.WaitFor(() => Bodies(a, jb).Length == 2 && StateOf(b, ja, "hello a") == Message.MessageState.Delivered, "b's reply delivered");
         TestPhone.WaitFor(() => b.Do(() => b.Core.Conversations.GetConversation(jg) != null) && Bodies(b, jg).Contains("hello team"), "group message at b");
+        TestPhone.WaitFor(() => StateOf(a, jg, "hello team") == Message.MessageState.Delivered, "group message delivered at a");
         a.Do(() =>
         {
             FileSystemStorage.SaveSetting(FileSystemStorage.Setting.Application_BubbleColor, "Lime");
