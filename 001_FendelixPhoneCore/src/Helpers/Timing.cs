@@ -129,6 +129,8 @@ namespace Fendelix.Phone.Core.Helpers
         {
             // The name comes from the thread running this code. An unnamed thread 7 becomes
             // "Thread-7". m_ThreadOrder keeps the order in which threads were first seen.
+            // The network, storage and UI threads all get here, so the tables are locked.
+            lock (m_ThreadIds)
             if (!m_ThreadIds.ContainsKey(threadId))
             {
                 m_ThreadOrder.Add(threadId);
