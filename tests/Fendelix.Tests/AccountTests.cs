@@ -14,8 +14,7 @@ public class AccountTests : IClassFixture<AccountTests.Server>
 {
     public sealed class Server : IDisposable
     {
-        public readonly ChatServer Chat = new() { Logger = null };
-        public Server() => Chat.Start(0, 0);
+        public readonly ChatServer Chat = ChatServerTest.StartServer();
         public void Dispose() => Chat.Dispose();
     }
 
@@ -24,7 +23,7 @@ public class AccountTests : IClassFixture<AccountTests.Server>
 
     public AccountTests(Server server) => _server = server.Chat;
 
-    static string NewName(string prefix) => prefix + Guid.NewGuid().ToString("N")[..10];
+    static string NewName(string prefix) => ChatServerTest.Unique(prefix, 10);
 
     /// <summary>Registers a user on a phone of its own and leaves it (its stream closed).</summary>
     string RegisteredUser(string prefix)
@@ -34,10 +33,6 @@ public class AccountTests : IClassFixture<AccountTests.Server>
         Assert.Equal(RegistrationRequest.STATUS_SUCCESS, phone.Register(name, Password).Status);
         return name;
     }
-
-    /// <summary>An account call's whole result (the app reads IsCompleted and ErrorCode, not only AsyncState).</summary>
-    static RequestAsyncResult Result(TestPhone phone, Action<AsyncCallback> call) =>
-        (RequestAsyncResult)phone.Call(cb => call(r => cb(new RequestAsyncResult(r))));
 
     static object Setting(TestPhone phone, FileSystemStorage.Setting setting) =>
         phone.Do(() => FileSystemStorage.LoadSetting(setting));
@@ -135,7 +130,7 @@ public class AccountTests : IClassFixture<AccountTests.Server>
         Assert.Equal("Bea Moe", phone.Call(cb => phone.Core.Account.ChangeName("Bea", "Moe", cb)));
         Assert.Equal(newEmail, phone.Call(cb => phone.Core.Account.ChangeEmail(newEmail, cb)));
         Assert.Equal(false, phone.Call(cb => phone.Core.Account.ChangePreview(false, cb)));
-        var inUse = Result(phone, cb => phone.Core.Account.ChangeEmail(otherEmail, cb));
+        var inUse = phone.Request(cb => phone.Core.Account.ChangeEmail(otherEmail, cb));
         Assert.False(inUse.IsCompleted);
         Assert.Equal(201, inUse.ErrorCode);
         Assert.Equal(newEmail, phone.Do(() => profile.Email));

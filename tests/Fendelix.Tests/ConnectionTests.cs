@@ -5,30 +5,21 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Fendelix.Phone.Core;
 using Fendelix.Phone.Core.Datatypes;
-using Fendelix.Phone.Core.Datatypes.MessageExtensions;
 using Fendelix.Server;
 using Xunit;
+using static Fendelix.Tests.ChatServerTest;
 
 namespace Fendelix.Tests;
 
 public class ConnectionTests
 {
-    static ChatServer StartServer(ConcurrentQueue<string> log)
-    {
-        var server = new ChatServer { Logger = log.Enqueue };
-        server.Start(0, 0);
-        return server;
-    }
-
-    static string Unique(string name) => name + Guid.NewGuid().ToString("N").Substring(0, 8);
-
     static string Jid(ChatServer server, TestPhone phone, string username) => phone.Register(username, "pw").Node + "@" + server.Domain;
 
     [Fact]
     public void StreamStartRefusalsHaveTheirEffects()
     {
         var log = new ConcurrentQueue<string>();
-        using var server = StartServer(log);
+        using var server = StartServer(log.Enqueue);
         using var relay = new Relay(server.ChatPort);
         string user = Unique("w");
         var phone = new TestPhone(Relay.Config(server, relay));
@@ -85,7 +76,7 @@ public class ConnectionTests
         // <noauth> (a server that doesn't know the stored account): everything is cleared and the
         // core torn down; nothing of the session comes back at the next start.
         var otherLog = new ConcurrentQueue<string>();
-        using var other = StartServer(otherLog);
+        using var other = StartServer(otherLog.Enqueue);
         var again = new TestPhone(other, phone.Folder);
         TestPhone.WaitFor(() => again.Do(() => again.Storage.LoadCredentials() == null && !again.Core.IsAuthorized), "clear all and teardown");
         Thread.Sleep(300);
@@ -104,7 +95,7 @@ public class ConnectionTests
     public void LostConnectionResendsWhatHadNoAck()
     {
         var log = new ConcurrentQueue<string>();
-        using var server = StartServer(log);
+        using var server = StartServer(log.Enqueue);
         server.TraceStanzas = true;
         using var relay = new Relay(server.ChatPort);
         var a = new TestPhone(Relay.Config(server, relay));
@@ -126,7 +117,7 @@ public class ConnectionTests
         // Written twice with the same id (once per connection); the server routed it once.
         Assert.Equal(2, log.Count(l => l.Contains("<- <message ") && l.Contains("id=\"" + message.Uid + "\"")));
         TestPhone.WaitFor(() => log.Any(l => l.Contains("duplicate stanza " + message.Uid)), "the resend seen as a duplicate");
-        Assert.Equal(new[] { "only once" }, b.Do(() => b.Core.Conversations.GetDialogue(ja).Select(m => MessageBody.Extract(m)?.Body).ToArray()));
+        Assert.Equal(new[] { "only once" }, b.Do(() => b.Core.Conversations.GetDialogue(ja).Select(Text).ToArray()));
         a.Exit();
         b.Exit();
     }
@@ -135,7 +126,7 @@ public class ConnectionTests
     public void StreamAnswerSetsServerTime()
     {
         var log = new ConcurrentQueue<string>();
-        using var server = StartServer(log);
+        using var server = StartServer(log.Enqueue);
         var skew = TimeSpan.FromHours(5);
         // The server's clock as the phones see it: 5 hours ahead of this machine's.
         using var relay = new Relay(server.ChatPort, text => Regex.Replace(text, "<k ok=\"1\" ts=\"(\\d+)\"",
@@ -154,8 +145,7 @@ public class ConnectionTests
             Assert.InRange(a.Do(() => a.Core.Network.CurrentServerTime), DateTime.Now + skew - TimeSpan.FromSeconds(5), DateTime.Now + skew + TimeSpan.FromSeconds(5));
 
             // A message made with server time (as the app makes them) carries it to the other side.
-            var message = Message.OutgoingTextMessage("what time is it", jb, a.Do(() => a.Core.Network.CurrentServerTime));
-            a.Do(() => a.Core.Conversations.SendMessage(message));
+            var message = Send(a, jb, "what time is it");
             string ja = a.Do(() => a.Core.Credentials.Jid.Identifier);
             TestPhone.WaitFor(() => b.Do(() => b.Core.Conversations.GetConversation(ja) != null && b.Core.Conversations.GetDialogue(ja).Count > 0), "b receives");
             var got = b.Do(() => b.Core.Conversations.GetDialogue(ja)[0]);

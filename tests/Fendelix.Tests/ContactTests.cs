@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using Fendelix.Phone.Core;
 using Fendelix.Phone.Core.Datatypes;
-using Fendelix.Phone.Core.Datatypes.MessageExtensions;
 using Fendelix.Phone.Core.Helpers;
 using Fendelix.Phone.Core.Net;
 using Fendelix.Phone.Core.Storage;
@@ -13,45 +12,13 @@ using Contact = Fendelix.Phone.Core.Datatypes.Contact;
 namespace Fendelix.Tests;
 
 /// <summary>Issue 5: contact jobs and address-book matching through the core and the chat server.</summary>
-public sealed class ContactTests : IDisposable
+public sealed class ContactTests : ChatServerTest
 {
-    const string Password = "secret";
-    readonly ChatServer _server = new() { Logger = null };
-    readonly List<TestPhone> _phones = new();
-
-    public ContactTests() => _server.Start(0, 0);
-
-    public void Dispose()
-    {
-        foreach (var p in _phones) p.Exit();
-        _server.Stop();
-    }
-
-    sealed record User(TestPhone Phone, string Username, string Jid)
-    {
-        public IContactManager Contacts => Phone.Core.Contacts;
-        public Contact Get(string jid) => Phone.Do(() => Contacts.GetExistingContact(jid));
-    }
-
     /// <summary>A registered phone whose first roster sync (after the stream-init QoS) is done.</summary>
-    User NewUser(string first, string last)
-    {
-        var phone = new TestPhone(_server);
-        _phones.Add(phone);
-        string username = first.ToLowerInvariant() + Guid.NewGuid().ToString("N")[..8];
-        var reg = phone.Register(username, Password, first: first, last: last);
-        Assert.NotNull(reg.Node);
-        return Synced(new User(phone, username, reg.Node + "@" + _server.Domain));
-    }
+    User NewUser(string first, string last) => Synced(base.NewUser(first, last: last));
 
     /// <summary>The user's other phone (a fresh store) logged in: its full roster is the server's.</summary>
-    User OtherDevice(User user)
-    {
-        var phone = new TestPhone(_server);
-        _phones.Add(phone);
-        Assert.NotNull(phone.Login(user.Username, Password).Node);
-        return Synced(user with { Phone = phone });
-    }
+    User OtherDevice(User user) => Synced(base.NewUser(null, user.Username));
 
     static User Synced(User u)
     {
@@ -59,14 +26,9 @@ public sealed class ContactTests : IDisposable
         return u;
     }
 
-    /// <summary>Makes a call answering through an AsyncCallback; returns the result with its error code.</summary>
-    static RequestAsyncResult Call(User u, Action<IContactManager, AsyncCallback> call)
-    {
-        var done = new TaskCompletionSource<RequestAsyncResult>(TaskCreationOptions.RunContinuationsAsynchronously);
-        u.Phone.Do(() => call(u.Contacts, r => done.TrySetResult((RequestAsyncResult)r)));
-        Assert.True(done.Task.Wait(15000), "no answer within 15 s");
-        return done.Task.Result;
-    }
+    /// <summary>Makes a call of the user's contact manager; returns the result with its error code.</summary>
+    static RequestAsyncResult Call(User u, Action<IContactManager, AsyncCallback> call) =>
+        u.Phone.Request(cb => call(u.Contacts, cb));
 
     static RequestAsyncResult Ok(RequestAsyncResult r)
     {
@@ -74,16 +36,9 @@ public sealed class ContactTests : IDisposable
         return r;
     }
 
-    static Message Send(User from, string to, string text) => from.Phone.Do(() =>
-    {
-        var m = Message.OutgoingTextMessage(text, to, from.Phone.Core.Network.CurrentServerTime);
-        from.Phone.Core.Conversations.SendMessage(m);
-        return m;
-    });
-
     static string[] Texts(User u, string bin) => u.Phone.Do(() =>
         u.Phone.Core.Conversations.Conversations.ContainsKey(bin)
-            ? u.Phone.Core.Conversations.GetDialogue(bin).Select(m => MessageBody.Extract(m)?.Body).ToArray()
+            ? u.Phone.Core.Conversations.GetDialogue(bin).Select(Text).ToArray()
             : Array.Empty<string>());
 
     [Fact]
@@ -137,8 +92,7 @@ public sealed class ContactTests : IDisposable
         Assert.Equal(ts, a2.Phone.Do(() => FileSystemStorage.LoadSetting(FileSystemStorage.Setting.Contact_LastUpdateTime) as long?));
         a2.Phone.Exit();
         Ok(Call(a, (m, cb) => m.RemoveFriend(c.Jid, cb)));
-        var again = a2 with { Phone = new TestPhone(_server, a2.Phone.Folder) };
-        _phones.Add(again.Phone);
+        var again = a2 with { Phone = Restart(a2) };
         TestPhone.WaitFor(() => again.Get(c.Jid) is { IsInRoster: false }, "C's <remove> after the restart");
         Assert.True(again.Get(b.Jid).IsInRoster);
         Assert.True(again.Phone.Do(() => again.Contacts.LastUpdatedTimestamp) > ts);
@@ -152,7 +106,7 @@ public sealed class ContactTests : IDisposable
         int reopened = 0;
         a.Phone.Do(() => a.Phone.Core.Network.OnSessionOpened += () => Interlocked.Increment(ref reopened));
 
-        var miss = Call(a, (m, cb) => m.FindContact("nobody" + Guid.NewGuid().ToString("N")[..8], cb));
+        var miss = Call(a, (m, cb) => m.FindContact(Unique("nobody"), cb));
         Assert.Equal(201, miss.ErrorCode);
 
         var hit = Ok(Call(a, (m, cb) => m.FindContact(b.Username, cb)));
@@ -258,8 +212,8 @@ public sealed class ContactTests : IDisposable
         TestPhone.WaitFor(() => Texts(a, b.Jid).Contains("who am I"), "B's message on A");
 
         // A jid the server does not know is dropped; one in the group domain becomes a group.
-        string ghost = "ghost" + Guid.NewGuid().ToString("N")[..8] + "@" + _server.Domain;
-        string group = "g" + Guid.NewGuid().ToString("N")[..8] + "@" + ChatServer.GroupDomain;
+        string ghost = Unique("ghost") + "@" + _server.Domain;
+        string group = Unique("g") + "@" + ChatServer.GroupDomain;
         a.Phone.Do(() => { a.Contacts.GetContact(ghost); a.Contacts.GetContact(group); });
         TestPhone.WaitFor(() => a.Get(ghost) == null, "the unknown jid dropped");
         TestPhone.WaitFor(() => a.Get(group) is { IsGroup: true }, "the group jid made a group");

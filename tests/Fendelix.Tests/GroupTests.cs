@@ -1,7 +1,5 @@
 using System.Collections.Concurrent;
 using Fendelix.Phone.Core.Datatypes;
-using Fendelix.Phone.Core.Datatypes.MessageExtensions;
-using Fendelix.Phone.Core.Net;
 using Fendelix.Server;
 using Xunit;
 using State = Fendelix.Phone.Core.Datatypes.Message.MessageState;
@@ -9,80 +7,33 @@ using State = Fendelix.Phone.Core.Datatypes.Message.MessageState;
 namespace Fendelix.Tests;
 
 /// <summary>Issue 8: group chats through the core (GroupManager, the group parts of the contact and conversation managers) and the chat server.</summary>
-public sealed class GroupTests : IDisposable
+public sealed class GroupTests : ChatServerTest
 {
-    readonly ChatServer _server = new() { Logger = null };
-    readonly List<TestPhone> _phones = new();
-
-    public GroupTests() => _server.Start(0, 0);
-
-    public void Dispose()
+    /// <summary>A user with its upgrades (chat → group) and the ack flag of each group add or update.</summary>
+    sealed record GroupUser : User
     {
-        foreach (var p in _phones) p.Exit();
-        _server.Stop();
-    }
-
-    /// <summary>
-    /// A registered (or, given a username, logged-in) phone whose stream-init QoS has come back;
-    /// what it receives, its upgrades (chat → group) and the ack flag of each group add or update.
-    /// </summary>
-    sealed record User(TestPhone Phone, string Jid, string Username, ConcurrentQueue<Message> Received,
-        ConcurrentQueue<(string Chat, string Group)> Upgrades, ConcurrentQueue<(string Group, bool RequireAck)> AckFlags)
-    {
-        public Contact Group(string jid) => Phone.Do(() => Phone.Core.Contacts.GetExistingContact(jid));
+        public GroupUser(User user) : base(user) { }
+        public ConcurrentQueue<(string Chat, string Group)> Upgrades { get; init; }
+        public ConcurrentQueue<(string Group, bool RequireAck)> AckFlags { get; init; }
+        public Contact Group(string jid) => Get(jid);
         public string[] Members(string jid) => Phone.Do(() => Group(jid)?.GroupMembers.OrderBy(m => m).ToArray());
         public List<Message> Dialogue(string jid) => Phone.Do(() => Phone.Core.Conversations.GetDialogue(jid).ToList());
     }
 
-    User NewUser(string first, string username = null)
+    /// <summary>A registered (or, given a username, logged-in) user whose upgrades and group ack flags are recorded from the start.</summary>
+    GroupUser NewUser(string first, string username = null)
     {
-        var phone = new TestPhone(_server);
-        _phones.Add(phone);
-        var received = new ConcurrentQueue<Message>();
         var upgrades = new ConcurrentQueue<(string, string)>();
         var ackFlags = new ConcurrentQueue<(string, bool)>();
         Action<Contact> onGroup = x => { if (x.IsGroup) ackFlags.Enqueue((x.Identifier, x.RequireAck)); };
-        var streamUp = new ManualResetEventSlim();
-        phone.Do(() =>
+        var user = base.NewUser(first, username, subscribe: phone =>
         {
-            phone.Core.Conversations.OnMessageReceived += (qosId, convo, m, blocked) => received.Enqueue(m);
             phone.Core.Conversations.OnUpgradeToGroupConvo += (chat, group) => upgrades.Enqueue((chat, group));
-            phone.Core.Conversations.OnStreamInitQosReturned += streamUp.Set;
             phone.Core.Contacts.OnContactAdded += onGroup;
             phone.Core.Contacts.OnContactUpdated += onGroup;
         });
-        string node;
-        if (username == null)
-        {
-            username = first.ToLowerInvariant() + Guid.NewGuid().ToString("N")[..8];
-            node = phone.Register(username, "secret", first: first).Node;
-        }
-        else
-        {
-            node = phone.Login(username, "secret").Node;
-        }
-        Assert.NotNull(node);
-        Assert.True(streamUp.Wait(15000), "stream-init QoS did not come back");
-        return new User(phone, node + "@" + _server.Domain, username, received, upgrades, ackFlags);
+        return new GroupUser(user) { Upgrades = upgrades, AckFlags = ackFlags };
     }
-
-    /// <summary>Calls an IGroupManager method; returns the RequestAsyncResult its callback got.</summary>
-    static RequestAsyncResult Request(User u, Action<AsyncCallback> call)
-    {
-        var done = new TaskCompletionSource<IAsyncResult>(TaskCreationOptions.RunContinuationsAsynchronously);
-        u.Phone.Do(() => call(r => done.TrySetResult(r)));
-        Assert.True(done.Task.Wait(15000), "no answer within 15 s");
-        return (RequestAsyncResult)done.Task.Result;
-    }
-
-    static Message Send(User from, string to, string text) => from.Phone.Do(() =>
-    {
-        var m = Message.OutgoingTextMessage(text, to, from.Phone.Core.Network.CurrentServerTime);
-        from.Phone.Core.Conversations.SendMessage(m);
-        return m;
-    });
-
-    static string Text(Message m) => MessageBody.Extract(m)?.Body;
 
     static string[] Sorted(params User[] users) => users.Select(u => u.Jid).OrderBy(j => j).ToArray();
 
@@ -91,7 +42,7 @@ public sealed class GroupTests : IDisposable
     {
         Send(a, b.Jid, "hi B");
         TestPhone.WaitFor(() => b.Received.Any(m => Text(m) == "hi B"), "B got A's text");
-        var result = Request(a, cb => a.Phone.Core.Groups.CreateGroup(cb, name, b.Jid, c.Jid));
+        var result = a.Phone.Request(cb => a.Phone.Core.Groups.CreateGroup(cb, name, b.Jid, c.Jid));
         Assert.True(result.IsCompleted, "create failed: " + result.ErrorCode + " " + result.ErrorText);
         return (string)result.AsyncState;
     }
@@ -168,7 +119,7 @@ public sealed class GroupTests : IDisposable
         foreach (var u in new[] { b, c })
             TestPhone.WaitFor(() => u.Group(g)?.GroupMembers.Count == 2, "group on " + u.Username);
 
-        var added = Request(a, cb => a.Phone.Core.Groups.AddUserToGroup(cb, g, d.Jid));
+        var added = a.Phone.Request(cb => a.Phone.Core.Groups.AddUserToGroup(cb, g, d.Jid));
         Assert.True(added.IsCompleted, "add failed: " + added.ErrorCode);
         Assert.Equal(g, added.AsyncState);
         foreach (var (u, others) in new[] { (a, Sorted(b, c, d)), (b, Sorted(a, c, d)), (c, Sorted(a, b, d)), (d, Sorted(a, b, c)) })
@@ -177,7 +128,7 @@ public sealed class GroupTests : IDisposable
         Assert.Equal("Trip", d.Group(g).DisplayName);
 
         // Someone already in the group: 205, nothing changes, and the stream stays open.
-        var again = Request(a, cb => a.Phone.Core.Groups.AddUserToGroup(cb, g, b.Jid));
+        var again = a.Phone.Request(cb => a.Phone.Core.Groups.AddUserToGroup(cb, g, b.Jid));
         Assert.False(again.IsCompleted);
         Assert.Equal(205, again.ErrorCode);
         Assert.Equal(Sorted(b, c, d), a.Members(g));
@@ -194,14 +145,14 @@ public sealed class GroupTests : IDisposable
         var a2 = NewUser("Ann", a.Username);   // A's second phone: its full roster brings the group
         TestPhone.WaitFor(() => a2.Group(g) is { IsInRoster: true }, "group on A's second phone");
 
-        var left = Request(a, cb => a.Phone.Core.Groups.LeaveGroup(cb, g));
+        var left = a.Phone.Request(cb => a.Phone.Core.Groups.LeaveGroup(cb, g));
         Assert.True(left.IsCompleted, "leave failed: " + left.ErrorCode);
         Assert.False(a.Group(g).IsInRoster);
         foreach (var (u, others) in new[] { (b, Sorted(c)), (c, Sorted(b)) })
             TestPhone.WaitFor(() => u.Members(g)?.SequenceEqual(others) == true, "A gone on " + u.Username);
 
         // The second phone still lists the group; the server says A is no member: taken as left.
-        var again = Request(a2, cb => a2.Phone.Core.Groups.LeaveGroup(cb, g));
+        var again = a2.Phone.Request(cb => a2.Phone.Core.Groups.LeaveGroup(cb, g));
         Assert.Equal(201, again.ErrorCode);
         Assert.False(a2.Group(g).IsInRoster);
     }
@@ -215,7 +166,7 @@ public sealed class GroupTests : IDisposable
         foreach (var u in new[] { b, c })
         {
             TestPhone.WaitFor(() => u.Group(empty) is { IsInRoster: true }, "second group on " + u.Username);
-            Assert.True(Request(u, cb => u.Phone.Core.Groups.LeaveGroup(cb, empty)).IsCompleted);
+            Assert.True(u.Phone.Request(cb => u.Phone.Core.Groups.LeaveGroup(cb, empty)).IsCompleted);
         }
 
         // A on a new phone: a full roster lists both groups with their members (none left in the second).

@@ -1,55 +1,12 @@
-using System.Collections.Concurrent;
 using Fendelix.Phone.Core.Datatypes;
-using Fendelix.Phone.Core.Datatypes.MessageExtensions;
-using Fendelix.Server;
 using Xunit;
 using State = Fendelix.Phone.Core.Datatypes.Message.MessageState;
 
 namespace Fendelix.Tests;
 
 /// <summary>Issue 6: one-to-one messaging through the core and the chat server.</summary>
-public sealed class MessagingTests : IDisposable
+public sealed class MessagingTests : ChatServerTest
 {
-    readonly ChatServer _server = new() { Logger = null };
-    readonly List<TestPhone> _phones = new();
-
-    public MessagingTests() => _server.Start(0, 0);
-
-    public void Dispose()
-    {
-        foreach (var p in _phones) p.Exit();
-        _server.Stop();
-    }
-
-    /// <summary>A registered, logged-in phone whose stream-init QoS has come back; its jid and the messages it receives.</summary>
-    sealed record User(TestPhone Phone, string Jid, ConcurrentQueue<Message> Received);
-
-    User NewUser(string first)
-    {
-        var phone = new TestPhone(_server);
-        _phones.Add(phone);
-        var received = new ConcurrentQueue<Message>();
-        var streamUp = new ManualResetEventSlim();
-        phone.Do(() =>
-        {
-            phone.Core.Conversations.OnMessageReceived += (qosId, convo, m, blocked) => received.Enqueue(m);
-            phone.Core.Conversations.OnStreamInitQosReturned += streamUp.Set;
-        });
-        string username = first.ToLowerInvariant() + Guid.NewGuid().ToString("N")[..8];
-        var reg = phone.Register(username, "secret", first: first);
-        Assert.NotNull(reg.Node);
-        Assert.True(streamUp.Wait(15000), "stream-init QoS did not come back");
-        return new User(phone, reg.Node + "@" + _server.Domain, received);
-    }
-
-    /// <summary>The app started again on the user's store (it logs in with the stored credentials).</summary>
-    TestPhone Restart(User user)
-    {
-        var phone = new TestPhone(_server, user.Phone.Folder);
-        _phones.Add(phone);
-        return phone;
-    }
-
     /// <summary>The app's exit, and the server has seen the connection go.</summary>
     void Exit(TestPhone phone, User user)
     {
@@ -57,21 +14,12 @@ public sealed class MessagingTests : IDisposable
         TestPhone.WaitFor(() => !_server.IsConnected(user.Jid), user.Jid + " gone from the server");
     }
 
-    static Message Send(User from, User to, string text) => from.Phone.Do(() =>
-    {
-        var m = Message.OutgoingTextMessage(text, to.Jid, from.Phone.Core.Network.CurrentServerTime);
-        from.Phone.Core.Conversations.SendMessage(m);
-        return m;
-    });
-
-    static string Text(Message m) => MessageBody.Extract(m)?.Body;
-
     [Fact]
     public void TextReachesThePeerInOrderAndIsSent()
     {
         var a = NewUser("Alice");
         var b = NewUser("Bob");
-        var sent = new[] { "one", "two", "three" }.Select(t => Send(a, b, t)).ToList();
+        var sent = new[] { "one", "two", "three" }.Select(t => Send(a, b.Jid, t)).ToList();
 
         TestPhone.WaitFor(() => b.Received.Count == 3, "three messages on B");
         Assert.Equal(new[] { "one", "two", "three" }, b.Phone.Do(() => b.Received.Select(Text).ToArray()));
@@ -85,7 +33,7 @@ public sealed class MessagingTests : IDisposable
     {
         var a = NewUser("Alice");
         var b = NewUser("Bob");
-        var m = Send(a, b, "hello");
+        var m = Send(a, b.Jid, "hello");
         State LastOnA() => a.Phone.Do(() => a.Phone.Core.Conversations.GetConversation(b.Jid).LastMessageReadState);
 
         TestPhone.WaitFor(() => a.Phone.Do(() => m.ReadState) == State.Delivered, "delivered receipt on A");
@@ -105,7 +53,7 @@ public sealed class MessagingTests : IDisposable
         var a = NewUser("Alice");
         var b = NewUser("Bob");
         Exit(b.Phone, b);
-        var sent = new[] { "one", "two", "three" }.Select(t => Send(a, b, t)).ToList();
+        var sent = new[] { "one", "two", "three" }.Select(t => Send(a, b.Jid, t)).ToList();
         TestPhone.WaitFor(() => a.Phone.Do(() => sent.All(m => m.ReadState == State.Sent)), "A's messages sent");
 
         var again = Restart(b);
@@ -119,7 +67,7 @@ public sealed class MessagingTests : IDisposable
         TestPhone.WaitFor(() => a.Phone.Do(() => sent.All(m => m.ReadState == State.Delivered)), "delivered receipts on A");
 
         // A live message after the history; B's read receipt then follows B's QoS acks on the wire.
-        sent.Add(Send(a, b, "four"));
+        sent.Add(Send(a, b.Jid, "four"));
         TestPhone.WaitFor(() => Dialogue(again).Length == 4, "the live message on B");
         again.Do(() => again.Core.Conversations.ReadConversation(a.Jid));
         TestPhone.WaitFor(() => a.Phone.Do(() => sent.All(m => m.ReadState == State.Received)), "read receipts on A");
@@ -127,7 +75,7 @@ public sealed class MessagingTests : IDisposable
         // Acknowledged stanzas are not handed out again on the next connection.
         Exit(again, b);
         var third = Restart(b);
-        Send(a, b, "five");
+        Send(a, b.Jid, "five");
         TestPhone.WaitFor(() => Dialogue(third).Length >= 5, "the new message on B");
         Assert.Equal(new[] { "one", "two", "three", "four", "five" }, Dialogue(third));
     }
@@ -137,7 +85,7 @@ public sealed class MessagingTests : IDisposable
     {
         var a = NewUser("Alice");
         var b = NewUser("Bob");
-        Send(a, b, "hi");
+        Send(a, b.Jid, "hi");
         TestPhone.WaitFor(() => b.Received.Count == 1, "message on B");
         TestPhone.WaitFor(() => b.Phone.Do(() => b.Phone.Core.Contacts.GetContact(a.Jid).FirstName) == "Alice", "A known on B");
         var onB = b.Phone.Do(() => b.Phone.Core.Conversations.GetConversation(a.Jid));
@@ -156,13 +104,8 @@ public sealed class MessagingTests : IDisposable
     public void MessageToAnUnknownUserFails()
     {
         var a = NewUser("Alice");
-        string nobody = "nobody" + Guid.NewGuid().ToString("N")[..8] + "@" + _server.Domain;
-        var m = a.Phone.Do(() =>
-        {
-            var msg = Message.OutgoingTextMessage("anyone?", nobody, a.Phone.Core.Network.CurrentServerTime);
-            a.Phone.Core.Conversations.SendMessage(msg);
-            return msg;
-        });
+        string nobody = Unique("nobody") + "@" + _server.Domain;
+        var m = Send(a, nobody, "anyone?");
         TestPhone.WaitFor(() => a.Phone.Do(() => m.ReadState) == State.Failed, "A's message failed");
         Assert.Equal(State.Failed, a.Phone.Do(() => a.Phone.Core.Conversations.GetConversation(nobody).LastMessageReadState));
     }
@@ -172,7 +115,7 @@ public sealed class MessagingTests : IDisposable
     {
         var a = NewUser("Alice");
         var b = NewUser("Bob");
-        var old = Send(a, b, "old");
+        var old = Send(a, b.Jid, "old");
         TestPhone.WaitFor(() => b.Received.Count == 1, "message on B");
         // Read first: A's read receipt shows that B's QoS ack, written before it, reached the server.
         b.Phone.Do(() => b.Phone.Core.Conversations.ReadConversation(a.Jid));
@@ -186,7 +129,7 @@ public sealed class MessagingTests : IDisposable
         Assert.False(again.Do(() => conversations.Conversations.ContainsKey(a.Jid)));
         Assert.Empty(again.Do(() => conversations.GetDialogue(a.Jid).ToList()));
 
-        Send(a, b, "new");
+        Send(a, b.Jid, "new");
         TestPhone.WaitFor(() => again.Do(() => conversations.Conversations.ContainsKey(a.Jid)), "conversation back on B");
         TestPhone.WaitFor(() => again.Do(() => conversations.GetDialogue(a.Jid).Count) == 1, "the new message on B");
         Assert.Equal("new", again.Do(() => Text(conversations.GetDialogue(a.Jid).Single())));
@@ -198,9 +141,9 @@ public sealed class MessagingTests : IDisposable
         var a = NewUser("Alice");
         var c = NewUser("Carol");
         var b = NewUser("Bob");
-        Send(a, b, "from a");
-        Send(a, b, "again from a");
-        Send(c, b, "from c");
+        Send(a, b.Jid, "from a");
+        Send(a, b.Jid, "again from a");
+        Send(c, b.Jid, "from c");
         TestPhone.WaitFor(() => b.Received.Count == 3, "three messages on B");
         int Unread() => b.Phone.Do(() => b.Phone.Core.Conversations.UnreadConversations);
         Assert.Equal(2, Unread());

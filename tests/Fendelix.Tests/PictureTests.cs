@@ -2,45 +2,13 @@ using System.Collections.Concurrent;
 using Fendelix.Phone.Core.Datatypes;
 using Fendelix.Phone.Core.Datatypes.MessageExtensions;
 using Fendelix.Phone.Core.Net;
-using Fendelix.Server;
 using Xunit;
 
 namespace Fendelix.Tests;
 
 /// <summary>Issue 7: pictures over HTTP beside the chat stream (WebTaskManager, chat pictures, profile pictures).</summary>
-public sealed class PictureTests : IDisposable
+public sealed class PictureTests : ChatServerTest
 {
-    readonly ChatServer _server = new() { Logger = null };
-    readonly List<TestPhone> _phones = new();
-
-    public PictureTests() => _server.Start(0, 0);
-
-    public void Dispose()
-    {
-        foreach (var p in _phones) p.Exit();
-        _server.Stop();
-    }
-
-    sealed record User(TestPhone Phone, string Jid, string Username, ConcurrentQueue<Message> Received);
-
-    User NewUser(string first)
-    {
-        var phone = new TestPhone(_server);
-        _phones.Add(phone);
-        var received = new ConcurrentQueue<Message>();
-        var streamUp = new ManualResetEventSlim();
-        phone.Do(() =>
-        {
-            phone.Core.Conversations.OnMessageReceived += (qosId, convo, m, blocked) => received.Enqueue(m);
-            phone.Core.Conversations.OnStreamInitQosReturned += streamUp.Set;
-        });
-        string username = first.ToLowerInvariant() + Guid.NewGuid().ToString("N")[..8];
-        var reg = phone.Register(username, "secret", first: first);
-        Assert.NotNull(reg.Node);
-        Assert.True(streamUp.Wait(15000), "stream-init QoS did not come back");
-        return new User(phone, reg.Node + "@" + _server.Domain, username, received);
-    }
-
     /// <summary>A valid 8x8 grey baseline JPEG (djpeg decodes it); q varies the quantisation table, so the bytes differ.</summary>
     static byte[] Jpeg(byte q = 1)
     {
@@ -137,7 +105,7 @@ public sealed class PictureTests : IDisposable
         c.Phone.Do(() => c.Phone.Core.Contacts.OnProfilePictureUpdated += jid => updated.Enqueue(("c", jid)));
         Assert.NotNull(b.Phone.Call(cb => b.Phone.Core.Contacts.AddFriend(a.Jid, cb)));
         Assert.NotNull(c.Phone.Call(cb => c.Phone.Core.Contacts.FindContact(a.Username, cb)));
-        Assert.False(c.Phone.Do(() => c.Phone.Core.Contacts.GetExistingContact(a.Jid).HasProfilePic));
+        Assert.False(c.Get(a.Jid).HasProfilePic);
 
         // ProfilePictureHelper.UploadPhoto: one PUT attempt to ProfilePicUploadUrl.
         byte[] picture = Jpeg(3);
@@ -159,8 +127,8 @@ public sealed class PictureTests : IDisposable
         c.Phone.Call(cb => c.Phone.Core.Contacts.FindContact(a.Username, cb));
         TestPhone.WaitFor(() => updated.Count == 2, "OnProfilePictureUpdated on B and C");
         Assert.Equal(new[] { ("b", a.Jid), ("c", a.Jid) }, updated.OrderBy(u => u.Who).ToArray());
-        var seenByB = b.Phone.Do(() => b.Phone.Core.Contacts.GetExistingContact(a.Jid));
-        var seenByC = c.Phone.Do(() => c.Phone.Core.Contacts.GetExistingContact(a.Jid));
+        var seenByB = b.Get(a.Jid);
+        var seenByC = c.Get(a.Jid);
         Assert.Equal(photoUrl, seenByB.DisplayPicUri);
         Assert.Equal(photoUrl, seenByC.DisplayPicUri);
         Assert.NotNull(seenByB.DisplayPicTimestamp);

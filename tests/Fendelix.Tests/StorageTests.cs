@@ -5,8 +5,8 @@ using Fendelix.Phone.Core.Datatypes.MessageExtensions;
 using Fendelix.Phone.Core.Helpers;
 using Fendelix.Phone.Core.Storage;
 using Fendelix.Phone.Platform;
-using Fendelix.Server;
 using Xunit;
+using static Fendelix.Tests.ChatServerTest;
 
 namespace Fendelix.Tests;
 
@@ -48,20 +48,11 @@ public class StorageTests
         again.Exit();
     }
 
-    static ChatServer StartServer()
-    {
-        var server = new ChatServer { Logger = null };
-        server.Start(0, 0);
-        return server;
-    }
-
-    static string Unique(string name) => name + Guid.NewGuid().ToString("N").Substring(0, 8);
-
     static string[] Bodies(TestPhone phone, string bin) =>
         phone.Do(() => phone.Core.Conversations.GetDialogue(bin).Select(MessageBody.Extract).Where(x => x != null).Select(x => x.Body).ToArray());
 
     static Message.MessageState StateOf(TestPhone phone, string bin, string body) =>
-        phone.Do(() => phone.Core.Conversations.GetDialogue(bin).First(m => MessageBody.Extract(m)?.Body == body).ReadState);
+        phone.Do(() => phone.Core.Conversations.GetDialogue(bin).First(m => Text(m) == body).ReadState);
 
     /// <summary>Contacts (roster, group members), conversations (unread) and their dialogues (order, states), as text.</summary>
     static string Snapshot(TestPhone phone) => phone.Do(() =>
@@ -73,7 +64,7 @@ public class StorageTests
         {
             lines.Add($"convo {convo.Identifier} unread={convo.IsUnread} last={convo.LastMessageString}/{convo.LastMessageReadState}");
             lines.AddRange(core.Conversations.GetDialogue(convo.Identifier).Select(m =>
-                $"  {(m.Outgoing ? ">" : "<")} {MessageBody.Extract(m)?.Body} {m.ReadState}"));
+                $"  {(m.Outgoing ? ">" : "<")} {Text(m)} {m.ReadState}"));
         }
         return string.Join("\n", lines);
     });
@@ -93,13 +84,13 @@ public class StorageTests
         TestPhone.WaitFor(() => server.IsConnected(ua) && server.IsConnected(ub), "both online");
 
         a.Call(cb => a.Core.Contacts.AddFriend(jb, cb));
-        a.Do(() => a.Core.Conversations.SendMessage(Message.OutgoingTextMessage("hello b", jb, a.Core.Network.CurrentServerTime)));
+        Send(a, jb, "hello b");
         TestPhone.WaitFor(() => b.Do(() => b.Core.Conversations.GetConversation(ja) != null && b.Core.Conversations.GetDialogue(ja).Count == 1), "b receives");
-        b.Do(() => b.Core.Conversations.SendMessage(Message.OutgoingTextMessage("hello a", ja, b.Core.Network.CurrentServerTime)));
+        Send(b, ja, "hello a");
         b.Do(() => b.Core.Conversations.ReadConversation(ja));
         string jg = a.Call(cb => a.Core.Groups.CreateGroup(cb, "Team", jb, jc)) as string;
         Assert.NotNull(jg);
-        a.Do(() => a.Core.Conversations.SendMessage(Message.OutgoingTextMessage("hello team", jg, a.Core.Network.CurrentServerTime)));
+        Send(a, jg, "hello team");
         TestPhone.WaitFor(() => StateOf(a, jb, "hello b") == Message.MessageState.Received, "read receipt at a");
         TestPhone.WaitFor(() => Bodies(a, jb).Length == 2 && StateOf(b, ja, "hello a") == Message.MessageState.Delivered, "b's reply delivered");
         TestPhone.WaitFor(() => b.Do(() => b.Core.Conversations.GetConversation(jg) != null) && Bodies(b, jg).Contains("hello team"), "group message at b");

@@ -119,6 +119,10 @@ public sealed class TestPhone : IDisposable
         return done.Task.Result;
     }
 
+    /// <summary>Makes a call that answers through an AsyncCallback; returns the whole RequestAsyncResult it got (IsCompleted, ErrorCode, AsyncState).</summary>
+    public RequestAsyncResult Request(Action<AsyncCallback> call) =>
+        (RequestAsyncResult)Call(cb => call(r => cb(new RequestAsyncResult(r))));
+
     /// <summary>The app's exit: tears the core down, which saves the stores.</summary>
     public void Exit()
     {
