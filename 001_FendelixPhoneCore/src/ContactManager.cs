@@ -165,6 +165,8 @@ namespace Fendelix.Phone.Core {
                             else
                             {
                                 m_Contacts.Remove(contact.Identifier);
+                                if (ContactStorageContext != null)
+                                    ContactStorageContext.Remove(contact);
                             }
 
                             OnContactsUpdated();

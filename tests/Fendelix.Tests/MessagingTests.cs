@@ -108,6 +108,12 @@ public sealed class MessagingTests : ChatServerTest
         var m = Send(a, nobody, "anyone?");
         TestPhone.WaitFor(() => a.Phone.Do(() => m.ReadState) == State.Failed, "A's message failed");
         Assert.Equal(State.Failed, a.Phone.Do(() => a.Phone.Core.Conversations.GetConversation(nobody).LastMessageReadState));
+
+        // The unknown jid's stub was dropped on the server's 202; the app starts again on the same
+        // store, with the failed message's conversation.
+        Exit(a.Phone, a);
+        var again = Restart(a);
+        Assert.Equal(State.Failed, again.Do(() => again.Core.Conversations.GetConversation(nobody).LastMessageReadState));
     }
 
     [Fact]

@@ -77,6 +77,14 @@ namespace Fendelix.Phone.Core.Storage
                 NotifyDirty();
             }
         }
+        public void Remove(Contact value)
+        {
+            lock (m_StorageLock)
+            {
+                m_List.Remove(value);
+                NotifyDirty();
+            }
+        }
         public void AddAll(IEnumerable<Contact> contacts)
         {
             lock (m_StorageLock)
