@@ -159,10 +159,20 @@ public class AccountTests : IClassFixture<AccountTests.Server>
         phone.Exit();
         TestPhone.WaitFor(() => !_server.IsConnected(name), "the stream to close at exit");
 
+        var restart = DateTime.Now.TimeOfDay;
         using var again = new TestPhone(_server, phone.Folder);
         Assert.True(again.Core.IsAuthorized);
         Assert.Equal(node, again.Core.Credentials.Jid.Node);
         TestPhone.WaitFor(() => _server.IsConnected(name), "the restarted phone's stream");
+
+        // The core's lines go to the debug log: the hour's file under logging\ in the app's store,
+        // in the logger's format, from the core's loggers (a full file starts over, so any of their
+        // lines since the restart will do).
+        bool LoggedSinceRestart() => Directory.GetFiles(Path.Combine(TestPhone.LogFolder, "logging"), "wp7logger-*.txt")
+            .SelectMany(File.ReadLines)
+            .Select(line => System.Text.RegularExpressions.Regex.Match(line, @"^(\d\d:\d\d:\d\d\.\d{3}) (Error|Warn|Info|Debug|Verbose)/(?!All\t)\w+\t: "))
+            .Any(m => m.Success && TimeSpan.Parse(m.Groups[1].Value) >= restart - TimeSpan.FromMilliseconds(1));
+        TestPhone.WaitFor(LoggedSinceRestart, "the restarted start's lines in the log");
     }
 
     [Fact]

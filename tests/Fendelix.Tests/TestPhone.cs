@@ -33,6 +33,19 @@ public sealed class TestPhone : IDisposable
     public static string NewFolder() =>
         Path.Combine(Path.GetTempPath(), "fendelix-tests", Guid.NewGuid().ToString("N"));
 
+    /// <summary>
+    /// The store of the app's one logger: Wp7Logger keeps its store from its first use, as the
+    /// phone has one store an app, so in this process of many phones it is opened here, first.
+    /// </summary>
+    public static readonly string LogFolder = NewFolder();
+
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void OpenLogger() => ExecutionContext.Run(ExecutionContext.Capture(), _ =>
+    {
+        IsolatedStorageFile.RootFolder = LogFolder;
+        Wp7Logger.Open();
+    }, null);
+
     public static ServerConfig ConfigFor(ChatServer server) =>
         new ServerConfig("Local", "127.0.0.1", server.ChatPort, false, server.Domain,
             server.ProfilePicUploadUrl, server.ProfilePicDownloadUrl, server.ChatPicUploadUrl);

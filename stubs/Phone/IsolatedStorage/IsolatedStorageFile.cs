@@ -103,10 +103,11 @@ namespace System.IO.IsolatedStorage
             Directory.CreateDirectory(MapPath(dir));
         }
 
+        /// <summary>As on the phone, a missing file or one that a stream holds open is not deleted.</summary>
         public void DeleteFile(string file)
         {
             string full = MapPath(file);
-            if (!File.Exists(full))
+            if (!File.Exists(full) || IsolatedStorageFileStream.IsOpen(full))
             {
                 throw new IsolatedStorageException("Unable to delete file: " + file);
             }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.IsolatedStorage;
+using System.Text;
 using System.Windows;
 using Fendelix.Phone.Core;
 using Microsoft.Phone.Tasks;
@@ -48,6 +49,7 @@ namespace Fendelix.Phone.Platform
             // Clones reuse the lock object of the logger they were made from, so all loggers
             // cloned from one source lock on the same object.
             m_LoggerLockObject = clone.m_LoggerLockObject;
+            m_Parent = clone;
             Prefix = prefix;
         }
 
@@ -65,6 +67,16 @@ namespace Fendelix.Phone.Platform
 
         public void Close()
         {
+            lock (m_LoggerLockObject)
+            {
+                m_Stopped = true;
+                if (stream != null)
+                {
+                    stream.Close();
+                    stream = null;
+                    lastFilename = null;
+                }
+            }
         }
 
         public static string[] AllLogFiles()
@@ -95,6 +107,8 @@ namespace Fendelix.Phone.Platform
                                               do
                                               {
                                                   line = reader.ReadLine();
+                                                  if (line != null)
+                                                      System.Diagnostics.Debug.WriteLine(line);
                                               } while (line != null);
                                           });
         }
@@ -145,34 +159,72 @@ namespace Fendelix.Phone.Platform
             return n; 
         }
 
-        public void Error(string format, params object[] args) {}
-        public void Warn(string format, params object[] args){}
-        public void Info(string format, params object[] args) {}
-        public void Debug(string format, params object[] args){}
-        public void Verbose(string format, params object[] args) {}
-        public void Exception(string message, Exception ex) {}
+        public void Error(string format, params object[] args) { if (Level >= DebugLevel.Error) WriteToLogger(DebugLevel.Error, string.Format(format, args)); }
+        public void Warn(string format, params object[] args) { if (Level >= DebugLevel.Warn) WriteToLogger(DebugLevel.Warn, string.Format(format, args)); }
+        public void Info(string format, params object[] args) { if (Level >= DebugLevel.Info) WriteToLogger(DebugLevel.Info, string.Format(format, args)); }
+        public void Debug(string format, params object[] args) { if (Level >= DebugLevel.Debug) WriteToLogger(DebugLevel.Debug, string.Format(format, args)); }
+        public void Verbose(string format, params object[] args) { if (Level >= DebugLevel.Verbose) WriteToLogger(DebugLevel.Verbose, string.Format(format, args)); }
+        public void Exception(string message, Exception ex) { if (Level >= DebugLevel.Error) WriteToLogger(DebugLevel.Error, message + ": " + ex); }
         public void Error(string message)
         {
+            if (Level >= DebugLevel.Error)
+                WriteToLogger(DebugLevel.Error, message);
         }
 
         public void Warn(string message)
         {
+            if (Level >= DebugLevel.Warn)
+                WriteToLogger(DebugLevel.Warn, message);
         }
 
         public void Info(string message)
         {
+            if (Level >= DebugLevel.Info)
+                WriteToLogger(DebugLevel.Info, message);
         }
 
         public void Debug(string message)
         {
+            if (Level >= DebugLevel.Debug)
+                WriteToLogger(DebugLevel.Debug, message);
         }
 
         public void Verbose(string message)
         {
+            if (Level >= DebugLevel.Verbose)
+                WriteToLogger(DebugLevel.Verbose, message);
         }
 
+        /// <summary>
+        /// Appends one line to the current hour's file under logging\ in the store, opening that
+        /// file when the hour changes. A file that has reached MAX_SIZE starts over, so it keeps the
+        /// latest lines. A closed logger writes nothing.
+        /// </summary>
         protected virtual void WriteToLogger(DebugLevel level, string message)
         {
+            lock (m_LoggerLockObject)
+            {
+                if (m_Stopped)
+                    return;
+
+                var filename = MakeLogFilename();
+                if (stream == null || filename != lastFilename)
+                {
+                    if (stream != null)
+                        stream.Close();
+                    store.CreateDirectory("logging");
+                    stream = new IsolatedStorageFileStream(filename, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite, store);
+                    stream.Seek(0, SeekOrigin.End);
+                    lastFilename = filename;
+                }
+
+                if (stream.Length >= MAX_SIZE)
+                    stream.SetLength(0);
+
+                var bytes = Encoding.UTF8.GetBytes(string.Format(Logger_FORMAT, DateTime.Now, LEVEL_STRINGS[(int)level], Prefix, message) + Environment.NewLine);
+                stream.Write(bytes, 0, bytes.Length);
+                stream.Flush();
+            }
         }
     }
 }
