@@ -32,6 +32,9 @@ namespace Fendelix.Phone.Core.Net.Streaming {
 
         private volatile StreamState _state = StreamState.Initial;
         private readonly Object _stateLock = new Object();
+        // Pings and stanzas are sent from different threads: the write cipher's state must advance
+        // in the order the payloads are handed to the socket.
+        private readonly Object _sendLock = new Object();
 
         private readonly ByteBufferStream _readBuffer = new ByteBufferStream(8192);
 
@@ -387,6 +390,7 @@ namespace Fendelix.Phone.Core.Net.Streaming {
         }
 
         void SendBytes(byte[] payload, EventHandler<SocketAsyncEventArgs> responseHandler) {
+          lock (_sendLock) {
         	if(_tls) {
 				_writeCipher.Cypher(payload);
             }
@@ -402,6 +406,7 @@ namespace Fendelix.Phone.Core.Net.Streaming {
             } catch (Exception ex) {
                 CloseWithException(ex);
             }
+          }
         }
 
         void DoneWritingSomething(object sender, SocketAsyncEventArgs e) {
