@@ -95,6 +95,9 @@ namespace Fendelix.Phone.Core.Net.Streaming
                     if (_session == null)
                         return;
 
+                    // The session disconnected below is the one cleared here: one opened since
+                    // the read above must not be left open.
+                    s = _session;
                     // Unsubscribing before clearing means the old session's later state changes no
                     // longer reach this strategy.
                     _session.OnStateChanged -= StateChanged;
@@ -123,7 +126,7 @@ namespace Fendelix.Phone.Core.Net.Streaming
             switch (streamingEventArgs.State)
             {
                 case StreamState.Open:
-                    OnSessionStarted(_session.ServerTimestamp);
+                    OnSessionStarted(((StreamingSession)sender).ServerTimestamp);
                     break;
                 case StreamState.Closing:
                     // Clearing the session here lets a later OpenSession start without
