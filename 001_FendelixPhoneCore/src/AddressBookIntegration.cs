@@ -38,6 +38,11 @@ namespace Fendelix.Phone.Core
         /// the upload while later batches are still being built.
         /// </summary>
         private bool m_FinishedSendingAllStanzas;
+        /// <summary>
+        /// Guards the waiting list, the hit counter and the finished flag: replies arrive on the
+        /// network thread while the upload thread still adds batches.
+        /// </summary>
+        private readonly object m_RepliesLock = new object();
 
         /// <summary>
         /// Sum of GetHits over all answered batches. It is passed to OnAddressBookUploadComplete.
@@ -196,8 +201,16 @@ namespace Fendelix.Phone.Core
 
             // The final request is sent even when it holds no entries, for instance when the last
             // batch was just closed. This flag is set only after that request is on the waiting
-            // list.
-            m_FinishedSendingAllStanzas = true;
+            // list; a reply that came before it ends the upload here.
+            lock (m_RepliesLock)
+            {
+                m_FinishedSendingAllStanzas = true;
+                if (m_StanzasWaitingForReplies.Count == 0)
+                {
+                    OnAddressBookUploadComplete(m_HitsCounter);
+                    m_UploadingAddressBook = false;
+                }
+            }
             m_Entries += emails.Count + phones.Count;
             OnAddressBookUploadEntriesChanged(m_Entries);
         }
@@ -216,6 +229,8 @@ namespace Fendelix.Phone.Core
                         return;
                     var request = (AddressBookUploadRequest)stanza;
 
+                    lock (m_RepliesLock)
+                    {
                     bool fireUploadComplete = false;
 
                     switch (args.NewState)
@@ -247,11 +262,13 @@ namespace Fendelix.Phone.Core
                         OnAddressBookUploadComplete(m_HitsCounter);
                         m_UploadingAddressBook = false;
                     }
+                    }
                 };
 
             // The request is added after its handler is attached and before it is sent, so any
             // reply finds it in the list.
-            m_StanzasWaitingForReplies.Add(iq);
+            lock (m_RepliesLock)
+                m_StanzasWaitingForReplies.Add(iq);
 
             m_Comm.SendStanza(iq);
         }
