@@ -334,12 +334,13 @@ namespace Fendelix.Phone.Core
 
         /// <summary>
         /// Credentials are set before subscribing, so the RequestUpdates run by the event passes
-        /// CheckAuthorization. Every call adds the handler again.
+        /// CheckAuthorization. The handler is subscribed once, however often this runs.
         /// </summary>
         public void Authorize(Credentials credentials)
         {
             m_Credentials = credentials;
             // request updated user profile after authorizing
+            m_Convo.OnStreamInitQosReturned -= RequestUpdates;
             m_Convo.OnStreamInitQosReturned += RequestUpdates;
         }
 

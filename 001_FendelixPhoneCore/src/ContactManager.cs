@@ -83,6 +83,7 @@ namespace Fendelix.Phone.Core {
         
         public void Authorize(Credentials credentials)
         {
+            m_Convo.OnStreamInitQosReturned -= RequestContactUpdates;
             m_Convo.OnStreamInitQosReturned += RequestContactUpdates;
         }
 
@@ -144,7 +145,8 @@ namespace Fendelix.Phone.Core {
                         this.AddUpdateContact(request.Contact, false);
                         // Clearing the pending entry and then calling UpdateContactStubs keeps the
                         // chain going to the next stub.
-                        m_StubRequestsPending.Remove(contact.Identifier);
+                        lock (m_StubLock)
+                            m_StubRequestsPending.Remove(contact.Identifier);
                         UpdateContactStubs();
                         break;
 
@@ -172,8 +174,13 @@ namespace Fendelix.Phone.Core {
                             OnContactsUpdated();
                         }
 
-                        m_StubRequestsPending.Remove(contact.Identifier);
-                        UpdateContactStubs();
+                        lock (m_StubLock)
+                            m_StubRequestsPending.Remove(contact.Identifier);
+                        // After another error (a timeout, a server error) the stub is still a stub:
+                        // asking again now would fail the same way, so it waits for the next
+                        // session or roster update.
+                        if (stanza.ErrorCode == 202)
+                            UpdateContactStubs();
                         break;
                 }
 
