@@ -52,7 +52,9 @@ namespace Fendelix.Phone.Core.Datatypes
 
         public int ReadFrom(byte[] databuffer, int offset, int count)
         {
-            if (m_Destroyed)
+            // After Close the bytes left stay readable (ReadFully drains them); only Dispose,
+            // which releases the array, ends reading.
+            if (m_Buffer == null)
             {
                 return 0;
             }
@@ -95,7 +97,7 @@ namespace Fendelix.Phone.Core.Datatypes
         {
             // After Close this keeps draining leftover bytes, then returns early without reporting
             // any shortfall.
-            while (count > 0 && (BytesAvailable > 0 || !m_Destroyed))
+            while (count > 0 && (!m_Destroyed || (m_Buffer != null && BytesAvailable > 0)))
             {
                 m_NotEmptyEvent.WaitOne();
                 int read = this.ReadFrom(databuffer, offset, count);

@@ -88,7 +88,7 @@ namespace Fendelix.Phone.Core.Net
         /// Sets the flag before closing the buffer so that any later Read returns 0 without
         /// touching the buffer.
         /// </summary>
-        public void Close()
+        public override void Close()
         {
             m_Closed = true;
             this.m_Buffer.Close();
