@@ -163,7 +163,9 @@ namespace Fendelix.Phone.Core.Net
             // only when the queue drains, behind all pending work.
             List<WebTask> waiting = new List<WebTask>();
 
-            while (m_Running)
+            // A worker that a later Start replaced stops after its current task, even though the
+            // new worker sets m_Running again.
+            while (m_Running && m_WorkerThread == Thread.CurrentThread)
             {
                 WebTask task = null;
                 m_QueueEmpty.WaitOne();
@@ -321,8 +323,13 @@ namespace Fendelix.Phone.Core.Net
                     }
 
                     // Blocks the worker until a callback sets the event, so tasks run strictly one
-                    // at a time.
-                    webRequestWait.WaitOne();
+                    // at a time. A request with no answer within the task's Timeout is aborted,
+                    // which fails this attempt.
+                    if (!webRequestWait.WaitOne((int)task.Timeout))
+                    {
+                        request.Abort();
+                        webRequestWait.WaitOne();
+                    }
 
                     if (success || stop) { break; }
 
