@@ -34,6 +34,10 @@ namespace Fendelix.Phone.Core.Helpers
         private static List<int> m_ThreadOrder;
         private static List<TimingResult> m_Results;
         private static bool m_IsActive;
+        /// <summary>
+        /// Delegates being measured right now; the automatic Finish waits for them.
+        /// </summary>
+        private static int m_Measuring;
 
         public static double CurrentTime
         {
@@ -84,6 +88,13 @@ namespace Fendelix.Phone.Core.Helpers
         /// </summary>
         private static void StopTimer(object context)
         {
+            // A delegate still running would be cut short by the stopped stopwatch and its result
+            // would land in the next session, so the finish moves out again.
+            if (m_Measuring > 0)
+            {
+                m_StopTimer.Change(10000, Timeout.Infinite);
+                return;
+            }
             Finish();
         }
 
@@ -118,8 +129,12 @@ namespace Fendelix.Phone.Core.Helpers
 
             m_Stopwatch.Stop();
             m_StopTimer.Change(Timeout.Infinite, Timeout.Infinite);
-            var o = m_Results.ToArray();
-            m_Results.Clear();
+            TimingResult[] o;
+            lock (m_Results)
+            {
+                o = m_Results.ToArray();
+                m_Results.Clear();
+            }
             
             onTimingFinished(o);
             return o;
@@ -170,6 +185,7 @@ namespace Fendelix.Phone.Core.Helpers
             var thread = CurrentThreadId;
             var startingTime = CurrentTime;
 
+            Interlocked.Increment(ref m_Measuring);
             try
             {
                 d();
@@ -177,6 +193,7 @@ namespace Fendelix.Phone.Core.Helpers
             finally
             {
                 MeasurementResult(id, name, thread, startingTime, CurrentTime - startingTime);
+                Interlocked.Decrement(ref m_Measuring);
             }
         }
 
@@ -202,6 +219,7 @@ namespace Fendelix.Phone.Core.Helpers
             var thread = CurrentThreadId;
             var startingTime = CurrentTime;
 
+            Interlocked.Increment(ref m_Measuring);
             try
             {
                 d(t);
@@ -209,6 +227,7 @@ namespace Fendelix.Phone.Core.Helpers
             finally
             {
                 MeasurementResult(id, name, thread, startingTime, CurrentTime - startingTime);
+                Interlocked.Decrement(ref m_Measuring);
             }
         }
 
@@ -226,6 +245,7 @@ namespace Fendelix.Phone.Core.Helpers
             var thread = CurrentThreadId;
             var startingTime = CurrentTime;
 
+            Interlocked.Increment(ref m_Measuring);
             try
             {
                 d(t, u);
@@ -233,6 +253,7 @@ namespace Fendelix.Phone.Core.Helpers
             finally
             {
                 MeasurementResult(id, name, thread, startingTime, CurrentTime - startingTime);
+                Interlocked.Decrement(ref m_Measuring);
             }
         }
 
@@ -250,6 +271,7 @@ namespace Fendelix.Phone.Core.Helpers
             var thread = CurrentThreadId;
             var startingTime = CurrentTime;
 
+            Interlocked.Increment(ref m_Measuring);
             try
             {
                 d(t, u, v);
@@ -257,6 +279,7 @@ namespace Fendelix.Phone.Core.Helpers
             finally
             {
                 MeasurementResult(id, name, thread, startingTime, CurrentTime - startingTime);
+                Interlocked.Decrement(ref m_Measuring);
             }
         }
 
@@ -274,6 +297,7 @@ namespace Fendelix.Phone.Core.Helpers
             var thread = CurrentThreadId;
             var startingTime = CurrentTime;
 
+            Interlocked.Increment(ref m_Measuring);
             try
             {
                 d(t, u, v, w);
@@ -281,6 +305,7 @@ namespace Fendelix.Phone.Core.Helpers
             finally
             {
                 MeasurementResult(id, name, thread, startingTime, CurrentTime - startingTime);
+                Interlocked.Decrement(ref m_Measuring);
             }
         }
 
@@ -372,7 +397,8 @@ namespace Fendelix.Phone.Core.Helpers
                 IsMarker = true
             };
 
-            m_Results.Add(result);
+            lock (m_Results)
+                m_Results.Add(result);
         }
 
         protected static void MeasurementResult(string id, string name, int startingThread, double startTime,
@@ -387,7 +413,8 @@ namespace Fendelix.Phone.Core.Helpers
                 ThreadName = GetThreadName(startingThread),
             };
 
-            m_Results.Add(result);
+            lock (m_Results)
+                m_Results.Add(result);
         }
 
         #endregion
