@@ -282,7 +282,8 @@ namespace Fendelix.Phone.Core
             m_ConversationStorageContext = csc;
             m_ConversationStorageContext.Attach(this);
 
-            m_Conversations = new Dictionary<string, Conversation>();
+            // The dictionary made in the constructor is filled, not replaced: it is also the lock,
+            // and a conversation opened on the comm thread while loading stays in it.
             List<Conversation> convoAdded = new List<Conversation>();
             lock (m_Conversations)
             {
@@ -888,7 +889,12 @@ namespace Fendelix.Phone.Core
                                     newContact.RemoveMember(removed);
                                 }
 
-                                newContact.DisplayName = groupAdminInfo.GroupName;
+                                // A message that only adds or removes members names no group:
+                                // the name the group has stays.
+                                if (groupAdminInfo.GroupName != null)
+                                {
+                                    newContact.DisplayName = groupAdminInfo.GroupName;
+                                }
                                 newContact.IsStub = false;
                                 newContact.IsInRoster = true;
                                 m_Contacts.AddUpdateContact(newContact);
