@@ -1296,7 +1296,7 @@ namespace Fendelix.Phone.Pages
 
                                 fs.ReadFromFile("TempConvoPic.jpg", (stream) =>
                                 {
-                                    RotateToOrientation(exif.Orientation, readStream);
+                                    RotateToOrientation(exif.Orientation, stream);
                                 });
                                 m_PendingCamera = false;
                                 ToSend.IsEnabled = true;
