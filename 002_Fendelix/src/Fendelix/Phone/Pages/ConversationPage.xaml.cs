@@ -1565,6 +1565,10 @@ namespace Fendelix.Phone.Pages
                     else
                     {
                         element = FindElementRecursive(VisualTreeHelper.GetChild(parent, i) as FrameworkElement, targetType);
+                        if (element != null)
+                        {
+                            return element;
+                        }
                     }
                 }
             }
