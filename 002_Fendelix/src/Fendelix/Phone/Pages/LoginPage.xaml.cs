@@ -20,6 +20,10 @@ namespace Fendelix.Phone.Pages
         /// </summary>
         private Timer m_Timer;
         /// <summary>
+        /// The 10 s fallback timer. It is kept here so that it is not collected before it fires.
+        /// </summary>
+        private Timer m_FallbackTimer;
+        /// <summary>
         /// Guards LoginComplete. Both the contacts event and the fallback timer can call it, and
         /// only the first call takes effect.
         /// </summary>
@@ -89,10 +93,10 @@ namespace Fendelix.Phone.Pages
                                     }, null, 120000, Timeout.Infinite);
 
             ViewModelLocator.MainStatic.Core.Contacts.OnContactsUpdated += LoginComplete;
-            // This 10000 ms timer is not kept in a field. It fires LoginComplete even if no
-            // contacts update arrives. Because it fires well before the 120000 ms timeout, m_Timer
-            // is normally cancelled first.
-            new Timer(ctx=> {LoginComplete();}, null, 10000, Timeout.Infinite);
+            // This 10000 ms timer is kept in a field so that it is not collected before it fires.
+            // It fires LoginComplete even if no contacts update arrives. Because it fires well
+            // before the 120000 ms timeout, m_Timer is normally cancelled first.
+            m_FallbackTimer = new Timer(ctx=> {LoginComplete();}, null, 10000, Timeout.Infinite);
         }
 
         void LoginComplete()
