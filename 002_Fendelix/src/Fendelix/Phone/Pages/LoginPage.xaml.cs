@@ -27,7 +27,7 @@ namespace Fendelix.Phone.Pages
         /// Guards LoginComplete. Both the contacts event and the fallback timer can call it, and
         /// only the first call takes effect.
         /// </summary>
-        private bool m_LoginComplete;
+        private int m_LoginComplete;
 
         public LoginPage()
         {
@@ -101,10 +101,8 @@ namespace Fendelix.Phone.Pages
 
         void LoginComplete()
         {
-            if (!m_LoginComplete)
+            if (Interlocked.Exchange(ref m_LoginComplete, 1) == 0)
             {
-                m_LoginComplete = true;
-
                 if (m_Timer != null)
                 {
                     // The timer is stopped before disposal so a pending timeout cannot fire
