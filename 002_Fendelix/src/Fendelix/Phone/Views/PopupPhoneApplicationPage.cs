@@ -75,16 +75,16 @@ namespace Fendelix.Phone.Views
 					message, 
 					new[] { "OK" }, 
 					0, MessageBoxIcon.None, 
-					asyncResult =>
+					asyncResult => DispatcherHelper.CheckBeginInvokeOnUI(() =>
 					{
-						// Runs on the Guide's callback thread, not marshalled to the UI thread
-						// like the other dialogs, so the action must not touch UI directly.
+						// Marshalled to the UI thread like the other dialogs, so the action may
+						// touch UI directly.
 						int? clickedIndex = Guide.EndShowMessageBox(asyncResult);
 						if (clickedIndex == 0)
 						{
 							action();
 						}
-					},
+					}),
 					null);
 
 			}
