@@ -115,7 +115,12 @@ namespace Fendelix.Phone.Views
 						Thread.Sleep(1000);
 						base.Dispatcher.BeginInvoke(delegate
 						{
-							cap.Show();
+							// If the back key was pressed during the delay, the camera is not
+							// shown.
+							if (!this.m_Canceled)
+							{
+								cap.Show();
+							}
 						});
 					}).Start();
 					return;
