@@ -293,6 +293,15 @@ namespace Fendelix.Phone.Views
 			this.canvas.Margin = new Thickness((480.0 - this.canvas.Width) / 2.0, (728.0 - this.canvas.Height) / 2.0, 0.0, 0.0);
 			// The four overlays darken everything outside the crop frame. Top and bottom are 264
 			// high (264+200+264 = 728), and left and right are 140 wide (140+200+140 = 480).
+			// Those of an earlier picture are removed first.
+			if (this.m_CropArea != null)
+			{
+				this.LayoutRoot.Children.Remove(this.greyzone1);
+				this.LayoutRoot.Children.Remove(this.greyzone2);
+				this.LayoutRoot.Children.Remove(this.greyzone3);
+				this.LayoutRoot.Children.Remove(this.greyzone4);
+				this.LayoutRoot.Children.Remove(this.m_CropArea);
+			}
 			this.greyzone1 = new Rectangle();
 			this.greyzone1.Opacity = 0.5;
 			this.greyzone1.Fill = new SolidColorBrush(Colors.Black);
