@@ -251,6 +251,9 @@ namespace Fendelix.Phone.Views
 		private void SetPicture(BitmapImage image)
 		{
 			this.m_Pics[0] = image;
+			// The rotated copies and the orientation of an earlier picture are dropped.
+			Array.Clear(this.m_Pics, 1, 3);
+			this.m_Orientation = 0;
 			// 364/240 equals 728/480, the aspect ratio of the 480x728 layout area. An image taller
 			// than this ratio is fitted by height, otherwise by width.
 			double num = 364.0 / 240.0;
