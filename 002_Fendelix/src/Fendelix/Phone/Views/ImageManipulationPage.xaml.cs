@@ -507,10 +507,10 @@ namespace Fendelix.Phone.Views
 					this.canvas.Width = (double)this.m_MaxCanvasWidth;
 					this.canvas.Height = (double)this.m_MaxCanvasHeight;
 				}
-				else if ((double)this.m_MaxCanvasHeight / (double)this.m_MaxCanvasWidth >= num)
+				else if ((double)this.m_MaxCanvasWidth / (double)this.m_MaxCanvasHeight >= num)
 				{
 					this.canvas.Width = 728.0;
-					this.canvas.Height = (double)this.m_MaxCanvasWidth / (double)this.m_MaxCanvasHeight * 728.0;
+					this.canvas.Height = (double)this.m_MaxCanvasHeight / (double)this.m_MaxCanvasWidth * 728.0;
 				}
 				else
 				{
@@ -529,10 +529,10 @@ namespace Fendelix.Phone.Views
 					this.canvas.Width = (double)this.m_MaxCanvasWidth;
 					this.canvas.Height = (double)this.m_MaxCanvasHeight;
 				}
-				else if ((double)this.m_MaxCanvasHeight / (double)this.m_MaxCanvasWidth >= num)
+				else if ((double)this.m_MaxCanvasWidth / (double)this.m_MaxCanvasHeight >= num)
 				{
 					this.canvas.Width = 728.0;
-					this.canvas.Height = (double)this.m_MaxCanvasWidth / (double)this.m_MaxCanvasHeight * 728.0;
+					this.canvas.Height = (double)this.m_MaxCanvasHeight / (double)this.m_MaxCanvasWidth * 728.0;
 				}
 				else
 				{
