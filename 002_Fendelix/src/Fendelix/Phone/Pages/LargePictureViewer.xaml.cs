@@ -163,6 +163,12 @@ namespace Fendelix.Phone.Pages
                     ViewModelLocator.MainStatic.WebTasks.Enqueue(task);
                 
                  }
+                else
+                {
+                    // No cached copy and no network fallback: only the thumbnail is shown.
+                    Loading.IsIndeterminate = false;
+                    Loading.Visibility = System.Windows.Visibility.Collapsed;
+                }
             }
             else if (NavigationContext.QueryString.ContainsKey("mode") &&
                     NavigationContext.QueryString.ContainsKey("JidUrl"))
