@@ -187,8 +187,10 @@ namespace Fendelix.Phone
                         if (m_SoundEffect == null)
                         {
                             // get the resource string and create an audio stream
-                            Stream s = TitleContainer.OpenStream("message.wav");
-                            m_SoundEffect = SoundEffect.FromStream(s); 
+                            using (Stream s = TitleContainer.OpenStream("message.wav"))
+                            {
+                                m_SoundEffect = SoundEffect.FromStream(s);
+                            }
                         }
                         // XNA audio needs FrameworkDispatcher.Update before Play when no XNA game
                         // loop runs. Any failure here only means no sound.
