@@ -82,8 +82,8 @@ namespace Fendelix.Phone.Pages
             {
                 var mainVM = ViewModelLocator.MainStatic;
                 var vm = mainVM.GetGroupVM(identifier);
-                // The handler is added on every navigation to this page, so returning to it more
-                // than once attaches UpdateGroup again to the same view model.
+                // The handler is added on every navigation to this page and removed in
+                // OnNavigatedFrom.
                 vm.OnContactsChanged += UpdateGroup;
 
                 DataContext = vm;
@@ -104,6 +104,17 @@ namespace Fendelix.Phone.Pages
             }
 
             CheckGroup();
+        }
+
+        protected override void OnNavigatedFrom(NavigationEventArgs e)
+        {
+            base.OnNavigatedFrom(e);
+
+            var vm = DataContext as GroupViewModel;
+            if (vm != null)
+            {
+                vm.OnContactsChanged -= UpdateGroup;
+            }
         }
 
         #endregion
