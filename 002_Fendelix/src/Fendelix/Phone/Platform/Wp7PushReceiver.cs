@@ -46,9 +46,9 @@ namespace Fendelix.Phone.Platform
         public void Setup( INetworkManager network, ILogger logger )
         {
             // A URI saved from an earlier run marks the channel as already sent, so ChannelOpen is
-            // true before any new send.
+            // true before any new send. Disable saves an empty string, which is no URI.
             string pushToken = FileSystemStorage.LoadSetting( FileSystemStorage.Setting.Network_PushToken ) as string;
-            if ( pushToken != null )
+            if ( !string.IsNullOrEmpty( pushToken ) )
             {
                 m_PushToken = pushToken;
                 m_ChannelWasSent = true;
@@ -224,13 +224,20 @@ namespace Fendelix.Phone.Platform
                     channelExists = false;
                 }
 
+                // Find may return the instance already subscribed here (ErrorOccurred rebuilds
+                // through this method), so each handler is removed before it is added and is
+                // subscribed once.
+                m_Channel.ChannelUriUpdated -= ChannelUriUpdated;
                 m_Channel.ChannelUriUpdated +=
                     new EventHandler<NotificationChannelUriEventArgs>( ChannelUriUpdated );
 
+                m_Channel.HttpNotificationReceived -= HttpNotificationReceived;
                 m_Channel.HttpNotificationReceived += new EventHandler<HttpNotificationEventArgs>( HttpNotificationReceived );
 
+                m_Channel.ShellToastNotificationReceived -= ShellToastNotificationReceived;
                 m_Channel.ShellToastNotificationReceived += new EventHandler<NotificationEventArgs>( ShellToastNotificationReceived );
 
+                m_Channel.ErrorOccurred -= ErrorOccurred;
                 m_Channel.ErrorOccurred += new EventHandler<NotificationChannelErrorEventArgs>( ErrorOccurred );
 
                 //If the channel was just created, open it
