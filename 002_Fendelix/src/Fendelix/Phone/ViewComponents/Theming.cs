@@ -459,7 +459,8 @@ namespace Fendelix.Phone.ViewComponents
             BitmapImage o2 = new BitmapImage();
             o2.CreateOptions = BitmapCreateOptions.None;
             // The stream is read from its current position, which SaveJpeg has just moved past the
-            // written data.
+            // written data, so it is rewound first.
+            outputStream.Seek(0, SeekOrigin.Begin);
             o2.SetSource(outputStream);
             return o2;
         }

@@ -588,6 +588,8 @@ namespace Fendelix.Phone.ViewModel
             m_LocalImages[photoid] = GetStreamForPicture(fullImage, 960).ToArray();
 			
 			UploadPicture(appid, fullImage, photoid);
+			// SaveJpeg leaves the stream at its end; the thumbnail is decoded from the start.
+			thumbstream.Seek(0, SeekOrigin.Begin);
 			thumbnail.SetSource(thumbstream);
 			Message theMessage;
 			if (fromCamera)
