@@ -190,7 +190,8 @@ namespace Fendelix.Phone.ViewComponents
         {
             get
             {
-                return m_TextBox.Text;
+                // In password mode there is no TextBox; the PasswordBox holds the text.
+                return m_Password ? m_PasswordBox.Password : m_TextBox.Text;
             }
             set
             {
@@ -390,9 +391,10 @@ namespace Fendelix.Phone.ViewComponents
         {
             base.OnApplyTemplate();
 
-            m_GhostText.FontSize = m_TextBox.FontSize;
-            m_GhostText.FontFamily = m_TextBox.FontFamily;
-            m_GhostText.FontWeight = m_TextBox.FontWeight;
+            // Copied from the active control, which is the PasswordBox in password mode.
+            m_GhostText.FontSize = m_FocusControl.FontSize;
+            m_GhostText.FontFamily = m_FocusControl.FontFamily;
+            m_GhostText.FontWeight = m_FocusControl.FontWeight;
         }
 
         /// <summary>
