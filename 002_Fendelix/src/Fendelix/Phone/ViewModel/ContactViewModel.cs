@@ -250,7 +250,8 @@ namespace Fendelix.Phone.ViewModel {
         private static BitmapImage DefaultDisplayPic = new BitmapImage(new Uri("/ContactDefault/thumb.jpg", UriKind.Relative));
         private static BitmapImage DefaultDisplayPicTiny = new BitmapImage(new Uri("/ContactDefault/tiny.jpg", UriKind.Relative));
         /// <summary>
-        /// Default group pictures are indexed by member count, from 0 to 9.
+        /// Default group pictures are indexed by member count, from 0 to 9; larger groups use the
+        /// last.
         /// </summary>
         private static BitmapImage[] DefaultGroupDisplayPic = new BitmapImage[] {
             new BitmapImage(new Uri("/ContactDefault/group_0.png", UriKind.Relative)),
@@ -312,9 +313,9 @@ namespace Fendelix.Phone.ViewModel {
         }
 
         private BitmapImage GetDefaultDisplayPic() {
-            // A group gets the default picture for its member count, and only counts 0 to 9 have
-            // an entry. A person gets the single default picture.
-            return m_Contact.IsGroup ? DefaultGroupDisplayPic[m_Contact.GroupMembers.Count()] : DefaultDisplayPic;
+            // A group gets the default picture for its member count; counts 0 to 9 have an entry
+            // and larger groups get the last one. A person gets the single default picture.
+            return m_Contact.IsGroup ? DefaultGroupDisplayPic[Math.Min(m_Contact.GroupMembers.Count(), DefaultGroupDisplayPic.Length - 1)] : DefaultDisplayPic;
         }
 
         public string DisplayPicOrigUrl {

@@ -36,7 +36,7 @@ namespace Fendelix.Phone.ViewModel
         private readonly BitmapImage DefaultProfileTiny = new BitmapImage(new Uri("/ContactDefault/tiny.jpg", UriKind.Relative));
         /// <summary>
         /// Indexed by group member count, so a group with 0 to 9 members gets its own default
-        /// picture; ten or more members would index past the end of this array.
+        /// picture; ten or more members get the last one.
         /// </summary>
         private BitmapImage[] DefaultGroupDisplayPic = new BitmapImage[]
         {
@@ -516,9 +516,10 @@ namespace Fendelix.Phone.ViewModel
 
         private BitmapImage GetDefaultProfileThumb(Contact contact)
         {
-            // Uses the member count as an index into the ten default group pictures.
+            // Uses the member count as an index into the ten default group pictures; larger
+            // groups get the last one.
             if (contact.IsGroup)
-                return DefaultGroupDisplayPic[contact.GroupMembers.Count()];
+                return DefaultGroupDisplayPic[Math.Min(contact.GroupMembers.Count(), DefaultGroupDisplayPic.Length - 1)];
             return DefaultProfileThumb;
         }
 
