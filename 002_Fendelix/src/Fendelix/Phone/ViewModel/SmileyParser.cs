@@ -406,8 +406,8 @@ namespace Fendelix.Phone.ViewModel
                 {
                     if (cap.Length > 0)
                     {
-                        if (earliestCapture == null ||
-                            (cap.Index <= earliestCapture.Index && cap.Length > earliestCapture.Length)
+                        if (earliestCapture == null || cap.Index < earliestCapture.Index ||
+                            (cap.Index == earliestCapture.Index && cap.Length > earliestCapture.Length)
                         )
                         {
                             earliestCapture = cap;
@@ -423,8 +423,8 @@ namespace Fendelix.Phone.ViewModel
                 {
                     if (cap.Length > 0)
                     {
-                        if (earliestCapture == null ||
-                            (cap.Index <= earliestCapture.Index && cap.Length > earliestCapture.Length)
+                        if (earliestCapture == null || cap.Index < earliestCapture.Index ||
+                            (cap.Index == earliestCapture.Index && cap.Length > earliestCapture.Length)
                         )
                         {
                             Uri uri = null;
@@ -460,8 +460,8 @@ namespace Fendelix.Phone.ViewModel
                 {
                     if (cap.Length > 0)
                     {
-                        if (earliestCapture == null ||
-                            (cap.Index <= earliestCapture.Index && cap.Length > earliestCapture.Length)
+                        if (earliestCapture == null || cap.Index < earliestCapture.Index ||
+                            (cap.Index == earliestCapture.Index && cap.Length > earliestCapture.Length)
                         )
                         {
                             // Same as for links, with "mailto:" prepended on the second try.
@@ -498,8 +498,8 @@ namespace Fendelix.Phone.ViewModel
                 {
                     if (cap.Length > 0)
                     {
-                        if (earliestCapture == null ||
-                            (cap.Index <= earliestCapture.Index && cap.Length > earliestCapture.Length)
+                        if (earliestCapture == null || cap.Index < earliestCapture.Index ||
+                            (cap.Index == earliestCapture.Index && cap.Length > earliestCapture.Length)
                         )
                         {
                             // Same as for links, with "tel:" prepended on the second try.
@@ -537,13 +537,15 @@ namespace Fendelix.Phone.ViewModel
 
             else if (isSmiley)
             {
-                // Group 0 includes the character consumed by an excluded prefix or suffix check.
-                // Trimming whitespace removes it, and the start shifts by the number of leading
-                // characters dropped: " B)" found at 10 becomes "B)" at 11.
-                string rawValue = earliestCapture.Value;
+                // Group 0 includes the character consumed by an excluded prefix or suffix check,
+                // which may be punctuation, so the text and start come from the named "smiley"
+                // group: " B)" or "(B)" found at 10 gives "B)" at 11. Trimming whitespace then
+                // changes nothing.
+                Capture smileyCapture = smileyMatch.Groups["smiley"];
+                string rawValue = smileyCapture.Value;
                 string afterLeftTrim = rawValue.TrimStart();
                 string bothSidesTrimmed = rawValue.Trim();
-                int smileyStartIndex = startingAt + earliestCapture.Index + (rawValue.Length - afterLeftTrim.Length);
+                int smileyStartIndex = startingAt + smileyCapture.Index + (rawValue.Length - afterLeftTrim.Length);
 
                 return new SmileyMatch(bothSidesTrimmed, smileyStartIndex);
             }
