@@ -154,9 +154,9 @@ namespace Fendelix.Phone.ViewModel
                 {
                     CreateMain();
                     // The lambdas read the static events when they are raised, so subscribers
-                    // added later still receive them.
-                    _main.OnNewMessage += (m, b) => OnNewMessage(m, b);
-                    _main.OnReset += () => OnReset();
+                    // added later still receive them; with none, nothing is raised.
+                    _main.OnNewMessage += (m, b) => { var handler = OnNewMessage; if (handler != null) handler(m, b); };
+                    _main.OnReset += () => { var handler = OnReset; if (handler != null) handler(); };
                 }
 
                 return _main;
