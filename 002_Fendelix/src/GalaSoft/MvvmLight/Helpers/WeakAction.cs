@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 
 namespace GalaSoft.MvvmLight.Helpers
 {
@@ -14,12 +15,24 @@ namespace GalaSoft.MvvmLight.Helpers
         private readonly Action _action;
 
         /// <summary>
+        /// Set instead of _action when the action is a public method of the owner itself, so that
+        /// no delegate holds the owner; the action is rebuilt on the owner while it is alive.
+        /// </summary>
+        private readonly MethodInfo _method;
+
+        /// <summary>
         /// Gets the Action associated to this instance.
         /// </summary>
         public Action Action
         {
             get
             {
+                if (_method != null)
+                {
+                    object owner = Target;
+                    return owner == null ? null : (Action)Delegate.CreateDelegate(typeof(Action), owner, _method);
+                }
+
                 return _action;
             }
         }
@@ -75,10 +88,31 @@ namespace GalaSoft.MvvmLight.Helpers
             object target,
             Action action)
         {
-            // Only the owner is held weakly; _action is a strong reference, and a delegate to an
-            // instance method keeps its target alive.
+            // Only the owner is held weakly. A delegate to an instance method keeps its target
+            // alive, so an action on the owner itself is kept as its method when Silverlight lets
+            // it be called by reflection (a public method of a public type); any other action is
+            // a strong reference.
             _reference = new WeakReference(target);
-            _action = action;
+            if (IsOwnPublicMethod(target, action))
+            {
+                _method = action.Method;
+            }
+            else
+            {
+                _action = action;
+            }
+        }
+
+        /// <summary>
+        /// True when action is a public instance method, of a public type, called on target itself.
+        /// </summary>
+        protected static bool IsOwnPublicMethod(object target, Delegate action)
+        {
+            return action != null
+                && target != null
+                && ReferenceEquals(action.Target, target)
+                && action.Method.IsPublic
+                && (action.Method.DeclaringType.IsPublic || action.Method.DeclaringType.IsNestedPublic);
         }
 
         /// <summary>
@@ -86,11 +120,12 @@ namespace GalaSoft.MvvmLight.Helpers
         /// </summary>
         public void Execute()
         {
-            if (_action != null
+            Action action = Action;
+            if (action != null
                 && IsAlive)
             {
                 // Runs only while the owner is still alive; otherwise the call does nothing.
-                _action();
+                action();
             }
         }
 
@@ -116,12 +151,24 @@ namespace GalaSoft.MvvmLight.Helpers
         private readonly Action<T> _action;
 
         /// <summary>
+        /// Set instead of _action when the action is a public method of the owner itself, as in
+        /// the base class.
+        /// </summary>
+        private readonly MethodInfo _method;
+
+        /// <summary>
         /// Gets the Action associated to this instance.
         /// </summary>
         public new Action<T> Action
         {
             get
             {
+                if (_method != null)
+                {
+                    object owner = Target;
+                    return owner == null ? null : (Action<T>)Delegate.CreateDelegate(typeof(Action<T>), owner, _method);
+                }
+
                 return _action;
             }
         }
@@ -138,7 +185,14 @@ namespace GalaSoft.MvvmLight.Helpers
             Action<T> action)
             : base(target, null)
         {
-            _action = action;
+            if (IsOwnPublicMethod(target, action))
+            {
+                _method = action.Method;
+            }
+            else
+            {
+                _action = action;
+            }
         }
 
         /// <summary>
@@ -146,12 +200,13 @@ namespace GalaSoft.MvvmLight.Helpers
         /// </summary>
         public new void Execute()
         {
-            if (_action != null
+            Action<T> action = Action;
+            if (action != null
                 && IsAlive)
             {
                 // Called without an argument, the action gets default(T), which is null for
                 // reference types and zero for numbers.
-                _action(default(T));
+                action(default(T));
             }
         }
 
@@ -162,10 +217,11 @@ namespace GalaSoft.MvvmLight.Helpers
         /// Action during the execution. </param>
         public void Execute(T parameter)
         {
-            if (_action != null
+            Action<T> action = Action;
+            if (action != null
                 && IsAlive)
             {
-                _action(parameter);
+                action(parameter);
             }
         }
 
