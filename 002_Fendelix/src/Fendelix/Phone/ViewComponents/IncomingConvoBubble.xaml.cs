@@ -101,7 +101,9 @@ namespace Fendelix.Phone.ViewComponents
         private void CopyBubbleMenuClick(object sender, RoutedEventArgs e)
         {
             var vm = DataContext as MessageFacade;
-            Clipboard.SetText(vm.Body);
+            // An image-only message has no body, and Clipboard.SetText rejects null.
+            if (vm.Body != null)
+                Clipboard.SetText(vm.Body);
         }
 
         Storyboard m_Storyboard1;

@@ -213,8 +213,10 @@ namespace Fendelix.Phone.ViewComponents
         private void CopyBubbleMenuClick(object sender, RoutedEventArgs e)
         {
            MessageFacade msg = this.DataContext as MessageFacade;
-            // This assumes DataContext is still the MessageFacade set in Init.
-            Clipboard.SetText(msg.Body);
+            // This assumes DataContext is still the MessageFacade set in Init. An image-only
+            // message has no body, and Clipboard.SetText rejects null.
+            if (msg.Body != null)
+                Clipboard.SetText(msg.Body);
         }
 
         #region Animation Code
