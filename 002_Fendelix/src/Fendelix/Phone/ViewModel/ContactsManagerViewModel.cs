@@ -100,8 +100,9 @@ namespace Fendelix.Phone.ViewModel
 
         /// <summary>
         /// Ends delayed mode once. Later calls find m_DelayUpdates false and do nothing. The queued
-        /// contacts are not replayed one by one. Instead every current friend is re-synced from the
-        /// contact manager, and that covers them.
+        /// adds are not replayed one by one. Instead every current friend is re-synced from the
+        /// contact manager, and that covers them; the queued removes are re-synced as well, as a
+        /// removed contact is no longer among the friends.
         /// </summary>
         public void FlushDelayedUpdates()
         {
@@ -117,6 +118,12 @@ namespace Fendelix.Phone.ViewModel
                     DispatcherHelper.UIDispatcher.BeginInvoke(() =>
                     {
                         foreach (Contact c in m_ContactManager.Friends)
+                        {
+                            GetUpdateContactViewModel(c.Identifier);
+                        }
+                        // Nothing is queued once m_DelayUpdates is false, so the list is read
+                        // here without the lock.
+                        foreach (Contact c in PendingRemoves)
                         {
                             GetUpdateContactViewModel(c.Identifier);
                         }
