@@ -353,24 +353,32 @@ namespace Fendelix.Phone.ViewModel
                         {
 
                             #region TINY CACHE
-                            // Save bitmap in tiny cache
-                            MemoryStream stream = new MemoryStream(data);
+                            // Data that does not decode gets no tiny copy, as in CreateBitmap; the
+                            // failure must not skip the reset of the loading flag below.
+                            try
+                            {
+                                // Save bitmap in tiny cache
+                                MemoryStream stream = new MemoryStream(data);
 
-                            var group_img = new BitmapImage();
-                            group_img.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
-                            group_img.SetSource(stream);
-                            var writable_bitmap = new WriteableBitmap(group_img);
+                                var group_img = new BitmapImage();
+                                group_img.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
+                                group_img.SetSource(stream);
+                                var writable_bitmap = new WriteableBitmap(group_img);
 
-                            var smallStream = new MemoryStream();
-                            // Scaled to 64x64 at quality 100; the aspect ratio is not kept, so a
-                            // non-square source is stretched.
-                            writable_bitmap.SaveJpeg(smallStream, 64, 64, 0, 100);
+                                var smallStream = new MemoryStream();
+                                // Scaled to 64x64 at quality 100; the aspect ratio is not kept, so a
+                                // non-square source is stretched.
+                                writable_bitmap.SaveJpeg(smallStream, 64, 64, 0, 100);
 
-                            byte[] smallPicData = smallStream.ToArray();
-                            CreateBitmap(smallPicData, (BitmapImage img) =>
-                                {
-                                    m_TinyImageCache.UpdateCacheItem(contact.Identifier, smallPicData, img);
-                                });
+                                byte[] smallPicData = smallStream.ToArray();
+                                CreateBitmap(smallPicData, (BitmapImage img) =>
+                                    {
+                                        m_TinyImageCache.UpdateCacheItem(contact.Identifier, smallPicData, img);
+                                    });
+                            }
+                            catch
+                            {
+                            }
                             #endregion
                         }
 
