@@ -61,7 +61,7 @@ namespace Fendelix.Phone.ViewModel
                         // file does not stop the remaining deletions.
                         try
                         {
-                            file.DeleteFile(Path.Combine(directory, f));
+                            file.DeleteFile(string.IsNullOrEmpty(directory) ? f : Path.Combine(directory, f));
                         }
                         catch (Exception ex)
                         {
@@ -71,8 +71,8 @@ namespace Fendelix.Phone.ViewModel
 
                     foreach (var d in directories)
                     {
-                        // At the root, Path.Combine is skipped so a child path like "logs" stays
-                        // relative to the store.
+                        // At the root, Path.Combine is skipped (as for the files above) so a child
+                        // path like "logs" stays relative to the store.
                         ClearDirectory(string.IsNullOrEmpty(directory) ? d : Path.Combine(directory, d));
                     }
                 }
