@@ -79,6 +79,7 @@ namespace Fendelix.Phone.ViewComponents
         {
             MemoryStream stream;
             WriteableBitmap wbmp;
+            Popup popup = null;
 
             try
             {
@@ -96,7 +97,7 @@ namespace Fendelix.Phone.ViewComponents
                     stream.ToArray(), 1);
 
                 // Show the popup
-                var popup = ShowPopup(uploadContent);
+                popup = ShowPopup(uploadContent);
              
                 // The task reports state from off the UI thread, so each outcome is marshalled
                 // back before it touches the popup or the store.
@@ -166,10 +167,14 @@ namespace Fendelix.Phone.ViewComponents
             }
             catch (Exception e)
             {
-                // An exception before the task is queued leaves m_IsUploading set to true; only
-                // the cached files are deleted here.
+                // An exception before the task is queued ends the upload: the flag is cleared so a
+                // later RetryUpload can run, any popup shown is closed, and the cached files are
+                // deleted.
+                m_IsUploading = false;
                 DispatcherHelper.CheckBeginInvokeOnUI(() =>
                 {
+                    if (popup != null)
+                        popup.IsOpen = false;
                     DeleteCache();
                 });
             }

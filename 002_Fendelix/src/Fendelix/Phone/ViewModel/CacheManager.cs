@@ -342,11 +342,14 @@ namespace Fendelix.Phone.ViewModel
                 string cacheName = MakeCacheFilename(name);
 
                 // The size is read before the existence check and returned as bytes deleted; the
-                // list entry is left in place and is dropped by the next trim.
+                // list entry is dropped too, as trims only drop files that are not in the list.
                 bytesDeleted = fs.GetFileSize(cacheName);
 
                 if (fs.FileExists(cacheName))
                     fs.DeleteFile(cacheName);
+                foreach (CacheEntry entry in m_Entries.Where(entry => entry.filename.Equals(cacheName)).ToList())
+                    DropEntry(entry);
+                SaveTokenList(m_Entries);
 
                 return bytesDeleted;
             }
