@@ -123,6 +123,33 @@ public class ConnectionTests
     }
 
     [Fact]
+    public void FailedLookupOfAnUnknownJidWaitsForTheNextSession()
+    {
+        var log = new ConcurrentQueue<string>();
+        using var server = StartServer(log.Enqueue);
+        server.TraceStanzas = true;
+        // The server fails the lookup with an error the client has no code for (not 202).
+        using var relay = new Relay(server.ChatPort, text => text.Replace("<item-not-found/>", "<internal-server-error/>"));
+        var phone = new TestPhone(Relay.Config(server, relay));
+        string user = Unique("u");
+        Jid(server, phone, user);
+        TestPhone.WaitFor(() => server.IsConnected(user), "online");
+        string ghost = Unique("ghost") + "@" + server.Domain;
+        int Lookups() => log.Count(l => l.Contains("<- <iq ") && l.Contains("jid=\"" + ghost + "\""));
+
+        phone.Do(() => phone.Core.Contacts.GetContact(ghost));
+        TestPhone.WaitFor(() => Lookups() > 0, "the lookup");
+        Thread.Sleep(1500);
+        Assert.Equal(1, Lookups());
+        Assert.True(phone.Do(() => phone.Core.Contacts.GetExistingContact(ghost).IsStub));
+
+        // The stub is asked for again on the next session.
+        server.DropConnection(user);
+        TestPhone.WaitFor(() => Lookups() == 2, "the lookup on the next session");
+        phone.Exit();
+    }
+
+    [Fact]
     public void StreamAnswerSetsServerTime()
     {
         var log = new ConcurrentQueue<string>();

@@ -95,6 +95,26 @@ public sealed class PictureTests : ChatServerTest
     }
 
     [Fact]
+    public void RequestThatIsNeverAnsweredFailsAfterTheTaskTimeout()
+    {
+        var a = NewUser("Alice");
+        // A picture server that takes the connection and never answers.
+        var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        silent.Start();
+        var held = new List<System.Net.Sockets.Socket>();
+        silent.BeginAcceptSocket(r => held.Add(silent.EndAcceptSocket(r)), null);
+        var task = new WebTask(new Uri("http://127.0.0.1:" + ((System.Net.IPEndPoint)silent.LocalEndpoint).Port + "/content/files/x"), Jpeg(), 1);
+        var failed = new ManualResetEventSlim();
+        task.OnStateChanged += (t, state, d) => { if (state == WebTask.State.STATE_FAILED) failed.Set(); };
+        var started = DateTime.UtcNow;
+        a.Phone.Do(() => a.Phone.Core.WebTasks.Enqueue(task));
+        Assert.True(failed.Wait((int)task.Timeout + 10000), "the unanswered request did not end");
+        Assert.True(DateTime.UtcNow - started >= TimeSpan.FromMilliseconds(task.Timeout), "ended before its timeout");
+        silent.Stop();
+        held.ForEach(s => s.Close());
+    }
+
+    [Fact]
     public void ProfilePictureIsServedAndOthersSeeItsNewTimestamp()
     {
         var a = NewUser("Alice");
