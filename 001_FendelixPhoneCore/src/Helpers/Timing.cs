@@ -379,11 +379,15 @@ namespace Fendelix.Phone.Core.Helpers
 
         protected static string GetThreadName(int id)
         {
-            if (!m_ThreadIds.ContainsKey(id))
+            // Read under the lock that RegisterThread takes, as another thread may be adding.
+            lock (m_ThreadIds)
             {
-                RegisterThread(id);
+                if (!m_ThreadIds.ContainsKey(id))
+                {
+                    RegisterThread(id);
+                }
+                return m_ThreadIds[id];
             }
-            return m_ThreadIds[id];
         }
 
         protected static void MarkedResult(string id, string name, int startingThread, double startTime)
