@@ -64,9 +64,9 @@ public sealed partial class ChatServer
         }
     }
 
-    /// <summary>A result; with no payload it is written &lt;iq ...&gt;&lt;/iq&gt;, never self-closed (§1.7).</summary>
+    /// <summary>A result; with no payload (an acknowledgement) it is the bare &lt;iq type="result" id="X"/&gt;.</summary>
     static void Result(ChatSession s, string id, El payload = null) =>
-        s.Send(new El("iq").A("type", "result").A("id", id).Open().Add(payload).ToString());
+        s.Send(new El("iq").A("type", "result").A("id", id).Add(payload).ToString());
 
     static void Error(ChatSession s, string id, params El[] children) =>
         s.Send(new El("iq").A("type", "error").A("id", id).Open().Add(children.Where(c => c != null)).ToString());
@@ -212,13 +212,17 @@ public sealed partial class ChatServer
         // Every field, so a profile get overwrites nothing with null; <pic> only when there is one.
         var result = new El("query", NsProfile)
             .Add(new El("email").A("confirmed", "false").Text(me.Email))
-            .Add(new El("first").Text(me.First))
-            .Add(new El("last").Text(me.Last))
+            .Add(NameElement("first", me.First))
+            .Add(NameElement("last", me.Last))
             .Add(new El("username").Text(me.Username));
         if (me.Picture != null) result.Add(new El("pic").Text(PictureBase(me)));
         result.Add(new El("push-preview").Text(me.PushPreview ? "true" : "false"));
         Result(s, id, result);
     }
+
+    /// <summary>&lt;first&gt;/&lt;last&gt;: an empty name is the empty element (&lt;last/&gt;).</summary>
+    static El NameElement(string name, string value) =>
+        string.IsNullOrEmpty(value) ? new El(name) : new El(name).Text(value);
 
     /// <summary>The base address of a user's picture; the client appends /thumb.jpg or /orig.jpg.</summary>
     internal string PictureBase(Account a) => HttpBaseUrl + "/pics/" + a.Node;

@@ -1,6 +1,6 @@
 // Stand-in for the chat service (see ChatServer.cs): the small XML builder the server writes its
 // stanzas with. It decides exactly which elements are self-closed, because the client's parsers
-// care (a result <iq> or a parsed <query> must never be self-closed; <remove/> must be).
+// care (a parsed <query> must never be self-closed; <remove/> must be).
 using System.Security;
 using System.Text;
 

@@ -72,20 +72,26 @@ namespace Fendelix.Phone.Core.Stanzas
 			switch ( reader.GetAttribute("type") )
 			{
 				case "result":
-					// A result with no child content becomes Responded without calling
-					// ParseInnerIq.
-					reader.Read();
-					if ( !(reader.NodeType == XmlNodeType.EndElement) )
+					// A result with no child content, self-closed or not, becomes Responded
+					// without calling ParseInnerIq.
+					if ( !reader.IsEmptyElement )
 					{
-						this.ParseInnerIq( reader );
+						reader.Read();
+						if ( !(reader.NodeType == XmlNodeType.EndElement) )
+						{
+							this.ParseInnerIq( reader );
+						}
 					}
 					this.State = STATE_RESPONDED;
 					break;
 				case "error":
-					reader.Read();
-					if ( !(reader.NodeType == XmlNodeType.EndElement) )
+					if ( !reader.IsEmptyElement )
 					{
-						this.ParseErrorIq( reader );
+						reader.Read();
+						if ( !(reader.NodeType == XmlNodeType.EndElement) )
+						{
+							this.ParseErrorIq( reader );
+						}
 					}
 					this.State = STATE_EXCEPTION;
 					break;
