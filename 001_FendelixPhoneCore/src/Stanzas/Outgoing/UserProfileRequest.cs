@@ -97,15 +97,13 @@ namespace Fendelix.Phone.Core.Stanzas.Outgoing
             {
                 if ("first".Equals(reader.Name))
                 {
-                    reader.Read();
-                    m_FirstName = reader.ReadContentAsString();
-                    reader.Read();
+                    // <first/> gives "", as <first></first> does; the reader ends past the element.
+                    m_FirstName = reader.ReadElementContentAsString();
                 }
                 else if ("last".Equals(reader.Name))
                 {
-                    reader.Read();
-                    m_LastName = reader.ReadContentAsString();
-                    reader.Read();
+                    // <last/> gives "", as <last></last> does; the reader ends past the element.
+                    m_LastName = reader.ReadElementContentAsString();
                 }
                 else if ("email".Equals(reader.Name))
                 {
