@@ -158,6 +158,12 @@ public sealed partial class ChatServer : IDisposable
         }
     }
 
+    /// <summary>Test hook: the &lt;device-id&gt; the user last registered or logged in with (null if none).</summary>
+    public string DeviceIdOf(string user)
+    {
+        lock (Sync) return FindUser(user)?.DeviceId;
+    }
+
     /// <summary>The user's connections that get stanzas live.</summary>
     List<ChatSession> LiveSessions(Account account) =>
         _online.TryGetValue(account.Jid, out var list) ? list.Where(s => s.Live && !s.IsClosed).ToList() : new List<ChatSession>();

@@ -75,7 +75,7 @@ namespace Fendelix.Phone.Core.Helpers {
         public static string ToHexString(byte[] data) {
             StringBuilder hex = new StringBuilder(data.Length * 2);
             foreach (byte b in data)
-                hex.Append(b.ToString("x"));
+                hex.Append(b.ToString("x2"));
             return hex.ToString();
         }
 
