@@ -35,7 +35,7 @@ namespace Fendelix.Phone.Core.Datatypes.MessageExtensions
         {
             get
             {
-                if ((Uid == null) || (AppId == null) || (Version == null)) return true;
+                if ((Uid == null) || (AppId == null) || (Version == null)) return false;
                 if (!Strings.ContainsKey("file-name")) return true;
 
                 return Strings.ContainsKey("file-size");
@@ -303,7 +303,8 @@ namespace Fendelix.Phone.Core.Datatypes.MessageExtensions
                     Key1 = "uricontent",
                     Key2 = index.ToString(),
                     Key3 = "priority",
-                    Content = cm.UriContents.ElementAt(index).Priority.ToString()
+                    // A missing priority is written as "null", the text Extract skips.
+                    Content = cm.UriContents.ElementAt(index).Priority == null ? "null" : cm.UriContents.ElementAt(index).Priority.ToString()
                 });
             }
 
