@@ -5,6 +5,7 @@ using Fendelix.Phone.Core.Stanzas.Outgoing;
 using Fendelix.Phone.Core.Storage;
 using Fendelix.Server;
 using System.IO.IsolatedStorage;
+using Microsoft.Phone.Info;
 using Xunit;
 
 namespace Fendelix.Tests;
@@ -37,16 +38,31 @@ public class AccountTests : IClassFixture<AccountTests.Server>
     static object Setting(TestPhone phone, FileSystemStorage.Setting setting) =>
         phone.Do(() => FileSystemStorage.LoadSetting(setting));
 
+    /// <summary>The phone's DeviceUniqueId on the store folder, as the phone on it reads it.</summary>
+    static byte[] DeviceUniqueId(string folder)
+    {
+        byte[] id = null;
+        ExecutionContext.Run(ExecutionContext.Capture(), _ =>
+        {
+            IsolatedStorageFile.RootFolder = folder;
+            id = (byte[])DeviceExtendedProperties.GetValue("DeviceUniqueId");
+        }, null);
+        return id;
+    }
+
     [Fact]
     public void RegisterAuthorizesANewUserAndRefusesATakenNameOrEmail()
     {
         string name = NewName("reg");
-        using var phone = new TestPhone(_server);
+        // A phone whose id has a byte under 16 (most have one): the server gets two hex digits a byte.
+        string folder = Enumerable.Range(0, 100).Select(_ => TestPhone.NewFolder()).First(f => DeviceUniqueId(f).Any(b => b < 16));
+        using var phone = new TestPhone(_server, folder);
         var request = phone.Register(name, Password);
         Assert.Equal(RegistrationRequest.STATUS_SUCCESS, request.Status);
         Assert.False(string.IsNullOrEmpty(request.Node));
         Assert.True(phone.Core.IsAuthorized);
         TestPhone.WaitFor(() => _server.IsConnected(name), "the registered user's stream");
+        Assert.Equal(Convert.ToHexStringLower(DeviceUniqueId(folder)), _server.DeviceIdOf(name));
 
         using var other = new TestPhone(_server);
         var takenName = other.Register(name, Password, NewName("m") + "@mail.test");
@@ -127,6 +143,7 @@ public class AccountTests : IClassFixture<AccountTests.Server>
                 (profile.FirstName, profile.LastName, profile.Email, profile.EmailConfirmed, profile.PushPreview));
         });
 
+        // The server acknowledges each change with a bare <iq type="result" id="..."/>.
         Assert.Equal("Bea Moe", phone.Call(cb => phone.Core.Account.ChangeName("Bea", "Moe", cb)));
         Assert.Equal(newEmail, phone.Call(cb => phone.Core.Account.ChangeEmail(newEmail, cb)));
         Assert.Equal(false, phone.Call(cb => phone.Core.Account.ChangePreview(false, cb)));
@@ -146,6 +163,12 @@ public class AccountTests : IClassFixture<AccountTests.Server>
             Assert.Equal(("Bea", "Moe", newEmail, false, false),
                 (fetched.FirstName, fetched.LastName, fetched.Email, fetched.EmailConfirmed, fetched.PushPreview));
         });
+
+        // An empty last name comes back in the profile as the empty element <last/>.
+        Assert.Equal("Bea ", phone.Call(cb => phone.Core.Account.ChangeName("Bea", "", cb)));
+        other.Do(() => other.Core.Account.RequestUpdates());
+        TestPhone.WaitFor(() => other.Do(() => fetched.LastName) == "", "the other device's profile with the empty last name");
+        Assert.Equal("Bea", other.Do(() => fetched.FirstName));
     }
 
     [Fact]

@@ -75,6 +75,32 @@ public sealed class PictureTests : ChatServerTest
         var download = new WebTask(new Uri(content.Strings["file-url"]), null, "GET", 5);
         Assert.Equal(WebTask.State.STATE_COMPLETE, Run(b.Phone, download).Last());
         Assert.Equal(picture, download.ResponseData);
+
+        // B forwards content as ConvoMessagesViewModel.CreatePlatformMessageFacadeForMessage does
+        // (Extract, then Create under a new outgoing message). First with a launch uri that names no
+        // priority: A gets the content and its uri, the priority unset.
+        void Forward(ContentMessage forwarded) => b.Phone.Do(() =>
+        {
+            var f = Message.OutgoingMessage(a.Jid, b.Phone.Core.Network.CurrentServerTime);
+            f.Attachments.Assign(ContentMessage.Create(f.Uid, forwarded));
+            b.Phone.Core.Conversations.SendMessage(f);
+        });
+        content.UriContents.Add(new UriContent { Platform = "winphone", Uri = "fendelix-camera://show" });
+        Forward(content);
+        TestPhone.WaitFor(() => a.Received.Count == 1, "the forwarded content on A");
+        var withUri = ContentMessage.Extract(a.Received.Single());
+        Assert.NotNull(withUri);
+        Assert.Equal(contentId, withUri.Uid);
+        var uri = Assert.Single(withUri.UriContents);
+        Assert.Equal(("winphone", "fendelix-camera://show", (int?)null), (uri.Platform, uri.Uri, uri.Priority));
+
+        // Then content without its version: it misses the minimum requirements, so no content goes out
+        // (the text sent after it is all A gets).
+        content.Version = null;
+        Forward(content);
+        Send(b.Phone, a.Jid, "after");
+        TestPhone.WaitFor(() => a.Received.Any(r => Text(r) == "after"), "the text after the incomplete content on A");
+        Assert.DoesNotContain(a.Received.Skip(1), r => ContentMessage.Extract(r) != null);
     }
 
     [Fact]
