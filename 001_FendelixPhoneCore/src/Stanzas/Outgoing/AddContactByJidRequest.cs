@@ -44,12 +44,15 @@ namespace Fendelix.Phone.Core.Stanzas.Outgoing
 
         public override void ParseInnerIq(XmlReader reader)
         {
+            // The namespace is checked on query itself: the node after it may be the closing iq
+            // (<query/>) or whitespace, which are in no namespace.
+            reader.MoveToContent();
+            if (!NS.Equals(reader.NamespaceURI))
+                throw new XmlException(string.Format("XMLNS does not match {0}", NS));
+
             // ReadStartElement throws XmlException if the current content is not a query element,
             // and it consumes that element.
             reader.ReadStartElement("query");
-
-            if (!NS.Equals(reader.NamespaceURI))
-                throw new XmlException(string.Format("XMLNS does not match {0}", NS));
 
             while (!("iq".Equals(reader.Name) && reader.NodeType == XmlNodeType.EndElement) && !reader.EOF)
             {

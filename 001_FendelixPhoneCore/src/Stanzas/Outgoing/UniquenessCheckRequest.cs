@@ -61,12 +61,15 @@ namespace Fendelix.Phone.Core.Stanzas.Outgoing
 
 		public override void ParseInnerIq(XmlReader reader)
 		{
-			reader.ReadStartElement("query");
-
+			// The namespace is checked on query itself: the node after it may be the closing iq
+			// (<query/>) or whitespace, which are in no namespace.
+			reader.MoveToContent();
 			if (!NS.Equals(reader.NamespaceURI))
 			{
 				throw new XmlException(String.Format("XMLNS does not match {0}", NS));
 			}
+
+			reader.ReadStartElement("query");
 
 			while (!reader.EOF)
 			{
