@@ -192,10 +192,10 @@ namespace Fendelix.Phone.Core.Stanzas
                         switch (name)
                         {
                             case "n":
-                                display = parser.ReadInnerXml();
+                                display = parser.ReadElementContentAsString();
                                 continue;
                             case "m":
-                                members.Add(parser.ReadInnerXml());
+                                members.Add(parser.ReadElementContentAsString());
                                 continue;
                         }
                     }

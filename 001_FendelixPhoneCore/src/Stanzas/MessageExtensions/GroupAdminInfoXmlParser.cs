@@ -44,19 +44,19 @@ namespace Fendelix.Phone.Core.Stanzas.MessageExtensions
                         switch (reader.Name)
                         {
                             case "n":
-                                groupName = reader.ReadInnerXml();
+                                groupName = reader.ReadElementContentAsString();
                                 break;
                             // The creator is also counted as added. If several c elements appear,
                             // all of them are added but only the last becomes Creator.
                             case "c":
-                                changedCreator = reader.ReadInnerXml();
+                                changedCreator = reader.ReadElementContentAsString();
                                 added.Add(changedCreator);
                                 break;
                             case "m":
-                                added.Add(reader.ReadInnerXml());
+                                added.Add(reader.ReadElementContentAsString());
                                 break;
                             case "l":
-                                removed.Add(reader.ReadInnerXml());
+                                removed.Add(reader.ReadElementContentAsString());
                                 break;
                             // This also steps over the opening <g> itself on the first pass, as
                             // well as any unknown element or text.
