@@ -117,8 +117,19 @@ public class StorageTests
             Assert.Equal("Lime", FileSystemStorage.LoadSetting(FileSystemStorage.Setting.Application_BubbleColor));
             Assert.Equal(true, FileSystemStorage.LoadSetting(FileSystemStorage.Setting.ChatScreen_EnterKeySend));
         });
+        // b reads the group only now: its stored message still asks for the read receipt.
+        b2.Do(() => b2.Core.Conversations.ReadConversation(jg));
+        TestPhone.WaitFor(() => StateOf(a2, jg, "hello team") == Message.MessageState.Received, "read receipt after b's restart");
         a2.Exit();
         b2.Exit();
+
+        // Right after a start, b blocks a before opening a's chat: the hidden chat keeps its dialogue.
+        var b3 = new TestPhone(server, b.Folder);
+        b3.Call(cb => b3.Core.Contacts.BlockContact(ja, cb));
+        b3.Exit();
+        var b4 = new TestPhone(server, b.Folder);
+        Assert.Equal(new[] { "hello b", "hello a" }, Bodies(b4, ja));
+        b4.Exit();
     }
 
     /// <summary>Writes a file of the old format into the phone's store folder with the core's BinarySerializer.</summary>

@@ -215,7 +215,9 @@ namespace Fendelix.Phone.Core.Storage
 				Monitor.Enter(m_StorageLock, ref lockTaken);
 
 				m_ConversationsDirty = true;
-				m_DialoguesDirty[convo.Identifier] = true; //because we dont really know what changed
+				// A dialogue not loaded into memory has nothing changed to write (its file stays).
+				if (m_Dialogues.ContainsKey(convo.Identifier))
+					m_DialoguesDirty[convo.Identifier] = true; //because we dont really know what changed
 
 				NotifyDirty();
 			}

@@ -68,9 +68,10 @@ namespace Fendelix.Phone.Core.Storage
 
             readMessage = new Message(bid, corrId, outgoing, uid, timestamp, state);
 
-            // Set after construction because the Message constructor does not take the added
-            // timestamp.
+            // Set after construction because the Message constructor takes neither the added
+            // timestamp nor the read-receipt request.
             readMessage.AddedTimestamp = added;
+            readMessage.RequestReadReceipt = requestReadReceipt;
 
             // Deserialize the extensions/attachments
             var readAttachments = reader.GetFieldList<MessageAttachment>((int)Format.Attachments, ReadAttachment);
