@@ -299,16 +299,19 @@ public class StorageTests
         Assert.NotEmpty(Directory.GetFiles(Path.Combine(phone.Folder, "dialogues")));
         Assert.True(File.Exists(Path.Combine(phone.Folder, "Messages.sdf")));
 
-        // The app's log out (ViewModelLocator.Reset); the store is looked at when the clear is done,
-        // before the managers' teardown saves what they still hold in memory.
+        // The app's log out (ViewModelLocator.Reset), with a message not saved yet; the store is looked
+        // at when the clear is done, and again after the managers' teardown has saved.
         string[] left = null;
         phone.Do(() =>
         {
+            phone.Core.Conversations.SendMessage(Message.OutgoingTextMessage("not saved yet", alice, DateTime.Now));
             phone.Core.OnClearAll += () => left = Directory.GetFiles(phone.Folder, "*", SearchOption.AllDirectories)
                 .Select(f => Path.GetRelativePath(phone.Folder, f)).Where(f => f != "__ApplicationSettings").ToArray();
             phone.Core.ClearAllAndTeardown();
         });
         Assert.Equal(new string[0], left);
+        Assert.Empty(Directory.GetFiles(phone.Folder, "*", SearchOption.AllDirectories).Where(f => File.ReadAllText(f).Contains(alice)));
+        Assert.Empty(phone.Do(() => phone.Core.Conversations.GetDialogue(alice)));
         phone.Do(() =>
         {
             IsolatedStorageSettings.Restart();

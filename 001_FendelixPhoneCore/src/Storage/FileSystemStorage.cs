@@ -155,9 +155,14 @@ namespace Fendelix.Phone.Core.Storage
                 }
                 m_MessageDC = null;
 
-                // Only the contact store is cleared here. The conversation context stays as it is.
+                // The contact and conversation stores are emptied in memory too, so nothing of them
+                // is saved again (the teardown's save, or the next change).
                 if (m_ContactContext != null) {
                     m_ContactContext.Clear();
+                    m_ContactContext.ClearAll();
+                }
+                if (m_ConvoContext != null) {
+                    m_ConvoContext.ClearAll();
                 }
             }
         }
