@@ -154,17 +154,21 @@ public class StorageTests
         string me = "me@" + Domain, alice = "alice@" + Domain, bob = "bob@" + Domain, group = "g1@groups.fendelix.com";
         string folder = TestPhone.NewFolder();
         DateTime t0 = DateTime.Now.AddHours(-1);
+        string longBody = new string('\u00e9', 12000); // 24000 UTF-8 bytes
         WriteLegacy(folder, "core\\credentials.bin", w => Section(w, () => { w.WriteString(me + "/CWP"); w.WriteString("secret"); }));
         WriteLegacy(folder, "core\\convos.bin", w => { w.WriteInt(1); w.WriteString(alice); });
         WriteLegacy(folder, "core\\convos\\" + alice, w =>
         {
-            Section(w, () => { w.WriteString(alice); w.WriteLong(t0.ToFileTime()); w.WriteBool(true); w.WriteInt(2); });
-            foreach (var (uid, sent, state, body, at) in new[] { ("m1", true, "Received", "hi alice", t0), ("m2", false, "Delivered", "hi me", t0.AddMinutes(1)) })
+            // m1b's body is of a version the conversion doesn't read, so its section ends with unread fields.
+            var messages = new[] { ("m1", true, "Received", 0, "hi alice", t0), ("m1b", true, "Received", 1, "two\nlines", t0.AddSeconds(30)),
+                ("m2", false, "Delivered", 0, "hi me", t0.AddMinutes(1)), ("m3", false, "Delivered", 0, longBody, t0.AddMinutes(2)) };
+            Section(w, () => { w.WriteString(alice); w.WriteLong(t0.ToFileTime()); w.WriteBool(true); w.WriteInt(messages.Length); });
+            foreach (var (uid, sent, state, version, body, at) in messages)
                 Section(w, () =>
                 {
                     w.WriteString(uid); w.WriteLong(at.ToFileTime()); w.WriteString(state); w.WriteString(alice);
                     w.WriteBool(sent); w.WriteBool(!sent); w.WriteInt(1);
-                    Section(w, () => { w.WriteString("MessageBody"); w.WriteInt(0); w.WriteString(body); });
+                    Section(w, () => { w.WriteString("MessageBody"); w.WriteInt(version); w.WriteString(body); });
                 });
         });
         WriteLegacy(folder, "core\\contacts.bin", w =>
@@ -209,7 +213,7 @@ public class StorageTests
             Assert.Equal(new[] { alice, bob }, phone.Core.Contacts.GetExistingContact(group).GroupMembers.OrderBy(m => m));
             Assert.True(phone.Core.Conversations.Conversations[alice].IsUnread);
         });
-        Assert.Equal(new[] { "hi alice", "hi me" }, Bodies(phone, alice));
+        Assert.Equal(new[] { "hi alice", "hi me", longBody }, Bodies(phone, alice));
         Assert.Equal(Message.MessageState.Received, StateOf(phone, alice, "hi alice"));
         phone.Exit();
 

@@ -188,7 +188,9 @@ namespace Fendelix.Phone.Core.Storage
             // The length is little-endian; a 300-byte string is stored as 0x2C, 0x01, 0x00, 0x00.
             uint result = (uint) (byte1 | (byte2 << 8) | (byte3 << 16) | (byte4 << 24));
 
-            // The payload must fit in the 20480-byte shared buffer.
+            // The shared buffer grows to fit a longer payload and keeps that size.
+            if(result > m_ReadBuffer.Length)
+                m_ReadBuffer = new byte[result];
             int read = m_Stream.Read(m_ReadBuffer, 0, (int)result);
             Advance();
             return Encoding.UTF8.GetString(m_ReadBuffer, 0, read);
@@ -244,17 +246,20 @@ namespace Fendelix.Phone.Core.Storage
 
         public void ReadEndSection()
         {
-            // Skips any fields the caller did not read, byte by byte, up to the section's '\n'. At
-            // the end of the stream it returns without loading a marker.
-            if(m_LastMarker != Marker.EndComposite) {
-                // Scroll the stream forward until we read a section break, or the last character
-                int read;
-                do
-                {
-                    read = m_Stream.ReadByte();
-                    if(read < 0) 
-                        return;
-                }  while(((byte)read) != (byte)Marker.EndComposite);
+            // Skips any fields the caller did not read, value by value (a nested section as a
+            // whole), up to the section's '\n', so a '\n' byte inside a value doesn't end it. An
+            // unknown byte is passed over on its own. At the end of the stream the reads below
+            // stop, as it reads as EndComposite.
+            while(m_LastMarker != Marker.EndComposite) {
+                switch(m_LastMarker) {
+                    case Marker.Bool: ReadBool(); break;
+                    case Marker.Int: ReadInt(); break;
+                    case Marker.Long: ReadLong(); break;
+                    case Marker.Date: ReadDateTime(); break;
+                    case Marker.String: ReadString(); break;
+                    case Marker.Composite: ReadStartSection(); ReadEndSection(); break;
+                    default: Advance(); break;
+                }
             }
             Advance();
         }
@@ -278,7 +283,8 @@ namespace Fendelix.Phone.Core.Storage
         }
         
         /// <summary>
-        /// Shared by all instances; its 20480 bytes cap any single number, date or string payload.
+        /// Shared by all instances; its 20480 bytes cap any single number or date payload, and
+        /// ReadString grows it for a longer string.
         /// </summary>
         static byte[] m_ReadBuffer = new byte[20*1024];
         
