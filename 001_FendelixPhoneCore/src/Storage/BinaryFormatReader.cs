@@ -11,6 +11,9 @@ namespace Fendelix.Phone.Core.Storage {
         private BinaryReader m_Reader;
         
         private int m_CurrentField;
+
+        // Payload length of a field whose header SkipTo read past the one asked for; not read yet.
+        private int m_FieldLength;
         
         public BinaryFormatReader(Stream stream)
         {
@@ -58,12 +61,14 @@ namespace Fendelix.Phone.Core.Storage {
 
             for (int i = 0; i < fieldCount; ++i)
             {
-                if (fieldCount <= offset || fieldCount >= length)
+                // Items outside the range are read too, so the stream stays on the next one.
+                T item = readDelegate(this);
+                if (i < offset || i - offset >= length)
                 {
                     continue;
                 }
 
-                ret.Add(readDelegate(this));
+                ret.Add(item);
             }
             return ret;
         }
@@ -80,6 +85,8 @@ namespace Fendelix.Phone.Core.Storage {
             m_CurrentField = 0;
 
             readDelegate(this);
+            // On to this field's end marker, past any nested field not read
+            SkipTo(Int32.MaxValue);
 
             m_CurrentField = oldField;
         }
@@ -96,6 +103,8 @@ namespace Fendelix.Phone.Core.Storage {
             m_CurrentField = 0;
 
             T ret = readDelegate(this);
+            // On to this field's end marker, past any nested field not read
+            SkipTo(Int32.MaxValue);
 
             m_CurrentField = oldField;
             
@@ -123,6 +132,8 @@ namespace Fendelix.Phone.Core.Storage {
                 }
                 ret.Add(val);
             }
+            // On to this field's end marker, past any item not read
+            SkipTo(Int32.MaxValue);
 
             m_CurrentField = oldField;
 
@@ -218,9 +229,11 @@ namespace Fendelix.Phone.Core.Storage {
 
         private bool SkipTo(int field)
         {
-            int fieldLength = 0;
+            int fieldLength = m_FieldLength;
+            m_FieldLength = 0;
 
-            while (m_CurrentField < field)
+            // Stops at the end marker (-1) of the nested field being read
+            while (m_CurrentField >= 0 && m_CurrentField < field)
             {
                 if (fieldLength < 0)
                 {
@@ -237,6 +250,9 @@ namespace Fendelix.Phone.Core.Storage {
 
             if (m_CurrentField != field)
             {
+                // The header read last (a later field's, or the end marker) leaves its payload
+                // for the next call to skip
+                m_FieldLength = fieldLength;
                 return false;
             }
 
