@@ -175,19 +175,28 @@ namespace Fendelix.Phone.Core.Storage
 		}
 
 		/// <summary>
-		/// Saves the outer byte budget on m_SectionStack; ReadEndSection restores it, so reads must
-		/// pair Start/End in the same nesting as the writes.
+		/// Saves the outer byte budget left after this section on m_SectionStack; ReadEndSection
+		/// restores it, so reads must pair Start/End in the same nesting as the writes.
 		/// </summary>
 		public void ReadStartSection()
 		{
 			int length = ReadInt();
 
-			m_SectionStack.Push(m_AvailableBytes);
+			m_SectionStack.Push(m_AvailableBytes - length);
 			m_AvailableBytes = length;
 		}
 
 		public void ReadEndSection() 
 		{
+			//skip what the section holds past the fields read, so the parent goes on after it
+			while (m_AvailableBytes > 0)
+			{
+				int read = m_Stream.Read(m_ReadWriteBuffer, 0, Math.Min(m_AvailableBytes, m_ReadWriteBuffer.Length));
+				if (read <= 0)
+					break;
+				m_AvailableBytes -= read;
+			}
+
 			m_AvailableBytes = m_SectionStack.Pop();
 		}
 
