@@ -39,15 +39,16 @@ namespace Fendelix.Phone.Core.Datatypes
 
         public void StartStorageThread()
         {
+            // A second call keeps the running worker and its events, as StorageContext does.
+            if (m_StorageWorker != null && m_StorageWorker.IsAlive)
+            {
+                return;
+            }
+
             m_StorageWorkerWait = new ManualResetEvent(false);
             m_StorageWorkerDelay = new AutoResetEvent(false);
             m_StorageWorker = new Thread(new ThreadStart(StorageWorkerThread));
             m_StorageWorker.Name = "Messages Storage Worker";
-
-            if (m_StorageWorker != null && m_StorageWorker.IsAlive)
-            {
-                m_StorageWorker.Abort();
-            }
 
             m_StorageWorker.Start();
         }

@@ -223,7 +223,7 @@ namespace Fendelix.Phone.Core.Storage
                         read = stream.Read(buffer, 0, buffer.Length);
 
                         data.Write(buffer, 0, read);
-                    } while (read >= buffer.Length);
+                    } while (read > 0);
 
                     UpdateCacheItem(token, data.ToArray(), true, false);
                 }

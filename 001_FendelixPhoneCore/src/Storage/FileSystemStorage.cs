@@ -684,10 +684,11 @@ namespace Fendelix.Phone.Core.Storage
                             lastUpdated = 0;
                             System.Console.Out.WriteLine("Legacy Contact Loading Jid Error");
                         }
-                        else if (isGroup)
+                        if (isGroup)
                         {
                             // Group entries carry an admin flag and a participant list. Plain
-                            // contacts have neither.
+                            // contacts have neither. They are read even for a bad jid, to reach the
+                            // flags below.
                             bool hasAdmins = reader.ReadBool();
                             List<string> participants = new List<string>();
                             int numParticipants = reader.ReadInt();
@@ -696,9 +697,10 @@ namespace Fendelix.Phone.Core.Storage
                             {
                                 participants.Add(reader.ReadString());
                             }
-                            contact = Contact.CreateGroup(jidStr, bareFirstName, participants, hasAdmins, null, hasEmail);
+                            if (jid != null)
+                                contact = Contact.CreateGroup(jidStr, bareFirstName, participants, hasAdmins, null, hasEmail);
                         }
-                        else
+                        else if (jid != null)
                         {
                             contact = Contact.CreateContact(jidStr, email, bareFirstName, firstName, lastName, hasEmail, false);
                         }
