@@ -133,7 +133,8 @@ public class ConnectionTests
         var phone = new TestPhone(Relay.Config(server, relay));
         string user = Unique("u");
         Jid(server, phone, user);
-        TestPhone.WaitFor(() => server.IsConnected(user), "online");
+        // After the first roster sync, which asks for the stubs again too.
+        TestPhone.WaitFor(() => phone.Do(() => phone.Core.Contacts.LastUpdatedTimestamp) > 0, "first roster sync");
         string ghost = Unique("ghost") + "@" + server.Domain;
         int Lookups() => log.Count(l => l.Contains("<- <iq ") && l.Contains("jid=\"" + ghost + "\""));
 
@@ -145,7 +146,7 @@ public class ConnectionTests
 
         // The stub is asked for again on the next session.
         server.DropConnection(user);
-        TestPhone.WaitFor(() => Lookups() == 2, "the lookup on the next session");
+        TestPhone.WaitFor(() => Lookups() >= 2, "the lookup on the next session");
         phone.Exit();
     }
 

@@ -103,6 +103,9 @@ public class StorageTests
         // The snapshots hold both unread flags: b has read a's chat, not the group's.
         Assert.False(b.Do(() => b.Core.Conversations.Conversations[ja].IsUnread));
         Assert.True(b.Do(() => b.Core.Conversations.Conversations[jg].IsUnread));
+        // The group's members are looked up by jid; the snapshots wait for those answers.
+        foreach (var p in new[] { a, b })
+            TestPhone.WaitFor(() => p.Do(() => !p.Core.Contacts.AllContacts.Any(x => x.IsStub)), "members resolved");
         string beforeA = Snapshot(a), beforeB = Snapshot(b);
         a.Exit();
         b.Exit();
