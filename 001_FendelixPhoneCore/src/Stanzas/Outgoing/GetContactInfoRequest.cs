@@ -82,8 +82,9 @@ namespace Fendelix.Phone.Core.Stanzas.Outgoing
 
 		public override void ParseInnerIq(XmlReader reader)
 		{
-			reader.ReadStartElement("query");
+			reader.MoveToContent();
 			if (!NS.Equals(reader.NamespaceURI)) { throw new XmlException(String.Format("XMLNS does not match {0}", NS)); }
+			reader.ReadStartElement("query");
 
 			// Scans to the end of the reader; if several items parse, the last non-null contact
 			// wins.
@@ -101,8 +102,9 @@ namespace Fendelix.Phone.Core.Stanzas.Outgoing
 
 		public override void ParseErrorIq(XmlReader reader)
 		{
-			reader.ReadStartElement("query");
+			reader.MoveToContent();
 			if (!NS.Equals(reader.NamespaceURI)) { throw new XmlException(String.Format("XMLNS does not match {0}", NS)); }
+			reader.ReadStartElement("query");
 			while (!reader.EOF)
 			{
 				// The first item-not-found sets a mode-specific error code, with the requested

@@ -71,11 +71,12 @@ namespace Fendelix.Phone.Core.Stanzas.Outgoing
         public override void ParseErrorIq(XmlReader reader)
         {
             // Throws XmlException when the current element is not "query".
-            reader.ReadStartElement("query");
+            reader.MoveToContent();
             if (!NS.Equals(reader.NamespaceURI))
             {
                 throw new XmlException(string.Format("XMLNS does not match {0}", NS));
             }
+            reader.ReadStartElement("query");
             
             while (!reader.EOF)
             {

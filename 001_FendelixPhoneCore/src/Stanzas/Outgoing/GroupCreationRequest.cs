@@ -97,11 +97,12 @@ namespace Fendelix.Phone.Core.Stanzas.Outgoing
         /// </summary>
         public override void ParseErrorIq(XmlReader reader)
         {
-            reader.ReadStartElement("query");
+            reader.MoveToContent();
             if (!NS.Equals(reader.NamespaceURI))
             {
                 throw new XmlException(string.Format("XMLNS does not match {0}", NS));
             }
+            reader.ReadStartElement("query");
 
             while (!reader.EOF)
             {

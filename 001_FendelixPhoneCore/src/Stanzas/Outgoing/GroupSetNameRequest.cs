@@ -51,11 +51,12 @@ namespace Fendelix.Phone.Core.Stanzas.Outgoing
 
         public override void ParseErrorIq(XmlReader reader)
         {
-            reader.ReadStartElement("query");
+            reader.MoveToContent();
             if (!NS.Equals(reader.NamespaceURI))
             {
                 throw new XmlException(String.Format("XMLNS does not match {0}", NS));
             }
+            reader.ReadStartElement("query");
             while (!reader.EOF)
             {
                 if ("deleted".Equals(reader.Name))

@@ -24,11 +24,12 @@ namespace Fendelix.Phone.Core.Stanzas.Outgoing
 
         public override void ParseInnerIq(XmlReader reader)
         {
-            reader.ReadStartElement("query");
+            reader.MoveToContent();
             if (!NS.Equals(reader.NamespaceURI))
             {
                 throw new XmlException(String.Format("XMLNS does not match {0}", NS));
             }
+            reader.ReadStartElement("query");
             while (!("query".Equals(reader.Name) && reader.NodeType==XmlNodeType.EndElement) && !reader.EOF)
             {
                 reader.Read();

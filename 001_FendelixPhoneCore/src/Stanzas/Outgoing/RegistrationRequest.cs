@@ -139,11 +139,12 @@ namespace Fendelix.Phone.Core.Stanzas.Outgoing
 		public override void ParseInnerIq(System.Xml.XmlReader reader)
 		{
 			string node;
-			reader.ReadStartElement("query");
+			reader.MoveToContent();
 			if (!NS.Equals(reader.NamespaceURI))
 			{
 				throw new XmlException("XMLNS does not match jabber:iq:register");
 			}
+			reader.ReadStartElement("query");
 
 			while (!reader.EOF)
 			{
@@ -177,12 +178,12 @@ namespace Fendelix.Phone.Core.Stanzas.Outgoing
 
 			string typeString = null;
 
-			reader.ReadStartElement("query");
-
+			reader.MoveToContent();
 			if (!NS.Equals(reader.NamespaceURI))
 			{
 				throw new XmlException("XMLNS does not match jabber:iq:register");
 			}
+			reader.ReadStartElement("query");
 
 			// When no <error> is found, the reader is at end of input and the status stays
 			// unchanged.

@@ -31,11 +31,12 @@ namespace Fendelix.Phone.Core.Stanzas.Outgoing
 
         public override void ParseInnerIq(XmlReader reader)
         {
-            reader.ReadStartElement("query");
+            reader.MoveToContent();
             if (!NS.Equals(reader.NamespaceURI))
             {
                 return;
             }
+            reader.ReadStartElement("query");
             while (!(reader.NodeType == XmlNodeType.EndElement && "query".Equals(reader.Name)) && !reader.EOF)
             {
                 if ("item".Equals(reader.Name))
