@@ -118,6 +118,19 @@ public class ConnectionTests
         Assert.Equal(2, log.Count(l => l.Contains("<- <message ") && l.Contains("id=\"" + message.Uid + "\"")));
         TestPhone.WaitFor(() => log.Any(l => l.Contains("duplicate stanza " + message.Uid)), "the resend seen as a duplicate");
         Assert.Equal(new[] { "only once" }, b.Do(() => b.Core.Conversations.GetDialogue(ja).Select(Text).ToArray()));
+
+        // A text sent just as the connection drops goes out once, on the next connection.
+        var texts = new List<string> { "only once" };
+        for (int i = 0; i < 10; i++)
+        {
+            server.DropConnection(ua);
+            texts.Add("dropped " + i);
+            var text = Send(a, jb, texts[^1]);
+            TestPhone.WaitFor(() => a.Do(() => text.ReadState) >= Message.MessageState.Sent, "ack of the text sent at drop " + i);
+        }
+        TestPhone.WaitFor(() => b.Do(() => b.Core.Conversations.GetDialogue(ja).Count) >= texts.Count, "b receives the texts");
+        Thread.Sleep(300);
+        Assert.Equal(texts, b.Do(() => b.Core.Conversations.GetDialogue(ja).Select(Text).ToList()));
         a.Exit();
         b.Exit();
     }

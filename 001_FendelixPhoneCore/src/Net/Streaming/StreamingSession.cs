@@ -375,7 +375,7 @@ namespace Fendelix.Phone.Core.Net.Streaming {
 
         void WriteAStanza() {
             OutgoingXmppStanza stanza;
-            while ((stanza = _stanzaController.GetNextStanzaToWrite()) != null) {
+            while (_state == StreamState.Open && (stanza = _stanzaController.GetNextStanzaToWrite()) != null) {
                 if (stanza.ExpectsAck()) {
                     new Timer(TimeoutAck, stanza, ACK_TIMEOUT, -1);
                 }
