@@ -1,35 +1,28 @@
 using System;
+using System.Diagnostics;
+using System.Diagnostics.CodeAnalysis;
 using System.Windows.Input;
 
 namespace GalaSoft.MvvmLight.Command
 {
     /// <summary>
-    /// A command whose sole purpose is to 
-    /// relay its functionality to other
-    /// objects by invoking delegates. The
-    /// default return value for the CanExecute
-    /// method is 'true'. This class allows you
-    /// to accept command parameters in the
-    /// Execute and CanExecute methods.
+    /// A command whose sole purpose is to relay its functionality to other
+    /// objects by invoking delegates. The default return value for the CanExecute
+    /// method is 'true'. This class does not allow you to accept command parameters in the
+    /// Execute and CanExecute callback methods.
     /// </summary>
-    /// <typeparam name="T">The type of the command parameter.</typeparam>
-    public class RelayCommand<T> : ICommand
+    public class RelayCommand : ICommand
     {
-        #region Fields
-
-        private readonly Action<T> _execute;
-
-        private readonly Predicate<T> _canExecute;
-        
-        #endregion // Fields
-
-        #region Constructors
+        private readonly Action _execute;
+        private readonly Func<bool> _canExecute;
 
         /// <summary>
-        /// Creates a new command that can always execute.
+        /// Initializes a new instance of the RelayCommand class that 
+        /// can always execute.
         /// </summary>
         /// <param name="execute">The execution logic.</param>
-        public RelayCommand(Action<T> execute)
+        /// <exception cref="ArgumentNullException">If the execute argument is null.</exception>
+        public RelayCommand(Action execute)
             : this(execute, null)
         {
         }
@@ -39,10 +32,11 @@ namespace GalaSoft.MvvmLight.Command
         /// </summary>
         /// <param name="execute">The execution logic.</param>
         /// <param name="canExecute">The execution status logic.</param>
-        public RelayCommand(Action<T> execute, Predicate<T> canExecute)
+        /// <exception cref="ArgumentNullException">If the execute argument is null.</exception>
+        public RelayCommand(Action execute, Func<bool> canExecute)
         {
-            // A null execute is rejected here, so Execute never needs its own check. A null
-            // canExecute is allowed and means the command can always run.
+            // Checked here so a bad command fails when it is built, not later on the first
+            // Execute.
             if (execute == null)
             {
                 throw new ArgumentNullException("execute");
@@ -51,41 +45,49 @@ namespace GalaSoft.MvvmLight.Command
             _execute = execute;
             _canExecute = canExecute;
         }
-        #endregion // Constructors
-
-        #region ICommand Members
 
         /// <summary>
-        /// Raised when RaiseCanExecuteChanged is called.
+        /// Defines the method that determines whether the command can execute in its current state.
+        /// </summary>
+        /// <param name="parameter">This parameter will always be ignored.</param>
+        /// <returns>true if this command can be executed; otherwise, false.</returns>
+        [DebuggerStepThrough]
+        public bool CanExecute(object parameter)
+        {
+            // With no canExecute delegate, the command is always enabled.
+            return _canExecute == null || _canExecute();
+        }
+
+        /// <summary>
+        /// Occurs when changes occur that affect whether or not the command should execute.
         /// </summary>
         public event EventHandler CanExecuteChanged;
 
         /// <summary>
-        /// Raises the <see cref="CanExecuteChanged"/> event.
+        /// Raises the <see cref="CanExecuteChanged" /> event.
         /// </summary>
         public void RaiseCanExecuteChanged()
         {
-            // The handler is copied to a local so that an unsubscribe between the null check and
-            // the call cannot leave a null to invoke.
+            // Copied to a local so a handler removed on another thread between the null check and
+            // the call cannot cause a null reference.
             var handler = CanExecuteChanged;
             if (handler != null)
             {
-                handler(this, EventArgs.Empty);
+                handler(
+                    this,
+                    EventArgs.Empty);
             }
         }
 
-        public bool CanExecute(object parameter)
-        {
-            // The cast throws InvalidCastException when parameter is not a T, and
-            // NullReferenceException when it is null and T is a value type.
-            return _canExecute == null || _canExecute((T)parameter);
-        }
-
+        /// <summary>
+        /// Defines the method to be called when the command is invoked.
+        /// </summary>
+        /// <param name="parameter">This parameter will always be ignored.</param>
         public void Execute(object parameter)
         {
-            // CanExecute is not consulted here; callers decide whether to check it first.
-            _execute((T)parameter);
+            // The parameter is ignored, and CanExecute is not checked here. Callers rely on the
+            // binding to honor it.
+            _execute();
         }
-        #endregion // ICommand Members
     }
 }
