@@ -672,7 +672,7 @@ namespace Fendelix.Phone.Pages
                 UnscheduleIsTyping();
             }
 
-            m_IsTypingTimer = new Timer((object obj) =>
+            m_IsTypingTimer = new Timer((object state) =>
                 {
                     IsTypingUpdate();
                 }, null, IS_TYPING_SEND_PERIOD, IS_TYPING_SEND_PERIOD);
@@ -702,7 +702,7 @@ namespace Fendelix.Phone.Pages
             m_CurrentlyDisplayed = true;
 
             // The conversation id arrives under the query key "Jid".
-            string BinId = NavigationContext.QueryString["Jid"];
+            string binId = NavigationContext.QueryString["Jid"];
 
             switch (this.Orientation)
             {
@@ -724,9 +724,9 @@ namespace Fendelix.Phone.Pages
             // stack it keeps its DataContext and list.
             if (DataContext == null)
             {
-                m_Convo = ViewModelLocator.MainStatic.GetConvoMessagesVM(BinId);
+                m_Convo = ViewModelLocator.MainStatic.GetConvoMessagesVM(binId);
                 DataContext = m_Convo;
-                ViewModelLocator.MainStatic.WaitForConvoLoad(BinId);
+                ViewModelLocator.MainStatic.WaitForConvoLoad(binId);
             }
 
             Timing.EndMeasure(getDataContext);
@@ -1003,10 +1003,10 @@ namespace Fendelix.Phone.Pages
                 // The text box is replaced with a new empty one instead of clearing the text.
                 // Focus is restored if the box had it, so the keyboard stays open.
                 var refocus = FocusManager.GetFocusedElement() == ToSend || m_HadFocus;
-                var oldTextBox = new TextBox();
-                SetupTextBox(oldTextBox);
+                var newTextBox = new TextBox();
+                SetupTextBox(newTextBox);
 
-                ToSend.TextBox = oldTextBox;
+                ToSend.TextBox = newTextBox;
 
                 if (refocus)
                 {
@@ -1330,9 +1330,9 @@ namespace Fendelix.Phone.Pages
             }
             else
             {
-                var camTask = new PhotoChooserTask();
+                var chooserTask = new PhotoChooserTask();
                 m_PendingCamera = true;
-                camTask.Completed += (source, result) =>
+                chooserTask.Completed += (source, result) =>
                 {
                     if (result.TaskResult == TaskResult.OK)
                     {
@@ -1363,7 +1363,7 @@ namespace Fendelix.Phone.Pages
                         SetPlatformLoadingSpinner(false);
                     });
                 };
-                camTask.Show();
+                chooserTask.Show();
             }
         }
 
@@ -1508,8 +1508,6 @@ namespace Fendelix.Phone.Pages
         {
             var sb = sender as ScrollBar;
 
-            var value = sb.Value;
-
             m_StuckAtBottom = false;
 
             // Within 5 px of the end counts as at the bottom, so new content keeps the view
@@ -1550,17 +1548,17 @@ namespace Fendelix.Phone.Pages
             //If I found the element I want to return it because he has already found correct one
             //or there is no correct element and it will be return null
 
-            int ChildNumber = VisualTreeHelper.GetChildrenCount(parent);
+            int childCount = VisualTreeHelper.GetChildrenCount(parent);
             UIElement element = null;
 
-            if (ChildNumber > 0)
+            if (childCount > 0)
             {
-                for (int i = 0; i < ChildNumber; i++)
+                for (int i = 0; i < childCount; i++)
                 {
-                    object Child = VisualTreeHelper.GetChild(parent, i);
-                    if (Child.GetType() == targetType)
+                    object child = VisualTreeHelper.GetChild(parent, i);
+                    if (child.GetType() == targetType)
                     {
-                        return Child as UIElement;
+                        return child as UIElement;
                     }
                     else
                     {
