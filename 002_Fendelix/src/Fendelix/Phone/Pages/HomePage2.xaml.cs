@@ -27,7 +27,7 @@ namespace Fendelix.Phone.Pages
         private DispatcherTimer m_ScreenshotDispatcher;
         private int m_LastPos;
         private bool m_UsedPic;
-        private bool FirstLoad = true;
+        private bool m_FirstLoad = true;
 
         /// <summary>
         /// The cached preview is kept per theme, so a snapshot taken in one theme is never shown
@@ -43,9 +43,9 @@ namespace Fendelix.Phone.Pages
 
         public HomePage2()
         {
-            var blah = Timing.BeginMeasure("Homepage Load");
+            var homepageLoad = Timing.BeginMeasure("Homepage Load");
             InitializeComponent();
-            Timing.EndMeasure(blah);
+            Timing.EndMeasure(homepageLoad);
 
             var fs = new Wp7FileSystem();
 
@@ -58,9 +58,9 @@ namespace Fendelix.Phone.Pages
                 // The first pixel is read to check the cached image. In the light theme a black
                 // first pixel (RGB 0, alpha ignored) means the snapshot does not match the current
                 // background, so it is not shown.
-                var temp = new WriteableBitmap(preview);
+                var previewBitmap = new WriteableBitmap(preview);
                 bool ok = true;
-                if (Theming.IsLightTheme && (temp.Pixels[0] & 0x00FFFFFF) == 0)
+                if (Theming.IsLightTheme && (previewBitmap.Pixels[0] & 0x00FFFFFF) == 0)
                     ok = false;
 
                 if (ok)
@@ -146,7 +146,7 @@ namespace Fendelix.Phone.Pages
 
             Dispatcher.BeginInvoke(() =>
             {
-                var blah = Timing.BeginMeasure("ListRender");
+                var listRender = Timing.BeginMeasure("ListRender");
                 var fs = new Wp7FileSystem();
                 try
                 {
@@ -159,7 +159,7 @@ namespace Fendelix.Phone.Pages
                     // preview is never loaded at the next start.
                     fs.DeleteFile(ConvoListPreviewUri);
                 }
-                Timing.EndMeasure(blah);
+                Timing.EndMeasure(listRender);
             });
         }
 
@@ -196,14 +196,14 @@ namespace Fendelix.Phone.Pages
 
             base.OnNavigatedTo(e);
 
-            var oldMode = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.ConvoScreen_Position) as int?;
-            m_LastPos = oldMode != null ? oldMode.Value : 0;
+            var savedPos = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.ConvoScreen_Position) as int?;
+            m_LastPos = savedPos != null ? savedPos.Value : 0;
 
             // The one-time setup below runs only on the first navigation to this instance. Later
             // returns just refresh the preview.
-            if (FirstLoad)
+            if (m_FirstLoad)
             {
-                FirstLoad = false;
+                m_FirstLoad = false;
 
                 // Moves the older agreement flag from application settings into file storage, then
                 // removes the old key so this runs once.
@@ -433,8 +433,8 @@ namespace Fendelix.Phone.Pages
                     Dispatcher.BeginInvoke(() =>
                         {
                             var template = Resources["contactList"];
-                            var dataTemp = template as DataTemplate;
-                            ContactPivot.Content = dataTemp.LoadContent();
+                            var dataTemplate = template as DataTemplate;
+                            ContactPivot.Content = dataTemplate.LoadContent();
                             ViewModelLocator.MainStatic.ContactsManagerVM.FlushDelayedUpdates();
                         });
                 }
