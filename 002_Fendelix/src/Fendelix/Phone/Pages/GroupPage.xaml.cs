@@ -518,11 +518,11 @@ namespace Fendelix.Phone.Pages
                     }
                 }
             }
-            var _contactListPopup =  new ContactListPopup("ADD TO CONVERSATION", "add a contact", "Name", "No one to invite.", false, contacts);
-            m_ContactListPopup = ShowPopup(_contactListPopup);
+            var contactList =  new ContactListPopup("ADD TO CONVERSATION", "add a contact", "Name", "No one to invite.", false, contacts);
+            m_ContactListPopup = ShowPopup(contactList);
             // A new handler is attached to each new popup. m_BlockUi stops a second selection from
             // starting another add while one is pending.
-            _contactListPopup.OnContactSelected += (cvm) =>
+            contactList.OnContactSelected += (cvm) =>
                 {
                     if (m_BlockUi) return;
 
