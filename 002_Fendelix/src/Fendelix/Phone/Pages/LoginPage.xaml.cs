@@ -45,12 +45,12 @@ namespace Fendelix.Phone.Pages
         {
             base.OnNavigatedTo(e);
 
-            var VM = DataContext as LoginViewModel;
+            var vm = DataContext as LoginViewModel;
             // Handlers are attached on every navigation to the page and detached in
             // OnNavigatedFrom. Keeping the two paired avoids duplicate callbacks when the page is
             // revisited.
-            VM.OnLoggedIn += OnLoggedIn;
-            VM.OnLoginFailed += OnLoginFailed;
+            vm.OnLoggedIn += OnLoggedIn;
+            vm.OnLoginFailed += OnLoginFailed;
 
             if (m_First)
             {
@@ -62,9 +62,9 @@ namespace Fendelix.Phone.Pages
         {
             base.OnNavigatedFrom(e);
 
-            var VM = DataContext as LoginViewModel;
-            VM.OnLoggedIn -= OnLoggedIn;
-            VM.OnLoginFailed -= OnLoginFailed;
+            var vm = DataContext as LoginViewModel;
+            vm.OnLoggedIn -= OnLoggedIn;
+            vm.OnLoginFailed -= OnLoginFailed;
         }
 
         /// <summary>
@@ -143,12 +143,12 @@ namespace Fendelix.Phone.Pages
 
         void btnLogin_Click(object sender, EventArgs e)
         {
-            var VM = DataContext as LoginViewModel;
+            var vm = DataContext as LoginViewModel;
 
             DisableUI();
             SetShowProgress(true);
 
-            VM.ClickLogin();
+            vm.ClickLogin();
         }
 
         private void EnableUI()
