@@ -219,7 +219,7 @@ namespace Fendelix.Phone.Pages
                             FinishedLoading(fullSize);
                         }
                     };
-                    fullSize.ImageFailed += delegate(object obj, System.Windows.ExceptionRoutedEventArgs routedArgs)
+                    fullSize.ImageFailed += delegate(object sender, System.Windows.ExceptionRoutedEventArgs routedArgs)
                     {
                         Loading.IsIndeterminate = false;
                         Loading.Visibility = System.Windows.Visibility.Collapsed;
