@@ -263,13 +263,13 @@ namespace Fendelix.Phone.Pages
             // Fits the whole image on screen. It scales to the screen width when the resulting
             // height still fits, otherwise it scales to the height. For example, 1000x500 in
             // portrait gives 480/1000*500 = 240 < 800, so s = 0.48 and the image becomes 480x240.
-            if ((double)width / Display.Width * Display.Height < (double)height)
+            if (width / Display.Width * Display.Height < height)
             {
-                s = (double)width / Display.Width;
+                s = width / Display.Width;
             }
             else
             {
-                s = (double)height / Display.Height;
+                s = height / Display.Height;
             }
             Display.Width *= s;
             Display.Height *= s;
