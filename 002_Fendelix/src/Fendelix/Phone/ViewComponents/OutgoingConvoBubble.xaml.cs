@@ -243,9 +243,9 @@ namespace Fendelix.Phone.ViewComponents
             this.m_Storyboard1.Children.Add(timestampopac1);
 
 
-            // The cast and the orientation check are evaluated once here, so the direction is
+            // The orientation check is evaluated once here, so the direction is
             // fixed when the animation is first built.
-            if (((Orientation)Backdrop.Orientation) == Orientation.Vertical)
+            if (Backdrop.Orientation == Orientation.Vertical)
             {
 
                 DoubleAnimation timestampwidth1 = new DoubleAnimation();
@@ -275,7 +275,7 @@ namespace Fendelix.Phone.ViewComponents
             Storyboard.SetTargetProperty(timestampopac2, new PropertyPath("Opacity"));
             this.m_Storyboard2.Children.Add(timestampopac2);
 
-            if (((Orientation)Backdrop.Orientation) == Orientation.Vertical)
+            if (Backdrop.Orientation == Orientation.Vertical)
             {
 
                 DoubleAnimation timestampwidth2 = new DoubleAnimation();
@@ -330,7 +330,7 @@ namespace Fendelix.Phone.ViewComponents
 
         private void OnBackdropTap(object sender, RoutedEventArgs e)
         {
-            if (((Orientation)Backdrop.Orientation) == Orientation.Vertical)
+            if (Backdrop.Orientation == Orientation.Vertical)
             {
                 if (!m_AnimationSetup)
                 {
