@@ -13,7 +13,7 @@ namespace Fendelix.Phone.ViewComponents
     public partial class SystemConvoBubble : ConvoBubble
     {
         public delegate void Clicked(MessageFacade msg);
-        Clicked nh;
+        Clicked m_OnClicked;
 
         /// <summary>
         /// displayPic is not used; system messages show only the body text.
@@ -33,37 +33,37 @@ namespace Fendelix.Phone.ViewComponents
         {
             add
             {
-                Clicked tmpEvent = nh;
+                Clicked tmpEvent = m_OnClicked;
                 Clicked previousHandler;
                 do
                 {
                     previousHandler = tmpEvent;
                     Clicked newHandler = (Clicked)Delegate.Combine(previousHandler, value);
-                    tmpEvent = System.Threading.Interlocked.CompareExchange<Clicked>(ref nh, newHandler, previousHandler);
+                    tmpEvent = System.Threading.Interlocked.CompareExchange<Clicked>(ref m_OnClicked, newHandler, previousHandler);
                 } while (tmpEvent != previousHandler);
             }
             remove
             {
-                Clicked tmpEvent = nh;
+                Clicked tmpEvent = m_OnClicked;
                 Clicked previousHandler;
                 do
                 {
                     previousHandler = tmpEvent;
                     Clicked newHandler = (Clicked)Delegate.Remove(previousHandler, value);
-                    tmpEvent = System.Threading.Interlocked.CompareExchange<Clicked>(ref nh, newHandler, previousHandler);
+                    tmpEvent = System.Threading.Interlocked.CompareExchange<Clicked>(ref m_OnClicked, newHandler, previousHandler);
                 } while (tmpEvent != previousHandler);
             }
         }
 
         /// <summary>
-        /// nh is read twice here, so a handler removed between the check and the call on another
+        /// m_OnClicked is read twice here, so a handler removed between the check and the call on another
         /// thread could leave it null.
         /// </summary>
         private void UserControl_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             MessageFacade msg = this.DataContext as MessageFacade;
-            if (nh != null)
-                nh(msg);
+            if (m_OnClicked != null)
+                m_OnClicked(msg);
         }
 
     }
