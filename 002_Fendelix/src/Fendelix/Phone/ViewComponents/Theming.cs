@@ -198,7 +198,7 @@ namespace Fendelix.Phone.ViewComponents
             CheckIncoming.UriSource = new Uri("/images/ListScreen/incoming_receipt.png", UriKind.Relative);
         }
 
-        private static int number = 0;
+        private static int m_ColoringCount = 0;
 
         /// <summary>
         /// Tints a receipt with the theme foreground, or with the accent when accent is true, over
@@ -207,7 +207,7 @@ namespace Fendelix.Phone.ViewComponents
         /// </summary>
         private static BitmapImage CreateColorReceipt(BitmapImage img, bool accent)
         {
-            IAsyncResult timing = Core.Helpers.Timing.BeginMeasure("Coloring" + (++number));
+            IAsyncResult timing = Core.Helpers.Timing.BeginMeasure("Coloring" + (++m_ColoringCount));
             SolidColorBrush fg = Application.Current.Resources["PhoneForegroundBrush"] as SolidColorBrush;
             SolidColorBrush bg = Application.Current.Resources["PhoneBackgroundBrush"] as SolidColorBrush;
             SolidColorBrush a = Application.Current.Resources["PhoneAccentBrush"] as SolidColorBrush;
@@ -216,9 +216,9 @@ namespace Fendelix.Phone.ViewComponents
             uint color = (uint)(0xff000000 | (fg.Color.R << 16) | (fg.Color.G << 8) | (fg.Color.B));
             uint bgcolor = (uint)(0xff000000 | (bg.Color.R << 16) | (bg.Color.G << 8) | (bg.Color.B));
             uint acolor = (uint)(0xff000000 | (a.Color.R << 16) | (a.Color.G << 8) | (a.Color.B));
-            BitmapImage o = Colorize(img, accent ? acolor : color, bgcolor);
+            BitmapImage result = Colorize(img, accent ? acolor : color, bgcolor);
             Core.Helpers.Timing.EndMeasure(timing);
-            return o;
+            return result;
         }
 
         /// <summary>
@@ -438,11 +438,11 @@ namespace Fendelix.Phone.ViewComponents
             uint bggreen = (bgcolor & 0x0000ff00) >> 0x08;
             uint bgblue = (bgcolor & 0x000000ff);
 
-            int canvasFillerCount = src.PixelHeight * src.PixelWidth;
+            int pixelCount = src.PixelHeight * src.PixelWidth;
             int[] spixels = src.Pixels;
             // Blends linearly by alpha: with color 0xFFFFFFFF, bgcolor 0xFF000000 and a = 128,
             // each channel is (255*128 + 127*0)/255 = 128.
-            for (int i = 0; i < canvasFillerCount; i++)
+            for (int i = 0; i < pixelCount; i++)
             {
                 long a = (spixels[i] & 0xFF000000) >> 24;
                 long r = (red * a + ((0xFF - a) * bgred)) / 0xFF;
@@ -450,19 +450,19 @@ namespace Fendelix.Phone.ViewComponents
                 long b = (blue * a + ((0xFF - a) * bgblue)) / 0xFF;
                 // The top byte is left 0, so the pixels hold no alpha; SaveJpeg writes no alpha
                 // channel, so the result comes out fully opaque.
-                long o = (r << 16) | (g << 8) | (b << 0);
-                spixels[i] = (int)o;
+                long pixel = (r << 16) | (g << 8) | (b << 0);
+                spixels[i] = (int)pixel;
             }
             // Re-encoding as a JPEG at quality 100 detaches the result from the WriteableBitmap so
             // it can be set as an ordinary BitmapImage source.
             src.SaveJpeg(outputStream, src.PixelWidth, src.PixelHeight, 0, 100);
-            BitmapImage o2 = new BitmapImage();
-            o2.CreateOptions = BitmapCreateOptions.None;
+            BitmapImage result = new BitmapImage();
+            result.CreateOptions = BitmapCreateOptions.None;
             // The stream is read from its current position, which SaveJpeg has just moved past the
             // written data, so it is rewound first.
             outputStream.Seek(0, SeekOrigin.Begin);
-            o2.SetSource(outputStream);
-            return o2;
+            result.SetSource(outputStream);
+            return result;
         }
 
 
