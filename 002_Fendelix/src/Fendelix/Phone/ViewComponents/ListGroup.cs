@@ -39,12 +39,12 @@ namespace Fendelix.Phone.ViewComponents
 
         public IEnumerator<T> GetEnumerator()
         {
-            return ((IEnumerable<T>)Items).GetEnumerator();
+            return Items.GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()
         {
-            return ((IEnumerable<T>)Items).GetEnumerator();
+            return Items.GetEnumerator();
         }
     }
 }
