@@ -51,13 +51,13 @@ namespace Fendelix.Phone.Views
 		{
 			base.OnNavigatedTo(e);
 			this.m_Imgname = base.NavigationContext.QueryString["Imgname"];
-			string text = base.NavigationContext.QueryString["Task"];
+			string task = base.NavigationContext.QueryString["Task"];
 			// Returning from the camera or chooser navigates to this page again. The flag prevents
 			// the task from being launched a second time.
 			if (this.m_First)
 			{
 				this.m_First = false;
-				if ("camera".Equals(text))
+				if ("camera".Equals(task))
 				{
 					CameraCaptureTask cap = new CameraCaptureTask();
 					cap.Completed += delegate(object source, PhotoResult result)
@@ -66,22 +66,22 @@ namespace Fendelix.Phone.Views
 						{
 							base.Dispatcher.BeginInvoke(delegate
 							{
-								byte[] array = new byte[1024];
-								Stream stream = new MemoryStream();
+								byte[] buffer = new byte[1024];
+								Stream photoStream = new MemoryStream();
 								Stream chosenPhoto = result.ChosenPhoto;
 								int count;
 								do
 								{
-									count = chosenPhoto.Read(array, 0, array.Length);
-									stream.Write(array, 0, count);
+									count = chosenPhoto.Read(buffer, 0, buffer.Length);
+									photoStream.Write(buffer, 0, count);
 								}
-								while (count >= array.Length);
-								stream.Seek(0L, SeekOrigin.Begin);
-								byte[] array2 = ((MemoryStream)stream).ToArray();
+								while (count >= buffer.Length);
+								photoStream.Seek(0L, SeekOrigin.Begin);
+								byte[] photoBytes = ((MemoryStream)photoStream).ToArray();
 								// A copy of every accepted camera shot is also saved to the
 								// phone's media library under a random name.
-								new MediaLibrary().SavePicture(string.Format("Fendelix-{0}.jpg", Math.Abs(new Random().Next())), array2);
-								this.GotPicture(stream);
+								new MediaLibrary().SavePicture(string.Format("Fendelix-{0}.jpg", Math.Abs(new Random().Next())), photoBytes);
+								this.GotPicture(photoStream);
 							});
 							return;
 						}
@@ -125,7 +125,7 @@ namespace Fendelix.Phone.Views
 					}).Start();
 					return;
 				}
-				if ("chooser".Equals(text))
+				if ("chooser".Equals(task))
 				{
 					PhotoChooserTask choose = new PhotoChooserTask();
 					choose.Completed += delegate(object source, PhotoResult result)
@@ -199,23 +199,23 @@ namespace Fendelix.Phone.Views
 		/// </summary>
 		private void GotPicture(Stream stream)
 		{
-			Stream stream2 = new MemoryStream();
-			byte[] array = new byte[1024];
+			Stream copy = new MemoryStream();
+			byte[] buffer = new byte[1024];
 			int count;
 			// Copying stops at the first read shorter than 1024 bytes, which includes a
 			// zero-length read at end of stream.
 			do
 			{
-				count = stream.Read(array, 0, array.Length);
-				stream2.Write(array, 0, count);
+				count = stream.Read(buffer, 0, buffer.Length);
+				copy.Write(buffer, 0, count);
 			}
-			while (count >= array.Length);
+			while (count >= buffer.Length);
 			BitmapImage bitmapImage = new BitmapImage();
 			bitmapImage.CreateOptions = BitmapCreateOptions.None;
-			bitmapImage.SetSource(stream2);
+			bitmapImage.SetSource(copy);
 			this.SetPicture(bitmapImage);
-			stream2.Seek(0L, SeekOrigin.Begin);
-			JpegInfo jpegInfo = ExifReader.ReadJpeg(stream2);
+			copy.Seek(0L, SeekOrigin.Begin);
+			JpegInfo jpegInfo = ExifReader.ReadJpeg(copy);
 			// Only these three EXIF values are acted on. Any other value leaves the upright
 			// picture as index 0.
 			switch (jpegInfo.Orientation)
@@ -256,7 +256,7 @@ namespace Fendelix.Phone.Views
 			this.m_Orientation = 0;
 			// 364/240 equals 728/480, the aspect ratio of the 480x728 layout area. An image taller
 			// than this ratio is fitted by height, otherwise by width.
-			double num = 364.0 / 240.0;
+			double areaAspectRatio = 364.0 / 240.0;
 			this.canvas.Source = image;
 			this.m_MaxCanvasWidth = image.PixelWidth;
 			this.m_MaxCanvasHeight = image.PixelHeight;
@@ -279,7 +279,7 @@ namespace Fendelix.Phone.Views
 				this.canvas.Width = (double)image.PixelWidth;
 				this.canvas.Height = (double)image.PixelHeight;
 			}
-			else if ((double)image.PixelHeight / (double)image.PixelWidth >= num)
+			else if ((double)image.PixelHeight / (double)image.PixelWidth >= areaAspectRatio)
 			{
 				this.canvas.Height = 728.0;
 				this.canvas.Width = (double)((int)((double)image.PixelWidth / (double)image.PixelHeight * 728.0));
@@ -341,25 +341,25 @@ namespace Fendelix.Phone.Views
 			this.greyzone4.HorizontalAlignment = HorizontalAlignment.Right;
 			this.greyzone4.VerticalAlignment = VerticalAlignment.Top;
 			this.LayoutRoot.Children.Add(this.greyzone4);
-			Rectangle rectangle = new Rectangle();
-			rectangle.Height = 200.0;
-			rectangle.MaxHeight = 200.0;
-			rectangle.MaxWidth = 200.0;
-			rectangle.Width = 200.0;
-			rectangle.Stroke = new SolidColorBrush(Colors.White);
-			rectangle.StrokeThickness = 2.0;
+			Rectangle cropArea = new Rectangle();
+			cropArea.Height = 200.0;
+			cropArea.MaxHeight = 200.0;
+			cropArea.MaxWidth = 200.0;
+			cropArea.Width = 200.0;
+			cropArea.Stroke = new SolidColorBrush(Colors.White);
+			cropArea.StrokeThickness = 2.0;
 			// The frame sits at (140,264), the centre of the area. The clamps in OnDragDelta and
 			// OnPinchDelta hard-code these edges, so they must change together.
-			rectangle.Margin = new Thickness(140.0, 264.0, 0.0, 0.0);
-			rectangle.HorizontalAlignment = HorizontalAlignment.Left;
-			rectangle.VerticalAlignment = VerticalAlignment.Top;
-			this.LayoutRoot.Children.Add(rectangle);
-			this.m_CropArea = rectangle;
+			cropArea.Margin = new Thickness(140.0, 264.0, 0.0, 0.0);
+			cropArea.HorizontalAlignment = HorizontalAlignment.Left;
+			cropArea.VerticalAlignment = VerticalAlignment.Top;
+			this.LayoutRoot.Children.Add(cropArea);
+			this.m_CropArea = cropArea;
 		}
 		private void ResetPicture(BitmapImage image)
 		{
 			this.canvas.RenderTransform = null;
-			double num = 364.0 / 240.0;
+			double areaAspectRatio = 364.0 / 240.0;
 			this.canvas.Source = image;
 			this.m_MaxCanvasWidth = image.PixelWidth;
 			this.m_MaxCanvasHeight = image.PixelHeight;
@@ -378,7 +378,7 @@ namespace Fendelix.Phone.Views
 				this.canvas.Width = (double)image.PixelWidth;
 				this.canvas.Height = (double)image.PixelHeight;
 			}
-			else if ((double)image.PixelHeight / (double)image.PixelWidth >= num)
+			else if ((double)image.PixelHeight / (double)image.PixelWidth >= areaAspectRatio)
 			{
 				this.canvas.Height = 728.0;
 				this.canvas.Width = (double)((int)((double)image.PixelWidth / (double)image.PixelHeight * 728.0));
@@ -408,11 +408,11 @@ namespace Fendelix.Phone.Views
 			// The clamp keeps the crop frame covered by the image. The frame spans x 140..340, so
 			// the image's left edge may not pass 140, and its right edge (left + width) may not
 			// come inside 340.
-			double num = Math.Max(340.0 - this.canvas.Width, Math.Min(140.0, this.canvas.Margin.Left + e.HorizontalChange));
+			double left = Math.Max(340.0 - this.canvas.Width, Math.Min(140.0, this.canvas.Margin.Left + e.HorizontalChange));
 			// The same rule applies vertically against the frame's span of y 264..464. For
 			// example, with a 640-high canvas the top may range from -176 to 264.
-			double num2 = Math.Max(464.0 - this.canvas.Height, Math.Min(264.0, this.canvas.Margin.Top + e.VerticalChange));
-			this.canvas.Margin = new Thickness(num, num2, 0.0, 0.0);
+			double top = Math.Max(464.0 - this.canvas.Height, Math.Min(264.0, this.canvas.Margin.Top + e.VerticalChange));
+			this.canvas.Margin = new Thickness(left, top, 0.0, 0.0);
 		}
 		private void OnPinchStarted(object sender, PinchStartedGestureEventArgs e)
 		{
@@ -420,10 +420,10 @@ namespace Fendelix.Phone.Views
 			{
 				return;
 			}
-			Point position = e.GetPosition(this.LayoutRoot, 0);
-			Point position2 = e.GetPosition(this.LayoutRoot, 1);
-			this.originalDistance = Math.Sqrt(Math.Pow(position.X - position2.X, 2.0) + Math.Pow(position.Y - position2.Y, 2.0));
-			this.center = new Point((position.X + position2.X) / 2.0, (position.Y + position2.Y) / 2.0);
+			Point firstPosition = e.GetPosition(this.LayoutRoot, 0);
+			Point secondPosition = e.GetPosition(this.LayoutRoot, 1);
+			this.originalDistance = Math.Sqrt(Math.Pow(firstPosition.X - secondPosition.X, 2.0) + Math.Pow(firstPosition.Y - secondPosition.Y, 2.0));
+			this.center = new Point((firstPosition.X + secondPosition.X) / 2.0, (firstPosition.Y + secondPosition.Y) / 2.0);
 			this.originalSx = this.center.X - this.canvas.Margin.Left;
 			this.originalSy = this.center.Y - this.canvas.Margin.Top;
 			this.originalWidth = this.canvas.Width;
@@ -435,26 +435,26 @@ namespace Fendelix.Phone.Views
 			{
 				return;
 			}
-			Point position = e.GetPosition(this.LayoutRoot, 0);
-			Point position2 = e.GetPosition(this.LayoutRoot, 1);
-			double num = Math.Sqrt(Math.Pow(position.X - position2.X, 2.0) + Math.Pow(position.Y - position2.Y, 2.0));
+			Point firstPosition = e.GetPosition(this.LayoutRoot, 0);
+			Point secondPosition = e.GetPosition(this.LayoutRoot, 1);
+			double distance = Math.Sqrt(Math.Pow(firstPosition.X - secondPosition.X, 2.0) + Math.Pow(firstPosition.Y - secondPosition.Y, 2.0));
 			// If the finger spread is unchanged, there is nothing to scale.
-			if (num == this.originalDistance)
+			if (distance == this.originalDistance)
 			{
 				return;
 			}
 			// The scale grows by 1 for every 200 px of change in finger spread, in either
 			// direction. Spreading 100 px apart gives 1.5, and pinching 100 px together divides by
 			// 1.5. It is always measured against the size at pinch start, so it never compounds.
-			double num2 = 1.0 + Math.Abs((num - this.originalDistance) / 200.0);
-			if (num < this.originalDistance)
+			double scale = 1.0 + Math.Abs((distance - this.originalDistance) / 200.0);
+			if (distance < this.originalDistance)
 			{
 				// Shrinking stops at the size whose shorter side equals the 200 px crop frame. If
 				// the scaled size would be smaller, it snaps to that minimum.
-				if (this.originalHeight / num2 >= (double)this.m_MinCanvasHeight && this.originalWidth / num2 >= (double)this.m_MinCanvasWidth)
+				if (this.originalHeight / scale >= (double)this.m_MinCanvasHeight && this.originalWidth / scale >= (double)this.m_MinCanvasWidth)
 				{
-					this.canvas.Height = this.originalHeight / num2;
-					this.canvas.Width = this.originalWidth / num2;
+					this.canvas.Height = this.originalHeight / scale;
+					this.canvas.Width = this.originalWidth / scale;
 				}
 				else
 				{
@@ -462,14 +462,14 @@ namespace Fendelix.Phone.Views
 					this.canvas.Width = (double)this.m_MinCanvasWidth;
 				}
 			}
-			else if (num > this.originalDistance)
+			else if (distance > this.originalDistance)
 			{
 				// Growing stops at one screen pixel per image pixel. Past that point it snaps to
 				// the full pixel size.
-				if (this.originalHeight * num2 <= (double)this.m_MaxCanvasHeight && this.originalWidth * num2 <= (double)this.m_MaxCanvasWidth)
+				if (this.originalHeight * scale <= (double)this.m_MaxCanvasHeight && this.originalWidth * scale <= (double)this.m_MaxCanvasWidth)
 				{
-					this.canvas.Height = this.originalHeight * num2;
-					this.canvas.Width = this.originalWidth * num2;
+					this.canvas.Height = this.originalHeight * scale;
+					this.canvas.Width = this.originalWidth * scale;
 				}
 				else
 				{
@@ -494,7 +494,7 @@ namespace Fendelix.Phone.Views
 				return;
 			}
 			this.ResetPicture(this.m_Pics[0]);
-			double num = 364.0 / 240.0;
+			double areaAspectRatio = 364.0 / 240.0;
 			// A zero margin places the canvas at the top-left, so the snapshot of LayoutRoot
 			// starts at the image's corner.
 			this.canvas.Margin = new Thickness(0.0, 0.0, 0.0, 0.0);
@@ -507,7 +507,7 @@ namespace Fendelix.Phone.Views
 					this.canvas.Width = (double)this.m_MaxCanvasWidth;
 					this.canvas.Height = (double)this.m_MaxCanvasHeight;
 				}
-				else if ((double)this.m_MaxCanvasWidth / (double)this.m_MaxCanvasHeight >= num)
+				else if ((double)this.m_MaxCanvasWidth / (double)this.m_MaxCanvasHeight >= areaAspectRatio)
 				{
 					this.canvas.Width = 728.0;
 					this.canvas.Height = (double)this.m_MaxCanvasHeight / (double)this.m_MaxCanvasWidth * 728.0;
@@ -529,7 +529,7 @@ namespace Fendelix.Phone.Views
 					this.canvas.Width = (double)this.m_MaxCanvasWidth;
 					this.canvas.Height = (double)this.m_MaxCanvasHeight;
 				}
-				else if ((double)this.m_MaxCanvasWidth / (double)this.m_MaxCanvasHeight >= num)
+				else if ((double)this.m_MaxCanvasWidth / (double)this.m_MaxCanvasHeight >= areaAspectRatio)
 				{
 					this.canvas.Width = 728.0;
 					this.canvas.Height = (double)this.m_MaxCanvasHeight / (double)this.m_MaxCanvasWidth * 728.0;
@@ -551,7 +551,7 @@ namespace Fendelix.Phone.Views
 					this.canvas.Width = (double)this.m_MaxCanvasWidth;
 					this.canvas.Height = (double)this.m_MaxCanvasHeight;
 				}
-				else if ((double)this.m_MaxCanvasHeight / (double)this.m_MaxCanvasWidth >= num)
+				else if ((double)this.m_MaxCanvasHeight / (double)this.m_MaxCanvasWidth >= areaAspectRatio)
 				{
 					this.canvas.Height = 728.0;
 					this.canvas.Width = (double)((int)((double)this.m_MaxCanvasWidth / (double)this.m_MaxCanvasHeight * 728.0));
@@ -605,9 +605,9 @@ namespace Fendelix.Phone.Views
 			this.WriteBitmap(image, "ImageCropRotate.tmp");
 			bitmapImage = new BitmapImage();
 			bitmapImage.CreateOptions = BitmapCreateOptions.None;
-			using (IsolatedStorageFileStream isolatedStorageFileStream2 = new IsolatedStorageFileStream("ImageCropRotate.tmp", FileMode.Open, FileAccess.Read, FileShare.ReadWrite, IsolatedStorageFile.GetUserStoreForApplication()))
+			using (IsolatedStorageFileStream isolatedStorageFileStream = new IsolatedStorageFileStream("ImageCropRotate.tmp", FileMode.Open, FileAccess.Read, FileShare.ReadWrite, IsolatedStorageFile.GetUserStoreForApplication()))
 			{
-				bitmapImage.SetSource(isolatedStorageFileStream2);
+				bitmapImage.SetSource(isolatedStorageFileStream);
 			}
 			this.m_Pics[orientation] = bitmapImage;
 		}
@@ -618,15 +618,15 @@ namespace Fendelix.Phone.Views
 				return;
 			}
 			// Orientation indexes wrap around within 0..3.
-			int num = (this.m_Orientation - 1 < 0) ? 3 : (this.m_Orientation - 1);
-			if (this.m_Pics[num] == null)
+			int orientation = (this.m_Orientation - 1 < 0) ? 3 : (this.m_Orientation - 1);
+			if (this.m_Pics[orientation] == null)
 			{
-				this.CreateImage(num);
+				this.CreateImage(orientation);
 			}
-			if (this.m_Pics[num] != null)
+			if (this.m_Pics[orientation] != null)
 			{
-				this.ResetPicture(this.m_Pics[num]);
-				this.m_Orientation = num;
+				this.ResetPicture(this.m_Pics[orientation]);
+				this.m_Orientation = orientation;
 			}
 		}
 		private void RotateRight(object sender, EventArgs e)
@@ -635,15 +635,15 @@ namespace Fendelix.Phone.Views
 			{
 				return;
 			}
-			int num = (this.m_Orientation + 1 > 3) ? 0 : (this.m_Orientation + 1);
-			if (this.m_Pics[num] == null)
+			int orientation = (this.m_Orientation + 1 > 3) ? 0 : (this.m_Orientation + 1);
+			if (this.m_Pics[orientation] == null)
 			{
-				this.CreateImage(num);
+				this.CreateImage(orientation);
 			}
-			if (this.m_Pics[num] != null)
+			if (this.m_Pics[orientation] != null)
 			{
-				this.ResetPicture(this.m_Pics[num]);
-				this.m_Orientation = num;
+				this.ResetPicture(this.m_Pics[orientation]);
+				this.m_Orientation = orientation;
 			}
 		}
 		private void btnCancel_Click(object sender, EventArgs e)
@@ -658,7 +658,7 @@ namespace Fendelix.Phone.Views
 			}
 			// This is the frame's top-left position in LayoutRoot coordinates.
 			GeneralTransform generalTransform = this.m_CropArea.TransformToVisual(this.LayoutRoot);
-			Point point = generalTransform.Transform(new Point(0.0, 0.0));
+			Point cropOrigin = generalTransform.Transform(new Point(0.0, 0.0));
 			this.m_CropArea.Visibility = Visibility.Collapsed;
 			this.greyzone1.Visibility = Visibility.Collapsed;
 			this.greyzone2.Visibility = Visibility.Collapsed;
@@ -668,8 +668,8 @@ namespace Fendelix.Phone.Views
 			// page's top-left before the snapshot is taken.
 			TranslateTransform renderTransform = new TranslateTransform
 			{
-				X = -point.X,
-				Y = -point.Y
+				X = -cropOrigin.X,
+				Y = -cropOrigin.Y
 			};
 			this.canvas.RenderTransform = renderTransform;
 			this.WriteBitmap(this.LayoutRoot, this.m_Imgname);
