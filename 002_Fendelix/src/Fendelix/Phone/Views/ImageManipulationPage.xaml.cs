@@ -276,18 +276,18 @@ namespace Fendelix.Phone.Views
 			// has a ratio of 1.33, so it becomes 480x640 with a top margin of 44.
 			if (image.PixelHeight <= 728 && image.PixelWidth <= 480)
 			{
-				this.canvas.Width = (double)image.PixelWidth;
-				this.canvas.Height = (double)image.PixelHeight;
+				this.canvas.Width = image.PixelWidth;
+				this.canvas.Height = image.PixelHeight;
 			}
 			else if ((double)image.PixelHeight / (double)image.PixelWidth >= areaAspectRatio)
 			{
 				this.canvas.Height = 728.0;
-				this.canvas.Width = (double)((int)((double)image.PixelWidth / (double)image.PixelHeight * 728.0));
+				this.canvas.Width = (int)((double)image.PixelWidth / (double)image.PixelHeight * 728.0);
 			}
 			else
 			{
 				this.canvas.Width = 480.0;
-				this.canvas.Height = (double)((int)((double)image.PixelHeight / (double)image.PixelWidth * 480.0));
+				this.canvas.Height = (int)((double)image.PixelHeight / (double)image.PixelWidth * 480.0);
 			}
 			this.canvas.HorizontalAlignment = HorizontalAlignment.Left;
 			this.canvas.VerticalAlignment = VerticalAlignment.Top;
@@ -375,18 +375,18 @@ namespace Fendelix.Phone.Views
 			}
 			if (image.PixelHeight <= 728 && image.PixelWidth <= 480)
 			{
-				this.canvas.Width = (double)image.PixelWidth;
-				this.canvas.Height = (double)image.PixelHeight;
+				this.canvas.Width = image.PixelWidth;
+				this.canvas.Height = image.PixelHeight;
 			}
 			else if ((double)image.PixelHeight / (double)image.PixelWidth >= areaAspectRatio)
 			{
 				this.canvas.Height = 728.0;
-				this.canvas.Width = (double)((int)((double)image.PixelWidth / (double)image.PixelHeight * 728.0));
+				this.canvas.Width = (int)((double)image.PixelWidth / (double)image.PixelHeight * 728.0);
 			}
 			else
 			{
 				this.canvas.Width = 480.0;
-				this.canvas.Height = (double)((int)((double)image.PixelHeight / (double)image.PixelWidth * 480.0));
+				this.canvas.Height = (int)((double)image.PixelHeight / (double)image.PixelWidth * 480.0);
 			}
 			this.canvas.HorizontalAlignment = HorizontalAlignment.Left;
 			this.canvas.VerticalAlignment = VerticalAlignment.Top;
@@ -451,30 +451,30 @@ namespace Fendelix.Phone.Views
 			{
 				// Shrinking stops at the size whose shorter side equals the 200 px crop frame. If
 				// the scaled size would be smaller, it snaps to that minimum.
-				if (this.originalHeight / scale >= (double)this.m_MinCanvasHeight && this.originalWidth / scale >= (double)this.m_MinCanvasWidth)
+				if (this.originalHeight / scale >= this.m_MinCanvasHeight && this.originalWidth / scale >= this.m_MinCanvasWidth)
 				{
 					this.canvas.Height = this.originalHeight / scale;
 					this.canvas.Width = this.originalWidth / scale;
 				}
 				else
 				{
-					this.canvas.Height = (double)this.m_MinCanvasHeight;
-					this.canvas.Width = (double)this.m_MinCanvasWidth;
+					this.canvas.Height = this.m_MinCanvasHeight;
+					this.canvas.Width = this.m_MinCanvasWidth;
 				}
 			}
 			else if (distance > this.originalDistance)
 			{
 				// Growing stops at one screen pixel per image pixel. Past that point it snaps to
 				// the full pixel size.
-				if (this.originalHeight * scale <= (double)this.m_MaxCanvasHeight && this.originalWidth * scale <= (double)this.m_MaxCanvasWidth)
+				if (this.originalHeight * scale <= this.m_MaxCanvasHeight && this.originalWidth * scale <= this.m_MaxCanvasWidth)
 				{
 					this.canvas.Height = this.originalHeight * scale;
 					this.canvas.Width = this.originalWidth * scale;
 				}
 				else
 				{
-					this.canvas.Height = (double)this.m_MaxCanvasHeight;
-					this.canvas.Width = (double)this.m_MaxCanvasWidth;
+					this.canvas.Height = this.m_MaxCanvasHeight;
+					this.canvas.Width = this.m_MaxCanvasWidth;
 				}
 			}
 			// The point that was under the pinch centre at pinch start is kept under it. Height is
@@ -504,8 +504,8 @@ namespace Fendelix.Phone.Views
 			{
 				if (this.m_MaxCanvasWidth <= 728 && this.m_MaxCanvasHeight <= 480)
 				{
-					this.canvas.Width = (double)this.m_MaxCanvasWidth;
-					this.canvas.Height = (double)this.m_MaxCanvasHeight;
+					this.canvas.Width = this.m_MaxCanvasWidth;
+					this.canvas.Height = this.m_MaxCanvasHeight;
 				}
 				else if ((double)this.m_MaxCanvasWidth / (double)this.m_MaxCanvasHeight >= areaAspectRatio)
 				{
@@ -526,8 +526,8 @@ namespace Fendelix.Phone.Views
 			{
 				if (this.m_MaxCanvasWidth <= 728 && this.m_MaxCanvasHeight <= 480)
 				{
-					this.canvas.Width = (double)this.m_MaxCanvasWidth;
-					this.canvas.Height = (double)this.m_MaxCanvasHeight;
+					this.canvas.Width = this.m_MaxCanvasWidth;
+					this.canvas.Height = this.m_MaxCanvasHeight;
 				}
 				else if ((double)this.m_MaxCanvasWidth / (double)this.m_MaxCanvasHeight >= areaAspectRatio)
 				{
@@ -548,18 +548,18 @@ namespace Fendelix.Phone.Views
 			{
 				if (this.m_MaxCanvasHeight <= 728 && this.m_MaxCanvasWidth <= 480)
 				{
-					this.canvas.Width = (double)this.m_MaxCanvasWidth;
-					this.canvas.Height = (double)this.m_MaxCanvasHeight;
+					this.canvas.Width = this.m_MaxCanvasWidth;
+					this.canvas.Height = this.m_MaxCanvasHeight;
 				}
 				else if ((double)this.m_MaxCanvasHeight / (double)this.m_MaxCanvasWidth >= areaAspectRatio)
 				{
 					this.canvas.Height = 728.0;
-					this.canvas.Width = (double)((int)((double)this.m_MaxCanvasWidth / (double)this.m_MaxCanvasHeight * 728.0));
+					this.canvas.Width = (int)((double)this.m_MaxCanvasWidth / (double)this.m_MaxCanvasHeight * 728.0);
 				}
 				else
 				{
 					this.canvas.Width = 480.0;
-					this.canvas.Height = (double)((int)((double)this.m_MaxCanvasHeight / (double)this.m_MaxCanvasWidth * 480.0));
+					this.canvas.Height = (int)((double)this.m_MaxCanvasHeight / (double)this.m_MaxCanvasWidth * 480.0);
 				}
 				rotateTransform.Angle = 180.0;
 				rotateTransform.CenterX = this.canvas.Width / 2.0;
