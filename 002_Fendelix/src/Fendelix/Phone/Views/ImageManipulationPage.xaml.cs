@@ -221,28 +221,28 @@ namespace Fendelix.Phone.Views
 			switch (jpegInfo.Orientation)
 			{
 			case ExifOrientation.TopRight:
-				if (this.m_Pics[1] == null)
+				if (this.m_Pics[ORIENTATION_RIGHT] == null)
 				{
-					this.CreateImage(1);
+					this.CreateImage(ORIENTATION_RIGHT);
 				}
-				this.ResetPicture(this.m_Pics[1]);
-				this.m_Orientation = 1;
+				this.ResetPicture(this.m_Pics[ORIENTATION_RIGHT]);
+				this.m_Orientation = ORIENTATION_RIGHT;
 				return;
 			case ExifOrientation.BottomRight:
-				if (this.m_Pics[2] == null)
+				if (this.m_Pics[ORIENTATION_DOWN] == null)
 				{
-					this.CreateImage(2);
+					this.CreateImage(ORIENTATION_DOWN);
 				}
-				this.ResetPicture(this.m_Pics[2]);
-				this.m_Orientation = 2;
+				this.ResetPicture(this.m_Pics[ORIENTATION_DOWN]);
+				this.m_Orientation = ORIENTATION_DOWN;
 				return;
 			case ExifOrientation.BottomLeft:
-				if (this.m_Pics[3] == null)
+				if (this.m_Pics[ORIENTATION_LEFT] == null)
 				{
-					this.CreateImage(3);
+					this.CreateImage(ORIENTATION_LEFT);
 				}
-				this.ResetPicture(this.m_Pics[3]);
-				this.m_Orientation = 3;
+				this.ResetPicture(this.m_Pics[ORIENTATION_LEFT]);
+				this.m_Orientation = ORIENTATION_LEFT;
 				return;
 			default:
 				return;
@@ -250,10 +250,10 @@ namespace Fendelix.Phone.Views
 		}
 		private void SetPicture(BitmapImage image)
 		{
-			this.m_Pics[0] = image;
+			this.m_Pics[ORIENTATION_UPRIGHT] = image;
 			// The rotated copies and the orientation of an earlier picture are dropped.
 			Array.Clear(this.m_Pics, 1, 3);
-			this.m_Orientation = 0;
+			this.m_Orientation = ORIENTATION_UPRIGHT;
 			// 364/240 equals 728/480, the aspect ratio of the 480x728 layout area. An image taller
 			// than this ratio is fitted by height, otherwise by width.
 			double areaAspectRatio = 364.0 / 240.0;
@@ -401,7 +401,7 @@ namespace Fendelix.Phone.Views
 		private void OnDragDelta(object sender, DragDeltaGestureEventArgs e)
 		{
 			// Gestures are ignored until a picture has been loaded.
-			if (this.m_Pics[0] == null)
+			if (this.m_Pics[ORIENTATION_UPRIGHT] == null)
 			{
 				return;
 			}
@@ -416,7 +416,7 @@ namespace Fendelix.Phone.Views
 		}
 		private void OnPinchStarted(object sender, PinchStartedGestureEventArgs e)
 		{
-			if (this.m_Pics[0] == null)
+			if (this.m_Pics[ORIENTATION_UPRIGHT] == null)
 			{
 				return;
 			}
@@ -431,7 +431,7 @@ namespace Fendelix.Phone.Views
 		}
 		private void OnPinchDelta(object sender, PinchGestureEventArgs e)
 		{
-			if (this.m_Pics[0] == null)
+			if (this.m_Pics[ORIENTATION_UPRIGHT] == null)
 			{
 				return;
 			}
@@ -489,18 +489,18 @@ namespace Fendelix.Phone.Views
 		/// </summary>
 		private void CreateImage(int orientation)
 		{
-			if (this.m_Pics[0] == null)
+			if (this.m_Pics[ORIENTATION_UPRIGHT] == null)
 			{
 				return;
 			}
-			this.ResetPicture(this.m_Pics[0]);
+			this.ResetPicture(this.m_Pics[ORIENTATION_UPRIGHT]);
 			double areaAspectRatio = 364.0 / 240.0;
 			// A zero margin places the canvas at the top-left, so the snapshot of LayoutRoot
 			// starts at the image's corner.
 			this.canvas.Margin = new Thickness(0.0, 0.0, 0.0, 0.0);
 			RotateTransform rotateTransform = new RotateTransform();
 			TranslateTransform translateTransform = new TranslateTransform();
-			if (orientation == 3)
+			if (orientation == ORIENTATION_LEFT)
 			{
 				if (this.m_MaxCanvasWidth <= 728 && this.m_MaxCanvasHeight <= 480)
 				{
@@ -522,7 +522,7 @@ namespace Fendelix.Phone.Views
 				// down by its width brings it back into view.
 				translateTransform.Y = this.canvas.Width;
 			}
-			else if (orientation == 1)
+			else if (orientation == ORIENTATION_RIGHT)
 			{
 				if (this.m_MaxCanvasWidth <= 728 && this.m_MaxCanvasHeight <= 480)
 				{
@@ -544,7 +544,7 @@ namespace Fendelix.Phone.Views
 				// right by its height brings it back.
 				translateTransform.X = this.canvas.Height;
 			}
-			else if (orientation == 2)
+			else if (orientation == ORIENTATION_DOWN)
 			{
 				if (this.m_MaxCanvasHeight <= 728 && this.m_MaxCanvasWidth <= 480)
 				{
@@ -592,12 +592,12 @@ namespace Fendelix.Phone.Views
 			Image image = new Image();
 			image.Stretch = Stretch.None;
 			image.Source = bitmapImage;
-			if (orientation == 3 || orientation == 1)
+			if (orientation == ORIENTATION_LEFT || orientation == ORIENTATION_RIGHT)
 			{
 				image.Width = this.canvas.Height;
 				image.Height = this.canvas.Width;
 			}
-			else if (orientation == 2)
+			else if (orientation == ORIENTATION_DOWN)
 			{
 				image.Width = this.canvas.Width;
 				image.Height = this.canvas.Height;
@@ -613,12 +613,12 @@ namespace Fendelix.Phone.Views
 		}
 		private void RotateLeft(object sender, EventArgs e)
 		{
-			if (this.m_Pics[0] == null)
+			if (this.m_Pics[ORIENTATION_UPRIGHT] == null)
 			{
 				return;
 			}
 			// Orientation indexes wrap around within 0..3.
-			int orientation = (this.m_Orientation - 1 < 0) ? 3 : (this.m_Orientation - 1);
+			int orientation = (this.m_Orientation - 1 < 0) ? ORIENTATION_LEFT : (this.m_Orientation - 1);
 			if (this.m_Pics[orientation] == null)
 			{
 				this.CreateImage(orientation);
@@ -631,11 +631,11 @@ namespace Fendelix.Phone.Views
 		}
 		private void RotateRight(object sender, EventArgs e)
 		{
-			if (this.m_Pics[0] == null)
+			if (this.m_Pics[ORIENTATION_UPRIGHT] == null)
 			{
 				return;
 			}
-			int orientation = (this.m_Orientation + 1 > 3) ? 0 : (this.m_Orientation + 1);
+			int orientation = (this.m_Orientation + 1 > 3) ? ORIENTATION_UPRIGHT : (this.m_Orientation + 1);
 			if (this.m_Pics[orientation] == null)
 			{
 				this.CreateImage(orientation);
