@@ -165,8 +165,8 @@ namespace Fendelix.Phone
             }
 
             // vibrate the phone
-            string vibrateSettingStr = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.Application_VibrateDisabled) as string;
-            if (!"true".Equals(vibrateSettingStr))
+            string setting = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.Application_VibrateDisabled) as string;
+            if (!"true".Equals(setting))
             {
                 DispatcherHelper.CheckBeginInvokeOnUI(delegate()
                 {
@@ -175,8 +175,8 @@ namespace Fendelix.Phone
                 });
             }
 
-            vibrateSettingStr = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.Application_SoundDisabled) as string;
-            if (!"true".Equals(vibrateSettingStr))
+            setting = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.Application_SoundDisabled) as string;
+            if (!"true".Equals(setting))
             {
                 Action playSoundEffect = delegate()
                 {
