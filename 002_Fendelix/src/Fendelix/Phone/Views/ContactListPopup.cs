@@ -53,25 +53,24 @@ namespace Fendelix.Phone.Views
                     {
                         foreach (var c in source)
                         {
-                            var search = CreateContactItem(c);
-                            search.Tap += ContactClicked;
+                            var item = CreateContactItem(c);
+                            item.Tap += ContactClicked;
 
                             if (c.IsGroup)
                             {
-                                var cc = c.DisplayName;
-                                foreach (var part in cc.Split(' '))
+                                foreach (var part in c.DisplayName.Split(' '))
                                 {
-                                    m_FruitTrie.AddWord(part, search);
+                                    m_FruitTrie.AddWord(part, item);
                                 }
                             }
                             else
                             {
-                                m_FruitTrie.AddWord(c.FirstName, search);
-                                m_FruitTrie.AddWord(c.LastName, search);
-                                m_FruitTrie.AddWord(c.DisplayName, search);
+                                m_FruitTrie.AddWord(c.FirstName, item);
+                                m_FruitTrie.AddWord(c.LastName, item);
+                                m_FruitTrie.AddWord(c.DisplayName, item);
                             }
 
-                            Contacts.Children.Add(search);
+                            Contacts.Children.Add(item);
                         }
 
                         UpdateFilter(txtSearch.Text);
