@@ -32,17 +32,17 @@ namespace Fendelix.Phone.Views
             Content = innerPanel;
 
             int rows = 3;
-            int items = 3;
+            int columns = 3;
 
             if (images.Count <= 4)
             {
                 gutterSize = 6;
                 rows = 2;
-                items = 2;
+                columns = 2;
             }
 
             // 3x3: (96 - 2*4) / 3 ≈ 29.33 per tile. 2x2: (96 - 1*6) / 2 = 45.
-            Size tileSize = new Size(((innerPanel.Width - ((items - 1) * gutterSize)) / items), ((innerPanel.Height - ((rows - 1) * gutterSize)) / rows));
+            Size tileSize = new Size(((innerPanel.Width - ((columns - 1) * gutterSize)) / columns), ((innerPanel.Height - ((rows - 1) * gutterSize)) / rows));
 
             double left = 0;
             double top = 0;
@@ -54,7 +54,7 @@ namespace Fendelix.Phone.Views
 
                 left = 0;
 
-                for (int col = 0; col < items; col++)
+                for (int col = 0; col < columns; col++)
                 {
 
                     // Leaves the remaining cells empty once the images run out. Only the inner
@@ -64,23 +64,23 @@ namespace Fendelix.Phone.Views
                         break;
                     }
 
-                    System.Windows.Controls.Image i = new System.Windows.Controls.Image();
+                    System.Windows.Controls.Image image = new System.Windows.Controls.Image();
 
                     if (images[imgCount] == null)
                     {
-                        i.Source = DefaultProfileThumb;
+                        image.Source = DefaultProfileThumb;
                     }
                     else
                     {
-                        i.Source = images[imgCount];
+                        image.Source = images[imgCount];
                     }
-                    i.Width = tileSize.Width;
-                    i.Height = tileSize.Height;
+                    image.Width = tileSize.Width;
+                    image.Height = tileSize.Height;
                     // Position is set through Margin because no Canvas.Left or Canvas.Top is
                     // applied to the image.
-                    i.Margin = new Thickness(left, top, 0, 0);
+                    image.Margin = new Thickness(left, top, 0, 0);
 
-                    innerPanel.Children.Add(i);
+                    innerPanel.Children.Add(image);
 
                     left += tileSize.Width + gutterSize;
 
