@@ -30,7 +30,7 @@ namespace Fendelix.Phone.Platform
         public String Prefix { get; private set; }
         private String[] LEVEL_STRINGS = new[] {"Off", "Error", "Warn", "Info", "Debug", "Verbose"};
 
-        private const String Logger_FORMAT = "{0:HH:mm:ss.fff} {1}/{2}\t: {3}";
+        private const String LOG_FORMAT = "{0:HH:mm:ss.fff} {1}/{2}\t: {3}";
         private const int MAX_SIZE = 1024 * 100;
         private String m_LoggerFile;
         private Wp7Logger m_Parent;
@@ -89,8 +89,7 @@ namespace Fendelix.Phone.Platform
         {
             // Whole hours since DateTime.MinValue, so every call within the same local clock hour
             // gives the same file name and the next hour gives a new one.
-            var name = string.Format("logging\\wp7logger-{0}.txt", (long)(DateTime.Now - DateTime.MinValue).TotalHours);
-            return name;
+            return string.Format("logging\\wp7logger-{0}.txt", (long)(DateTime.Now - DateTime.MinValue).TotalHours);
         }
 
         public void PrintLog(String name)
@@ -155,8 +154,7 @@ namespace Fendelix.Phone.Platform
         {
             // Children are always cloned from the root: if this logger has a parent, the parent is
             // used as the source.
-            Wp7Logger n = new Wp7Logger(prefix, m_Parent == null ? this : m_Parent);
-            return n; 
+            return new Wp7Logger(prefix, m_Parent == null ? this : m_Parent);
         }
 
         public void Error(string format, params object[] args) { if (Level >= DebugLevel.Error) WriteToLogger(DebugLevel.Error, string.Format(format, args)); }
@@ -221,7 +219,7 @@ namespace Fendelix.Phone.Platform
                 if (stream.Length >= MAX_SIZE)
                     stream.SetLength(0);
 
-                var bytes = Encoding.UTF8.GetBytes(string.Format(Logger_FORMAT, DateTime.Now, LEVEL_STRINGS[(int)level], Prefix, message) + Environment.NewLine);
+                var bytes = Encoding.UTF8.GetBytes(string.Format(LOG_FORMAT, DateTime.Now, LEVEL_STRINGS[(int)level], Prefix, message) + Environment.NewLine);
                 stream.Write(bytes, 0, bytes.Length);
                 stream.Flush();
             }
