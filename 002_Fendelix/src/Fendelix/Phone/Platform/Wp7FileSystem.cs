@@ -143,8 +143,7 @@ namespace Fendelix.Phone.Platform
                         searchstring = "*";
                     }
 
-                    var ret = isoStore.GetDirectoryNames(searchstring);
-                    return ret;
+                    return isoStore.GetDirectoryNames(searchstring);
                 }
             }
             catch (Exception ex)
@@ -174,8 +173,7 @@ namespace Fendelix.Phone.Platform
                         searchstring = "*";
                     }
 
-                    var ret = isoStore.GetFileNames(searchstring);
-                    return ret;
+                    return isoStore.GetFileNames(searchstring);
                 }
             }
             catch (Exception ex)
