@@ -68,7 +68,7 @@ namespace Fendelix.Phone.ViewModel
         class CacheEntry {
             public string filename;
             public long filesize;
-            public int creationTime;
+            public int accessTime;
         }
 
         // This loads the MRU cache data from storage and reconciles it
@@ -87,7 +87,7 @@ namespace Fendelix.Phone.ViewModel
                     m_Entries.Add(new CacheEntry {
                         filesize = m_FileSystem.GetFileSize(token),
                         filename = token,
-                        creationTime = ++m_AccessTime
+                        accessTime = ++m_AccessTime
                     });
                 }
             }
@@ -146,7 +146,7 @@ namespace Fendelix.Phone.ViewModel
                     if (cacheName.Equals(entry.filename)) {
                         // Refreshing the stamp makes this entry the newest and the last to be
                         // evicted.
-                        entry.creationTime = ++m_AccessTime;
+                        entry.accessTime = ++m_AccessTime;
                         // GetBitmapData hashes the raw token itself, so pictoken is passed
                         // unhashed here.
                         return GetBitmapData(pictoken);
@@ -190,7 +190,7 @@ namespace Fendelix.Phone.ViewModel
             // Sorted newest first and copied with ToList, because DropEntry removes from m_Entries
             // during the loop. Example: sizes 15 MB, 4 MB, 3 MB from newest down give running
             // totals of 15, 19 and 22 MB, so only the 3 MB entry is deleted.
-            foreach (CacheEntry entry in m_Entries.OrderByDescending(entry => entry.creationTime).ToList())
+            foreach (CacheEntry entry in m_Entries.OrderByDescending(entry => entry.accessTime).ToList())
             {
                 // We are ordered by try in decreasing order, so any file after we have exceeded 
                 //  max storage is one to delete.
@@ -283,18 +283,18 @@ namespace Fendelix.Phone.ViewModel
         }
         BitmapImage GetBitmapData(string name) {
             BitmapImage source = new BitmapImage { CreateOptions = BitmapCreateOptions.None };
-            Stream str = GetBitmapDataFromStorage(name);
+            Stream stream = GetBitmapDataFromStorage(name);
             // A missing file gives null, while a file that fails to decode gives an empty image.
-            if (str == null)
+            if (stream == null)
                 return null;
             try {
-                source.SetSource(str);
+                source.SetSource(stream);
             }
             catch (Exception e) {
                 Wp7Logger.Base.Exception("GetBitmapData", e);
             }
             finally {
-                str.Close();
+                stream.Close();
             }
             return source;
 
@@ -387,7 +387,7 @@ namespace Fendelix.Phone.ViewModel
                 m_Entries.Add(target);
             }
 
-            target.creationTime = ++m_AccessTime;
+            target.accessTime = ++m_AccessTime;
         }
 
         void SaveBitmapToStorage(string name, byte[] data, int offset, int length)
