@@ -230,8 +230,7 @@ namespace Fendelix.Phone.ViewModel
                 if (identifier == null)
                     return null;
 
-                Jid check = Jid.FromString(identifier);
-                identifier = check.Identifier;
+                identifier = Jid.FromString(identifier).Identifier;
 
                 ContactViewModel cvm = null;
                 Contact c = m_ContactManager.GetContact(identifier);
