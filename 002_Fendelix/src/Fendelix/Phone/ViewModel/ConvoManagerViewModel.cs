@@ -146,12 +146,12 @@ namespace Fendelix.Phone.ViewModel
                 {
                     var data = new byte[1024];
                     Action<Stream> callback = null;
-                    string f;
+                    string fileName;
                     foreach (string file in files)
                     {
-                        f = file;
+                        fileName = file;
                         var fs = m_FileSystem;
-                        var p = string.Format("{0}\\{1}", UPLOAD_DIRECTORY + appid, f);
+                        var path = string.Format("{0}\\{1}", UPLOAD_DIRECTORY + appid, fileName);
                         
                         if (callback == null)
                         {
@@ -165,10 +165,10 @@ namespace Fendelix.Phone.ViewModel
                                     if (length > 0)
                                         ms.Write(data, 0, length);
                                 } while (length >= data.Length);
-                                this.SendPictureContentForMessage(appid, ms.ToArray(), f);
+                                this.SendPictureContentForMessage(appid, ms.ToArray(), fileName);
                             };
                         }
-                        fs.ReadFromFile(p, callback);
+                        fs.ReadFromFile(path, callback);
                     }
                 }
             }
@@ -250,16 +250,16 @@ namespace Fendelix.Phone.ViewModel
                         var idc1 = Timing.BeginMeasure("Delayed Conversation Adds");
                         // Adds are replayed before removes, because a remove only acts on a
                         // conversation already in the index.
-                        foreach (var x in this.m_DelayedAdds)
+                        foreach (var convo in this.m_DelayedAdds)
                         {
-                            OnConversationAdded(x, false);
+                            OnConversationAdded(convo, false);
                         }
                         Timing.EndMeasure(idc1);
                         
                         var idc2 = Timing.BeginMeasure("Delayed Conversation Removes");
-                        foreach (var x in this.m_DelayedRemoves)
+                        foreach (var convo in this.m_DelayedRemoves)
                         {
-                            OnConversationRemoved(x);
+                            OnConversationRemoved(convo);
                         }
                         Timing.EndMeasure(idc2);
                         Timing.Mark("Done Loading");
