@@ -106,16 +106,16 @@ namespace Fendelix.Phone.ViewModel
 		/// </summary>
 		void OnUpgradeToGroupConvo(string origId, string groupId)
 		{
-			Action e = null;
+			Action action = null;
 			
             if(origId.Equals(m_Convo.Identifier)) {
-                // The e == null test is always true at this point, so the lambda is built once for
+                // The action == null test is always true at this point, so the lambda is built once for
                 // each matching event.
-                if (e == null) e = () =>
+                if (action == null) action = () =>
                 {
                     SwitchConvo(groupId);
                 };
-                DispatcherHelper.CheckBeginInvokeOnUI(e);
+                DispatcherHelper.CheckBeginInvokeOnUI(action);
             }
 		}
 
@@ -205,31 +205,31 @@ namespace Fendelix.Phone.ViewModel
         /// </summary>
         void OnMessageSent(Conversation convo, Message message)
 		{
-            Action e = null;
+            Action action = null;
 			
             if (convo.Identifier.Equals(m_Convo.Identifier))
 			{
-                if (e == null) e = () =>
+                if (action == null) action = () =>
                 {
                     AddMessage(message);
                 };
 
-                 DispatcherHelper.CheckBeginInvokeOnUI(e);
+                 DispatcherHelper.CheckBeginInvokeOnUI(action);
 			}
 		}
 
         void OnMessageReceived(string qosid, Conversation convo, Message message, bool isBlocked)
 		{
-			Action e = null;
+			Action action = null;
 			
             if (convo.Identifier.Equals(m_Convo.Identifier))
 			{
-                if (e == null) e = () =>
+                if (action == null) action = () =>
                 {
                     AddMessage(message);
                 };
 
-                 DispatcherHelper.CheckBeginInvokeOnUI(e);
+                 DispatcherHelper.CheckBeginInvokeOnUI(action);
 			}			
 		}
 
@@ -299,10 +299,10 @@ namespace Fendelix.Phone.ViewModel
 
 		void AddMessage(Message message)
 		{
-			MessageFacade e = GenerateMessageFacade(message);
-			m_Dialogue.Add(e);
+			MessageFacade facade = GenerateMessageFacade(message);
+			m_Dialogue.Add(facade);
 			if (OnMessageAdded != null)
-				OnMessageAdded(e);
+				OnMessageAdded(facade);
 		}
 		
 		/// <summary>
@@ -400,11 +400,11 @@ namespace Fendelix.Phone.ViewModel
 			if (facade.Image == null &&
                 cm.Images.ContainsKey("preview"))
 			{
-				var aframe1 = cm.Images["preview"];
-				if (aframe1 != null)
+				var preview = cm.Images["preview"];
+				if (preview != null)
 				{
 					// Decoded here, but the BitmapImage must be created on the UI thread.
-					var binaryData = Convert.FromBase64String(aframe1);
+					var binaryData = Convert.FromBase64String(preview);
                     DispatcherHelper.CheckBeginInvokeOnUI(() =>
                     {
                         BitmapImage bi = new BitmapImage();
@@ -674,10 +674,10 @@ namespace Fendelix.Phone.ViewModel
 						SaveImage(contentid, m_LocalImages[contentid]);
 					}
 					if (cm.Images.ContainsKey("preview")) {
-						var aframe1 = cm.Images["preview"];
-						if (aframe1 != null)
+						var preview = cm.Images["preview"];
+						if (preview != null)
 						{
-							var binaryData = Convert.FromBase64String(aframe1);
+							var binaryData = Convert.FromBase64String(preview);
 							SaveThumbnail(contentid, binaryData);
 						}
 					}
