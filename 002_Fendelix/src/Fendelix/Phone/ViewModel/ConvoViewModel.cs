@@ -290,8 +290,7 @@ namespace Fendelix.Phone.ViewModel
                 // image.
                 if (m_Convo.HasLastMessage && m_Convo.LastMessagePicture && m_Convo.Picture != null && !String.Empty.Equals(m_Convo.Picture))
                 {
-                    var pic = m_Convo.Picture;
-                    var imageByteArray = Convert.FromBase64String(pic);
+                    var imageByteArray = Convert.FromBase64String(m_Convo.Picture);
                     // The cache is replaced with the image for the new message before its id is
                     // recorded, so the id always matches the cached image.
                     m_cachedImg = new BitmapImage();
