@@ -3,6 +3,7 @@ using System.Windows.Media.Imaging;
 using Fendelix.Phone.Core;
 using Fendelix.Phone.Core.Datatypes;
 using Fendelix.Phone.Core.Net;
+using Fendelix.Phone.Core.Stanzas.Outgoing;
 using GalaSoft.MvvmLight.Threading;
 
 namespace Fendelix.Phone.ViewModel
@@ -104,10 +105,10 @@ namespace Fendelix.Phone.ViewModel
                         // 201 and 202 get specific messages; any other code falls back to the
                         // generic stanza error text. Each message starts with the leave-failed
                         // header.
-                        case 202:
+                        case GroupLeaveRequest.ERROR_CODE_GROUP_DELETED:
                             errorMessage = StaticResources.GetString("Group_Error_LeaveFailedHeader") + StaticResources.GetString("Group_Error_GroupDeleted");
                             break;
-                        case 201:
+                        case GroupLeaveRequest.ERROR_CODE_NOT_MEMBER:
                             errorMessage = StaticResources.GetString("Group_Error_LeaveFailedHeader") + StaticResources.GetString("Group_Error_NotMember");
                             break;
                         default:
@@ -140,24 +141,24 @@ namespace Fendelix.Phone.ViewModel
                     {
                         // Known codes are 201, 202, 203, 204, 205 and 207; every message starts
                         // with the add-failed header formatted with the invitee's display name.
-                        case 205:
+                        case GroupAddUserRequest.ERROR_CODE_ALREADY_IN_GROUP:
                             string addIDName = StaticResources.GetFormattedString("Group_Error_AddFailedHeader", m_ContactManager.GetContact(id).DisplayName);
                             errorMessage = addIDName + StaticResources.GetFormattedString("Group_Error_AlreadyInGroup", m_ContactManager.GetContact(id).DisplayName);
                             break;
-                        case 203:
+                        case GroupAddUserRequest.ERROR_CODE_GROUP_FULL:
                             errorMessage = StaticResources.GetFormattedString("Group_Error_AddFailedHeader", m_ContactManager.GetContact(id).DisplayName) + StaticResources.GetString("Group_Error_GroupFull");
                             break;
-                        case 201:
+                        case GroupAddUserRequest.ERROR_CODE_NOT_MEMBER:
                             errorMessage = StaticResources.GetFormattedString("Group_Error_AddFailedHeader", m_ContactManager.GetContact(id).DisplayName) + StaticResources.GetString("Group_Error_NotMember");
                             break;
-                        case 202:
+                        case GroupAddUserRequest.ERROR_CODE_GROUP_DELETED:
                             errorMessage = StaticResources.GetFormattedString("Group_Error_AddFailedHeader", m_ContactManager.GetContact(id).DisplayName) + StaticResources.GetString("Group_Error_GroupDeleted");
                             break;
-                        case 204:
+                        case GroupAddUserRequest.ERROR_CODE_UNSUPPORTED_CLIENT:
                             string unsuppIDName = StaticResources.GetFormattedString("Group_Error_AddFailedHeader", m_ContactManager.GetContact(id).DisplayName);
                             errorMessage = unsuppIDName + StaticResources.GetFormattedString("Group_Error_UnsupportedClient", m_ContactManager.GetContact(id).DisplayName);
                             break;
-                        case 207:
+                        case GroupAddUserRequest.ERROR_CODE_USER_BLOCKED:
                             errorMessage = StaticResources.GetFormattedString("Group_Error_AddFailedHeader", m_ContactManager.GetContact(id).DisplayName) + StaticResources.GetString("Group_Error_UserBlocked");
                             break;
                         default:
@@ -194,13 +195,13 @@ namespace Fendelix.Phone.ViewModel
                     string errorMessage;
                     switch(typedResult.ErrorCode)
                     {
-                        case 204:
+                        case GroupCreationRequest.ERROR_CODE_UNSUPPORTED_CLIENT:
                             // For 204 the AsyncState carries the id of the contact whose client
                             // cannot join, which is named in the message.
                             var unsuppID = typedResult.AsyncState as string;
                             errorMessage = StaticResources.GetString("Group_Error_CreateFailedHeader") + StaticResources.GetFormattedString("Group_Error_UnsupportedClient", m_ContactManager.GetContact(unsuppID).DisplayName);
                             break;
-                        case 207:
+                        case GroupCreationRequest.ERROR_CODE_USER_BLOCKED:
                             errorMessage = StaticResources.GetString("Group_Error_CreateFailedHeader") + StaticResources.GetString("Group_Error_UserBlocked");
                             break;
                         default:
