@@ -142,8 +142,7 @@ namespace Fendelix.Phone.ViewModel
                         // Known codes are 201, 202, 203, 204, 205 and 207; every message starts
                         // with the add-failed header formatted with the invitee's display name.
                         case GroupAddUserRequest.ERROR_CODE_ALREADY_IN_GROUP:
-                            string addIDName = StaticResources.GetFormattedString("Group_Error_AddFailedHeader", m_ContactManager.GetContact(id).DisplayName);
-                            errorMessage = addIDName + StaticResources.GetFormattedString("Group_Error_AlreadyInGroup", m_ContactManager.GetContact(id).DisplayName);
+                            errorMessage = StaticResources.GetFormattedString("Group_Error_AddFailedHeader", m_ContactManager.GetContact(id).DisplayName) + StaticResources.GetFormattedString("Group_Error_AlreadyInGroup", m_ContactManager.GetContact(id).DisplayName);
                             break;
                         case GroupAddUserRequest.ERROR_CODE_GROUP_FULL:
                             errorMessage = StaticResources.GetFormattedString("Group_Error_AddFailedHeader", m_ContactManager.GetContact(id).DisplayName) + StaticResources.GetString("Group_Error_GroupFull");
@@ -155,8 +154,7 @@ namespace Fendelix.Phone.ViewModel
                             errorMessage = StaticResources.GetFormattedString("Group_Error_AddFailedHeader", m_ContactManager.GetContact(id).DisplayName) + StaticResources.GetString("Group_Error_GroupDeleted");
                             break;
                         case GroupAddUserRequest.ERROR_CODE_UNSUPPORTED_CLIENT:
-                            string unsuppIDName = StaticResources.GetFormattedString("Group_Error_AddFailedHeader", m_ContactManager.GetContact(id).DisplayName);
-                            errorMessage = unsuppIDName + StaticResources.GetFormattedString("Group_Error_UnsupportedClient", m_ContactManager.GetContact(id).DisplayName);
+                            errorMessage = StaticResources.GetFormattedString("Group_Error_AddFailedHeader", m_ContactManager.GetContact(id).DisplayName) + StaticResources.GetFormattedString("Group_Error_UnsupportedClient", m_ContactManager.GetContact(id).DisplayName);
                             break;
                         case GroupAddUserRequest.ERROR_CODE_USER_BLOCKED:
                             errorMessage = StaticResources.GetFormattedString("Group_Error_AddFailedHeader", m_ContactManager.GetContact(id).DisplayName) + StaticResources.GetString("Group_Error_UserBlocked");
