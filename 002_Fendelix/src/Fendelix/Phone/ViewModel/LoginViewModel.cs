@@ -114,7 +114,7 @@ namespace Fendelix.Phone.ViewModel
                         // Error code 102 is handled apart from the server codes: the message
                         // depends on whether the network is switched on, and it suggests retrying
                         // rather than naming a wrong field.
-                        if (request.ErrorCode == 102)
+                        if (request.ErrorCode == OutgoingXmppStanza.ERROR_CODE_STANZA_TIMEOUT)
                         {
                             var errorMessage = "This is taking longer than it should. You should try again in a bit.";
                             if (!Wp7NetworkHelper.IsNetworkEnabled) // quick heuristic to check for connectivity
@@ -125,16 +125,16 @@ namespace Fendelix.Phone.ViewModel
                         {
                             switch (request.ErrorCode)
                             {
-                                case 201:
+                                case LoginRequest.ERROR_CODE_EMAIL_NOT_REGISTERED:
                                     OnLoginFailed("Login Failed: The email " + request.ErrorContext + " is not registered with Fendelix.");
                                     break;
-                                case 202:
+                                case LoginRequest.ERROR_CODE_USERNAME_NOT_REGISTERED:
                                     OnLoginFailed("Login Failed: The username " + request.ErrorContext + " is not registered with Fendelix.");
                                     break;
-                                case 203:
+                                case LoginRequest.ERROR_CODE_WRONG_PASSWORD:
                                     OnLoginFailed("Login Failed: The password is incorrect.");
                                     break;
-                                case 204:
+                                case LoginRequest.ERROR_CODE_TOO_MANY_DEVICES:
                                     OnLoginFailed("Login Failed: You have tried to Log in too often with different devices.");
                                     break;
                                 default:
@@ -199,7 +199,7 @@ namespace Fendelix.Phone.ViewModel
                             RegistrationRequest request = result.AsyncState as RegistrationRequest;
                             // Only Status 2 counts as a success. Any other completed status is
                             // reported as a general error, with cancel true only when Status is 0.
-                            if (request.Status == 2) // SUCCESS
+                            if (request.Status == RegistrationRequest.STATUS_SUCCESS) // SUCCESS
                             {
                                 // E-mail and phone number are stored only after the server
                                 // confirms the account, so a failed registration leaves the saved
@@ -213,7 +213,7 @@ namespace Fendelix.Phone.ViewModel
                             {
                                 // The message comes from StringResources here, while the error
                                 // branch below uses keyed StaticResources lookups.
-                                OnRegisterFailed(StringResources.RegistrationFailed_Generic, RegistrationError.GeneralError, request.Status == 0);
+                                OnRegisterFailed(StringResources.RegistrationFailed_Generic, RegistrationError.GeneralError, request.Status == RegistrationRequest.STATUS_CANCEL_REGISTRATION);
                             }
                         }
                         else
@@ -221,7 +221,7 @@ namespace Fendelix.Phone.ViewModel
                             RegistrationRequest request = result.AsyncState as RegistrationRequest;
                             // Here a 102 is reported with cancel true, which differs from the
                             // server error codes below, where cancel follows Status == 0.
-                            if (request.ErrorCode == 102)
+                            if (request.ErrorCode == OutgoingXmppStanza.ERROR_CODE_STANZA_TIMEOUT)
                             {
                                 var errorMessage = "This is taking longer than it should. You should try again in a bit.";
                                 if (!Wp7NetworkHelper.IsNetworkEnabled) // quick heuristic to check for connectivity
@@ -235,9 +235,9 @@ namespace Fendelix.Phone.ViewModel
                                     // 202 is a username already in use and 201 an e-mail already
                                     // in use; ErrorContext holds the conflicting value for the
                                     // formatted message.
-                                    case 202: OnRegisterFailed(StaticResources.GetFormattedString("RegistrationFailed_Username", new object[] { request.ErrorContext }), RegistrationError.Username, request.Status == 0); break;
-                                    case 201: OnRegisterFailed(StaticResources.GetFormattedString("RegistrationFailed_Email", new object[] { request.ErrorContext }), RegistrationError.Email, request.Status == 0); break;
-                                    default: OnRegisterFailed(StaticResources.GetString("RegistrationFailed_Unknown"), RegistrationError.GeneralError, request.Status == 0); break;
+                                    case RegistrationRequest.ERROR_CODE_USERNAME_TAKEN: OnRegisterFailed(StaticResources.GetFormattedString("RegistrationFailed_Username", new object[] { request.ErrorContext }), RegistrationError.Username, request.Status == RegistrationRequest.STATUS_CANCEL_REGISTRATION); break;
+                                    case RegistrationRequest.ERROR_CODE_EMAIL_TAKEN: OnRegisterFailed(StaticResources.GetFormattedString("RegistrationFailed_Email", new object[] { request.ErrorContext }), RegistrationError.Email, request.Status == RegistrationRequest.STATUS_CANCEL_REGISTRATION); break;
+                                    default: OnRegisterFailed(StaticResources.GetString("RegistrationFailed_Unknown"), RegistrationError.GeneralError, request.Status == RegistrationRequest.STATUS_CANCEL_REGISTRATION); break;
                                 }
                             }
                         }
