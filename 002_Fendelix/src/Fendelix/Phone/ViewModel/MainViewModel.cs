@@ -86,7 +86,7 @@ namespace Fendelix.Phone.ViewModel
             {
                 // History is read off the UI thread; only the final binding of the loaded list is
                 // marshalled back to the dispatcher.
-                ThreadStart ConvoLoader = new ThreadStart(() =>
+                ThreadStart convoLoader = new ThreadStart(() =>
                 {
                     List<MessageFacade> dialogue = cmvm.LoadMessageList();
                     // Signalled before the messages are bound on the UI thread, so waiters are
@@ -94,8 +94,7 @@ namespace Fendelix.Phone.ViewModel
                     ConvoReadyEvent.Set();
                     DispatcherHelper.UIDispatcher.BeginInvoke(() => cmvm.LoadAllMessagesFromList(dialogue));
                 });
-                Thread t = new Thread(ConvoLoader);
-                t.Start();
+                new Thread(convoLoader).Start();
             }
             else
             {
@@ -131,9 +130,9 @@ namespace Fendelix.Phone.ViewModel
             // Fires for every incoming message; the final flag being true suppresses both the
             // notice and the tile refresh. Messages sharing a qosid form one delivery batch, so
             // each chat raises at most one notifying call per batch.
-            m_Core.Conversations.OnMessageReceived += delegate(string qosid, Core.Datatypes.Conversation convo, Core.Datatypes.Message m, bool b)
+            m_Core.Conversations.OnMessageReceived += delegate(string qosid, Core.Datatypes.Conversation convo, Core.Datatypes.Message message, bool senderBlocked)
                                                       {
-                                                          if (!b)
+                                                          if (!senderBlocked)
                                                           {
                                                               bool notify = true;
                                                               if (qosid != null)
@@ -157,7 +156,7 @@ namespace Fendelix.Phone.ViewModel
                                                                   else
                                                                       m_LastQosNotifications[convo.Identifier] = true;
                                                               }
-                                                              msgReceived(m, notify);
+                                                              msgReceived(message, notify);
                                                               UpdateTile();
                                                           }
                                                       };
@@ -169,12 +168,12 @@ namespace Fendelix.Phone.ViewModel
             if (!IsInDesignMode)
             {
                 // load bubble color setting
-                string hex = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.Application_BubbleColor) as string;
+                string savedTitle = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.Application_BubbleColor) as string;
                 BubbleColor bubbleColor = null;
                 // The stored setting is compared with each color's Title; if nothing matches, the
                 // current color is left unchanged.
                 foreach (BubbleColor color in BubbleColor.AvailableColors)
-                    if (color.Title.Equals(hex))
+                    if (color.Title.Equals(savedTitle))
                     {
                         bubbleColor = color;
                         break;
@@ -205,7 +204,7 @@ namespace Fendelix.Phone.ViewModel
                 m_Core.OnClearAll += () =>
                                         {
                                             UpdateTile(false);
-                                            pa();
+                                            m_ResetHandlers();
                                         };
                 m_Core.OnAuthorized += OnAuthorized;
                 m_Core.OnTorndown += OnTorndown;
@@ -214,10 +213,10 @@ namespace Fendelix.Phone.ViewModel
         }
         private void LoadServerTime()
         {
-            object obj = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.Network_ServerTime);
+            object savedOffset = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.Network_ServerTime);
             // The saved value must be a boxed long; anything else is ignored.
-            if (obj != null && obj is long)
-                ServerTime.SetOffset((long)obj);
+            if (savedOffset != null && savedOffset is long)
+                ServerTime.SetOffset((long)savedOffset);
         }
 
         private void SaveServerTime()
@@ -265,13 +264,13 @@ namespace Fendelix.Phone.ViewModel
             {
                 if (!id.Equals(LastPreloadedConvo))
                     PreloadConvo(id);
-                int secTimeout = 0;
+                int retries = 0;
                 // Each wait is five seconds and the load is retried after each timeout. With the
                 // post-increment check, it gives up after the fourth timeout, about twenty seconds
                 // in total.
                 while (!ConvoReadyEvent.WaitOne(5 * 1000))
                 {
-                    if (secTimeout++ >= 2)
+                    if (retries++ >= 2)
                         return;
                     PreloadConvo(id);
                 }
@@ -538,16 +537,16 @@ namespace Fendelix.Phone.ViewModel
         {
             add
             {
-                pa += value;
+                m_ResetHandlers += value;
             }
             remove
             {
-                pa -= value;
+                m_ResetHandlers -= value;
             }
         }
         /// <summary>
-        /// Empty default so pa() in the clear-all handler is safe with no OnReset subscribers.
+        /// Empty default so m_ResetHandlers() in the clear-all handler is safe with no OnReset subscribers.
         /// </summary>
-        private System.Action pa = () => { };
+        private System.Action m_ResetHandlers = () => { };
     }
 }
