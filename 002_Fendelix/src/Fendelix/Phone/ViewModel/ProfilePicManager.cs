@@ -360,10 +360,10 @@ namespace Fendelix.Phone.ViewModel
                                 // Save bitmap in tiny cache
                                 MemoryStream stream = new MemoryStream(data);
 
-                                var group_img = new BitmapImage();
-                                group_img.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
-                                group_img.SetSource(stream);
-                                var writable_bitmap = new WriteableBitmap(group_img);
+                                var source_img = new BitmapImage();
+                                source_img.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
+                                source_img.SetSource(stream);
+                                var writable_bitmap = new WriteableBitmap(source_img);
 
                                 var smallStream = new MemoryStream();
                                 // Scaled to 64x64 at quality 100; the aspect ratio is not kept, so a
@@ -625,9 +625,9 @@ namespace Fendelix.Phone.ViewModel
             foreach (var m in contact.GroupMembers)
                 members.Add(m);
 
-            foreach (var g in members)
+            foreach (var member in members)
             {
-                if (!HasProfilePicTiny(g))
+                if (!HasProfilePicTiny(member))
                 {
                     missing_group_profiles++;
                 }
@@ -675,9 +675,7 @@ namespace Fendelix.Phone.ViewModel
                 profile_pic_ts.Add(c.HasProfilePic ? c.DisplayPicTimestamp.GetHashCode() : 0);
             }
 
-            var result = GenerateHash(profile_pic_ts);
-
-            return result;
+            return GenerateHash(profile_pic_ts);
         }
 
         private List<BitmapImage> PreloadForGroupProfilePic(Contact g, out uint hash)
@@ -710,22 +708,20 @@ namespace Fendelix.Phone.ViewModel
             return precachedImages;
         }
 
-        private uint GenerateHash(List<int> members)
+        private uint GenerateHash(List<int> timestampHashes)
         {
             uint hash = 0x76812E45;
 
-            foreach (var e in members)
+            foreach (var timestampHash in timestampHashes)
             {
-                uint a = (uint)e;
-
                 // Rotates left by 7 bits and then XORs in the value, so the same values in a
                 // different order give a different hash.
-                hash = ((hash << 7) | (hash >> 25)) ^ a;
+                hash = ((hash << 7) | (hash >> 25)) ^ (uint)timestampHash;
             }
 
             // Mixing in the count separates, for example, one member hashing to 0 from no members
             // at all.
-            hash = ((hash << 7) | (hash >> 25)) ^ (uint)members.Count();
+            hash = ((hash << 7) | (hash >> 25)) ^ (uint)timestampHashes.Count();
 
             // Bit 27 holds the theme: set means light, clear means dark. The constructor reads
             // this bit to drop entries from the other theme.
@@ -772,11 +768,9 @@ namespace Fendelix.Phone.ViewModel
             // depend on the theme.
             var bitmap = new WriteableBitmap(root, null);
 
-            bitmap.SaveJpeg((Stream)stream, (int)root.Width, (int)root.Height, 0, 100);
+            bitmap.SaveJpeg(stream, (int)root.Width, (int)root.Height, 0, 100);
 
-            byte[] data = stream.ToArray();
-            
-            return data;
+            return stream.ToArray();
         }
         #endregion
     }
