@@ -559,12 +559,12 @@ namespace Fendelix.Phone.ViewModel
             }
         }
 
-        public void AddSmiley(string smileyText, string excludedPrefices, string excludedSuffices, BitmapImage filename, ImageBrush brush)
+        public void AddSmiley(string smileyText, string excludedPrefices, string excludedSuffices, BitmapImage image, ImageBrush brush)
         {
             // Dictionary.Add throws ArgumentException on a repeated smiley text, so each text can
             // be registered once. Lookups are exact and case-sensitive, which is why upper- and
             // lower-case forms are added separately.
-            m_SmileyToImage.Add(smileyText, filename);
+            m_SmileyToImage.Add(smileyText, image);
             m_SmileyToBrush.Add(smileyText, brush);
 
             if (m_PatternBuilder.Length > 0)
