@@ -73,16 +73,16 @@ namespace Fendelix.Phone.ViewModel
                 config = ServerConfig.GlobalConfigList[fendelixConfig];
             }
             // If the lookup throws, this empty array is what gets hex-encoded into the identifier.
-            byte[] DeviceUniqueId = new byte[0];
+            byte[] deviceUniqueId = new byte[0];
             try
             {
-                DeviceUniqueId = DeviceExtendedProperties.GetValue("DeviceUniqueId") as byte[];
+                deviceUniqueId = DeviceExtendedProperties.GetValue("DeviceUniqueId") as byte[];
             } catch( Exception ex )
             {
                 Wp7Logger.Base.Exception("CreateCore", ex);
             }
             var deviceIdentifier = new DeviceIdentifier(
-                                                        FormatHelper.ToHexString(DeviceUniqueId), "CWP");
+                                                        FormatHelper.ToHexString(deviceUniqueId), "CWP");
             ISessionStrategy strategy = new StreamingSessionStrategy(Logger);
             var coreSharp = new CoreSharp(Logger);
             Credentials credentials = null;
@@ -155,7 +155,7 @@ namespace Fendelix.Phone.ViewModel
                     CreateMain();
                     // The lambdas read the static events when they are raised, so subscribers
                     // added later still receive them; with none, nothing is raised.
-                    _main.OnNewMessage += (m, b) => { var handler = OnNewMessage; if (handler != null) handler(m, b); };
+                    _main.OnNewMessage += (message, notify) => { var handler = OnNewMessage; if (handler != null) handler(message, notify); };
                     _main.OnReset += () => { var handler = OnReset; if (handler != null) handler(); };
                 }
 
