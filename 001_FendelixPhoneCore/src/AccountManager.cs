@@ -25,9 +25,9 @@ namespace Fendelix.Phone.Core
         /// <summary>
         /// Profile is never null. It starts empty and is filled by Setup and by server replies.
         /// </summary>
-        public AccountManager(ILogger ILogger)
+        public AccountManager(ILogger logger)
         {
-            Logger = ILogger.Get("Account");
+            Logger = logger.Get("Account");
             Profile = new UserProfile();
         }
 

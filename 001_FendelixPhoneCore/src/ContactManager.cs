@@ -59,8 +59,8 @@ namespace Fendelix.Phone.Core {
 
 
 		#region Constructor
-		public ContactManager(ILogger ILogger) {
-			this.Logger = ILogger.Get("Contacts");
+		public ContactManager(ILogger logger) {
+			this.Logger = logger.Get("Contacts");
 			m_Contacts = new Dictionary<string, Contact>();
 		}
 		#endregion

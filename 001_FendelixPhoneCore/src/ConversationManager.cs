@@ -141,10 +141,10 @@ namespace Fendelix.Phone.Core
         /// <summary>
         /// Initializes a new instance of the <see cref="ConversationManager"/> class.
         /// </summary>
-        /// <param name="ILogger">The ILogger <see cref="ILogger"/></param>
-        public ConversationManager(ILogger ILogger)
+        /// <param name="logger">The logger <see cref="ILogger"/></param>
+        public ConversationManager(ILogger logger)
         {
-            Logger = ILogger.Get("Conversations");
+            Logger = logger.Get("Conversations");
             m_Conversations = new Dictionary<string, Conversation>();
             m_StorageLoaded = new ManualResetEvent(false);
         }

@@ -33,15 +33,15 @@ namespace Fendelix.Phone.Core
 		/// "Core" logger from it. The managers start unconfigured, so Setup must run before
 		/// Authorize.
 		/// </summary>
-		public CoreSharp (ILogger ILogger)
+		public CoreSharp (ILogger logger)
 		{
-			Logger = ILogger.Get ("Core");
+			Logger = logger.Get ("Core");
 			WebTasks = new WebTaskManager ();
-			Network = new NetworkManager (ILogger);
-			Account = new AccountManager (ILogger);
-			Contacts = new ContactManager (ILogger);
-			Conversations = new ConversationManager (ILogger);
-			Groups = new GroupManager (ILogger);
+			Network = new NetworkManager (logger);
+			Account = new AccountManager (logger);
+			Contacts = new ContactManager (logger);
+			Conversations = new ConversationManager (logger);
+			Groups = new GroupManager (logger);
 			AddressBook = new AddressBookIntegration ();
 		}
 		

@@ -22,9 +22,9 @@ namespace Fendelix.Phone.Core
         private IConversationManager m_ConvoManager;
 
 
-        public GroupManager(ILogger ILogger)
+        public GroupManager(ILogger logger)
         {
-            this.Logger = ILogger;
+            this.Logger = logger;
         }
 
         /// <summary>
