@@ -226,11 +226,11 @@ namespace Fendelix.Phone.Core
             OnStreamInitQosReturned -= ResendUnsentMessages;
             new Thread(() =>
             {
-                List<Message> cleanList;
+                List<Message> unsentList;
                 lock (DialogueLock)
                 {
-                    cleanList = m_ConversationStorageContext.GetUnsentList();
-                    foreach (var msg in cleanList)
+                    unsentList = m_ConversationStorageContext.GetUnsentList();
+                    foreach (var msg in unsentList)
                     {
                         // Messages already past Sent are dropped from the unsent list rather than
                         // resent. Only Connecting and Sent are sent again.
@@ -241,21 +241,21 @@ namespace Fendelix.Phone.Core
                         else
                         {
                             var binContact = m_Contacts.GetContact(msg.BinId);
-                            OutgoingMessageStanza temp;
+                            OutgoingMessageStanza messageStanza;
                             if (binContact.IsGroup)
                             {
-                                temp = OutgoingMessageStanza.CreateGroupMessage(msg);
+                                messageStanza = OutgoingMessageStanza.CreateGroupMessage(msg);
                             }
                             else
                             {
-                                temp = OutgoingMessageStanza.CreateMessage(msg);
+                                messageStanza = OutgoingMessageStanza.CreateMessage(msg);
                             }
 
                             // C# before version 5 shares one foreach variable across all
                             // iterations, so this per-iteration copy keeps each Sent handler tied
                             // to its own message rather than to the last one in the list.
                             var sentMsg = msg;
-                            temp.OnStateChanged += (stanza, args) =>
+                            messageStanza.OnStateChanged += (stanza, args) =>
                             {
                                 switch (args.NewState)
                                 {
@@ -266,7 +266,7 @@ namespace Fendelix.Phone.Core
                                 }
                             };
 
-                            m_Comm.SendStanza(temp);
+                            m_Comm.SendStanza(messageStanza);
                         }
                     }
                 }
@@ -289,12 +289,12 @@ namespace Fendelix.Phone.Core
             {
                 // make a NEW unique list before adding to accommodate worst-case
                 // where messages are added while we're loading this up
-                foreach (var cito in m_ConversationStorageContext.Conversations.Cast<Conversation>().Select(c => c))
+                foreach (var storedConvo in m_ConversationStorageContext.Conversations.Cast<Conversation>().Select(c => c))
                 {
-                    if (cito != null)
+                    if (storedConvo != null)
                     {
-                        m_Conversations[cito.Identifier] = cito;
-                        convoAdded.Add(cito);
+                        m_Conversations[storedConvo.Identifier] = storedConvo;
+                        convoAdded.Add(storedConvo);
                     }
                 }
             }
@@ -378,21 +378,21 @@ namespace Fendelix.Phone.Core
                 AddToConversation(null, msg, OpenConversation(msg.BinId), binContact.IsGroup);
             }
 
-            OutgoingMessageStanza incomingMessage;
+            OutgoingMessageStanza outgoingMessage;
             if (binContact.IsGroup)
             {
-                incomingMessage = OutgoingMessageStanza.CreateGroupMessage(msg);
+                outgoingMessage = OutgoingMessageStanza.CreateGroupMessage(msg);
             }
             else
             {
-                incomingMessage = OutgoingMessageStanza.CreateMessage(msg);
+                outgoingMessage = OutgoingMessageStanza.CreateMessage(msg);
             }
 
             // Only listed messages get a Sent handler that clears them from the unsent list. Other
             // messages, such as typing notices, are not tracked.
             if (msg.AddToMessageList)
             {
-                incomingMessage.OnStateChanged += (stanza, args) =>
+                outgoingMessage.OnStateChanged += (stanza, args) =>
                 {
                     switch (args.NewState)
                     {
@@ -404,7 +404,7 @@ namespace Fendelix.Phone.Core
                 };
             }
 
-            m_Comm.SendStanza(incomingMessage);
+            m_Comm.SendStanza(outgoingMessage);
         }
 
         /// <summary>
@@ -610,21 +610,21 @@ namespace Fendelix.Phone.Core
                         Contact contact = m_Contacts.GetContact(identifier);
 
                         // if lazy loaded group is a GN, and we are a part of the group, mark as unblocked
-                        bool showConversation = true;
+                        bool hideConversation = true;
                         if(contact.IsGroup && contact.IsInRoster && !m_Conversations.ContainsKey(contact.Identifier))
                         {
-                            showConversation = false;
+                            hideConversation = false;
                             foreach(var member in contact.GroupMembers.Cast<string>().Select(member => m_Contacts.GetContact(member)))
                             {
                                 if (member.IsBlocked)
                                 {
-                                    showConversation = true;
+                                    hideConversation = true;
                                     break;
                                 }
                             }
                         }
 
-                        convo = new Conversation(identifier, !showConversation);
+                        convo = new Conversation(identifier, !hideConversation);
                         m_Conversations[identifier] = convo;
                         bSendEvent = true;
                     }
@@ -707,9 +707,9 @@ namespace Fendelix.Phone.Core
                         // continues until a response flushes nothing.
                         if (cleanHistory.Count > 0)
                         {
-                            var client = new QosRequest(cleanHistory, qos.IsMoreAvailable);
-                            client.OnStateChanged += QosStateChanged;
-                            m_Comm.SendStanza(client);
+                            var ackRequest = new QosRequest(cleanHistory, qos.IsMoreAvailable);
+                            ackRequest.OnStateChanged += QosStateChanged;
+                            m_Comm.SendStanza(ackRequest);
                         }
                     }
 
@@ -762,25 +762,25 @@ namespace Fendelix.Phone.Core
                 return;
             }
 
-            List<Message> conversation;
+            List<Message> unreadMessages;
 
             lock (DialogueLock)
             {
                 m_ConversationStorageContext.LoadDialogue(identifier);
                 // Picks incoming messages that want a read receipt and are not yet Received or
                 // Failed.
-                conversation = m_ConversationStorageContext.Dialogues[identifier].Cast<Message>().Where(m =>
+                unreadMessages = m_ConversationStorageContext.Dialogues[identifier].Cast<Message>().Where(m =>
                         !m.Outgoing && m.ReadState != Message.MessageState.Received && m.ReadState != Message.MessageState.Failed && m.RequestReadReceipt).ToList();
 
                 // Returns early without marking read when nothing is pending and the conversation
                 // is not unread.
-                if (conversation.Count() == 0 && !convo.IsUnread)
+                if (unreadMessages.Count() == 0 && !convo.IsUnread)
                 {
                     return;
                 }
 
                 // Read receipts happen here to mitigate the possibility that we'll race Apache
-                foreach (var msg in conversation)
+                foreach (var msg in unreadMessages)
                 {
                     msg.ReadState = Message.MessageState.Received;
                     if (msg.Uid.Equals(convo.LastMessageId))
@@ -1079,7 +1079,7 @@ namespace Fendelix.Phone.Core
                             m_Conversations.TryGetValue(groupId, out convo);
                             if (convo != null && !convo.ShowConversation)
                             {
-                                bool unhideConvo = false;
+                                bool keepHidden = false;
 
                                 // Check if all members are blocked like would be done at creation
                                 var grpContact = m_Contacts.GetGroup(groupId, true);
@@ -1087,12 +1087,12 @@ namespace Fendelix.Phone.Core
                                 {
                                     if (member.IsBlocked)
                                     {
-                                        unhideConvo = true;
+                                        keepHidden = true;
                                         break;
                                     }
                                 }
 
-                                if (!unhideConvo)
+                                if (!keepHidden)
                                 {
                                     convo.SetShowConversation(true);
                                     OnConversationShowStatusChanged(convo);
@@ -1100,17 +1100,17 @@ namespace Fendelix.Phone.Core
                                 else
                                 {
                                     // Otherwise, check if any user messages are not from blocked contacts
-                                    unhideConvo = true;
+                                    keepHidden = true;
                                     foreach (Message msg in m_ConversationStorageContext.Dialogues[groupId])
                                     {
                                         if (msg.IsUserGenerated && !msg.Outgoing && !m_Contacts.GetContact(msg.CorrespondentId).IsBlocked)
                                         {
-                                            unhideConvo = false;
+                                            keepHidden = false;
                                             break;
                                         }
                                     }
 
-                                    if (!unhideConvo)
+                                    if (!keepHidden)
                                     {
                                         convo.SetShowConversation(true);
                                         OnConversationShowStatusChanged(convo);
@@ -1135,9 +1135,9 @@ namespace Fendelix.Phone.Core
                 {
                     // The removed conversation is handed to listeners while m_Conversations is
                     // still locked.
-                    var deleteirt = m_Conversations[id];
+                    var removedConvo = m_Conversations[id];
                     m_Conversations.Remove(id);
-                    OnConversationRemoved(deleteirt);
+                    OnConversationRemoved(removedConvo);
                 }
             }
         }
