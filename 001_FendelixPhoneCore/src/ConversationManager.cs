@@ -693,9 +693,8 @@ namespace Fendelix.Phone.Core
                     // Add messages from history to the conversation manager
                     if (qos.MessagesFlushed != null && qos.MessagesFlushed.Count > 0)
                     {
-                        var flushedHistory = qos.MessagesFlushed;
                         var cleanHistory = new List<IncomingMessage>();
-                        foreach (var msg in flushedHistory)
+                        foreach (var msg in qos.MessagesFlushed)
                         {
                             cleanHistory.Add(msg);
                         }
@@ -831,8 +830,7 @@ namespace Fendelix.Phone.Core
         /// <param name="message">The message <see cref="IncomingXmppStanza"/></param>
         private void OnStanzaReceived(IncomingStanzaRouter router, IncomingXmppStanza message)
         {
-            var msg = message as IncomingMessage;
-            AddMessage(msg, null);
+            AddMessage(message as IncomingMessage, null);
         }
 
         /// <summary>
