@@ -152,7 +152,7 @@ namespace Fendelix.Phone.Core {
 
                     case "Exception":
                         //Error 202 on the outgoing stanza means no contact found, which for us means either blocked identifier or group
-                        if (stanza.ErrorCode == 202)
+                        if (stanza.ErrorCode == GetContactInfoRequest.ERROR_CODE_JID_NOT_FOUND)
                         {
                             // The suffix must follow at least one character; an identifier that
                             // starts with it is removed, not turned into a group.
@@ -179,7 +179,7 @@ namespace Fendelix.Phone.Core {
                         // After another error (a timeout, a server error) the stub is still a stub:
                         // asking again now would fail the same way, so it waits for the next
                         // session or roster update.
-                        if (stanza.ErrorCode == 202)
+                        if (stanza.ErrorCode == GetContactInfoRequest.ERROR_CODE_JID_NOT_FOUND)
                             UpdateContactStubs();
                         break;
                 }

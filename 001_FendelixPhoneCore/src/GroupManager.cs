@@ -240,7 +240,7 @@ namespace Fendelix.Phone.Core
                         // Error codes 201 and 202 get the same local effect as a successful leave:
                         // the group drops out of the roster. The callback still receives the error
                         // result.
-                        if (request.ErrorCode == 201 || request.ErrorCode == 202)
+                        if (request.ErrorCode == GroupLeaveRequest.ERROR_CODE_NOT_MEMBER || request.ErrorCode == GroupLeaveRequest.ERROR_CODE_GROUP_DELETED)
                         {
                             existing = m_ContactManager.GetGroup(request.GroupJid, false);
                             if (existing != null)
