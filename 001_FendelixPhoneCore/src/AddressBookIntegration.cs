@@ -303,8 +303,8 @@ namespace Fendelix.Phone.Core
             // Keys are every valid email and normalized number seen in this pass. They skip
             // duplicates within the pass and later find entries that were deleted. The bool values
             // are not read.
-            Dictionary<string, bool> phoneAndEmailAddresses = new Dictionary<string, bool>();
-            Dictionary<string, bool> phoneAndPhoneNumbers = new Dictionary<string, bool>();
+            Dictionary<string, bool> seenEmails = new Dictionary<string, bool>();
+            Dictionary<string, bool> seenPhoneNumbers = new Dictionary<string, bool>();
 
             var myemail = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.Profile_Email) as string;
             var myphone = FileSystemStorage.LoadSetting(FileSystemStorage.Setting.AddressBook_UserPhoneNumber) as string;
@@ -314,7 +314,7 @@ namespace Fendelix.Phone.Core
                 foreach (var cEmail in contact.EmailAddresses)
                 {
                     // if there are any emails that aren't valid, simply ignore them
-                    if (FormatHelper.isValidEmail(cEmail.EmailAddress) && !phoneAndEmailAddresses.ContainsKey(cEmail.EmailAddress))
+                    if (FormatHelper.isValidEmail(cEmail.EmailAddress) && !seenEmails.ContainsKey(cEmail.EmailAddress))
                     {
                         SqlString dbEmail = new SqlString() { String = cEmail.EmailAddress };
 
@@ -325,7 +325,7 @@ namespace Fendelix.Phone.Core
                             newEntriesEmails.Add(cEmail.EmailAddress);
                         }
 
-                        phoneAndEmailAddresses.Add(cEmail.EmailAddress, true);
+                        seenEmails.Add(cEmail.EmailAddress, true);
                     }
                 }
 
@@ -334,7 +334,7 @@ namespace Fendelix.Phone.Core
                     // normalize the phone number
                     string formattedPhoneNumber = FormatHelper.FormatPhoneNumber (cPhone.PhoneNumber);
                     
-                    if(formattedPhoneNumber != null && !phoneAndPhoneNumbers.ContainsKey(formattedPhoneNumber))
+                    if(formattedPhoneNumber != null && !seenPhoneNumbers.ContainsKey(formattedPhoneNumber))
                     {
                         SqlString dbPhone = new SqlString() { String = formattedPhoneNumber };
 
@@ -344,7 +344,7 @@ namespace Fendelix.Phone.Core
                             newEntriesPhones.Add(formattedPhoneNumber);
                         }
                         
-                        phoneAndPhoneNumbers.Add(formattedPhoneNumber, true);
+                        seenPhoneNumbers.Add(formattedPhoneNumber, true);
                     }
                 }
             }
@@ -361,7 +361,7 @@ namespace Fendelix.Phone.Core
                 // changed while it is being enumerated.
                 foreach (var email in emailDataContext.Emails.Cast<SqlString>().Select(s=>s))
                 {
-                    if (!phoneAndEmailAddresses.ContainsKey(email.String))
+                    if (!seenEmails.ContainsKey(email.String))
                     {
                         removedEntriesEmails.Add(email.String);
                         removedEmailsHelper.Add(email);
@@ -376,7 +376,7 @@ namespace Fendelix.Phone.Core
 
                 foreach (var number in phoneDataContext.PhoneNumbers.Cast<SqlString>().Select(s=>s))
                 {
-                    if(!phoneAndPhoneNumbers.ContainsKey(number.String))
+                    if(!seenPhoneNumbers.ContainsKey(number.String))
                     {
                         removedEntriesPhones.Add(number.String);
                         removedPhonesHelper.Add(number);
