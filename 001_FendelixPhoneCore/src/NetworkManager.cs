@@ -259,7 +259,7 @@ namespace Fendelix.Phone.Core
 					m_RetryTimer = null;
 				}
 				
-				m_RetryTimer = new Timer((obj) => {
+				m_RetryTimer = new Timer((state) => {
 					
 					// Clear the pending state under the lock before reconnecting, so a session
 					// that ends again can schedule a fresh retry.
