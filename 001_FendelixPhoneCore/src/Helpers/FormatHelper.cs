@@ -68,8 +68,7 @@ namespace Fendelix.Phone.Core.Helpers {
 
 
         public static bool isValidEmail(string email) {
-            Match m = EmailRegex.Match(email);
-            return m.Success;
+            return EmailRegex.Match(email).Success;
         }
 
         public static string ToHexString(byte[] data) {
@@ -86,46 +85,46 @@ namespace Fendelix.Phone.Core.Helpers {
                                             filesize + " " + "Bytes";
         }
 
-        public static string FormatPhoneNumber(string str) {
-            str = RemoveNonDigits(str);
-            str = str.Trim();
-            if (str.Length == 11 && str.ElementAt(0) == '1') {
-                str = str.Substring(1);
+        public static string FormatPhoneNumber(string phoneNumber) {
+            phoneNumber = RemoveNonDigits(phoneNumber);
+            phoneNumber = phoneNumber.Trim();
+            if (phoneNumber.Length == 11 && phoneNumber.ElementAt(0) == '1') {
+                phoneNumber = phoneNumber.Substring(1);
             }
-            if (str.Length < 7) {
+            if (phoneNumber.Length < 7) {
                 return null;
             }
-            return str;
+            return phoneNumber;
         }
 
-        public static string RemoveNonDigits(string str) {
-            if (str == null) {
+        public static string RemoveNonDigits(string text) {
+            if (text == null) {
                 return null;
             }
-            StringBuilder retval = new StringBuilder();
+            StringBuilder digits = new StringBuilder();
             bool removed = false;
-            for (int i = 0; i < str.Length; i++) {
-                if (char.IsDigit(str.ElementAt(i))) {
-                    retval.Append(str.ElementAt(i));
+            for (int i = 0; i < text.Length; i++) {
+                if (char.IsDigit(text.ElementAt(i))) {
+                    digits.Append(text.ElementAt(i));
                     continue;
                 }
                 removed = true;
             }
             if (removed) {
-                return retval.ToString();
+                return digits.ToString();
             }
-            return str;
+            return text;
         }
 
-        public static string Sha1Hash(string str) {
+        public static string Sha1Hash(string text) {
             sha1.Initialize();
-            byte[] bArray = sha1.ComputeHash(Encoding.UTF8.GetBytes(str));
+            byte[] hashBytes = sha1.ComputeHash(Encoding.UTF8.GetBytes(text));
             StringBuilder hashString = new StringBuilder();
-            for (int i = 0; i < bArray.Length; i++) {
-                if (bArray[i] < 16) {
+            for (int i = 0; i < hashBytes.Length; i++) {
+                if (hashBytes[i] < 16) {
                     hashString.Append(0);
                 }
-                hashString.Append(bArray[i].ToString("x"));
+                hashString.Append(hashBytes[i].ToString("x"));
             }
             return hashString.ToString();
         }
@@ -147,19 +146,19 @@ namespace Fendelix.Phone.Core.Helpers {
                     thetime = (difference / 60000) + " minutes ago";
                 }
             } else if (difference < 518400000) {
-                string daystr = time.ToString("h:mm tt");
+                string timeOfDay = time.ToString("h:mm tt");
                 if(time.DayOfWeek.Equals(currentTime.DayOfWeek)) {
                     if(shortForm) {
-                        thetime = daystr;
+                        thetime = timeOfDay;
                     } else {
-                        thetime = "Today @ " + daystr;
+                        thetime = "Today @ " + timeOfDay;
                     }
                 } else {
                     string day = GetShortDayOfWeek(time.DayOfWeek);
                     if(shortForm) {
                         thetime = day;
                     }else {
-                        thetime = day + " @ " + daystr;
+                        thetime = day + " @ " + timeOfDay;
                     }
                 }
             } else {
