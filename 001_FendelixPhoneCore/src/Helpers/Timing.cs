@@ -129,15 +129,15 @@ namespace Fendelix.Phone.Core.Helpers
 
             m_Stopwatch.Stop();
             m_StopTimer.Change(Timeout.Infinite, Timeout.Infinite);
-            TimingResult[] o;
+            TimingResult[] results;
             lock (m_Results)
             {
-                o = m_Results.ToArray();
+                results = m_Results.ToArray();
                 m_Results.Clear();
             }
             
-            onTimingFinished(o);
-            return o;
+            onTimingFinished(results);
+            return results;
         }
 
         private static void RegisterThread(int threadId)
