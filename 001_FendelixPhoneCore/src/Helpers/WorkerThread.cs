@@ -42,11 +42,11 @@ namespace Fendelix.Phone.Core.Helpers
             m_WorkerThread.Start();
         }
 
-        public void Dispatch(Action del)
+        public void Dispatch(Action action)
         {
             lock(m_WorkLock)
             {
-                m_WorkQueue.Enqueue(del);
+                m_WorkQueue.Enqueue(action);
                 m_WorkLock.Set();
             }
         }
@@ -87,12 +87,12 @@ namespace Fendelix.Phone.Core.Helpers
                     break;
                 }
 
-                Action del;
+                Action action;
                 lock(m_WorkLock)
                 {
-                    del = m_WorkQueue.Dequeue();
+                    action = m_WorkQueue.Dequeue();
                 }
-                del();
+                action();
 
                 lock(m_WorkLock)
                 {
