@@ -28,10 +28,9 @@ namespace Fendelix.Phone.Core.Helpers
 
 		public AsyncValue (ValueFetcher fetcher)
 		{
-			Thread t = new Thread (() => {
+			new Thread (() => {
 				Value = fetcher ();
-			});
-			t.Start ();
+			}).Start ();
 		}
 		
 		public delegate T ValueFetcher ();
