@@ -40,9 +40,9 @@ namespace Fendelix.Phone.Core.Net
         private Dictionary<string, OutgoingXmppIq> m_WaitingForResponse;
         private ILogger Logger;
 
-        public StanzaController(ILogger ILogger)
+        public StanzaController(ILogger logger)
         {
-            Logger = ILogger.Get("Stanzas");
+            Logger = logger.Get("Stanzas");
             m_TimeoutLock = new object();
             m_WaitingToSend = new List<OutgoingXmppStanza>();
             m_WaitingForAck = new List<OutgoingXmppStanza>();
@@ -60,7 +60,7 @@ namespace Fendelix.Phone.Core.Net
         /// </summary>
         public void EnqueueStanza(OutgoingXmppStanza stanza, bool prioritize)
         {
-            List<OutgoingXmppStanza> dss = new List<OutgoingXmppStanza>();
+            List<OutgoingXmppStanza> replaced = new List<OutgoingXmppStanza>();
             bool foundDupe = false;
 
             Logger.Debug("Sending stanza id=" + stanza.Id + ", type=" + stanza.GetType().Name);
@@ -89,9 +89,9 @@ namespace Fendelix.Phone.Core.Net
                         if (dIq != null)
                             m_WaitingForResponse.Remove(dIq.Id);
 
-                        dup.ErrorCode = 104;
+                        dup.ErrorCode = OutgoingXmppStanza.ERROR_CODE_DUPLICATE;
 
-                        dss.Add(dup);
+                        replaced.Add(dup);
 
                         break;
                     }
@@ -123,8 +123,8 @@ namespace Fendelix.Phone.Core.Net
 
             // States change only after the lock is released, so whatever runs on a state change
             // does not run while holding the queue lock.
-            foreach (var ds in dss)
-                ds.State = OutgoingXmppStanza.STATE_EXCEPTION;
+            foreach (var old in replaced)
+                old.State = OutgoingXmppStanza.STATE_EXCEPTION;
 
             if (OnStanzaEnqueued != null)
                 OnStanzaEnqueued(stanza);
@@ -370,7 +370,7 @@ namespace Fendelix.Phone.Core.Net
                 foreach (OutgoingXmppStanza stanza in timedOut)
                 {
                     m_WaitingForResponse.Remove(stanza.Id);
-                    stanza.ErrorCode = 102;
+                    stanza.ErrorCode = OutgoingXmppStanza.ERROR_CODE_STANZA_TIMEOUT;
                     stanza.State = OutgoingXmppStanza.STATE_EXCEPTION;
                 }
             }
