@@ -55,12 +55,12 @@ namespace Fendelix.Phone.Core.Net
         /// </summary>
         public WebTask(Uri uri, byte[] data) : this(uri, data, 5) { }
         public WebTask(Uri uri, byte[] data, String method) : this(uri, data, "image/jpeg", method, 5, true) { }
-        public WebTask(Uri uri, byte[] data, int retires) : this(uri, data, "PUT", retires) { }
-        public WebTask(Uri uri, byte[] data, String method, int retires) : this(uri, data, "image/jpeg", method, retires, true) { }
-        public WebTask(Uri uri, byte[] data, String contentType, String method, int retires) : this(uri, data, contentType, method, retires, true) { }
-        public WebTask(Uri uri, byte[] data, String contentType, String method, int retires, bool requiresCredentials)
+        public WebTask(Uri uri, byte[] data, int retries) : this(uri, data, "PUT", retries) { }
+        public WebTask(Uri uri, byte[] data, String method, int retries) : this(uri, data, "image/jpeg", method, retries, true) { }
+        public WebTask(Uri uri, byte[] data, String contentType, String method, int retries) : this(uri, data, contentType, method, retries, true) { }
+        public WebTask(Uri uri, byte[] data, String contentType, String method, int retries, bool requiresCredentials)
         {
-            Retries = retires;
+            Retries = retries;
             Data = data;
             Method = method;
             TargetUri = uri;
@@ -89,7 +89,7 @@ namespace Fendelix.Phone.Core.Net
         /// Set whenever the worker has a reason to wake. It also serves as the lock object for
         /// m_WorkQueue.
         /// </summary>
-        private ManualResetEvent m_QueueEmpty = new ManualResetEvent(false);
+        private ManualResetEvent m_WakeWorker = new ManualResetEvent(false);
         private Queue<WebTask> m_WorkQueue = new Queue<WebTask>();
         
         public WebTaskManager()
@@ -99,12 +99,12 @@ namespace Fendelix.Phone.Core.Net
 
         public void Enqueue(WebTask task)
         {
-            lock (m_QueueEmpty)
+            lock (m_WakeWorker)
             {
                 m_WorkQueue.Enqueue(task);
                 // Set inside the lock, so the worker's Reset, which is also taken under the lock,
                 // cannot undo this signal.
-                m_QueueEmpty.Set();
+                m_WakeWorker.Set();
             }
         }
 
@@ -113,9 +113,9 @@ namespace Fendelix.Phone.Core.Net
         /// </summary>
         public void Check()
         {
-            lock (m_QueueEmpty)
+            lock (m_WakeWorker)
             {
-                m_QueueEmpty.Set();
+                m_WakeWorker.Set();
             }
         }
 
@@ -139,7 +139,7 @@ namespace Fendelix.Phone.Core.Net
         public void Stop()
         {
             m_Running = false;
-            m_QueueEmpty.Set();
+            m_WakeWorker.Set();
 
             Thread.Sleep(100);
         }
@@ -168,9 +168,9 @@ namespace Fendelix.Phone.Core.Net
             while (m_Running && m_WorkerThread == Thread.CurrentThread)
             {
                 WebTask task = null;
-                m_QueueEmpty.WaitOne();
+                m_WakeWorker.WaitOne();
                 
-                lock (m_QueueEmpty)
+                lock (m_WakeWorker)
                 {
                     if (m_WorkQueue.Count == 0)
                     {
@@ -182,7 +182,7 @@ namespace Fendelix.Phone.Core.Net
                         }
                         if (waiting.Count == 0)
                         {
-                            m_QueueEmpty.Reset();
+                            m_WakeWorker.Reset();
                         }
                         waiting.Clear();
                         continue;
@@ -195,7 +195,7 @@ namespace Fendelix.Phone.Core.Net
                         // the queue. They run once Enqueue, Check or Stop next sets the event.
                         if (m_WorkQueue.Count == 0)
                         {
-                            m_QueueEmpty.Reset();
+                            m_WakeWorker.Reset();
 
                             foreach (var item in waiting)
                             {
@@ -216,8 +216,7 @@ namespace Fendelix.Phone.Core.Net
                 while (attempt < task.Retries)
                 {
                     ManualResetEvent webRequestWait = new ManualResetEvent(false);
-                    Uri targetUri = task.TargetUri;
-                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(targetUri);
+                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(task.TargetUri);
                     
                     if (task.RequiresCredentials)
                     {
@@ -377,9 +376,9 @@ namespace Fendelix.Phone.Core.Net
                 var bytes = new byte[256];
                 while (true)
                 {
-                    var i = stream.Read(bytes, 0, bytes.Length);
-                    if (i <= 0) break;
-                    memoryStream.Write(bytes, 0, i);
+                    var bytesRead = stream.Read(bytes, 0, bytes.Length);
+                    if (bytesRead <= 0) break;
+                    memoryStream.Write(bytes, 0, bytesRead);
                 }
             }
             catch
