@@ -228,8 +228,8 @@ namespace Fendelix.Phone.Core.Net.Streaming {
                 if (!ready) {
                     return;
                 }
-                TimeSpan tt = DateTime.Now - _connStart;
-                _logger.Verbose("Connection took {0} seconds", tt.TotalSeconds);
+                TimeSpan elapsed = DateTime.Now - _connStart;
+                _logger.Verbose("Connection took {0} seconds", elapsed.TotalSeconds);
                 
                 ChangeState(StreamState.Open);
 
@@ -377,7 +377,7 @@ namespace Fendelix.Phone.Core.Net.Streaming {
             OutgoingXmppStanza stanza;
             while (_state == StreamState.Open && (stanza = _stanzaController.GetNextStanzaToWrite()) != null) {
                 if (stanza.ExpectsAck()) {
-                    new Timer(TimeoutAck, stanza, ACK_TIMEOUT, -1);
+                    new Timer(TimeoutAck, stanza, ACK_TIMEOUT, Timeout.Infinite);
                 }
                 var streamStr = new StringBuilder();
                 var xmlSettings = new XmlWriterSettings { OmitXmlDeclaration = true };
@@ -430,21 +430,21 @@ namespace Fendelix.Phone.Core.Net.Streaming {
             _currentPingTime = (int) Math.Min(MaxPingTime, _currentPingTime*PingBackoff);
         }
 
-        void TimeoutAck(object obj) {
-            var stanza = (OutgoingXmppStanza)obj;
+        void TimeoutAck(object timerState) {
+            var stanza = (OutgoingXmppStanza)timerState;
             if(stanza.State != "Sent" && stanza.State != "Responded" && stanza.State != "Exception")  {
                 CloseWithException(new TimeoutException(String.Format("Ack timeout {0}", stanza.Id)));
             }
         }
 
-        void TimeoutPing(object obj) {
-            var pingTimeCheck = (DateTime) obj;
+        void TimeoutPing(object timerState) {
+            var pingTimeCheck = (DateTime) timerState;
             if (pingTimeCheck.CompareTo(_lastIncomingActivityTime) > 0) {
                 CloseWithException(new TimeoutException("Ping timeout"));
             }
         }
 
-        void WritePing(object obj) {
+        void WritePing(object timerState) {
             if (_state != StreamState.Open) {
                 _logger.Debug("Cancelling ping on non-open stream.");
                 return;
@@ -452,7 +452,7 @@ namespace Fendelix.Phone.Core.Net.Streaming {
             _pingSentTime = DateTime.Now;
             _logger.Verbose("Ping");
             
-            _pingTimeoutTimer = new Timer(TimeoutPing, DateTime.Now, PING_TIMEOUT, -1);
+            _pingTimeoutTimer = new Timer(TimeoutPing, DateTime.Now, PING_TIMEOUT, Timeout.Infinite);
 
             byte[] stanzaPayload = _utf8Encoding.GetBytes("<ping/>");
             SendBytes(stanzaPayload, DoneWritingSomething);
@@ -489,10 +489,10 @@ namespace Fendelix.Phone.Core.Net.Streaming {
                     _stanzaController.OnStanzaEnqueued -= WriteAStanza;
                     _readBuffer.Close();
                     if(_pingTimeoutTimer != null) {
-                        _pingTimeoutTimer.Change(-1, -1);
+                        _pingTimeoutTimer.Change(Timeout.Infinite, Timeout.Infinite);
                     }
                     if(_pingTimer != null) {
-                        _pingTimer.Change(-1, -1);
+                        _pingTimer.Change(Timeout.Infinite, Timeout.Infinite);
                     }
                     break;
             }
