@@ -111,7 +111,7 @@ namespace Fendelix.Phone.Core.Stanzas.Outgoing
                         }
                 else if ("invalid".Equals(reader.Name))
                 {
-                    m_ErrorCode = 103;
+                    m_ErrorCode = ERROR_CODE_TEXT_ERROR_RESPONSE;
                     // The element's inner markup becomes the context, and reading it advances the
                     // reader.
                     m_ErrorContext = reader.ReadInnerXml();

@@ -63,7 +63,7 @@ namespace Fendelix.Phone.Core.Stanzas.Outgoing
                 }
                 if ("invalid".Equals(reader.Name))
                 {
-                    m_ErrorCode = 103;
+                    m_ErrorCode = ERROR_CODE_TEXT_ERROR_RESPONSE;
                     m_ErrorContext = reader.ReadInnerXml();
                     return;
                 }
