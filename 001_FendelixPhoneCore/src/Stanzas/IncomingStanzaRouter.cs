@@ -40,18 +40,18 @@ namespace Fendelix.Phone.Core.Stanzas
 		public static IncomingXmppStanza ParseIncoming(XmlReader reader)
 		{
 			IncomingXmppStanza result = null;
-			string s = reader.Name;
+			string name = reader.Name;
 			// Wrapping body elements are stepped into, so messages nested inside them are still
 			// found.
-			while("body".Equals(s))
+			while("body".Equals(name))
 			{
 				reader.Read();
-				s = reader.Name;
+				name = reader.Name;
 			}
 			
 			// Both "message" and "msg" are accepted. An unknown type still yields a stanza, so it
 			// gets parsed and delivered rather than ending the stream.
-			if ("message".Equals (s) || "msg".Equals (s)) {
+			if ("message".Equals (name) || "msg".Equals (name)) {
 				switch (reader.GetAttribute ("type")) {
 				case "chat":
 					result = new IncomingChatMessage ();

@@ -155,8 +155,7 @@ namespace Fendelix.Phone.Core.Stanzas
             {
                 return null;
             }
-            Contact c = Contact.CreateContact(jid, username, display, image, imageTs, isInRoster, blocked);
-            return c;
+            return Contact.CreateContact(jid, username, display, image, imageTs, isInRoster, blocked);
         }
 
         /// <summary>
