@@ -23,11 +23,11 @@ namespace Fendelix.Phone.Core.Stanzas.MessageExtensions
     /// </summary>
     public class ContentMessageXmlHelper : MessageAttachmentXmlParser, MessageAttachmentXmlWriter
     {
-        public void Write(XmlWriter writer, MessageAttachmentStructure o)
+        public void Write(XmlWriter writer, MessageAttachmentStructure attachment)
         {
             // The structure must be a ContentMessage. Anything else gives null and fails on the
             // first read.
-            ContentMessage content = o as ContentMessage;
+            ContentMessage content = attachment as ContentMessage;
 
             writer.WriteStartElement("content");
             WriteAttributeIfSet(writer, "id", content.Uid);

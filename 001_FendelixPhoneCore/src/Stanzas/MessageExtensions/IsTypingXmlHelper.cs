@@ -8,13 +8,13 @@ namespace Fendelix.Phone.Core.Stanzas.MessageExtensions
 {
     public class IsTypingXmlHelper : MessageAttachmentXmlParser, MessageAttachmentXmlWriter
     {
-        public void Write(XmlWriter writer, MessageAttachmentStructure o)
+        public void Write(XmlWriter writer, MessageAttachmentStructure attachment)
         {
             // The caller must pass an IsTyping. For any other type the cast gives null and reading
             // Typing throws.
-            IsTyping _isTyping = o as IsTyping;
+            IsTyping isTyping = attachment as IsTyping;
             writer.WriteStartElement("is-typing");
-            writer.WriteAttributeString("val", _isTyping.Typing ? "true" : "false");
+            writer.WriteAttributeString("val", isTyping.Typing ? "true" : "false");
             writer.WriteEndElement();
         }
 

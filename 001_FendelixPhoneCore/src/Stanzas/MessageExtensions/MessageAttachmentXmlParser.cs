@@ -9,6 +9,6 @@ namespace Fendelix.Phone.Core.Stanzas.MessageExtensions
         /// <summary>
         /// One parse may return several attachment rows, all tagged with the given messageId.
         /// </summary>
-        List<MessageAttachment> Parse(XmlReader parser, string messageId);
+        List<MessageAttachment> Parse(XmlReader reader, string messageId);
     }
 }

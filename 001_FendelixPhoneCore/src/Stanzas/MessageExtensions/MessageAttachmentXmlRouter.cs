@@ -44,14 +44,14 @@ namespace Fendelix.Phone.Core.Stanzas.MessageExtensions
         /** <summary>
         * Returns particular <code>MessageAttachmentXmlWriter</code> object given a certain attachment
         * </summary> 
-        * <param name="o">the attachment to write (e.g. message body, content, etc.)</param> */
-        public static MessageAttachmentXmlWriter getWriter(MessageAttachmentStructure o)
+        * <param name="attachment">the attachment to write (e.g. message body, content, etc.)</param> */
+        public static MessageAttachmentXmlWriter getWriter(MessageAttachmentStructure attachment)
         {
-                if (o is MessageBody)
+                if (attachment is MessageBody)
                     return new MessageBodyXmlHelper();
-                if (o is IsTyping)
+                if (attachment is IsTyping)
                     return new IsTypingXmlHelper();
-                if (o is ContentMessage)
+                if (attachment is ContentMessage)
                     return new ContentMessageXmlHelper();
             return null;
         }

@@ -8,6 +8,6 @@ namespace Fendelix.Phone.Core.Stanzas.MessageExtensions
         /// <summary>
         /// Takes the structured form of an attachment and writes it out as XML.
         /// </summary>
-        void Write(XmlWriter writer, MessageAttachmentStructure o);
+        void Write(XmlWriter writer, MessageAttachmentStructure attachment);
     }
 }

@@ -8,10 +8,10 @@ namespace Fendelix.Phone.Core.Stanzas.MessageExtensions
 {
 	public class MessageBodyXmlHelper:MessageAttachmentXmlParser,MessageAttachmentXmlWriter
 	{
-		public void Write(XmlWriter writer,MessageAttachmentStructure o)
+		public void Write(XmlWriter writer,MessageAttachmentStructure attachment)
 		{
 			// eg: <body>foo</body>
-			MessageBody messageBody = o as MessageBody;
+			MessageBody messageBody = attachment as MessageBody;
 			// The structure must be a MessageBody. Anything else gives null and fails on the Body
 			// read.
 			writer.WriteElementString ("body", messageBody.Body);
