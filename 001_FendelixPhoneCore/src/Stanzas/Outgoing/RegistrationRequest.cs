@@ -138,7 +138,6 @@ namespace Fendelix.Phone.Core.Stanzas.Outgoing
 		/// </summary>
 		public override void ParseInnerIq(System.Xml.XmlReader reader)
 		{
-			string node;
 			reader.MoveToContent();
 			if (!NS.Equals(reader.NamespaceURI))
 			{
@@ -150,8 +149,7 @@ namespace Fendelix.Phone.Core.Stanzas.Outgoing
 			{
 				if ("node".Equals(reader.Name))
 				{
-					node = reader.ReadInnerXml();
-					m_Node = node;
+					m_Node = reader.ReadInnerXml();
 				}
 				reader.Read(); //Just skip unknown tags
 			}

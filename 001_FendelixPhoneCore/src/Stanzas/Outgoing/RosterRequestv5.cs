@@ -106,9 +106,8 @@ namespace Fendelix.Phone.Core.Stanzas.Outgoing
 				}
 				else if ( "remove".Equals( reader.Name ) )
 				{
-					string remove = reader.GetAttribute( "jid" );
 					// A missing jid attribute adds a null entry.
-					m_RemovedContacts.Add( remove );
+					m_RemovedContacts.Add( reader.GetAttribute( "jid" ) );
 				}
 				else if ( "g".Equals( reader.Name ) )
 				{
@@ -120,8 +119,7 @@ namespace Fendelix.Phone.Core.Stanzas.Outgoing
 				}
 				else if ( "remove-group".Equals( reader.Name ) )
 				{
-					string remove = reader.GetAttribute( "jid" );
-					m_RemovedGroups.Add( remove );
+					m_RemovedGroups.Add( reader.GetAttribute( "jid" ) );
 				}
 
 				// Moves one node per pass, whitespace and end tags included. ParseContact and
