@@ -17,9 +17,9 @@ namespace Fendelix.Phone.Core.Stanzas.Outgoing
 		/// <summary>
 		/// The list is stored as given, so later changes to it alter what is written and compared.
 		/// </summary>
-		public RosterDeletionRequest (List<string> list): base("set")
+		public RosterDeletionRequest (List<string> contactsToRemove): base("set")
 		{
-			m_ContactsToRemove = list;
+			m_ContactsToRemove = contactsToRemove;
 		}
 
 		public override void WriteInnerIq (XmlWriter writer)
