@@ -75,7 +75,7 @@ namespace Fendelix.Phone.Core.Net.Streaming
 
         public void CloseSession()
         {
-            StreamingSession s = _session;
+            StreamingSession session = _session;
             Timing.Mark("CS1");
 
             lock (_sessionLock)
@@ -97,7 +97,7 @@ namespace Fendelix.Phone.Core.Net.Streaming
 
                     // The session disconnected below is the one cleared here: one opened since
                     // the read above must not be left open.
-                    s = _session;
+                    session = _session;
                     // Unsubscribing before clearing means the old session's later state changes no
                     // longer reach this strategy.
                     _session.OnStateChanged -= StateChanged;
@@ -107,10 +107,10 @@ namespace Fendelix.Phone.Core.Net.Streaming
             }
 
             Timing.Mark("CS6");
-            if (s != null)
+            if (session != null)
             {
                 // Disconnect runs outside the lock, on the session captured before it was cleared.
-                s.DisconnectAsync();
+                session.DisconnectAsync();
                 Timing.Mark("CS7");
             }
         }
