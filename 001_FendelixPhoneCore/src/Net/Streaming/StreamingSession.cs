@@ -300,8 +300,8 @@ namespace Fendelix.Phone.Core.Net.Streaming {
                         var tls = reader.GetAttribute("tls");
                         int iport = int.Parse(port);
                         long iTTL = long.Parse(ttl);
-                        bool tlsp = "1".Equals(tls);
-                        CloseWithException(new ConnectionRedirectException(host, iport, iTTL, tlsp));
+                        bool useTls = "1".Equals(tls);
+                        CloseWithException(new ConnectionRedirectException(host, iport, iTTL, useTls));
                         break;
                     case "noauth":
                         CloseWithException(new NotAuthorizedException());
