@@ -8,7 +8,7 @@ namespace Fendelix.Phone.Core.Storage
 {
 	/*! \brief Binary serializer. Supports length prefixed sections, which are buffered
 		 *  in memory while being written. */
-	public class BinarySerializer1
+	public class LengthPrefixedBinarySerializer
 	{
 		/// <summary>
 		/// Top-level reads get m_AvailableBytes = int.MaxValue, so only ReadStartSection imposes a
@@ -23,7 +23,7 @@ namespace Fendelix.Phone.Core.Storage
 		private Stack<int> m_SectionStack = new Stack<int>(); //section lengths for writing
 		private MemoryStream m_SectionBuffer; //if non-null we are buffering the current section
 
-		public BinarySerializer1(Stream stream)
+		public LengthPrefixedBinarySerializer(Stream stream)
 		{
 			m_Stream = stream;
 			m_AvailableBytes = int.MaxValue;
