@@ -439,13 +439,13 @@ namespace Fendelix.Phone.Core.Storage
 
                     bool isUnread = reader.ReadBool();
 
-                    int num = reader.ReadInt();
+                    int messageCount = reader.ReadInt();
                     reader.ReadEndSection();
                     Message lastUserMessage = null;
                     // The read order must match the legacy writer field for field. Each message is
                     // a section holding userPart, timestamp, state, jid, sent flag, read-receipt
                     // flag and attachment count, followed by one section per attachment.
-                    for (int i = 0; i < num; i++)
+                    for (int i = 0; i < messageCount; i++)
                     {
                         reader.ReadStartSection();
                         String userPart = reader.ReadString();
@@ -484,8 +484,8 @@ namespace Fendelix.Phone.Core.Storage
                                 case MessageExtensions.MessageAttachment.MessageAttachmentType.SystemMessage:
                                     if (versionNumber == 0)
                                     {
-                                        string t = reader.ReadString();
-                                        attachments.AddRange(MessageExtensions.SystemMessage.Create(userPart, new MessageExtensions.SystemMessage { Body = t }));
+                                        string body = reader.ReadString();
+                                        attachments.AddRange(MessageExtensions.SystemMessage.Create(userPart, new MessageExtensions.SystemMessage { Body = body }));
                                     }
                                     break;
                                 case MessageExtensions.MessageAttachment.MessageAttachmentType.StatusMessage:
@@ -662,8 +662,8 @@ namespace Fendelix.Phone.Core.Storage
                     BinarySerializer reader = new BinarySerializer(stream);
                     lastUpdated = reader.ReadLong();
 
-                    int num = reader.ReadInt();
-                    for (int i = 0; i < num; i++)
+                    int contactCount = reader.ReadInt();
+                    for (int i = 0; i < contactCount; i++)
                     {
                         Contact contact = null;
                         reader.ReadStartSection();
@@ -745,8 +745,7 @@ namespace Fendelix.Phone.Core.Storage
                             return null;
                         }
 
-                        FileStream stream = new IsolatedStorageFileStream(filename, System.IO.FileMode.Open, FileAccess.Read, FileShare.ReadWrite, isf);
-                        return stream;
+                        return new IsolatedStorageFileStream(filename, System.IO.FileMode.Open, FileAccess.Read, FileShare.ReadWrite, isf);
                     } finally {
                         if (isf != null) {
                             isf.Dispose();
@@ -803,23 +802,23 @@ namespace Fendelix.Phone.Core.Storage
             return OpenDatabase<PhoneNumbersDataContext>(PHONE_NUMBERS_SQL, deleteprevious);
         }
 
-        public static T OpenDatabase<T>(string sqlQuery) where T : DataContext
+        public static T OpenDatabase<T>(string connectionString) where T : DataContext
         {
-            return OpenDatabase<T>(sqlQuery, false);
+            return OpenDatabase<T>(connectionString, false);
         }
 
-        public static T OpenDatabase<T>(string sqlQuery, bool deletePrevious) where T : DataContext
+        public static T OpenDatabase<T>(string connectionString, bool deletePrevious) where T : DataContext
         {
             // With deletePrevious set, the existing database is dropped first, so the caller
             // starts with empty tables.
             if (deletePrevious)
             {
-                DeleteDatabase<T>(sqlQuery);
+                DeleteDatabase<T>(connectionString);
             }
 
             // T must have a public constructor taking the connection string. Otherwise
             // GetConstructor returns null and Invoke throws.
-            var dc = typeof(T).GetConstructor(new Type[] { typeof(String) }).Invoke(new object[] { sqlQuery }) as T;
+            var dc = typeof(T).GetConstructor(new Type[] { typeof(String) }).Invoke(new object[] { connectionString }) as T;
             // Creates the database on first use, so callers always get a context whose database
             // exists.
             if (!dc.DatabaseExists())
@@ -829,16 +828,16 @@ namespace Fendelix.Phone.Core.Storage
 
             // The context returned to the caller is a fresh instance, not the one that created the
             // database.
-            dc = typeof(T).GetConstructor(new Type[] { typeof(String) }).Invoke(new object[] { sqlQuery }) as T;
+            dc = typeof(T).GetConstructor(new Type[] { typeof(String) }).Invoke(new object[] { connectionString }) as T;
 
             return dc;
         }
 
-        public static T OpenDatabaseIfExists<T>(string sqlQuery) where T : DataContext
+        public static T OpenDatabaseIfExists<T>(string connectionString) where T : DataContext
         {
             // Unlike OpenDatabase, this never creates a database. A missing one gives null, which
             // callers use as "nothing to migrate".
-            var dc = typeof(T).GetConstructor(new Type[] { typeof(String) }).Invoke(new object[] { sqlQuery }) as T;
+            var dc = typeof(T).GetConstructor(new Type[] { typeof(String) }).Invoke(new object[] { connectionString }) as T;
             if (!dc.DatabaseExists())
             {
                 return null;
@@ -847,9 +846,9 @@ namespace Fendelix.Phone.Core.Storage
             return dc;
         }
 
-        public static void DeleteDatabase<T>(string sqlQuery) where T : DataContext
+        public static void DeleteDatabase<T>(string connectionString) where T : DataContext
         {
-            var dc = typeof(T).GetConstructor(new Type[] { typeof(String) }).Invoke(new object[] { sqlQuery }) as T;
+            var dc = typeof(T).GetConstructor(new Type[] { typeof(String) }).Invoke(new object[] { connectionString }) as T;
             if (dc.DatabaseExists())
             {
                 dc.DeleteDatabase();
