@@ -164,9 +164,7 @@ namespace Fendelix.Phone.Core.Storage {
                 return 0;
             }
 
-            int value = m_Reader.ReadInt32();
-
-            return value;
+            return m_Reader.ReadInt32();
         }
 
         public bool GetFieldBool(int field)
@@ -176,9 +174,7 @@ namespace Fendelix.Phone.Core.Storage {
                 return false;
             }
 
-            bool value = m_Reader.ReadBoolean();
-
-            return value;
+            return m_Reader.ReadBoolean();
 
         }
 
@@ -189,9 +185,7 @@ namespace Fendelix.Phone.Core.Storage {
                 return 0;
             }
 
-            long value = m_Reader.ReadInt64();
-
-            return value;
+            return m_Reader.ReadInt64();
         }
 
         public DateTime GetFieldDateTime(int field)

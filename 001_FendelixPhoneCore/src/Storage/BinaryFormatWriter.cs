@@ -105,13 +105,13 @@ namespace Fendelix.Phone.Core.Storage
                 
                 return;
             }
-            byte[] ret = System.Text.Encoding.UTF8.GetBytes(value);
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(value);
             // Its the length of our value + our header length
-            int fieldLength =  ret.Length + sizeof(Int32);
+            int fieldLength =  bytes.Length + sizeof(Int32);
 
             writeFieldInternal(field, fieldLength);
-            m_Writer.Write(ret.Length);
-            m_Writer.Write(ret);
+            m_Writer.Write(bytes.Length);
+            m_Writer.Write(bytes);
         }
 
         public void WriteField(int field, int value)
