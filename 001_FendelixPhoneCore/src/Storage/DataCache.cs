@@ -167,9 +167,9 @@ namespace Fendelix.Phone.Core.Storage
             }
 
             string tag = (GetSanitizedTokenName(token));
-            string tag2 = (GetSanitizedTokenName(token));
+            string fileName = (GetSanitizedTokenName(token));
 
-            string filePath = m_DirPath + tag2;
+            string filePath = m_DirPath + fileName;
 
             if (m_FileSystem.FileExists(filePath))
             {
@@ -203,8 +203,8 @@ namespace Fendelix.Phone.Core.Storage
         {
             MemoryStream data = new MemoryStream();
 
-            string tag2 = GetSanitizedTokenName(token);
-            string filePath = m_DirPath + tag2;
+            string fileName = GetSanitizedTokenName(token);
+            string filePath = m_DirPath + fileName;
 
             // A subscriber to OnCacheItemLoadedFromDisk receives the raw stream, and no conversion
             // happens here. Otherwise the bytes are copied in 1024-byte blocks and converted.
@@ -236,9 +236,7 @@ namespace Fendelix.Phone.Core.Storage
         /// </summary>
         private String GetSanitizedTokenName(string token)
         {
-            string result = token.Trim().Replace("@", "_").Replace("-", "_").Replace("+", "_").Replace("..", "__");
-
-            return result;
+            return token.Trim().Replace("@", "_").Replace("-", "_").Replace("+", "_").Replace("..", "__");
         }
 
         /// <summary>
@@ -258,9 +256,9 @@ namespace Fendelix.Phone.Core.Storage
             }
 
             GetSanitizedTokenName(token);
-            string tag2 = (GetSanitizedTokenName(token));
+            string tag = (GetSanitizedTokenName(token));
 
-            string filePath = m_DirPath + tag2;
+            string filePath = m_DirPath + tag;
 
             if (m_FileSystem.FileExists(filePath))
             {
