@@ -124,9 +124,9 @@ namespace Fendelix.Phone.Core.Datatypes
 			{
 				return false;
 			}
-			string rtnString = this.ToString();
+			string thisString = this.ToString();
 			string objString = obj.ToString();
-			return rtnString.Equals( objString );
+			return thisString.Equals( objString );
 		}
 	}
 }
