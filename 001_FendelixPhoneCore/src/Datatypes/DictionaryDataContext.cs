@@ -61,18 +61,18 @@ namespace Fendelix.Phone.Core.Datatypes
             lock (_lock)
             {
                 // Re-entering the lock here is fine because the thread already holds it.
-                var existsvp = GetValueWithKey(key);
+                var existing = GetValueWithKey(key);
 
                 // A new key is inserted and an existing row is updated in place. Either way there
                 // is one SubmitChanges per call.
-                if (existsvp == null)
+                if (existing == null)
                 {
                     Items.InsertOnSubmit(new StringLongKVP() {Key = key, Value = value});
                     base.SubmitChanges();
                 }
                 else
                 {
-                    existsvp.Value = value;
+                    existing.Value = value;
                     base.SubmitChanges();
                 }
             }
@@ -82,10 +82,10 @@ namespace Fendelix.Phone.Core.Datatypes
         {
             lock (_lock)
             {
-                var exists = GetValueWithKey(key);
-                if (exists != null)
+                var existing = GetValueWithKey(key);
+                if (existing != null)
                 {
-                    Items.DeleteOnSubmit(exists);
+                    Items.DeleteOnSubmit(existing);
                     base.SubmitChanges();
                     return true;
                 }
@@ -97,8 +97,8 @@ namespace Fendelix.Phone.Core.Datatypes
         {
             lock (_lock)
             {
-                var exists = GetValueWithKey(key);
-                return !(exists == null);
+                var existing = GetValueWithKey(key);
+                return !(existing == null);
             }
         }
 
@@ -109,14 +109,14 @@ namespace Fendelix.Phone.Core.Datatypes
         {
             lock (_lock)
             {
-                var x = new Dictionary<object, object>();
+                var dictionary = new Dictionary<object, object>();
 
                 foreach (var model in Items)
                 {
-                    x.Add(model.Key, model.Value);
+                    dictionary.Add(model.Key, model.Value);
                 }
 
-                return x;
+                return dictionary;
             }
         }
 
@@ -127,10 +127,10 @@ namespace Fendelix.Phone.Core.Datatypes
         {
             lock (_lock)
             {
-                List<StringLongKVP> valist = ValueWithKey(this, key).ToList();
-                if (valist.Count > 0)
+                List<StringLongKVP> matches = ValueWithKey(this, key).ToList();
+                if (matches.Count > 0)
                 {
-                    return valist.ElementAt(0);
+                    return matches.ElementAt(0);
                 }
                 else
                 {
