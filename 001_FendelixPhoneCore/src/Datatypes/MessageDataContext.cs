@@ -229,21 +229,21 @@ namespace Fendelix.Phone.Core.Datatypes
                 // Attachments are keyed by Uid, and copies with the same Uid but a different
                 // StorageId share them. They are deleted only when no other copy exists. StorageId
                 // excludes the message being removed, which stays in the table until the submit.
-                bool remove_attachments = true;
+                bool removeAttachments = true;
 
                 foreach (Message m in SavedMessages.Cast<Message>().Where(msg => (msg.Uid.Equals(message.Uid) && !msg.StorageId.Equals(message.StorageId))))
                 {
-                    remove_attachments = false;
+                    removeAttachments = false;
                     break;
                 }
 
                 foreach (Message m in m_TemporaryMessages.Cast<Message>().Where(msg => (msg.Uid.Equals(message.Uid) && !msg.StorageId.Equals(message.StorageId))))
                 {
-                    remove_attachments = false;
+                    removeAttachments = false;
                     break;
                 }
 
-                if (remove_attachments)
+                if (removeAttachments)
                 {
                     Attachments.DeleteAllOnSubmit<MessageAttachment>(Attachments.Cast<MessageAttachment>().Where(ma => ma.MessageId.Equals(message.Uid)));
                 }
@@ -398,7 +398,7 @@ namespace Fendelix.Phone.Core.Datatypes
         {
             // The buffered messages are not filtered, so the combined set is filtered by binid and
             // ordered again.
-            return (MessagesFromConvo(this, binid) as IQueryable<Message>).Union(m_TemporaryMessages).Where(msg => msg.BinId.Equals(binid)).OrderBy(msg => msg.AddedTimestamp);
+            return MessagesFromConvo(this, binid).Union(m_TemporaryMessages).Where(msg => msg.BinId.Equals(binid)).OrderBy(msg => msg.AddedTimestamp);
         }
 
         private static Func<MessageDataContext, string, string, IQueryable<Message>> MessageInConvo =
@@ -419,7 +419,7 @@ namespace Fendelix.Phone.Core.Datatypes
                 if (m_Credentials != null && m_Credentials.Jid.Identifier.Equals(message.BinId))
                     return true;
 
-                return (MessageInConvo(this, message.Uid, message.BinId) as IQueryable<Message>).Union(m_TemporaryMessages).Where(msg => msg.Uid.Equals(message.Uid) && msg.BinId.Equals(message.BinId)).AsEnumerable().Count() == 0;
+                return MessageInConvo(this, message.Uid, message.BinId).Union(m_TemporaryMessages).Where(msg => msg.Uid.Equals(message.Uid) && msg.BinId.Equals(message.BinId)).AsEnumerable().Count() == 0;
             }
         }
     }
