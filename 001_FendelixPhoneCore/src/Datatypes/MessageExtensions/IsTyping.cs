@@ -36,14 +36,14 @@ namespace Fendelix.Phone.Core.Datatypes.MessageExtensions
         /// </summary>
         public static IsTyping Extract(Message message)
         {
-            var matt =
+            var typingAttachments =
                 message.Attachments.Cast<MessageAttachment>().Where(
                     ma => ma.Type == MessageAttachment.MessageAttachmentType.IsTyping);
-            if (matt.Count() == 1)
+            if (typingAttachments.Count() == 1)
             {
                 return new IsTyping
                            {
-                               Typing = matt.ElementAt(0).Content.Equals("true")
+                               Typing = typingAttachments.ElementAt(0).Content.Equals("true")
                            };
             }
             return null;
