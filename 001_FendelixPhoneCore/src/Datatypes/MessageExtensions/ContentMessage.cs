@@ -91,12 +91,12 @@ namespace Fendelix.Phone.Core.Datatypes.MessageExtensions
 
             uriContentListCopy.Sort(ContentMessage.UriComparison);
 
-            launchables.AddRange(uriContentListCopy.Cast<UriContent>().Select(uri => format(uri.Uri)));
+            launchables.AddRange(uriContentListCopy.Cast<UriContent>().Select(uri => ExpandPlaceholders(uri.Uri)));
 
             return launchables;
         }
 
-        private string format(string uri)
+        private string ExpandPlaceholders(string uri)
         {
             var newResult = uri;
             while (true)
@@ -173,7 +173,7 @@ namespace Fendelix.Phone.Core.Datatypes.MessageExtensions
                 // 0 in Key3. Shorter values go in one attachment with Key3 left null, which is how
                 // Extract tells the two cases apart. Example: 9500 characters become chunks 0, 1
                 // and 2 of 4000, 4000 and 1500.
-                if (val.Length > 4000)
+                if (val.Length > MessageAttachment.MAX_CHAR_LENGTH)
                 {
                     int chunkStart = 0;
                     int chunkNum = 0;
@@ -184,10 +184,10 @@ namespace Fendelix.Phone.Core.Datatypes.MessageExtensions
                             Key1 = "strings",
                             Key2 = key,
                             Key3 = chunkNum.ToString(),
-                            Content = val.Substring(chunkStart, Math.Min(4000, val.Length - chunkStart))
+                            Content = val.Substring(chunkStart, Math.Min(MessageAttachment.MAX_CHAR_LENGTH, val.Length - chunkStart))
                         });
 
-                        chunkStart += 4000;
+                        chunkStart += MessageAttachment.MAX_CHAR_LENGTH;
                         chunkNum++;
                     }
                 }
@@ -212,7 +212,7 @@ namespace Fendelix.Phone.Core.Datatypes.MessageExtensions
             {
                 string val = cm.Images[key];
 
-                if (val.Length > 4000)
+                if (val.Length > MessageAttachment.MAX_CHAR_LENGTH)
                 {
                     int chunkStart = 0;
                     int chunkNum = 0;
@@ -223,10 +223,10 @@ namespace Fendelix.Phone.Core.Datatypes.MessageExtensions
                             Key1 = "images",
                             Key2 = key,
                             Key3 = chunkNum.ToString(),
-                            Content = val.Substring(chunkStart, Math.Min(4000, val.Length - chunkStart))
+                            Content = val.Substring(chunkStart, Math.Min(MessageAttachment.MAX_CHAR_LENGTH, val.Length - chunkStart))
                         });
 
-                        chunkStart += 4000;
+                        chunkStart += MessageAttachment.MAX_CHAR_LENGTH;
                         chunkNum++;
                     }
                 }
@@ -246,7 +246,7 @@ namespace Fendelix.Phone.Core.Datatypes.MessageExtensions
             {
                 string val = cm.Extras[key];
 
-                if (val.Length > 4000)
+                if (val.Length > MessageAttachment.MAX_CHAR_LENGTH)
                 {
                     int chunkStart = 0;
                     int chunkNum = 0;
@@ -257,10 +257,10 @@ namespace Fendelix.Phone.Core.Datatypes.MessageExtensions
                             Key1 = "extras",
                             Key2 = key,
                             Key3 = chunkNum.ToString(),
-                            Content = val.Substring(chunkStart, Math.Min(4000, val.Length - chunkStart))
+                            Content = val.Substring(chunkStart, Math.Min(MessageAttachment.MAX_CHAR_LENGTH, val.Length - chunkStart))
                         });
 
-                        chunkStart += 4000;
+                        chunkStart += MessageAttachment.MAX_CHAR_LENGTH;
                         chunkNum++;
                     }
                 }
@@ -344,25 +344,25 @@ namespace Fendelix.Phone.Core.Datatypes.MessageExtensions
                             // part is skipped, so the list can end up shorter than the count.
                             if (uricontents.Count() == 3)
                             {
-                                UriContent uric = new UriContent();
+                                UriContent uriContent = new UriContent();
 
                                 foreach (MessageAttachment ma in uricontents)
                                 {
                                     if ("platform".Equals(ma.Key3))
                                     {
-                                        uric.Platform = ma.Content;
+                                        uriContent.Platform = ma.Content;
                                     }
                                     else if ("uri".Equals(ma.Key3))
                                     {
-                                        uric.Uri = ma.Content;
+                                        uriContent.Uri = ma.Content;
                                     }
                                     else if (("priority".Equals(ma.Key3)) && (!"null".Equals(ma.Content)))
                                     {
-                                        uric.Priority = Int32.Parse(ma.Content);
+                                        uriContent.Priority = Int32.Parse(ma.Content);
                                     }
                                 }
 
-                                returnMessage.UriContents.Add(uric);
+                                returnMessage.UriContents.Add(uriContent);
                             }
                         }
                     }
