@@ -237,7 +237,7 @@ namespace Fendelix.Phone.Core.Datatypes
                     break;
                 }
 
-                foreach (Message m in m_TemporaryMessages.Cast<Message>().Where(msg => (msg.Uid.Equals(message.Uid) && !msg.StorageId.Equals(message.StorageId))))
+                foreach (Message m in m_TemporaryMessages.Where(msg => (msg.Uid.Equals(message.Uid) && !msg.StorageId.Equals(message.StorageId))))
                 {
                     removeAttachments = false;
                     break;
@@ -273,7 +273,7 @@ namespace Fendelix.Phone.Core.Datatypes
                     messagesToRemove.Add(m);
                 }
 
-                foreach (Message m in m_TemporaryMessages.Cast<Message>().Where(message => message.BinId.Equals(convo.Identifier)))
+                foreach (Message m in m_TemporaryMessages.Where(message => message.BinId.Equals(convo.Identifier)))
                 {
                     messagesToRemove.Add(m);
                 }

@@ -91,7 +91,7 @@ namespace Fendelix.Phone.Core.Datatypes.MessageExtensions
 
             uriContentListCopy.Sort(ContentMessage.UriComparison);
 
-            launchables.AddRange(uriContentListCopy.Cast<UriContent>().Select(uri => ExpandPlaceholders(uri.Uri)));
+            launchables.AddRange(uriContentListCopy.Select(uri => ExpandPlaceholders(uri.Uri)));
 
             return launchables;
         }
@@ -318,13 +318,13 @@ namespace Fendelix.Phone.Core.Datatypes.MessageExtensions
         /// </summary>
         public static ContentMessage Extract(Message message)
         {
-            IEnumerable<MessageAttachment> contentMessageNodes = message.Attachments.Cast<MessageAttachment>().Where(ma => ma.Type == MessageAttachment.MessageAttachmentType.ContentMessage);
+            IEnumerable<MessageAttachment> contentMessageNodes = message.Attachments.Where(ma => ma.Type == MessageAttachment.MessageAttachmentType.ContentMessage);
 
             ContentMessage returnMessage = new ContentMessage();
 
             if (contentMessageNodes.Count() > 0)
             {
-                IEnumerable<MessageAttachment> uricontentnums = contentMessageNodes.Cast<MessageAttachment>().Where(ma => "uricontentnum".Equals(ma.Key1));
+                IEnumerable<MessageAttachment> uricontentnums = contentMessageNodes.Where(ma => "uricontentnum".Equals(ma.Key1));
 
                 if (uricontentnums.Count() == 1)
                 {
@@ -338,7 +338,7 @@ namespace Fendelix.Phone.Core.Datatypes.MessageExtensions
                         {
                             // The query is lazy and captures i. It is enumerated only within this
                             // iteration, before i changes.
-                            IEnumerable<MessageAttachment> uricontents = contentMessageNodes.Cast<MessageAttachment>().Where(ma => "uricontent".Equals(ma.Key1) && i.ToString().Equals(ma.Key2));
+                            IEnumerable<MessageAttachment> uricontents = contentMessageNodes.Where(ma => "uricontent".Equals(ma.Key1) && i.ToString().Equals(ma.Key2));
 
                             // Requires exactly three parts. An index with a missing or duplicated
                             // part is skipped, so the list can end up shorter than the count.
@@ -409,7 +409,7 @@ namespace Fendelix.Phone.Core.Datatypes.MessageExtensions
 
                                 while (true)
                                 {
-                                    IEnumerable<MessageAttachment> chunks = contentMessageNodes.Cast<MessageAttachment>().Where(ma2 => "strings".Equals(ma2.Key1) && ma.Key2.Equals(ma2.Key2) && (chunkNum.ToString().Equals(ma2.Key3)));
+                                    IEnumerable<MessageAttachment> chunks = contentMessageNodes.Where(ma2 => "strings".Equals(ma2.Key1) && ma.Key2.Equals(ma2.Key2) && (chunkNum.ToString().Equals(ma2.Key3)));
                                     if (chunks.Count() != 1)
                                     {
                                         break;
@@ -441,7 +441,7 @@ namespace Fendelix.Phone.Core.Datatypes.MessageExtensions
 
                                 while (true)
                                 {
-                                    IEnumerable<MessageAttachment> chunks = contentMessageNodes.Cast<MessageAttachment>().Where(ma2 => "images".Equals(ma2.Key1) && ma.Key2.Equals(ma2.Key2) && (chunkNum.ToString().Equals(ma2.Key3)));
+                                    IEnumerable<MessageAttachment> chunks = contentMessageNodes.Where(ma2 => "images".Equals(ma2.Key1) && ma.Key2.Equals(ma2.Key2) && (chunkNum.ToString().Equals(ma2.Key3)));
                                     if (chunks.Count() != 1)
                                     {
                                         break;
@@ -473,7 +473,7 @@ namespace Fendelix.Phone.Core.Datatypes.MessageExtensions
 
                                 while (true)
                                 {
-                                    IEnumerable<MessageAttachment> chunks = contentMessageNodes.Cast<MessageAttachment>().Where(ma2 => "extras".Equals(ma2.Key1) && ma.Key2.Equals(ma2.Key2) && (chunkNum.ToString().Equals(ma2.Key3)));
+                                    IEnumerable<MessageAttachment> chunks = contentMessageNodes.Where(ma2 => "extras".Equals(ma2.Key1) && ma.Key2.Equals(ma2.Key2) && (chunkNum.ToString().Equals(ma2.Key3)));
                                     if (chunks.Count() != 1)
                                     {
                                         break;

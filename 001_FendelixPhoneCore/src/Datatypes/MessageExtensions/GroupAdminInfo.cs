@@ -119,7 +119,7 @@ namespace Fendelix.Phone.Core.Datatypes.MessageExtensions
 		/// parse, or when a count differs from the number of its entries.
 		/// </summary>
 		public static GroupAdminInfo Extract(Message message){
-			IEnumerable<MessageAttachment> mas=message.Attachments.Cast<MessageAttachment>().Where(ma=>ma.Type == MessageAttachment.MessageAttachmentType.GroupAdminInfo);
+			IEnumerable<MessageAttachment> mas=message.Attachments.Where(ma=>ma.Type == MessageAttachment.MessageAttachmentType.GroupAdminInfo);
 			GroupAdminInfo gai=new GroupAdminInfo();
 			if(mas.Count() > 0) {
 				IEnumerable<MessageAttachment> lookup = mas.Where(ma=>ma.Key1.Equals("addednum"));

@@ -37,7 +37,7 @@ namespace Fendelix.Phone.Core.Datatypes.MessageExtensions
         public static IsTyping Extract(Message message)
         {
             var typingAttachments =
-                message.Attachments.Cast<MessageAttachment>().Where(
+                message.Attachments.Where(
                     ma => ma.Type == MessageAttachment.MessageAttachmentType.IsTyping);
             if (typingAttachments.Count() == 1)
             {

@@ -38,7 +38,7 @@ namespace Fendelix.Phone.Core.Datatypes.MessageExtensions
         public static MessageBody Extract(Message message)
         {
             var body =
-                message.Attachments.Cast<MessageAttachment>().Where(
+                message.Attachments.Where(
                     ma => ma.Type == MessageAttachment.MessageAttachmentType.MessageBody);
             if (body.Count() >= 1)
             {
