@@ -119,16 +119,16 @@ namespace Fendelix.Phone.Core.Datatypes.MessageExtensions
 		/// parse, or when a count differs from the number of its entries.
 		/// </summary>
 		public static GroupAdminInfo Extract(Message message){
-			IEnumerable<MessageAttachment> mas=message.Attachments.Where(ma=>ma.Type == MessageAttachment.MessageAttachmentType.GroupAdminInfo);
+			IEnumerable<MessageAttachment> attachments=message.Attachments.Where(ma=>ma.Type == MessageAttachment.MessageAttachmentType.GroupAdminInfo);
 			GroupAdminInfo gai=new GroupAdminInfo();
-			if(mas.Count() > 0) {
-				IEnumerable<MessageAttachment> lookup = mas.Where(ma=>ma.Key1.Equals("addednum"));
+			if(attachments.Count() > 0) {
+				IEnumerable<MessageAttachment> lookup = attachments.Where(ma=>ma.Key1.Equals("addednum"));
 				// A missing or repeated count key leaves that list empty instead of failing.
 				if(lookup.Count() == 1){
 					try{
-						int anum = int.Parse(lookup.ElementAt<MessageAttachment>(0).Content);
-						lookup = mas.Where(ma=>ma.Key1.Equals("added"));
-						if(lookup.Count() != anum){
+						int addedCount = int.Parse(lookup.ElementAt<MessageAttachment>(0).Content);
+						lookup = attachments.Where(ma=>ma.Key1.Equals("added"));
+						if(lookup.Count() != addedCount){
 							return null;
 						}
 						gai.Added=new List<string>();
@@ -142,12 +142,12 @@ namespace Fendelix.Phone.Core.Datatypes.MessageExtensions
 					}
 				}
 				
-				lookup = mas.Where(ma=>ma.Key1.Equals("removednum"));
+				lookup = attachments.Where(ma=>ma.Key1.Equals("removednum"));
 				if(lookup.Count() == 1){
 					try{
-						int anum = int.Parse(lookup.ElementAt<MessageAttachment>(0).Content);
-						lookup = mas.Where(ma=>ma.Key1.Equals("removed"));
-						if(lookup.Count() != anum){
+						int removedCount = int.Parse(lookup.ElementAt<MessageAttachment>(0).Content);
+						lookup = attachments.Where(ma=>ma.Key1.Equals("removed"));
+						if(lookup.Count() != removedCount){
 							return null;
 						}
 						gai.Removed=new List<string>();
@@ -159,24 +159,24 @@ namespace Fendelix.Phone.Core.Datatypes.MessageExtensions
 					}
 				}
 				
-				lookup = mas.Where(ma=>ma.Key1.Equals("name"));
+				lookup = attachments.Where(ma=>ma.Key1.Equals("name"));
 				// A name, creator, id or ack key that is missing or repeated leaves the field at
 				// its default.
 				if(lookup.Count() == 1){
 					gai.GroupName=lookup.ElementAt<MessageAttachment>(0).Content;
 				}
 				
-				lookup = mas.Where(ma=>ma.Key1.Equals("creator"));
+				lookup = attachments.Where(ma=>ma.Key1.Equals("creator"));
 				if(lookup.Count() == 1){
 					gai.Creator=lookup.ElementAt<MessageAttachment>(0).Content;
 				}
 				
-				lookup = mas.Where(ma=>ma.Key1.Equals("id"));
+				lookup = attachments.Where(ma=>ma.Key1.Equals("id"));
 				if(lookup.Count() == 1){
 					gai.Id=lookup.ElementAt<MessageAttachment>(0).Content;
 				}
 				
-				lookup = mas.Where(ma=>ma.Key1.Equals("ack"));
+				lookup = attachments.Where(ma=>ma.Key1.Equals("ack"));
 				if(lookup.Count() == 1){
 					// Only the exact text "true" sets the flag. Anything else leaves it false.
 					gai.RequireAck=lookup.ElementAt<MessageAttachment>(0).Content.Equals("true");
