@@ -44,7 +44,7 @@ namespace Fendelix.Phone.Core.Storage
 		/// </summary>
 		public void WriteEndSection()
 		{
-			MemoryStream write = m_SectionBuffer;
+			MemoryStream section = m_SectionBuffer;
 			m_SectionBuffer = null;
 
 			//Fetch prior section buffer, if any
@@ -52,18 +52,18 @@ namespace Fendelix.Phone.Core.Storage
 				m_SectionBuffer = m_BufferStack.Pop();
 
 			//write length
-			WriteInt((int)write.Length);
+			WriteInt((int)section.Length);
 
 			//write section data
-			if (write.Length > 0)
+			if (section.Length > 0)
 			{
 				if (m_SectionBuffer != null)
 				{
-					m_SectionBuffer.Write(write.GetBuffer(), 0, (int)write.Length);
+					m_SectionBuffer.Write(section.GetBuffer(), 0, (int)section.Length);
 				}
 				else
 				{
-					m_Stream.Write(write.GetBuffer(), 0, (int)write.Length);
+					m_Stream.Write(section.GetBuffer(), 0, (int)section.Length);
 				}
 			}
 		}
