@@ -200,15 +200,15 @@ namespace Fendelix.Phone.Core.Storage
         /// Null is written as 'S',0 and an empty string as 'S',1 with length 0, so the two read
         /// back differently.
         /// </summary>
-        public void WriteString(string str)
+        public void WriteString(string value)
         {
-            if(str == null) {
+            if(value == null) {
                 m_Stream.WriteByte((byte)Marker.String);
                 m_Stream.WriteByte((byte)0);
                 return;
             }
 
-            byte[] writeBuffer = Encoding.UTF8.GetBytes(str);
+            byte[] writeBuffer = Encoding.UTF8.GetBytes(value);
             uint stringLength = (uint)writeBuffer.Length;
 
             // We pack the string length in before the string.  This is so we know how much to read. 

@@ -155,19 +155,19 @@ namespace Fendelix.Phone.Core.Storage
 		/// UTF-8 bytes, not chars: "é" gives a prefix of 2. The shared buffer grows to fit and
 		/// keeps that size.
 		/// </summary>
-		public void WriteString(string str)
+		public void WriteString(string value)
 		{
-			if (str == null)
-				str = String.Empty;
+			if (value == null)
+				value = String.Empty;
 
-			int byteCount = Encoding.UTF8.GetByteCount(str);
+			int byteCount = Encoding.UTF8.GetByteCount(value);
 
 			WriteInt(byteCount);
 
 			if (byteCount > m_ReadWriteBuffer.Length)
 				m_ReadWriteBuffer = new byte[byteCount];
 
-			Encoding.UTF8.GetBytes(str, 0, str.Length, m_ReadWriteBuffer, 0);
+			Encoding.UTF8.GetBytes(value, 0, value.Length, m_ReadWriteBuffer, 0);
 			if (m_SectionBuffer != null)
 				m_SectionBuffer.Write(m_ReadWriteBuffer, 0, byteCount);
 			else
