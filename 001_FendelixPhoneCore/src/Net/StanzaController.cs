@@ -283,7 +283,7 @@ namespace Fendelix.Phone.Core.Net
                     if (iq.State == OutgoingXmppStanza.STATE_SENT)
                     {
                         iq.State = OutgoingXmppStanza.STATE_EXCEPTION;
-                        iq.ErrorCode = 102;
+                        iq.ErrorCode = OutgoingXmppStanza.ERROR_CODE_STANZA_TIMEOUT;
                         remove.Add(iq);
                     }
                 }
