@@ -415,15 +415,15 @@ namespace Fendelix.Phone.ViewComponents
             // If center was requested, wrap the root element
             if (center)
             {
-                var temp = new StackPanel();
+                var wrapper = new StackPanel();
                 root.VerticalAlignment = System.Windows.VerticalAlignment.Center;
                 root.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
-                temp.Width = 480;
-                temp.Height = 800;
-                temp.Children.Add(root);
+                wrapper.Width = 480;
+                wrapper.Height = 800;
+                wrapper.Children.Add(root);
                 // From here on the full-screen wrapper is added to the canvas instead of the
                 // element itself.
-                root = temp;
+                root = wrapper;
             }
 
             // Add the stack panel to the canvas, and then add the control next
